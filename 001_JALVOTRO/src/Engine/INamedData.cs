@@ -1,0 +1,9 @@
+namespace JALVOTRO.Engine;
+
+/// <summary>
+/// Gives data a lookup name.
+/// </summary>
+public interface INamedData
+{
+string Name { get; }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace JALVOTRO.UI;
+
+/// <summary>
+/// Flag values, so several buttons can be combined in one byte.
+/// </summary>
+[Flags]
+public enum MouseButton : byte
+{
+Left = 1, Middle = 2, Right = 4
+}
+
+public enum MouseState
+{
+Up, Pressed, Holding, Released
+}

@@ -1,0 +1,126 @@
+using JALVOTRO.Utility;
+using STVisual;
+using PriraVio.Utility;
+using System;
+using System.Linq;
+using System.Numerics;
+
+namespace IXVIRO.GameWorld.Commands
+{
+	public class CommandsHistory
+	{
+		private GrowArray<HistoryItem> items;
+
+		private GrowArray<int> hash;
+
+		public bool Completed { get => items.Count == 0; }
+
+		public CommandsHistory()
+		{
+			items = new GrowArray<HistoryItem>(8);
+		}
+
+		public void Save(long frame, GrowArray<ICommand> commands)
+		{
+			if (commands.Count == 0)
+			{
+				return;
+			}
+			items.Add(new HistoryItem(frame, commands.ToArray()));
+		}
+
+		public void AppendCommands(GrowArray<ICommand> commands, long frame)
+		{
+			if (items.Count == 0 || items[0].frame != frame)
+			{
+				return;
+			}
+			for (int i = 0; i < items[0].commands.Length; i++)
+			{
+				commands.Add(items[0].commands[i]);
+			}
+			items.RemoveAt(0);
+		}
+
+		public void SaveHash(int hash)
+		{
+		}
+
+		public bool CompareHash(int hash, long frame)
+		{
+			return true;
+		}
+
+		public void GetData(SavingHeader header, SavingStream stream)
+		{
+			stream += items.Count;
+			for (int i = 0; i < items.Count; i++)
+			{
+				stream += items[i].frame;
+				stream += items[i].commands.Length;
+				for (int j = 0; j < items[i].commands.Length; j++)
+				{
+					items[i].commands[j].GetData(header, stream);
+				}
+			}
+
+			if (hash == null)
+			{
+				stream += 0;
+			}
+			else
+			{
+				stream += hash.Count;
+				for (int i = 0; i < hash.Count; i++)
+				{
+					stream += hash[i];
+				}
+			}
+		}
+
+		public void SetData(SavingHeader header, ReadingStream stream, GameScene scene)
+		{
+			items = new GrowArray<HistoryItem>(8);
+			int num = stream;
+			for (int i = 0; i < num; i++)
+			{
+				long num2 = stream;
+				int num3 = stream;
+				ICommand[] array = new ICommand[num3];
+				for (int j = 0; j < num3; j++)
+				{
+					array[j] = CommandsQueue.Load(header, stream, scene);
+				}
+				items.Add(new HistoryItem(num2, array));
+			}
+
+			if (header.Version_game < new PriraVio.Utility.Version(0, 1, 9))
+			{
+				return;
+			}
+
+			int num4 = stream;
+			if (num4 > 0)
+			{
+				hash = new GrowArray<int>(num4);
+				for (int i = 0; i < num4; i++)
+				{
+					hash.Add(stream);
+				}
+			}
+		}
+
+		private struct HistoryItem
+		{
+			public long frame;
+
+			public ICommand[] commands;
+
+			public HistoryItem(long frame, ICommand[] commands)
+			{
+				this.frame = frame;
+				this.commands = commands;
+			}
+		}
+	}
+}
