@@ -396,7 +396,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns a string.
-        public string GetString(string name, string default_value)
+        public string GetString(string name, string default_value = null)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -405,7 +405,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns a filesystem path string.
-        public string GetPathString(string name, string default_value)
+        public string GetPathString(string name, string default_value = null)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -416,7 +416,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns a long in equation form.
-        public long GetLong(string name, long default_value)
+        public long GetLong(string name, long default_value = 0)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -425,7 +425,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns a decimal in equation form.
-        public decimal GetDecimal(string name, decimal default_value)
+        public decimal GetDecimal(string name, decimal default_value = 0)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -434,7 +434,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns a decimal array in equation form.
-        public decimal[] GetDecimalArray(string name, decimal[] default_value)
+        public decimal[] GetDecimalArray(string name, decimal[] default_value = null)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -443,7 +443,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns a DVector in equation form.
-        public DVector GetDVector(string name, DVector default_value)
+        public DVector GetDVector(string name, DVector default_value = default)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -452,7 +452,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns a Version in equation form.
-        public Version GetVersion(string name, Version default_value)
+        public Version GetVersion(string name, Version default_value = default)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -461,7 +461,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns an int in equation form.
-        public int GetInt(string name, int default_value)
+        public int GetInt(string name, int default_value = 0)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -470,7 +470,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns an int in equation form.
-        public uint GetUInt(string name, uint default_value)
+        public uint GetUInt(string name, uint default_value = 0)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -479,7 +479,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns a float in equation form.
-        public float GetFloat(string name, float default_value)
+        public float GetFloat(string name, float default_value = 0)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -487,7 +487,7 @@ namespace PriraVio.DefReader
             return value.GetFloat(Variables);
         }
 
-        public bool GetBool(string name, bool default_value)
+        public bool GetBool(string name, bool default_value = false)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -496,7 +496,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns a vector rectangle in equation form.
-        public VectorRectangle GetVectorRectangle(string name, VectorRectangle default_value)
+        public VectorRectangle GetVectorRectangle(string name, VectorRectangle default_value = default)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -514,7 +514,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns an string array.
-        public string[] GetArray(string name, string[] default_value, bool trim = false)
+        public string[] GetArray(string name, string[] default_value = null, bool trim = false)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -523,7 +523,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns an int array in equation form.
-        public int[] GetIntArray(string name, int[] default_value)
+        public int[] GetIntArray(string name, int[] default_value = null)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -532,7 +532,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns an int array in equation form. Supports adding in ranges.
-        public int[] GetIntArrayParsed(string name, int[] default_value)
+        public int[] GetIntArrayParsed(string name, int[] default_value = null)
         {
             DefValue value = GetValue(name);
             if (value.value == null)
@@ -551,7 +551,7 @@ namespace PriraVio.DefReader
         }
 
         // Returns a float array in equation form.
-        public float[] GetFloatArray(string name, float[] default_value)
+        public float[] GetFloatArray(string name, float[] default_value = null)
         {
             DefValue value = GetValue(name);
             if (value.value == null)

@@ -95,8 +95,8 @@ public class AtlasPacker : SpritePacker
 
         possible_positions.Add(point);
         // Edge projections let later sprites fill gaps along the axes.
-        possible_positions.Add(new(point.X, 0));
-        possible_positions.Add(new(0, point.Y));
+        possible_positions.Add(new Point(point.X, 0));
+        possible_positions.Add(new Point(0, point.Y));
 
         // Atlas size grows to the farthest rounded corner.
         width = point.X > width ? point.X : width;

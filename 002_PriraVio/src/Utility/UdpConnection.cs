@@ -181,7 +181,7 @@ namespace PriraVio.Utility
 			if (data.Count == 4)
 			{
 				state = State.Idle;
-				int id = BitConverter.ToInt32((Span<byte>)data.GetSpan());
+				int id = BitConverter.ToInt32(data.GetSpan());
 				for (int i = 0; i < tasks.Count; i++)
 				{
 					if (tasks[i].ID == id)
