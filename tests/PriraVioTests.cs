@@ -54,17 +54,17 @@ public class PriraVioTests
     }
 
     [Theory]
-    [InlineData("2 + x * 3", 14)]
-    [InlineData("(2 + x) * 3", 18)]
+    [InlineData("2 + size * 3", 14)]
+    [InlineData("(size + 2) * 3", 18)]
     [InlineData("8 / 2 / 2", 2)]
     [InlineData("7 / 2", 3.5)]
     [InlineData("(int)3.7 + 1", 4)]
-    [InlineData("10 - x - 1", 5)]
-    [InlineData("9 % x", 1)]
+    [InlineData("10 - 4 - 1", 5)]
+    [InlineData("9 % size", 1)]
     [InlineData("1 / 0", 0)]
     public void EquationParser_EvaluatesWithPrecedenceAndVariables(string text, double expected)
     {
-        Assert.Equal((decimal)expected, EquationParser.GetDecimal(text, new EquationVariable("x", 4L)));
+        Assert.Equal((decimal)expected, EquationParser.GetDecimal(text, new EquationVariable("size", 4L)));
     }
 
     [Fact]
