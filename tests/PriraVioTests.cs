@@ -3,6 +3,8 @@ using PriraVio.IO;
 using PriraVio.Utility;
 using PriraVio.XML;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests;
 
 public class PriraVioTests

@@ -15,6 +15,7 @@ using JALVOTRO.Utility;
 using Steamworks;
 using PriraVio.Threading;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 
 namespace IXVIRO;
 
@@ -149,7 +150,7 @@ public class Main : Game
 		local_batch = new DrawBatchLayer<VertexPositionColorTexture, DrawTexture>();
 
 		if (SteamManager.Steam_deck)
-			engine.Keys.control_type = ControlType.GamePad;
+			engine.Keys.control_type = ControlType.Gamepad;
 
 		Connection.Update();
 		base.Initialize();
@@ -387,7 +388,7 @@ public class Main : Game
 		Content = new Microsoft.Xna.Framework.Content.ContentManager(Content.ServiceProvider, "");
 		Initialize();
 
-		Localization.Reload("en", engine, free_mem: true);
+		Localization.Reload("en", engine, force: true);
 		Localization.Reload(language, engine);
 
 		reload = false;
@@ -420,7 +421,7 @@ public class Main : Game
 		SteamManager.Update();
 		GOGManager.Update();
 
-		if (!reload && engine.Keys.GetKey(Keys.F11, KeyState.onpress) && !BlockInput())
+		if (!reload && engine.Keys.GetKey(Microsoft.Xna.Framework.Input.Keys.F11, KeyState.Pressed) && !BlockInput())
 		{
 			if (Settings.fullscreen)
 				engine.Window_control.SetWindowed(Settings.GetResolution(engine));
@@ -432,7 +433,7 @@ public class Main : Game
 			Statistics.Save(GetUserDataPath() + "statistics.dat");
 		}
 
-		if (engine.Gamepad.GetButton(Microsoft.Xna.Framework.Input.Buttons.Back, KeyState.onpress))
+		if (engine.Gamepad.GetButton(Microsoft.Xna.Framework.Input.Buttons.Back, KeyState.Pressed))
 			GamepadControls.Show(engine);
 
 		// A dropped save is loaded only outside loading and first-time scenes. Any other scene is
@@ -565,7 +566,7 @@ public class Main : Game
 			Color c2 = Color.White;
 			if (Settings.custom_cursor_color)
 			{
-				if (engine.Main_scene is GameScene gs && gs.Settings.Game_mode != NewGameSettings.GameModeSetting.Sandbox)
+				if (engine.Main_scene is GameScene gs && gs.Settings.Game_mode != GameMode.Sandbox)
 				{
 					Company comp = gs.Session.GetPlayer();
 					if (comp != null)

@@ -61,7 +61,7 @@ namespace JALVOTRO.Drawing
 
             if (index_buffer == null)
             {
-                index_buffer = new IndexBuffer(device, typeof(ushort), index_max_size, BufferUsage.WriteOnly);
+                index_buffer = new IndexBuffer(device, IndexElementSize.SixteenBits, index_max_size, BufferUsage.WriteOnly);
             }
 
             index_buffer.SetData(indices, 0, indices.Length);

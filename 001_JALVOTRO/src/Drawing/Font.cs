@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework.Content;
 
-using Texture = JALVOTRO.Drawing.RenderTargetManager.Render_Target;
-
 namespace JALVOTRO.Drawing
 {
     /// <summary>

@@ -1,7 +1,7 @@
 using JALVOTRO.Utility;
-using PriraVio.IO;
 using PriraVio.Threading;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 
 namespace JALVOTRO.Engine
 {

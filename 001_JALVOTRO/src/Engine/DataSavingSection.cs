@@ -1,5 +1,6 @@
 using JALVOTRO.Utility;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using STVisual.Drawing;
 using PriraVio.Utility;
 using JALVOTRO.UI;
 using JALVOTRO.Utility;
@@ -266,7 +265,7 @@ namespace JALVOTRO.Engine
             if (!Loaded) return;
 
             //F2 debug stats toggle
-            if (Keys.GetKey(Microsoft.Xna.Framework.Input.Keys.F2, KeyState.Pressed))
+            if (Keys.GetKey(Microsoft.Xna.Framework.Input.Keys.F2, Utility.KeyState.Pressed))
             {
                 GameEngineStats.Toggle(this);
             }
@@ -1109,8 +1108,8 @@ namespace JALVOTRO.Engine
                     header.RegisterSection(x);
                 }
             }
-            // Only exact GameSprite instances reach the header; panels and other ISpriteUI entries
-            // are not saved here.
+            // GameSprite entries, panels among them, reach the header; other ISpriteUI entries are
+            // not saved here.
             for (int i = 1; i < sprites.Count; i++)
             {
                 if (sprites[i] is GameSprite x)

@@ -123,7 +123,7 @@ public class GameEngineStats
     private void GetBack(GameEngine engine, int height)
     {
         ISpriteUI sprite = engine.Data.D_sprite_empty;
-        Image image = new(new ContentRectangle(0, 0, 500, height,1), sprite)
+        UI.Control.Image image = new(new ContentRectangle(0, 0, 500, height,1), sprite)
         {
             Color = Color.White * 0.5f,
         };

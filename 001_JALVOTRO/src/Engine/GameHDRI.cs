@@ -2,8 +2,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using JALVOTRO.DataSaving;
-using JALVOTRO.Main;
 using JALVOTRO.Utility;
 using PriraVio.DefReader;
 using PriraVio.IO;
@@ -82,7 +80,7 @@ namespace JALVOTRO.Engine
         {
             RgbaVector[] data;
             int width, height;
-            using (Image<RgbaVector> image = Image.Load<RgbaVector>(from))
+            using (Image<RgbaVector> image = SixLabors.ImageSharp.Image.Load<RgbaVector>(from))
             {
                 width = image.Width;
                 height = image.Height;
@@ -298,7 +296,7 @@ namespace JALVOTRO.Engine
 
         private void SaveFile(string path, RgbaVector[] data, int width, int height)
         {
-            using (Image<RgbaVector> image = Image.LoadPixelData<RgbaVector>(data, width, height))
+            using (Image<RgbaVector> image = SixLabors.ImageSharp.Image.LoadPixelData<RgbaVector>(data, width, height))
             {
                 // Written to a temporary file first and moved into place after, so an existing
                 // file is replaced only once the new one is complete.

@@ -166,11 +166,11 @@ public class GameModel : ILoadData, IDataSave
         if (mname != "") Mesh = new GameMeshInstance(header.Engine.Data.GetMesh(mname));
         // Textures are looked up by the stored name. An empty name only yields null if GetTexture
         // returns null for it.
-        Albedo = (header.Engine.Data.GetTexture(reader) as GameTexture)!;
-        Normals = (header.Engine.Data.GetTexture(reader) as GameTexture)!;
-        Settings = (header.Engine.Data.GetTexture(reader) as GameTexture)!;
-        Height = (header.Engine.Data.GetTexture(reader) as GameTexture)!;
-        Masks = (header.Engine.Data.GetTexture(reader) as GameTexture)!;
+        Albedo = (header.Engine.Data.GetTexture((string)reader) as GameTexture)!;
+        Normals = (header.Engine.Data.GetTexture((string)reader) as GameTexture)!;
+        Settings = (header.Engine.Data.GetTexture((string)reader) as GameTexture)!;
+        Height = (header.Engine.Data.GetTexture((string)reader) as GameTexture)!;
+        Masks = (header.Engine.Data.GetTexture((string)reader) as GameTexture)!;
         Children = new GameModelChild[((int)reader)];
         for (int i = 0; i < Children.Length; i++)
         {

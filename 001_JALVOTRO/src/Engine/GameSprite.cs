@@ -103,7 +103,7 @@ namespace JALVOTRO.Engine
 			
 			AddOrReplace(engine.Data);
 		}
-		public GameSprite(IGameTexture texture, GameEngine engine, string name)
+		public GameSprite(IGameTexture texture, GameEngine engine = null, string name = null)
 		{
 			Name = name;
 			Texture = texture;

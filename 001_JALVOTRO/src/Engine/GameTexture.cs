@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using JALVOTRO.Drawing;
 using JALVOTRO.M3D;
 using JALVOTRO.Utility;
-using STVisual;
 using PriraVio.DefReader;
 using PriraVio.Utility;
 

@@ -40,7 +40,7 @@ namespace JALVOTRO.Engine
         /// <summary>
         /// The main camera of the scene
         /// </summary>
-        public ICamera main_camera;  
+        public Camera3D main_camera;  
 
         /// <summary>
         /// The background colour

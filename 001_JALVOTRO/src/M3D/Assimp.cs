@@ -6,6 +6,7 @@ using Assimp;
 using PriraVio.Utility;
 
 using Quaternion = Microsoft.Xna.Framework.Quaternion;
+using Scene = Assimp.Scene;
 
 namespace JALVOTRO.M3D;
 

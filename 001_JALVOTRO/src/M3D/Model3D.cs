@@ -38,7 +38,7 @@ public class Model3D : Model3DBase
 	public override IndexBuffer GetIndexBuffer(GraphicsDevice device)
 	{
 		// create index buffer
-		IndexBuffer index = new IndexBuffer(device, typeof(ushort), Indices.Length, BufferUsage.WriteOnly);
+		IndexBuffer index = new IndexBuffer(device, IndexElementSize.SixteenBits, Indices.Length, BufferUsage.WriteOnly);
 		index.SetData(Indices);
 		return index;
 	}

@@ -37,7 +37,7 @@ public class Model3DBig : Model3DBase
 	public override IndexBuffer GetIndexBuffer(GraphicsDevice device)
 	{
 		// create index buffer
-		IndexBuffer index = new IndexBuffer(device, typeof(uint), Indices.Length, BufferUsage.WriteOnly);
+		IndexBuffer index = new IndexBuffer(device, IndexElementSize.ThirtyTwoBits, Indices.Length, BufferUsage.WriteOnly);
 		index.SetData(Indices);
 		return index;
 	}

@@ -126,7 +126,7 @@ namespace JALVOTRO.UI
             }
         }
 
-        internal virtual void Finish(IControl control, Animation new_animation)
+        internal virtual void Finish(IControl control, Animation new_animation = null)
         {
             if (keyframes is null)
             {

@@ -28,6 +28,12 @@ void EndLoad(GameEngineData data);
 
 void Draw(DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> layer, VectorRectangle destination, Color color, float zoom = 1);
 
+/// <summary>
+/// Draws on the map at the given height; GameSprite places the quad there, a sprite without a
+/// height of its own draws as Draw does.
+/// </summary>
+void DrawHeight(DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> layer, VectorRectangle destination, Color color, float height) => Draw(layer, destination, color);
+
 void Draw(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, VectorRectangle destination, Color color, float zoom = 1);
 
 /// <summary>

@@ -4,6 +4,7 @@ using JALVOTRO.Engine;
 using JALVOTRO.UI.Control;
 using JALVOTRO.Utility;
 using System;
+using KeyState = JALVOTRO.Utility.KeyState;
 
 namespace JALVOTRO.UI
 {
@@ -84,14 +85,14 @@ namespace JALVOTRO.UI
                     if (!still_time_invoked && Control is not null && Still_time > Control.mouse_still_time)
                     {
                         still_time_invoked = true;
-                        Control.OnMouseStillTime();
+                        Control.OnMouseStillTime.Invoke();
                     }
                 }
                 else
                 {
                     Still_time = 0;
                     still_time_invoked = false;
-                    Control?.OnMouseMove();
+                    Control?.OnMouseMove.Invoke();
                 }
             }
             bool button_press = false;
@@ -132,14 +133,14 @@ namespace JALVOTRO.UI
                     IControl control = Control;
                     while (control is not null)
                     {
-                        control.OnMouseActionPress();
+                        control.OnMouseActionPress.Invoke();
                         control = control.Parent;
                     }
                 }
                 IControl con = Control;
                 while (con is not null)
                 {
-                    con.OnMouseActionHold();
+                    con.OnMouseActionHold.Invoke();
                     con = con.Parent;
                 }
             }
@@ -148,7 +149,7 @@ namespace JALVOTRO.UI
                 IControl control = Control;
                 while (control is not null)
                 {
-                    control.OnMouseActionScroll();
+                    control.OnMouseActionScroll.Invoke();
                     control = control.Parent;
                 }
             }

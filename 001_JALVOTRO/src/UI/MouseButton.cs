@@ -8,7 +8,7 @@ namespace JALVOTRO.UI;
 [Flags]
 public enum MouseButton : byte
 {
-Left = 1, Middle = 2, Right = 4
+None = 0, Left = 1, Middle = 2, Right = 4
 }
 
 public enum MouseState

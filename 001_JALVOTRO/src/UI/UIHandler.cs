@@ -4,7 +4,6 @@ using JALVOTRO.UI.Control;
 using JALVOTRO.Utility;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
-using RectangleF = Microsoft.Xna.Framework.RectangleF;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;
 using PriraVio.Utility;
 using JALVOTRO.Drawing;
@@ -216,7 +215,7 @@ namespace JALVOTRO.UI
 
             if (use_scissors)
             {
-                Device.ScissorRectangle = rectangle.GetScissors();
+                Device.ScissorRectangle = rectangle.GetScissors(Vector2.Zero);
             }
             PrepareDraw();
 

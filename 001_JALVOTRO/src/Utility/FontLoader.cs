@@ -4,7 +4,6 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using JALVOTRO.Drawing;
 using JALVOTRO.Image.DXT;
-using JALVOTRO.Image.GNF;
 using System;
 using System.IO;
 

@@ -46,4 +46,22 @@ public static partial class GraphicsUtility
 
         return last_vram;
     }
+
+    /// <summary>
+    /// Dedicated video memory in whole gigabytes, the largest that a DRM card under
+    /// /sys/class/drm reports. Throws when no card reports it.
+    /// </summary>
+    private static int GetVram()
+    {
+        long bytes = 0;
+        foreach (string card in System.IO.Directory.GetDirectories("/sys/class/drm", "card*"))
+        {
+            string file = card + "/device/mem_info_vram_total";
+            if (System.IO.File.Exists(file))
+                bytes = Math.Max(bytes, long.Parse(System.IO.File.ReadAllText(file).Trim()));
+        }
+        if (bytes == 0)
+            throw new NotSupportedException("No video memory size reported.");
+        return (int)(bytes / (1024L * 1024 * 1024));
+    }
 }

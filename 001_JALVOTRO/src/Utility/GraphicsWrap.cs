@@ -90,7 +90,7 @@ public static class GraphicsWrap
 
     public static Texture2D Get(GraphicsDevice device, int size, SurfaceFormat format) => Get(device, size, size, format);
 
-    public static Texture2D Get(GraphicsDevice device, int width, int height, SurfaceFormat format, bool mipmaps = false)
+    public static Texture2D Get(GraphicsDevice device, int width, int height, SurfaceFormat format = SurfaceFormat.Color, bool mipmaps = false)
     {
         // Runs directly when there is no queue or when already on the owning thread. Locking the
         // device serialises creation with other callers.

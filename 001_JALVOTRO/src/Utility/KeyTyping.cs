@@ -101,7 +101,7 @@ public class KeyTyping
                 }
             }
 
-            keys.Add(new(chr, KeyState.Pressed));
+            keys.Add(new PressedKeyData(chr, KeyState.Pressed));
         }
     }
 }

@@ -30,7 +30,7 @@ public class MultiPartSavingStream
         names.Add(name);
     }
 
-    public SavingStream Add(string name, bool compressed)
+    public SavingStream Add(string name, bool compressed = false)
     {
         var s = new SavingStream(16);
         Add(s, name, compressed);

@@ -7,8 +7,8 @@ namespace JALVOTRO.Utility;
 /// </summary>
 public static class SystemHelp
 {
-	[DllImport( "kernel32", EntryPoint = "LoadLibrary", CharSet = CharSet.Auto, SetLastError = true )]
-	static extern IntPtr LoadLibrary( string lpFileName );
+	// Loads through the runtime, which calls LoadLibrary on Windows and dlopen elsewhere.
+	static IntPtr LoadLibrary( string lpFileName ) => NativeLibrary.TryLoad( lpFileName, out IntPtr handle ) ? handle : IntPtr.Zero;
 
 	/// <summary>
 	/// Returns false when the library could not be loaded; the handle is not kept or freed.

@@ -327,6 +327,21 @@ namespace PriraVio.Utility
             return null;
         }
 
+        /// <summary>
+        /// The first item that matches, or default when none does.
+        /// </summary>
+        public virtual T Get(Func<T, bool> compare)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                if (compare.Invoke(items[i]))
+                {
+                    return items[i];
+                }
+            }
+            return default;
+        }
+
         public virtual G? Get<G>(T item, Func<T, T, bool> compare) where G : class, T
         {
             for (int i = 0; i < count; i++)

@@ -14,8 +14,13 @@ namespace IXVIRO.Data
     /// </summary>
     public class Connection : IDisposable
     {
-        private const string IP = "203.0.113.10";
-        private const int Port = 5480;
+        /// <summary>
+        /// The collection server's address is a setting, Data/connection.ini (ip, port); without
+        /// it the connection stays on this machine.
+        /// </summary>
+        private static readonly IniIO Address = new(Main.GetDataPath() + "connection.ini");
+        private static string IP => Address.ReadString("ip", "127.0.0.1");
+        private static int Port => Address.ReadInt("port", 5480);
         private TcpUser tcp;
 
         public static int ID { get; private set; }
@@ -173,8 +178,8 @@ namespace IXVIRO.Data
             if (ID == -1 && System.IO.File.Exists(file))
             {
                 IniIO io = new(file);
-                ID = io.ReadInt("ID");
-                IT = io.ReadInt("IT");
+                ID = io.ReadInt("ID", -1);
+                IT = io.ReadInt("IT", 0);
             }
             return ID;
         }

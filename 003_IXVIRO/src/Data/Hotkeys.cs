@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using IXVIRO.UI.MainMenu;
 using KeyState = JALVOTRO.Utility.KeyState;
+using Mouse = Microsoft.Xna.Framework.Input.Mouse;
 
 namespace IXVIRO.Data
 {
@@ -44,7 +45,7 @@ namespace IXVIRO.Data
 			if (engine == null) return;
 
 			// Activate mouse mode.
-			if (engine.Gamepad.GetButton(Buttons.RightStick, KeyState.click)) mouse_mode = !mouse_mode;
+			if (engine.Gamepad.GetButton(Buttons.RightStick, KeyState.Pressed)) mouse_mode = !mouse_mode;
 
 			// Not using the mouse mode?
 			if (!Use_mouse_mode || engine.Gamepad.Thumb_stick_right.current.Length() < 0.025f) return;
@@ -82,7 +83,7 @@ namespace IXVIRO.Data
 		{
 			// Gamepad bindings become an icon tag and keyboard bindings a localized key-name tag,
 			// both in the UI's "<!c...>" markup.
-			if (engine.Keys.control_type == ControlType.gamepad) return "<!c" + GetSteamDeckIcon(engine.Keys.GetGamepadKey(id)) + ">";
+			if (engine.Keys.control_type == ControlType.Gamepad) return "<!c" + GetSteamDeckIcon(engine.Keys.GetGamepadKey(id)) + ">";
 			return "<!ck:" + engine.Keys.GetLocalizedKey(Localization.Input, id) + ">";
 		}
 
@@ -185,32 +186,32 @@ namespace IXVIRO.Data
 		/// <summary>
 		/// Checks whether the close button on the right in the UI was pressed.
 		/// </summary>
-		public static bool UIClosePressed() => engine.Mouse.right == KeyState.click || engine.Keys.Game_pad.GetButton(Buttons.X, KeyState.click);
+		public static bool UIClosePressed() => engine.Mouse.right == KeyState.Pressed || engine.Keys.Game_pad.GetButton(Buttons.X, KeyState.Pressed);
 
 		/// <summary>
 		/// Checks whether select was pressed: MB1 or RT
 		/// </summary>
-		public static bool SelectPressed(bool mouse) => (mouse && engine.Mouse.left == KeyState.click) || (engine.Keys.Game_pad.Trigger_right.current >= 0.5f && engine.Keys.Game_pad.Trigger_right.past < 0.5f);
+		public static bool SelectPressed(bool mouse) => (mouse && engine.Mouse.left == KeyState.Pressed) || (engine.Keys.Game_pad.Trigger_right.current >= 0.5f && engine.Keys.Game_pad.Trigger_right.past < 0.5f);
 
 		/// <summary>
 		/// Checks whether select was pressed: MB1 or RT
 		/// </summary>
-		public static bool SelectHolding(bool mouse) => (mouse && engine.Mouse.left == KeyState.hold) || (engine.Keys.Game_pad.Trigger_right.current >= 0.5f);
+		public static bool SelectHolding(bool mouse) => (mouse && engine.Mouse.left == KeyState.Holding) || (engine.Keys.Game_pad.Trigger_right.current >= 0.5f);
 
 		/// <summary>
 		/// Checks whether accept was pressed: Select or ENTER
 		/// </summary>
-		public static bool AcceptPressed() => engine.Keys.GetKey((int)GameKeys.Accept, KeyState.click);
+		public static bool AcceptPressed() => engine.Keys.GetKey((int)GameKeys.Accept, KeyState.Pressed);
 
 		/// <summary>
 		/// Checks whether y was pressed: Key or Y
 		/// </summary>
-		public static bool GamePadYPressed() => engine.Keys.control_type == ControlType.gamepad && engine.Gamepad.GetButton(Buttons.Y, KeyState.click);
+		public static bool GamePadYPressed() => engine.Keys.control_type == ControlType.Gamepad && engine.Gamepad.GetButton(Buttons.Y, KeyState.Pressed);
 
 		/// <summary>
 		/// Checks whether x was pressed: Key or X
 		/// </summary>
-		public static bool GamePadXPressed() => engine.Keys.control_type == ControlType.gamepad && engine.Gamepad.GetButton(Buttons.X, KeyState.click);
+		public static bool GamePadXPressed() => engine.Keys.control_type == ControlType.Gamepad && engine.Gamepad.GetButton(Buttons.X, KeyState.Pressed);
 
 		/// <summary>
 		/// Used when changing tab in the UI.
@@ -218,28 +219,28 @@ namespace IXVIRO.Data
 		public static bool UISelectPressed()
 		{
 			// With a gamepad, the right trigger also counts as select. The mouse is excluded here.
-			if (engine.Keys.control_type == ControlType.gamepad) return SelectPressed(false) || AcceptPressed();
+			if (engine.Keys.control_type == ControlType.Gamepad) return SelectPressed(false) || AcceptPressed();
 			return AcceptPressed();
 		}
 
 		/// <summary>
 		/// Back.
 		/// </summary>
-		public static bool BackPressed() => engine.Keys.GetKey((int)GameKeys.Back, KeyState.click);
+		public static bool BackPressed() => engine.Keys.GetKey((int)GameKeys.Back, KeyState.Pressed);
 
 		/// <summary>
 		/// Navigation.
 		/// </summary>
-		public static bool UiLeft() => engine.Keys.GetKey((int)GameKeys.Move_left, KeyState.hold)	|| engine.Gamepad.GetButton(Buttons.DPadLeft, KeyState.hold)		|| engine.Gamepad.Thumb_stick_left.current.X < -0.5f;
-		public static bool UiRight() => engine.Keys.GetKey((int)GameKeys.Move_right, KeyState.hold)	|| engine.Gamepad.GetButton(Buttons.DPadRight, KeyState.hold)		|| engine.Gamepad.Thumb_stick_left.current.X > 0.5f;
-		public static bool UiTop() => engine.Keys.GetKey((int)GameKeys.Move_up, KeyState.hold)		|| engine.Gamepad.GetButton(Buttons.DPadUp, KeyState.hold)		|| engine.Gamepad.Thumb_stick_left.current.Y > 0.5f;
-		public static bool UiBottom() => engine.Keys.GetKey((int)GameKeys.Move_down, KeyState.hold)	|| engine.Gamepad.GetButton(Buttons.DPadDown, KeyState.hold)		|| engine.Gamepad.Thumb_stick_left.current.Y < -0.5f; 
-		public static bool UiLast() => ((engine.Keys.GetKey(Keys.LeftShift, KeyState.hold)		|| engine.Keys.GetKey(Keys.RightShift, KeyState.hold)) && engine.Keys.GetKey(Keys.Tab, KeyState.hold)) || engine.Gamepad.GetButton(Buttons.LeftShoulder, KeyState.hold);
+		public static bool UiLeft() => engine.Keys.GetKey((int)GameKeys.Move_left, KeyState.Holding)	|| engine.Gamepad.GetButton(Buttons.DPadLeft, KeyState.Holding)		|| engine.Gamepad.Thumb_stick_left.current.X < -0.5f;
+		public static bool UiRight() => engine.Keys.GetKey((int)GameKeys.Move_right, KeyState.Holding)	|| engine.Gamepad.GetButton(Buttons.DPadRight, KeyState.Holding)		|| engine.Gamepad.Thumb_stick_left.current.X > 0.5f;
+		public static bool UiTop() => engine.Keys.GetKey((int)GameKeys.Move_up, KeyState.Holding)		|| engine.Gamepad.GetButton(Buttons.DPadUp, KeyState.Holding)		|| engine.Gamepad.Thumb_stick_left.current.Y > 0.5f;
+		public static bool UiBottom() => engine.Keys.GetKey((int)GameKeys.Move_down, KeyState.Holding)	|| engine.Gamepad.GetButton(Buttons.DPadDown, KeyState.Holding)		|| engine.Gamepad.Thumb_stick_left.current.Y < -0.5f; 
+		public static bool UiLast() => ((engine.Keys.GetKey(Keys.LeftShift, KeyState.Holding)		|| engine.Keys.GetKey(Keys.RightShift, KeyState.Holding)) && engine.Keys.GetKey(Keys.Tab, KeyState.Holding)) || engine.Gamepad.GetButton(Buttons.LeftShoulder, KeyState.Holding);
 		/// <summary>
 		/// Tab moves forward only while neither Shift key is down. Shift+Tab goes to UiLast
 		/// instead.
 		/// </summary>
-		public static bool UiNext() => ((engine.Keys.GetKey(Keys.LeftShift, KeyState.none)		&& engine.Keys.GetKey(Keys.RightShift, KeyState.none)) && engine.Keys.GetKey(Keys.Tab, KeyState.hold)) || engine.Gamepad.GetButton(Buttons.RightShoulder, KeyState.hold);
+		public static bool UiNext() => ((engine.Keys.GetKey(Keys.LeftShift, KeyState.Up)		&& engine.Keys.GetKey(Keys.RightShift, KeyState.Up)) && engine.Keys.GetKey(Keys.Tab, KeyState.Holding)) || engine.Gamepad.GetButton(Buttons.RightShoulder, KeyState.Holding);
 		
 		/// <summary>
 		/// Saving controls.
@@ -368,7 +369,7 @@ namespace IXVIRO.Data
 				if (found == 0)
 				{
 					// Try and add the default key, but do not add any invalid keys.
-					for(int j = 0; i < defaults.Length; j++)
+					for(int j = 0; j < defaults.Length; j++)
 					{
 						if (defaults[j].id == i)
 						{

@@ -42,8 +42,8 @@ namespace IXVIRO.Data
 			// Loading image.
 			GetSpriteTexture();
 			sprite_control = new Image(sprite);
-			sprite_control.horizontal_alignment = HorizontalAlignment.center;
-			sprite_control.vertical_alignment = VerticalAlignment.top;
+			sprite_control.horizontal_alignment = HorizontalAlignment.Center;
+			sprite_control.vertical_alignment = VerticalAlignment.Top;
 			sprite_control.Absolute_zoom = true;
 			// The image starts invisible and is faded in by the animation below.
 			sprite_control.Opacity = 0f;
@@ -81,7 +81,7 @@ namespace IXVIRO.Data
 				sprite_texture = new GameTexture(Engine.Device, Main.GetDataPath() + images[image] + ".png");
 			}
 
-			sprite = new GameSprite(sprite_texture);
+			sprite = new GameSprite(sprite_texture, Engine, null);
 		}
 
 		/// <summary>
@@ -288,7 +288,7 @@ namespace IXVIRO.Data
 			fade_out.OnClose += () =>
 			{
 				// Reset the pointer.
-				PointerControl.Set(PointerControl.PointerType.arrow);
+				PointerControl.Set(PointerControl.PointerType.Default);
 
 				// Remove the scene.
 				engine.DeleteScene(scene);

@@ -143,6 +143,9 @@ public static class Localization
 	{
 		section = new DataSavingSection(null, "Loc");
 		section.LoadFilesOnly(path);
+		// Without a packed Loc file, the loose files of the Localization folder are read.
+		if (section.Files.Count == 0)
+			section = null;
 	}
 
 	/// <summary>

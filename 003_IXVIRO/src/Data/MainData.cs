@@ -1,17 +1,11 @@
 using Microsoft.Xna.Framework;
 using IXVIRO.Data.Entities;
-using IXVIRO.Entities;
 using IXVIRO.GameWorld;
-using IXVIRO.GameWorld.City;
 using JALVOTRO.Engine;
-using JALVOTRO.Engine.ExtraDraw;
 using JALVOTRO.UI;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
 using System;
-using PriraVio.Utility.Extensions;
-using IXVIRO.Data.Entities.Raodbuilding;
-using static IXVIRO.Data.Entities.RoadShape;
 using Microsoft.Xna.Framework.Graphics;
 using JALVOTRO.Drawing;
 using JALVOTRO.UI.Utility;
@@ -814,12 +808,12 @@ namespace IXVIRO.Data
             GraphicsWrap.AddTask(() => RegenerateVehicleGraphics(engine), true);
             // Each pointer type gets a primary and a secondary sprite. All six sprite names must
             // exist in the data.
-            PointerControl.SetGraphics(PointerControl.PointerType.arrow, engine.Data.GetSprite("cursor"));
-            PointerControl.SetGraphics(PointerControl.PointerType.hand, engine.Data.GetSprite("cursor_hand"));
-            PointerControl.SetGraphics(PointerControl.PointerType.text, engine.Data.GetSprite("cursor_text"));
-            PointerControl.SetSecondaryGraphics(PointerControl.PointerType.arrow, engine.Data.GetSprite("cursor_secondary"));
-            PointerControl.SetSecondaryGraphics(PointerControl.PointerType.hand, engine.Data.GetSprite("cursor_hand_secondary"));
-            PointerControl.SetSecondaryGraphics(PointerControl.PointerType.text, engine.Data.GetSprite("cursor_text_secondary"));
+            PointerControl.SetGraphics(PointerControl.PointerType.Default, engine.Data.GetSprite("cursor"));
+            PointerControl.SetGraphics(PointerControl.PointerType.Hand, engine.Data.GetSprite("cursor_hand"));
+            PointerControl.SetGraphics(PointerControl.PointerType.Text, engine.Data.GetSprite("cursor_text"));
+            PointerControl.SetSecondaryGraphics(PointerControl.PointerType.Default, engine.Data.GetSprite("cursor_secondary"));
+            PointerControl.SetSecondaryGraphics(PointerControl.PointerType.Hand, engine.Data.GetSprite("cursor_hand_secondary"));
+            PointerControl.SetSecondaryGraphics(PointerControl.PointerType.Text, engine.Data.GetSprite("cursor_text_secondary"));
         }
         /// <summary>
         /// A linear search by exact, case-sensitive name that returns the first match. It returns

@@ -8,6 +8,7 @@ using PriraVio.DefReader;
 using PriraVio.Utility;
 using Microsoft.Xna.Framework;
 using System.IO;
+using Version = PriraVio.Utility.Version;
 
 namespace IXVIRO.Data
 {

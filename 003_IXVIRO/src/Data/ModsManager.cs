@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using STVisual;
 using PriraVio.Utility;
 using Steamworks;
 using IXVIRO.UI;
@@ -157,13 +156,13 @@ namespace IXVIRO.Data
 					load.Add(_lines[a]);
 
 					//Add languages
-					var loc = all_mods.Get((ModHeader m) => { return m.Path == _lines[a]; }).GetDefinition().GetChild("loc");
+					var loc = all_mods.Get<ModHeader>((ModHeader m) => { return m.Path == _lines[a]; }).GetDefinition().GetChild("loc");
 					if (loc != null)
 						for (int b = 0; b < loc.Children.Count; b++)
 							Main.Settings.AddLanguage(loc.Children[b].Name);
 
 					//Add to subscribed
-					ModHeader mod = all_mods.Get((ModHeader m) => { return m.Path == _lines[a]; });
+					ModHeader mod = all_mods.Get<ModHeader>((ModHeader m) => { return m.Path == _lines[a]; });
 					// Only enabled workshop mods are reported for playtime tracking. The file id
 					// is parsed from its decimal string.
 					if (mod.UploadedToSteam())
@@ -347,14 +346,14 @@ namespace IXVIRO.Data
 				case "pl": return "polish";
 				case "fr": return "french";
 				case "it": return "italian";
-				case "ja": return "jjapanese";
+				case "ja": return "japanese";
 				case "ko": return "koreana";
 				case "ru": return "russian";
 				case "nl": return "dutch";
 				case "es": return "spanish";
-				case "chs": return "schinese";
-				case "cht": return "tchinese";
-				case "pt": return "pbrazilian";
+				case "zhs": return "schinese";
+				case "zht": return "tchinese";
+				case "pt": return "brazilian";
 				case "uk": return "ukrainian";
 				case "tr": return "turkish";
 				default: return "english";

@@ -98,7 +98,7 @@ public class SteamQueryResults
 
 	private void DownloadImage(uint index,string url)
 	{
-		Main.Workers.background_tasks.Add(() => DownlaodImageBackground(index,url),throw_errors: true);
+		Main.Workers.background_tasks.Add(() => DownlaodImageBackground(index,url));
 	}
 
 	private void DownlaodImageBackground(uint index,string url)
@@ -157,6 +157,6 @@ public class SteamQueryResults
 		// that never appears, this loops forever.
 		while(!File.Exists(local_file))
 			Thread.Sleep(10);
-		icons[index]=new GameSprite(url,local_file,"main_atlas",Vector2.Zero,GameEngine.Last,fix_data: false);
+		icons[index]=new GameSprite(url,local_file,"main_atlas",Vector2.Zero,GameEngine.Last);
 	}
 }

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using IXVIRO.Data;
 using IXVIRO.UI;
-using JALVOTRO;
 using JALVOTRO.Engine;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;

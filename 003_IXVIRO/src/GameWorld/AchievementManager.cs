@@ -179,100 +179,100 @@ public class AchievementManager
         items =
         [
             new Achievement("ach_novice",
-                scene => tasks >= 10, secluded: false),
+                scene => tasks >= 10, hidden: false),
 
             new Achievement("ach_precise",
-                scene => tasks >= 100, secluded: false),
+                scene => tasks >= 100, hidden: false),
 
             new Achievement("ach_master",
-                scene => tasks >= 1000, secluded: false),
+                scene => tasks >= 1000, hidden: false),
 
             new Achievement("ach_bridge",
-                scene => scene.Session.Metrics.spent_on_bridges >= 10000000000, secluded: false),
+                scene => scene.Session.Metrics.spent_on_bridges >= 10000000000, hidden: false),
 
             new Achievement("ach_worldwide",
-                scene => world_is_connected, secluded: false),
+                scene => world_is_connected, hidden: false),
 
             new Achievement("ach_overflow",
-                scene => overflow, secluded: true),
+                scene => overflow, hidden: true),
 
             new Achievement("ach_sad",
-                scene => metric_level_down >= 5, secluded: true),
+                scene => metric_level_down >= 5, hidden: true),
 
             new Achievement("ach_celtic",
-                scene => scene.Session.Metrics.uk_rails && scene.Session.Metrics.uk_road, secluded: false),
+                scene => scene.Session.Metrics.uk_rails && scene.Session.Metrics.uk_road, hidden: false),
 
             new Achievement("ach_siberian",
                 scene => siberian, false),
 
             new Achievement("ach_now",
-                scene => new DateTime((int)scene.Session.Year, (int)scene.Session.Month, 1) >= DateTime.Now, secluded: true),
+                scene => new DateTime((int)scene.Session.Year, (int)scene.Session.Month, 1) >= DateTime.Now, hidden: true),
 
             new Achievement("ach_googles",
-                scene => cz_sk_rails, secluded: true),
+                scene => cz_sk_rails, hidden: true),
 
             new Achievement("ach_western",
-                scene => london_pole_rails, secluded: true),
+                scene => london_pole_rails, hidden: true),
 
             new Achievement("ach_germany",
-                scene => trains_germany, secluded: false),
+                scene => trains_germany, hidden: false),
 
             new Achievement("ach_france",
-                scene => trains_france, secluded: false),
+                scene => trains_france, hidden: false),
 
             new Achievement("ach_china",
-                scene => trains_china, secluded: false),
+                scene => trains_china, hidden: false),
 
             new Achievement("ach_japan",
-                scene => trains_japan, secluded: false),
+                scene => trains_japan, hidden: false),
 
             new Achievement("ach_coast",
-                scene => profitable_in_us >= 140, secluded: false),
+                scene => profitable_in_us >= 140, hidden: false),
 
             new Achievement("ach_fortune",
-                scene => scene.Session.Metrics.passengers_in_china >= 1_000_000, secluded: false),
+                scene => scene.Session.Metrics.passengers_in_china >= 1_000_000, hidden: false),
 
             new Achievement("ach_vortex",
-                scene => vortex >= 150, secluded: false),
+                scene => vortex >= 150, hidden: false),
 
             new Achievement("ach_golden",
-                scene => profitable_in_eu >= 162, secluded: false),
+                scene => profitable_in_eu >= 162, hidden: false),
 
             new Achievement("ach_highland",
-                scene => ships_in_inverness >= 20, secluded: false),
+                scene => ships_in_inverness >= 20, hidden: false),
 
             new Achievement("ach_bays",
-                scene => bayside >= 150, secluded: false),
+                scene => bayside >= 150, hidden: false),
 
             new Achievement("ach_dutch",
-                scene => ships_in_rotterdam >= 100, secluded: false),
+                scene => ships_in_rotterdam >= 100, hidden: false),
 
             new Achievement("ach_seas",
-                scene => scene.Session.GetPlayer().Ships >= 300, secluded: false),
+                scene => scene.Session.GetPlayer().Ships >= 300, hidden: false),
 
             new Achievement("ach_commuter",
-                scene => scene.Session.Metrics.passengers_under_1000 >= 100_000, secluded: false),
+                scene => scene.Session.Metrics.passengers_under_1000 >= 100_000, hidden: false),
 
             new Achievement("ach_regional",
-                scene => regional_planes >= 50, secluded: false),
+                scene => regional_planes >= 50, hidden: false),
 
             new Achievement("ach_runner",
-                scene => planes_efficiency >= 0.8f && scene.Session.GetPlayer().Planes >= 100, secluded: false),
+                scene => planes_efficiency >= 0.8f && scene.Session.GetPlayer().Planes >= 100, hidden: false),
 
             new Achievement("ach_gold",
-                scene => planes_efficiency >= 0.9f && scene.Session.GetPlayer().Planes >= 200, secluded: false),
+                scene => planes_efficiency >= 0.9f && scene.Session.GetPlayer().Planes >= 200, hidden: false),
 
             new Achievement("ach_prophet",
-                scene => metric_profitable_planes >= 125, secluded: false),
+                scene => metric_profitable_planes >= 125, hidden: false),
 
             new Achievement("ach_airline",
-                scene => metric_profitable_planes >= 250, secluded: false),
+                scene => metric_profitable_planes >= 250, hidden: false),
 
             new Achievement("ach_global",
-                scene => metric_profitable_planes >= 500, secluded: false),
+                scene => metric_profitable_planes >= 500, hidden: false),
 
             new Achievement("ach_world",
-                scene => scene.Session.Metrics.passengers_over_8000 >= 100_000, secluded: false)
+                scene => scene.Session.Metrics.passengers_over_8000 >= 100_000, hidden: false)
         ];
     }
 

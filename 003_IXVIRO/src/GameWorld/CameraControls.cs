@@ -234,16 +234,16 @@ namespace IXVIRO.GameWorld
         /// <summary>
         /// The slot numbers 0 to 3 are up, down, left and right, as bound in the key table.
         /// </summary>
-        bool MoveLeftIsPressed(JALVOTRO.Engine.GameEngine engine) => engine.Keys.GetKey(2, JALVOTRO.Utility.KeyState.Press);
-        bool MoveRightIsPressed(JALVOTRO.Engine.GameEngine engine) => engine.Keys.GetKey(3, JALVOTRO.Utility.KeyState.Press);
-        bool MoveUpIsPressed(JALVOTRO.Engine.GameEngine engine) => engine.Keys.GetKey(0, JALVOTRO.Utility.KeyState.Press);
-        bool MoveDownIsPressed(JALVOTRO.Engine.GameEngine engine) => engine.Keys.GetKey(1, JALVOTRO.Utility.KeyState.Press);
+        bool MoveLeftIsPressed(JALVOTRO.Engine.GameEngine engine) => engine.Keys.GetKey(2, JALVOTRO.Utility.KeyState.Pressed);
+        bool MoveRightIsPressed(JALVOTRO.Engine.GameEngine engine) => engine.Keys.GetKey(3, JALVOTRO.Utility.KeyState.Pressed);
+        bool MoveUpIsPressed(JALVOTRO.Engine.GameEngine engine) => engine.Keys.GetKey(0, JALVOTRO.Utility.KeyState.Pressed);
+        bool MoveDownIsPressed(JALVOTRO.Engine.GameEngine engine) => engine.Keys.GetKey(1, JALVOTRO.Utility.KeyState.Pressed);
 
         private void NavigateWithMouse(JALVOTRO.Engine.GameEngine engine)
         {
             // Dragging works with either the middle or the right button. Releasing both ends the
             // drag and clears its anchor.
-            if (engine.Mouse.middle != JALVOTRO.Utility.KeyState.Press && engine.Mouse.right != JALVOTRO.Utility.KeyState.Press)
+            if (engine.Mouse.middle != JALVOTRO.Utility.KeyState.Pressed && engine.Mouse.right != JALVOTRO.Utility.KeyState.Pressed)
             {
                 last_mouse = new Microsoft.Xna.Framework.Vector2(-1);
                 return;
@@ -368,9 +368,9 @@ namespace IXVIRO.GameWorld
             float delta_zoom = 0;
 
             // Key slots 4 and 5 zoom out and in. A held key wins over the wheel.
-            if (engine.Keys.GetKey(4, JALVOTRO.Utility.KeyState.Press))
+            if (engine.Keys.GetKey(4, JALVOTRO.Utility.KeyState.Pressed))
                 delta_zoom += zoom * engine.Metrics.Delta * 0.005f * Main.Settings.camera_speed;
-            else if (engine.Keys.GetKey(5, JALVOTRO.Utility.KeyState.Press))
+            else if (engine.Keys.GetKey(5, JALVOTRO.Utility.KeyState.Pressed))
                 delta_zoom -= zoom * engine.Metrics.Delta * 0.005f * Main.Settings.camera_speed;
             else if (use_mouse && engine.Mouse.scroll_wheel != 0 && !Data.Hotkeys.SelectHolding(true))
             {

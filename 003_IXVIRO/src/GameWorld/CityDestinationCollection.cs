@@ -4,7 +4,6 @@ using IXVIRO.UI;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.GameWorld.Objects;
 
 namespace IXVIRO.GameWorld
 {

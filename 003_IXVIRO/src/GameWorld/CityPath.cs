@@ -1,6 +1,5 @@
 using JALVOTRO.Utility;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.GameWorld.Objects;
 
 namespace IXVIRO.GameWorld
 {
@@ -11,7 +10,7 @@ namespace IXVIRO.GameWorld
 
 		public int Distance { get; private set; }
 
-		public CityPath(City destination, City[] path, int distance)
+		public CityPath(City destination, City[] path, int distance = 0)
 		{
 			this.Destination = destination;
 			this.Path = path;

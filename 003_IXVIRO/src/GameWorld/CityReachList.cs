@@ -1,5 +1,4 @@
 using IXVIRO.Data;
-using IXVIRO.GameWorld.Objects;
 using PriraVio.Utility;
 
 namespace IXVIRO.GameWorld
@@ -46,7 +45,7 @@ namespace IXVIRO.GameWorld
                 }
 
                 // Don't search so often
-                if(this.frame >= scene.Session.Frame && scene.Session.Speed != SessionSpeed.Pause)
+                if(this.frame >= scene.Session.Frame && scene.Session.Speed != Session.PlaySpeed.Pause)
                 {
                     return;
                 }

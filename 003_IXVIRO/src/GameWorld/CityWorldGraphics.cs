@@ -2,17 +2,13 @@ using System;
 using IXVIRO.Data;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI;
-using IXVIRO.UI.FlowPanels;
-using IXVIRO.UI.Menus;
 using JALVOTRO.Drawing;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using STVisual.Controls;
 using JALVOTRO.Drawing.FreeType;
 using JALVOTRO.Engine;
 using PriraVio.Utility;
-using JALVOTRO.Objects;
-using STVisual.Media;
+using VPCT = Microsoft.Xna.Framework.Graphics.VertexPositionColorTexture;
 
 namespace IXVIRO.GameWorld
 {

@@ -4,7 +4,6 @@ using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld.Tasks;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI;
-using IXVIRO.UI.Forms;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
 using System;

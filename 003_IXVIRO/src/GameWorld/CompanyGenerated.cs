@@ -4,6 +4,7 @@ using IXVIRO.Data.Entities;
 using JALVOTRO.Utility;
 using PriraVio.DefReader;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 
 namespace IXVIRO.GameWorld;
 

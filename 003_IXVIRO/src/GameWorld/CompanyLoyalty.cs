@@ -2,6 +2,7 @@ using IXVIRO.Data;
 using IXVIRO.Data.Entities;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 
 namespace IXVIRO.GameWorld;
 

@@ -1,6 +1,7 @@
 using IXVIRO.Data;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 
 namespace IXVIRO.GameWorld;
 

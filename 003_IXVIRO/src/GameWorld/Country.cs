@@ -2,7 +2,6 @@ using IXVIRO.Data;
 using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI;
-using IXVIRO.UI.Styles;
 using JALVOTRO.Engine;
 using System.IO.Compression;
 

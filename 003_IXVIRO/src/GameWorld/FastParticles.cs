@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using IXVIRO.Data;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI;
-using IXVIRO.UI.Styles;
 using JALVOTRO.Engine;
 using PriraVio.Utility;
 using System;
@@ -64,7 +63,7 @@ namespace IXVIRO.GameWorld
                     new Vector3(position.X + icon_size, position.Y + icon_size, particles[id].height),
                     new Vector3(position.X - icon_size, position.Y - icon_size, particles[id].height),
                     new Vector3(position.X + icon_size, position.Y - icon_size, particles[id].height),
-                    Color.White * transparency * fade * 0.05f);
+                    Color.White * transparency * fade * 0.05f, 1f);
             }
         }
 

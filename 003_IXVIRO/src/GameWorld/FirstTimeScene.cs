@@ -2,8 +2,6 @@ using Microsoft.Xna.Framework;
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
 using IXVIRO.UI;
-using IXVIRO.UI.Tutorial;
-using IXVIRO.UI.Tutorial.Steps;
 using JALVOTRO.Engine;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
@@ -52,8 +50,8 @@ namespace IXVIRO.GameWorld
             // Sprite
             this.sprite = new GameSprite(sprite_texture);
             this.sprite_control = new Image(this.sprite);
-            this.sprite_control.horizontal_alignment = HorizontalAlignment.center;
-            this.sprite_control.vertical_alignment = VerticalAlignment.top;
+            this.sprite_control.horizontal_alignment = HorizontalAlignment.Center;
+            this.sprite_control.vertical_alignment = VerticalAlignment.Top;
             // Absolute zoom keeps the splash size independent of the UI zoom set just below.
             // AutoSizeImage then fits it to the screen.
             this.sprite_control.Absolute_zoom = true;
@@ -101,8 +99,8 @@ namespace IXVIRO.GameWorld
         private void GetLanguageSelect()
         {
             ControlCollection _collection = new ControlCollection(new ContentRectangle(0, 0, 500, 0, 1));
-            _collection.horizontal_alignment = HorizontalAlignment.center;
-            _collection.vertical_alignment = VerticalAlignment.middle;
+            _collection.horizontal_alignment = HorizontalAlignment.Center;
+            _collection.vertical_alignment = VerticalAlignment.Center;
             _collection.Opacity = 0.0f;
             _collection.SetAnimation(AnimationPresets.Opacity(1, 2));
             ScrollSettings _settings = ContentPreset.GetScrollSettings();
@@ -115,8 +113,8 @@ namespace IXVIRO.GameWorld
             // pinned to the top so the first entries stay reachable.
             _collection.OnSizeChange += delegate
             {
-                if (_collection.Size.Y < _scroll.Size.Y) { _collection.vertical_alignment = VerticalAlignment.middle; }
-                else { _collection.vertical_alignment = VerticalAlignment.top; }
+                if (_collection.Size.Y < _scroll.Size.Y) { _collection.vertical_alignment = VerticalAlignment.Center; }
+                else { _collection.vertical_alignment = VerticalAlignment.Top; }
             };
 
             string[] _languages = UserSettings.Languages;
@@ -187,15 +185,15 @@ namespace IXVIRO.GameWorld
         private void GetMetricSelect()
         {
             Stack _collection = new Stack(new ContentRectangle(0, 0, 500, 0, 1));
-            _collection.horizontal_alignment = HorizontalAlignment.center;
-            _collection.vertical_alignment = VerticalAlignment.middle;
+            _collection.horizontal_alignment = HorizontalAlignment.Center;
+            _collection.vertical_alignment = VerticalAlignment.Center;
             _collection.Opacity = 0.0f;
             _collection.SetAnimation(AnimationPresets.Opacity(1, 2));
             _collection.SetCloseAnimation(AnimationPresets.Opacity(0, 0.25f));
 
             // Header
             Label _header = LabelPresets.GetMainMenu(Localization.GetMainMenu("units_of_measurement"), this.Engine);
-            _header.horizontal_alignment = HorizontalAlignment.center;
+            _header.horizontal_alignment = HorizontalAlignment.Center;
             _header.Zoom_local = 1.1f;
             // Dividing by the zoom keeps the header's margin equal to twice the content margin on
             // screen.
@@ -255,8 +253,8 @@ namespace IXVIRO.GameWorld
         private void GetCurrencySelect()
         {
             ControlCollection _collection = new ControlCollection(new ContentRectangle(0, 0, 500, 0, 1));
-            _collection.horizontal_alignment = HorizontalAlignment.center;
-            _collection.vertical_alignment = VerticalAlignment.middle;
+            _collection.horizontal_alignment = HorizontalAlignment.Center;
+            _collection.vertical_alignment = VerticalAlignment.Center;
             ScrollSettings _settings = ContentPreset.GetScrollSettings();
             IControl _scroll = ScrollPreset.GetVertical(ContentRectangle.Stretched, _collection, _settings);
             _scroll.Margin_local = new FloatSpace(64);
@@ -265,8 +263,8 @@ namespace IXVIRO.GameWorld
             _scroll.SetCloseAnimation(AnimationPresets.Opacity(0, 0.25f));
             _collection.OnSizeChange += delegate
             {
-                if (_collection.Size.Y < _scroll.Size.Y) { _collection.vertical_alignment = VerticalAlignment.middle; }
-                else { _collection.vertical_alignment = VerticalAlignment.top; }
+                if (_collection.Size.Y < _scroll.Size.Y) { _collection.vertical_alignment = VerticalAlignment.Center; }
+                else { _collection.vertical_alignment = VerticalAlignment.Top; }
             };
 
             CurrencyEntity[] _currencies = MainData.Currencies;
@@ -310,8 +308,8 @@ namespace IXVIRO.GameWorld
             UI.Navigation.UpdateControl(_collection[_current]);
 
             Label _header = LabelPresets.GetMainMenu(Localization.GetCurrency("currency"), this.Engine);
-            _header.horizontal_alignment = HorizontalAlignment.center;
-            _header.vertical_alignment = VerticalAlignment.top;
+            _header.horizontal_alignment = HorizontalAlignment.Center;
+            _header.vertical_alignment = VerticalAlignment.Top;
             _header.Zoom_local = 1.1f;
             _header.Opacity = 0.5f;
             _header.Margin_local = new FloatSpace(MainData.Margin_content * 2) / _header.Zoom_local;
@@ -343,17 +341,17 @@ namespace IXVIRO.GameWorld
         private Button GetButton(string text)
         {
             Button _button = ButtonPresets.Get(new ContentRectangle(0, 0, 0, MainData.Size_button * 1.6f, 1), Engine, out ControlCollection _collection, null, MainData.Panel_gradient, false, MainData.Sound_button_03_press, MainData.Sound_button_03_hover);
-            _button.horizontal_alignment = HorizontalAlignment.stretched;
+            _button.horizontal_alignment = HorizontalAlignment.Stretch;
 
             Label _label = LabelPresets.GetMainMenu(text, this.Engine);
-            _label.horizontal_alignment = HorizontalAlignment.center;
+            _label.horizontal_alignment = HorizontalAlignment.Center;
             _collection.Transfer(_label);
 
             // The hint icon shows the gamepad key bound to action 20. The icon is resolved once,
             // when the button is built.
             string _key = this.Engine.Keys.GetGamepadKey(20);
             Image _icon = new Image(Engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(_key)));
-            _icon.vertical_alignment = VerticalAlignment.middle;
+            _icon.vertical_alignment = VerticalAlignment.Center;
             // Places the icon just left of the label text, one content margin away, scaled by the
             // label's zoom.
             _icon.Location = new Vector2(_label.Location_local.X * _label.Zoom_local - _icon.Size_local.X - MainData.Margin_content, 0);
@@ -362,7 +360,7 @@ namespace IXVIRO.GameWorld
 
             // The hint only appears on hover while a gamepad is the active input. It fades out
             // again on leave.
-            _button.OnMouseEnter += delegate { _icon.SetAnimation(AnimationPresets.Opacity(Engine.Keys.control_type == ControlType.gamepad ? 1.0f : 0.0f, 0.2f)); };
+            _button.OnMouseEnter += delegate { _icon.SetAnimation(AnimationPresets.Opacity(Engine.Keys.control_type == ControlType.Gamepad ? 1.0f : 0.0f, 0.2f)); };
             _button.OnMouseLeave += delegate { _icon.SetAnimation(AnimationPresets.Opacity(0.0f, 0.2f)); };
 
             return _button;

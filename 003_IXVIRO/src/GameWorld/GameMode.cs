@@ -25,6 +25,10 @@ namespace IXVIRO.GameWorld
         /// <summary>
         /// Modded version of Discover, where the company is chosen by the modder, being able to restrict other companies.
         /// </summary>
-        Mod = 4
+        Mod = 4,
+        /// <summary>
+        /// Tutorial game, where stats stay on the lifetime statistics.
+        /// </summary>
+        Tutorial = 5
     }
 }

@@ -5,9 +5,7 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using JALVOTRO;
 using JALVOTRO.Engine;
-using JALVOTRO.Engine.UI;
 using JALVOTRO.Drawing;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
@@ -22,12 +20,12 @@ using IXVIRO.GameWorld.Users;
 using System.Linq;
 using IXVIRO.GameWorld.Commands;
 using PriraVio.Threading;
-using IXVIRO.GameWorld.General;
 using JALVOTRO.M3D;
 using PriraVio.Utility;
 using JALVOTRO.Utility;
 using Version = PriraVio.Utility.Version;
 using KeyState = JALVOTRO.Utility.KeyState;
+using MainMenu = IXVIRO.UI.MainMenu;
 
 namespace IXVIRO.GameWorld
 {
@@ -868,7 +866,7 @@ namespace IXVIRO.GameWorld
 
             // DVector stores X as longitude and Y as latitude, so Coordinates takes Y first.
             // GetWorldPosition and GetScreenPosition use the same projection constants.
-            Coordinates cor = new Coordinates(tracking.Location.Y, tracking.Location.X);
+            Coordinates cor = new Coordinates((double)tracking.Location.Y, (double)tracking.Location.X);
             Vector3 pos = new Vector3((float)cor.GetPositionX(400.75, 63.78134344407706), h, (float)cor.GetPositionYMercator(400.08,
                 63.674709632205484));
 
@@ -1097,7 +1095,7 @@ namespace IXVIRO.GameWorld
 
         public Vector2 GetScreenPosition(IUser user)
         {
-            Coordinates cor = new Coordinates(user.Location.Y, user.Location.X);
+            Coordinates cor = new Coordinates((double)user.Location.Y, (double)user.Location.X);
             Vector2 world = new Vector2((float)cor.GetPositionX(400.75, 63.78134344407706), (float)cor.GetPositionYMercator(400.08,
                 63.674709632205484));
 
@@ -1114,8 +1112,8 @@ namespace IXVIRO.GameWorld
         /// </summary>
         public static double GetDistance(DVector a, DVector b)
         {
-            Coordinates coordinateA = new Coordinates(a.Y, a.X);
-            Coordinates coordinateB = new Coordinates(b.Y, b.X);
+            Coordinates coordinateA = new Coordinates((double)a.Y, (double)a.X);
+            Coordinates coordinateB = new Coordinates((double)b.Y, (double)b.X);
 
             return Coordinates.GetDistance(coordinateA, coordinateB, WorldMap.Radius);
         }
@@ -1368,7 +1366,7 @@ namespace IXVIRO.GameWorld
                 return false;
             }
 
-            if (Engine.Keys.Game_pad.GetButton(Buttons.Start, KeyState.Press))
+            if (Engine.Keys.Game_pad.GetButton(Buttons.Start, KeyState.Pressed))
             {
                 MainMenu.MainMenuUI.Open(Engine);
             }
@@ -1376,15 +1374,15 @@ namespace IXVIRO.GameWorld
             {
                 return CloseNextUI();
             }
-            else if (Engine.Keys.GetKey(Keys.R, KeyState.Press) && Engine.Keys.Ctrl && !MouseOnUI()) //Reload
+            else if (Engine.Keys.GetKey(Keys.R, KeyState.Pressed) && Engine.Keys.Ctrl && !MouseOnUI()) //Reload
             {
                 ReloadUI();
             }
-            else if (Engine.Keys.GetKey(23, KeyState.Press))
+            else if (Engine.Keys.GetKey(23, KeyState.Pressed))
             {
                 show_ui = !show_ui;
             }
-            else if (Engine.Keys.GetKey(13, KeyState.Press))
+            else if (Engine.Keys.GetKey(13, KeyState.Pressed))
             {
                 IUser track = Selection.GetTrack();
                 if (track == null)
@@ -1397,7 +1395,7 @@ namespace IXVIRO.GameWorld
                     tracking = track;
                 }
             }
-            else if (Engine.Keys.GetKey(28, KeyState.Press))
+            else if (Engine.Keys.GetKey(28, KeyState.Pressed))
             {
                 VehicleBaseUser users = Selection.GetRename(Session.Player);
 
@@ -1420,23 +1418,23 @@ namespace IXVIRO.GameWorld
                     }, Engine, null, Localization.GetGeneral("rename"));
                 }
             }
-            else if (Engine.Keys.GetKey(25, KeyState.Press))
+            else if (Engine.Keys.GetKey(25, KeyState.Pressed))
             {
                 Map.view = 0;
             }
-            else if (Engine.Keys.GetKey(26, KeyState.Press))
+            else if (Engine.Keys.GetKey(26, KeyState.Pressed))
             {
                 Map.view = 1;
             }
-            else if (Engine.Keys.GetKey(27, KeyState.Press))
+            else if (Engine.Keys.GetKey(27, KeyState.Pressed))
             {
                 Map.view = 2;
             }
-            else if (Engine.Keys.GetKey(6, KeyState.Press))
+            else if (Engine.Keys.GetKey(6, KeyState.Pressed))
             {
                 WorldSaving.QuickSave(this, "QuickSave.save");
             }
-            else if (Engine.Keys.GetKey(7, KeyState.Press))
+            else if (Engine.Keys.GetKey(7, KeyState.Pressed))
             {
                 LoadFade.Open(Engine, () =>
                 {
@@ -1444,7 +1442,7 @@ namespace IXVIRO.GameWorld
                 });
                 return true;
             }
-            else if (Engine.Keys.GetKey(11, KeyState.Press) && UI.Focused == null)
+            else if (Engine.Keys.GetKey(11, KeyState.Pressed) && UI.Focused == null)
             {
                 if (Action is CreateNewRouteAction)
                 {
@@ -1455,7 +1453,7 @@ namespace IXVIRO.GameWorld
                 CreateNewRouteAction action = new CreateNewRouteAction(this);
                 SetOverrideAction(action);
             }
-            else if (Engine.Keys.GetKey(10, KeyState.Press) && UI.Focused == null && Settings.RoadVehicles())
+            else if (Engine.Keys.GetKey(10, KeyState.Pressed) && UI.Focused == null && Settings.RoadVehicles())
             {
                 if (Action is CreateNewRoadAction road && road.Road)
                 {
@@ -1466,7 +1464,7 @@ namespace IXVIRO.GameWorld
                 CreateNewRoadAction action = new CreateNewRoadAction(true, this);
                 SetOverrideAction(action);
             }
-            else if (Engine.Keys.GetKey(12, KeyState.Press) && UI.Focused == null && Settings.Trains())
+            else if (Engine.Keys.GetKey(12, KeyState.Pressed) && UI.Focused == null && Settings.Trains())
             {
                 if (Action is CreateNewRoadAction road && !road.Road)
                 {
@@ -1477,7 +1475,7 @@ namespace IXVIRO.GameWorld
                 CreateNewRoadAction action = new CreateNewRoadAction(false, this);
                 SetOverrideAction(action);
             }
-            else if (Engine.Keys.GetKey(29, KeyState.Press) && UI.Focused == null && (Settings.RoadVehicles() || Settings.Trains()))
+            else if (Engine.Keys.GetKey(29, KeyState.Pressed) && UI.Focused == null && (Settings.RoadVehicles() || Settings.Trains()))
             {
                 if (Action is RemoveModeAction)
                 {
@@ -1488,7 +1486,7 @@ namespace IXVIRO.GameWorld
                 RemoveModeAction action = new RemoveModeAction(false, this);
                 SetOverrideAction(action);
             }
-            else if (Engine.Keys.GetKey(8, KeyState.Press) && UI.Zoom < UserSettings.GetMaxZoom(Engine) && UI.Focused == null)
+            else if (Engine.Keys.GetKey(8, KeyState.Pressed) && UI.Zoom < UserSettings.GetMaxZoom(Engine) && UI.Focused == null)
             {
                 // Steps the UI zoom by 0.1 and rounds to one decimal to stop float drift. For
                 // example, 1.0 becomes 1.1 and 1.25 becomes 1.4. The result is capped at the
@@ -1504,7 +1502,7 @@ namespace IXVIRO.GameWorld
                 MainData.ChangeFontResolution(Engine, UI.Zoom);
                 InternalSizeChange();
             }
-            else if (Engine.Keys.GetKey(9, KeyState.Press) && UI.Zoom > 0.7f && UI.Focused == null)
+            else if (Engine.Keys.GetKey(9, KeyState.Pressed) && UI.Zoom > 0.7f && UI.Focused == null)
             {
                 // Same step downward with a floor of 0.7. For example, 0.75 becomes (int)(7.0)/10
                 // = 0.7.

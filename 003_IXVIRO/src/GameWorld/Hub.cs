@@ -1,9 +1,9 @@
 using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.Data.MainData;
+using static IXVIRO.Data.MainData;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 using JALVOTRO.Utility;
-using IXVIRO.GameObjects.Users;
 
 namespace IXVIRO.GameWorld
 {

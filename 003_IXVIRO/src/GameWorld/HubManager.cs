@@ -2,11 +2,9 @@ using IXVIRO.Data;
 using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld.AI;
 using IXVIRO.GameWorld.Commands;
-using IXVIRO.GameWorld.Generators;
 using IXVIRO.GameWorld.Users;
 using JALVOTRO.Utility;
 
-using STVisual.Data;
 using PriraVio.Utility;
 using Version = PriraVio.Utility.Version;
 

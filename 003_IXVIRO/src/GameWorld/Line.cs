@@ -1,5 +1,6 @@
 using JALVOTRO.Utility;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 using IXVIRO.UI;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.Data.Entities;

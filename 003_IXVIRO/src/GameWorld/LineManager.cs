@@ -5,7 +5,6 @@ using IXVIRO.GameWorld.AI;
 using IXVIRO.GameWorld.Users;
 using System;
 using IXVIRO.Data.Entities;
-using IXVIRO.UI.Windows;
 using IXVIRO.Data;
 
 namespace IXVIRO.GameWorld;

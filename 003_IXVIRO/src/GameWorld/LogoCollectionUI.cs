@@ -93,15 +93,15 @@ public class LogoCollectionUI
             content.Transfer(button);
 
             Image back = new Image(MainData.Logos_back[i]);
-            back.horizontal_alignment = HorizontalAlignment.Middle;
-            back.vertical_alignment = VerticalAlignment.Middle;
+            back.horizontal_alignment = HorizontalAlignment.Center;
+            back.vertical_alignment = VerticalAlignment.Center;
             back.Color = secondary;
             back.Zoom_local = 0.6f;
             collection.Transfer(back);
 
             Image front = new Image(MainData.Logos_front[i]);
-            front.horizontal_alignment = HorizontalAlignment.Middle;
-            front.vertical_alignment = VerticalAlignment.Middle;
+            front.horizontal_alignment = HorizontalAlignment.Center;
+            front.vertical_alignment = VerticalAlignment.Center;
             front.Color = main;
             front.Zoom_local = 0.6f;
             collection.Transfer(front);

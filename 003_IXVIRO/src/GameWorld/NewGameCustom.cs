@@ -1,5 +1,6 @@
 using JALVOTRO.Utility;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 using IXVIRO.Data;
 
 namespace IXVIRO.GameWorld;

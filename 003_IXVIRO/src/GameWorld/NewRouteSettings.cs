@@ -194,7 +194,7 @@ namespace IXVIRO.GameWorld
 			{
 				if (a.Rail != null && b.Rail != null)
 				{
-					return RoadPathSearch.GetRails(a, b, contain_holes: true, 0).Distance;
+					return RoadPathSearch.GetRails(a, b, bought: false, 0).Distance;
 				}
 				return 0.0;
 			}
@@ -210,7 +210,7 @@ namespace IXVIRO.GameWorld
 			{
 				if (a.Road != null && b.Road != null)
 				{
-					return RoadPathSearch.GetRoute(a, b, contain_holes: true, 0).Distance;
+					return RoadPathSearch.GetRoute(a, b, bought: false, 0).Distance;
 				}
 				return 0.0;
 			}

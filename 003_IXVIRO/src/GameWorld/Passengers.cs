@@ -1,5 +1,4 @@
 using IXVIRO.GameWorld.Users;
-using IXVIRO.UI.Reporting;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
 

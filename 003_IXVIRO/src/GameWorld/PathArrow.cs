@@ -178,7 +178,7 @@ namespace IXVIRO.GameWorld
 				distance = (int)GameScene.GetDistance(From, To);
 				if (Entity is RoadVehicleEntity && From.Road != null && To.Road != null)
 				{
-					road = RoadPathSearch.GetRoute(From, To, contain_holes: false, 0);
+					road = RoadPathSearch.GetRoute(From, To, bought: true, 0);
 					if (road.Distance > 0)
 					{
 						distance = road.Distance;
@@ -186,7 +186,7 @@ namespace IXVIRO.GameWorld
 				}
 				else if (Entity is TrainEntity && From.Rail != null && To.Rail != null)
 				{
-					road = RoadPathSearch.GetRails(From, To, contain_holes: false, 0);
+					road = RoadPathSearch.GetRails(From, To, bought: true, 0);
 					if (road.Distance > 0)
 					{
 						distance = road.Distance;

@@ -59,7 +59,7 @@ namespace IXVIRO.GameWorld
 				{
 					break;
 				}
-				data.Open.Add(data.GetNode(city, PathSearchNode.GetDistanceCost(current, city), PathSearchNode.GetDistanceCost(current, city), PathSearchNode.GetDistanceCost(city, destination)));
+				data.Open.Add(data.GetNode(city, PathSearchNode.GetDistanceCost(current, city), PathSearchNode.GetDistanceCost(current, city), PathSearchNode.GetDistanceCost(city, destination), 1));
 			}
 			// Any stop matching the destination also means the route reaches it directly.
 			for (int i = 0; i < route.Instructions.Cities.Length; i++)

@@ -2,7 +2,6 @@ namespace IXVIRO.GameWorld
 {
     using Microsoft.Xna.Framework;
     using JALVOTRO.Engine;
-    using JALVOTRO.PlayerControls;
     using JALVOTRO.Utility;
     using IXVIRO.Data;
     using IXVIRO.Data.Entities;

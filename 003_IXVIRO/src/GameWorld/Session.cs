@@ -124,7 +124,7 @@ namespace IXVIRO.GameWorld
             // Companies
             speed_last = Speed = PlaySpeed.Play;
             GetCompanies();
-            if (scene.Settings.Game_mode != GameMode.Creative)
+            if (scene.Settings.Game_mode != GameMode.Sandbox)
             {
                 // With AI rivals, or during the unfinished time part of the tutorial, the game
                 // starts paused so nothing runs before the player acts.
@@ -264,19 +264,19 @@ namespace IXVIRO.GameWorld
             CompanyGenerated.CompanyType? c_type = new CompanyGenerated.CompanyType?();
             if (Scene.Settings.Road_vehicles_only)
             {
-                c_type = CompanyGenerated.CompanyType.RoadVehicle;
+                c_type = CompanyGenerated.CompanyType.Road_vehicles;
             }
             else if (Scene.Settings.Trains_only)
             {
-                c_type = CompanyGenerated.CompanyType.Train;
+                c_type = CompanyGenerated.CompanyType.Trains;
             }
             else if (Scene.Settings.Planes_only)
             {
-                c_type = CompanyGenerated.CompanyType.Plane;
+                c_type = CompanyGenerated.CompanyType.Planes;
             }
             else if (Scene.Settings.Ships_only)
             {
-                c_type = CompanyGenerated.CompanyType.Ship;
+                c_type = CompanyGenerated.CompanyType.Ships;
             }
             // One hash for all rivals, so each rival's steps come from the next value in the same
             // sequence and stay the same across runs with the same settings.
@@ -286,7 +286,7 @@ namespace IXVIRO.GameWorld
                 CompanyGenerated.CompanyType? c_t = c_type;
                 if (i % 2 == 0 && !c_type.HasValue)
                 {
-                    c_t = CompanyGenerated.CompanyType.RoadVehicle | CompanyGenerated.CompanyType.Train | CompanyGenerated.CompanyType.Plane | CompanyGenerated.CompanyType.Ship;
+                    c_t = CompanyGenerated.CompanyType.Road_vehicles | CompanyGenerated.CompanyType.Trains | CompanyGenerated.CompanyType.Planes | CompanyGenerated.CompanyType.Ships;
                 }
                 CompanyGenerated g = CompanyGenerated.Generate(this, null, c_t);
                 int steps = hash.NextInt(0, 5) + (10 * Scene.Settings.AI_difficulty);

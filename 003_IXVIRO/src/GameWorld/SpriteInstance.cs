@@ -7,7 +7,6 @@ using IXVIRO.UI;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
 using JALVOTRO.M3D;
-using JALVOTRO.Text;
 using JALVOTRO.UI;
 using PriraVio.Utility;
 using System;

@@ -2,7 +2,6 @@ using System.IO;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Users;
 using JALVOTRO.Utility;
-using PriraVio.IO;
 
 namespace IXVIRO.GameWorld;
 

@@ -3,8 +3,6 @@ using IXVIRO.Data;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI.Floating;
 using JALVOTRO.UI;
-using JALVOTRO.UI.UI_Controls.Controls;
-using JALVOTRO.UI.UI_Controls.Other;
 using JALVOTRO.UI.Utility;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
@@ -53,7 +51,7 @@ namespace IXVIRO.GameWorld
 
             // Map objects are only selected when no action is running or a world-edit action is
             // running.
-            if (Hotkeys.SelectPressed() && Hover != null)
+            if (Hotkeys.SelectPressed(true) && Hover != null)
             {
                 if (scene.Action == null || scene.Action is UI.WorldEditAction)
                     Hover.Select(scene);
@@ -406,12 +404,12 @@ namespace IXVIRO.GameWorld
             var h = Hover;
 
             if (Hover != null)
-                PointerControl.Set(PointerControl.PointerType.white);
+                PointerControl.Set(PointerControl.PointerType.Default);
 
             Hover = user;
 
             if (Hover != null)
-                PointerControl.Set(PointerControl.PointerType.pointer);
+                PointerControl.Set(PointerControl.PointerType.Hand);
 
             if (Hover != h && Hover != null)
                 MainData.Sound_button_03_hover.Play(1f);

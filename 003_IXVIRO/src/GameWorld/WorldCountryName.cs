@@ -1,6 +1,7 @@
 using IXVIRO.Data;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 using Microsoft.Xna.Framework;
 using System;
 

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NPOI.SS.Formula.Functions;
-using IXVIRO.Events;
 using IXVIRO.UI;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
@@ -108,7 +107,7 @@ namespace IXVIRO.GameWorld
         {
             // DVector carries X as longitude and Y as latitude, so they are swapped into
             // Coordinates order.
-            Coordinates coords = new Coordinates(position.Y, position.X);
+            Coordinates coords = new Coordinates((double)position.Y, (double)position.X);
             return this.ConvertToPoint(coords);
         }
 

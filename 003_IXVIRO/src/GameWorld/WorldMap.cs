@@ -6,7 +6,6 @@ using IXVIRO.UI;
 using IXVIRO.UI.Floating;
 using JALVOTRO.Drawing;
 using JALVOTRO.Drawing.FreeType;
-using JALVOTRO.Drawing.Shapes;
 using JALVOTRO.Engine;
 using JALVOTRO.M3D;
 using JALVOTRO.UI.Utility;
@@ -21,6 +20,8 @@ namespace IXVIRO.GameWorld
     {
 
         public const float Parallax_height = 0.0005f;
+        /// <summary>Earth's radius in km; the map's projection width is the circumference in 100 km units.</summary>
+        public const double Radius = Coordinates.World_radius_width * 100;
 
         public RenderTarget2D Fast_blur { get; private set; }
         public float Snow_coverage { get; private set; }
@@ -432,7 +433,7 @@ namespace IXVIRO.GameWorld
         /// </summary>
         public float GetHeight(DVector location)
         {
-            return GetHeight(new Coordinates(location.Y, location.X));
+            return GetHeight(new Coordinates((double)location.Y, (double)location.X));
         }
 
         /// <summary>
@@ -628,7 +629,7 @@ namespace IXVIRO.GameWorld
 
                                 DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer = draw_system.Layers[(int)ThreadDrawLayer.DrawLayer.CitiesBellow];
                                 float scale = scene.Country_names[i].Zoom * 0.025f * scene.Country_names[i].Loc_zoom;
-                                Coordinates coordinates = new Coordinates(scene.Country_names[i].Location.Y, scene.Country_names[i].Location.X + offset);
+                                Coordinates coordinates = new Coordinates((double)scene.Country_names[i].Location.Y, (double)scene.Country_names[i].Location.X + offset);
                                 Vector2 pos = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 
                                 MainData.Logos_back[company.Info.Logo % MainData.Logos_back.Length].DrawCenter(layer, pos, company.Color_secondary * scene.Country_names[i].GetOpacity(zoom), scale);
@@ -695,7 +696,7 @@ namespace IXVIRO.GameWorld
         {
             // Fully transparent names are skipped so that they add no vertices.
             if (color.A == 0) return;
-            Coordinates coordinates = new Coordinates(item.Location.Y, item.Location.X + offset);
+            Coordinates coordinates = new Coordinates((double)item.Location.Y, (double)item.Location.X + offset);
             Vector2 position = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 
             FreeFontSystem font = MainData.Font_world_text.Get(engine);

@@ -1,14 +1,10 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using IXVIRO.Data;
-using IXVIRO.Map;
 using IXVIRO.UI;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
 using JALVOTRO.Utility;
-using STVisual;
-using STVisual.Drawing;
-using STVisual.Graphics;
 using PriraVio.Utility;
 using System;
 

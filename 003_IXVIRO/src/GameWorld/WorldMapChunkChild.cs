@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using IXVIRO.Data;
 using IXVIRO.GameWorld;
-using IXVIRO.Sounds;
 using JALVOTRO.Engine;
 using PriraVio.Utility;
 

@@ -1,11 +1,9 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using IXVIRO.Data;
-using IXVIRO.Map;
 using IXVIRO.UI;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
-using STVisual.Drawing;
 using PriraVio.Utility;
 using System;
 

@@ -1,9 +1,7 @@
 using Microsoft.Xna.Framework.Graphics;
 using IXVIRO.GameWorld;
-using IXVIRO.Map;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
-using STVisual.Geodesy;
 using PriraVio.Utility;
 using System;
 

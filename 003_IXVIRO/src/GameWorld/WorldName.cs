@@ -5,9 +5,7 @@ using JALVOTRO.Drawing;
 using JALVOTRO.Drawing.FreeType;
 using JALVOTRO.Engine;
 using IXVIRO.GameWorld;
-using IXVIRO.Map;
 using JALVOTRO.Utility;
-using STVisual.Drawing;
 using PriraVio.Utility;
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -71,7 +69,7 @@ namespace IXVIRO.GameWorld
 				return;
 
 			// Uses the same 400.75 wrap width as the tiles. The vertical Mercator scale is 400.08.
-			Coordinates val = new Coordinates(Location.Y, Location.X);
+			Coordinates val = new Coordinates((double)Location.Y, (double)Location.X);
 			Vector2 loc = new Vector2((float)val.GetPositionX(400.75, 400.75 / (2 * Math.PI)),
 				(float)val.GetPositionYMercator(400.08, 400.08 / (2 * Math.PI)));
 

@@ -1,10 +1,7 @@
 using IXVIRO.Data;
 using IXVIRO.UI;
 using IXVIRO.UI.MainMenu;
-using JALVOTRO.Coordinates;
 using JALVOTRO.Engine;
-using JALVOTRO.Engine.DataStructs;
-using JALVOTRO.Rendering;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.Utility;
@@ -13,12 +10,8 @@ using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using JALVOTRO.M3D;
-using JALVOTRO;
-using JALVOTRO.IO;
-using STVisual;
 using PriraVio.Utility;
 using System.IO;
-using Local2DPoint = JALVOTRO.Coordinates.Local2DPoint;
 
 namespace IXVIRO.GameWorld
 {

@@ -4,10 +4,8 @@ using IXVIRO.Data;
 using IXVIRO.GameWorld;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
-using JALVOTRO.Ini;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
-using JALVOTRO.UI.Popup;
 using JALVOTRO.UI.Utility;
 using PriraVio.Utility;
 
@@ -52,14 +50,14 @@ namespace IXVIRO.UI
 
         void GetMainControl()
         {
-            main_grid = new Grid(new ContentRectangle(0, -100, 600, 600), 1, 3, SizeType.Percentage);
+            main_grid = new Grid(new ContentRectangle(0, -100, 600, 600), 1, 3, SizeType.Weight);
             main_grid.vertical_alignment = VerticalAlignment.Center;
             main_grid.Margin_local = new PriraVio.Utility.FloatSpace(MainData.Margin_content);
 
             // Row 1 is a fixed gap, row 2 holds the button bar, and row 0 takes the remaining
             // space for the preview.
-            main_grid.SetRow(1, SizeType.Absolute, MainData.Margin_content_items);
-            main_grid.SetRow(2, SizeType.Absolute, MainData.Size_button);
+            main_grid.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
+            main_grid.SetRow(2, SizeType.Pixels, MainData.Size_button);
         }
 
         void GetPreview()
@@ -99,12 +97,12 @@ namespace IXVIRO.UI
 
         void GetControls()
         {
-            Grid grid = new Grid(ContentRectangle.Stretched, 5, 1, SizeType.Percentage);
+            Grid grid = new Grid(ContentRectangle.Stretched, 5, 1, SizeType.Weight);
 
-            grid.SetColumn(1, SizeType.Absolute, MainData.Margin_content_items);
-            grid.SetColumn(2, SizeType.Absolute, MainData.Size_button);
-            grid.SetColumn(3, SizeType.Absolute, MainData.Margin_content_items);
-            grid.SetColumn(4, SizeType.Absolute, MainData.Size_button);
+            grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+            grid.SetColumn(2, SizeType.Pixels, MainData.Size_button);
+            grid.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+            grid.SetColumn(4, SizeType.Pixels, MainData.Size_button);
             main_grid.Transfer(grid, 0, 2, 1, 1);
 
             Button dropdown = ButtonPresets.DropdownA(ContentRectangle.Stretched, GetDropdown, engine);

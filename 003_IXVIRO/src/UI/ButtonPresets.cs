@@ -202,7 +202,7 @@ namespace IXVIRO.UI {
             // item as opening a list.
             var icon = new Image(MainData.Icon_down);
             icon.horizontal_alignment = HorizontalAlignment.Right;
-            icon.vertical_alignment = VerticalAlignment.Middle;
+            icon.vertical_alignment = VerticalAlignment.Center;
             icon.Margin_local = new((float)MainData.Margin_content);
             collection.Transfer(icon);
 
@@ -226,7 +226,7 @@ namespace IXVIRO.UI {
 
             var _icon = new Image(icon);
             _icon.horizontal_alignment = HorizontalAlignment.Center;
-            _icon.vertical_alignment = VerticalAlignment.Middle;
+            _icon.vertical_alignment = VerticalAlignment.Center;
             collection.Transfer(_icon);
 
             return new(button, _icon);
@@ -238,7 +238,7 @@ namespace IXVIRO.UI {
 
             var _icon = new Image(icon);
             _icon.horizontal_alignment = HorizontalAlignment.Center;
-            _icon.vertical_alignment = VerticalAlignment.Middle;
+            _icon.vertical_alignment = VerticalAlignment.Center;
             collection.Transfer(_icon);
 
             return new(button, _icon);
@@ -250,7 +250,7 @@ namespace IXVIRO.UI {
 
             var _icon = new Image(icon);
             _icon.horizontal_alignment = HorizontalAlignment.Center;
-            _icon.vertical_alignment = VerticalAlignment.Middle;
+            _icon.vertical_alignment = VerticalAlignment.Center;
             collection.Transfer(_icon);
 
             return new(button, _icon);
@@ -272,7 +272,7 @@ namespace IXVIRO.UI {
 
             var _icon = new Image(icon);
             _icon.horizontal_alignment = HorizontalAlignment.Center;
-            _icon.vertical_alignment = VerticalAlignment.Middle;
+            _icon.vertical_alignment = VerticalAlignment.Center;
             collection.Transfer(_icon);
 
             return new(button, _icon);
@@ -284,7 +284,7 @@ namespace IXVIRO.UI {
 
             var _icon = new Image(icon);
             _icon.horizontal_alignment = HorizontalAlignment.Center;
-            _icon.vertical_alignment = VerticalAlignment.Middle;
+            _icon.vertical_alignment = VerticalAlignment.Center;
             collection.Transfer(_icon);
 
             return new(button, _icon);
@@ -297,7 +297,7 @@ namespace IXVIRO.UI {
 
             var _icon = new Image(icon);
             _icon.horizontal_alignment = HorizontalAlignment.Center;
-            _icon.vertical_alignment = VerticalAlignment.Middle;
+            _icon.vertical_alignment = VerticalAlignment.Center;
             collection.Transfer(_icon);
 
             var _pulse = AnimationPresets.Opacity(0.75f, 0.75f, Keyframe.EaseInOut);
@@ -314,7 +314,7 @@ namespace IXVIRO.UI {
 
             var _icon = new Image(icon);
             _icon.horizontal_alignment = HorizontalAlignment.Center;
-            _icon.vertical_alignment = VerticalAlignment.Middle;
+            _icon.vertical_alignment = VerticalAlignment.Center;
             collection.Transfer(_icon);
 
             return new(button, _icon);
@@ -326,7 +326,7 @@ namespace IXVIRO.UI {
 
             var _icon = new Image(icon);
             _icon.horizontal_alignment = HorizontalAlignment.Center;
-            _icon.vertical_alignment = VerticalAlignment.Middle;
+            _icon.vertical_alignment = VerticalAlignment.Center;
             collection.Transfer(_icon);
 
             return new(button, _icon);

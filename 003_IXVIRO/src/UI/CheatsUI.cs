@@ -5,7 +5,6 @@ using JALVOTRO.Utility;
 using IXVIRO.Data;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.GameWorld.Vehicles;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Steamworks;
@@ -57,7 +56,7 @@ namespace IXVIRO.UI
 
             image = new Image(new ContentRectangle(0, 0, 2, 2), MainData.Panel_empty);
             // End alignment pins this strip to the right edge.
-            image.horizontal_alignment = HorizontalAlignment.End;
+            image.horizontal_alignment = HorizontalAlignment.Right;
             image.vertical_alignment = VerticalAlignment.Stretch;
             image.Color = LabelPresets.Color_cheat;
             main_collection.Transfer(image);
@@ -70,7 +69,7 @@ namespace IXVIRO.UI
             image = new Image(new ContentRectangle(0, 0, 2, 2), MainData.Panel_empty);
             image.horizontal_alignment = HorizontalAlignment.Stretch;
             // End alignment pins this strip to the bottom edge.
-            image.vertical_alignment = VerticalAlignment.End;
+            image.vertical_alignment = VerticalAlignment.Bottom;
             image.Color = LabelPresets.Color_cheat;
             main_collection.Transfer(image);
         }

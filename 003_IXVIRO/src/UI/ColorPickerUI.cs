@@ -251,15 +251,15 @@ namespace IXVIRO.UI
             // Grid layout: column 0 is the wheel, column 1 holds the sliders and hex field, and
             // column 2 is a button-width column with the close button. Rows 0 to 2 are the
             // sliders, and row 3 is the hex field.
-            main_grid = new Grid(new ContentRectangle(0, 0, Width + MainData.Size_button, Height), 3, 4, SizeType.Relative);
+            main_grid = new Grid(new ContentRectangle(0, 0, Width + MainData.Size_button, Height), 3, 4, SizeType.Weight);
             main_grid.Opacity = 0;
             main_grid.SetAnimation(AnimationPresets.Opacity(1, 0.15f));
             main_grid.SetCloseAnimation(AnimationPresets.Opacity(0, 0.15f));
 
-            main_grid.SetColumn(0, SizeType.Fixed, Height);
-            main_grid.SetColumn(2, SizeType.Fixed, MainData.Size_button);
+            main_grid.SetColumn(0, SizeType.Pixels, Height);
+            main_grid.SetColumn(2, SizeType.Pixels, MainData.Size_button);
 
-            main_grid.SetRow(1, SizeType.Fixed, MainData.Size_button);
+            main_grid.SetRow(1, SizeType.Pixels, MainData.Size_button);
 
             Image outline = new Image(ContentRectangle.Stretched, MainData.Panel_blur_shadow);
             main_grid.Transfer(outline, 0, 0, main_grid.Columns_count, main_grid.Rows_count);
@@ -282,7 +282,7 @@ namespace IXVIRO.UI
         {
             IControl bar = TypeBarUI.Get(ContentRectangle.Stretched, out TextBlock block, engine);
             text_hex = block;
-            text_hex.horizontal_alignment = HorizontalAlignment.Middle;
+            text_hex.horizontal_alignment = HorizontalAlignment.Center;
             // A hex colour has six digits (RRGGBB), so input is limited to 6 characters.
             text_hex.character_limit = 6;
             text_hex.OnTypedTextChange += () =>
@@ -355,8 +355,8 @@ namespace IXVIRO.UI
             collection.Transfer(dotted);
 
             color_wheel = new Panel(MainData.Panel_color_wheel);
-            color_wheel.horizontal_alignment = HorizontalAlignment.Middle;
-            color_wheel.vertical_alignment = VerticalAlignment.Middle;
+            color_wheel.horizontal_alignment = HorizontalAlignment.Center;
+            color_wheel.vertical_alignment = VerticalAlignment.Center;
             collection.Transfer(color_wheel);
 
             GetColorWheelPicker();
@@ -364,12 +364,12 @@ namespace IXVIRO.UI
             color_wheel.OnMouseEnter += () =>
             {
                 color_picker_trim.SetAnimation(AnimationPresets.Zoom(1.3f, 0.1f));
-                PointerControl.Set(PointerControl.PointerType.cursor_crosshair);
+                PointerControl.Set(PointerControl.PointerType.Hand);
             };
             color_wheel.OnMouseLeave += () =>
             {
                 color_picker_trim.SetAnimation(AnimationPresets.Zoom(1, 0.1f));
-                PointerControl.Set(PointerControl.PointerType.cursor_general);
+                PointerControl.Set(PointerControl.PointerType.Default);
             };
             color_wheel.OnMouseRelease += () =>
             {
@@ -387,20 +387,20 @@ namespace IXVIRO.UI
         private void GetColorWheelPicker()
         {
             color_picker = new ControlContainer(ContentRectangle.Zero);
-            color_picker.horizontal_alignment = HorizontalAlignment.Middle;
-            color_picker.vertical_alignment = VerticalAlignment.Middle;
+            color_picker.horizontal_alignment = HorizontalAlignment.Center;
+            color_picker.vertical_alignment = VerticalAlignment.Center;
             // The picker dot ignores the mouse, so presses and holds reach the wheel underneath.
             color_picker.Mouse_visible = false;
             color_wheel.TransferContent(color_picker);
 
             color_picker_trim = new Panel(MainData.Picker_trim);
-            color_picker_trim.horizontal_alignment = HorizontalAlignment.Middle;
-            color_picker_trim.vertical_alignment = VerticalAlignment.Middle;
+            color_picker_trim.horizontal_alignment = HorizontalAlignment.Center;
+            color_picker_trim.vertical_alignment = VerticalAlignment.Center;
             color_picker.TransferContent(color_picker_trim);
 
             color_picker_fill = new Image(MainData.Picker_fill);
-            color_picker_fill.horizontal_alignment = HorizontalAlignment.Middle;
-            color_picker_fill.vertical_alignment = VerticalAlignment.Middle;
+            color_picker_fill.horizontal_alignment = HorizontalAlignment.Center;
+            color_picker_fill.vertical_alignment = VerticalAlignment.Center;
             color_picker_trim.TransferContent(color_picker_fill);
         }
 

@@ -8,7 +8,7 @@ using JALVOTRO.Utility;
 using PriraVio.Utility;
 using System;
 using System.Linq;
-using Control = JALVOTRO.UI.Control.Control;
+using Control = JALVOTRO.UI.Control.IControl;
 using Keys = Microsoft.Xna.Framework.Input.Keys;
 
 namespace IXVIRO.UI
@@ -110,14 +110,14 @@ namespace IXVIRO.UI
 					// Clearing the handlers first prevents a second accept or back in the same
 					// frame from firing a callback twice while the close animation runs.
 					main_control.OnUpdate.Clear();
-					main_control.CloseWithAnimation(instantly: true);
+					main_control.CloseWithAnimation(close_if_no_animation: true);
 					on_agree?.Invoke();
 					return;
 				}
 				if (Hotkeys.BackPressed() && !GameEngine.Last.Window_control.HasTextBox())
 				{
 					main_control.OnUpdate.Clear();
-					main_control.CloseWithAnimation(instantly: true);
+					main_control.CloseWithAnimation(close_if_no_animation: true);
 					// A dialog without a cancel callback is informational only, so backing out
 					// counts as acknowledging it.
 					if (on_cancel == null)
@@ -181,7 +181,7 @@ namespace IXVIRO.UI
 			panel.Size_local = size + new Vector2(MainData.Size_button) * 2;
 			label.Location_local = new(0f, panel.Size_local.Y / 2 - size.Y / 2);
 			Image separator = new(MainData.Panel_load_separator);
-			separator.horizontal_alignment = HorizontalAlignment.Stretched;
+			separator.horizontal_alignment = HorizontalAlignment.Stretch;
 			separator.Location_local = new(0f, label.Location_local.Y + size.Y + MainData.Margin_content * 2);
 			separator.Opacity = 0.5f;
 			controls.Transfer(separator);
@@ -190,7 +190,7 @@ namespace IXVIRO.UI
 		private void GetDescription(string text, GameEngine engine)
 		{
 			ControlCollection desc_base = new(ContentRectangle.Zero);
-			desc_base.horizontal_alignment = HorizontalAlignment.Stretched;
+			desc_base.horizontal_alignment = HorizontalAlignment.Stretch;
 			desc_base.Margin_local = new(MainData.Size_button);
 			controls.Transfer(desc_base);
 			LongText description = LabelPresets.GetText(text, engine, 700);
@@ -209,7 +209,7 @@ namespace IXVIRO.UI
 		private void GetPrice(long price, string? price_override, GameEngine engine)
 		{
 			Panel back = new(new(0f, panel.Size_local.Y, 0f, MainData.Size_button, 1f), MainData.Panel_settings_back);
-			back.horizontal_alignment = HorizontalAlignment.Stretched;
+			back.horizontal_alignment = HorizontalAlignment.Stretch;
 			controls.Transfer(back);
 
 			ControlCollection inner = new(ContentRectangle.Stretched);
@@ -245,7 +245,7 @@ namespace IXVIRO.UI
 			// Placed at the panel's current bottom edge and two button sizes tall.
 			IControl control = TypeBarUI.Get(new(0, height, 0f, MainData.Size_button * 2, 1f), out TextBlock textBlock, engine, 
 				"<!cicon_locate> " + Localization.GetMainMenu("type_here"), true);
-			control.horizontal_alignment = HorizontalAlignment.Stretched;
+			control.horizontal_alignment = HorizontalAlignment.Stretch;
 			control.Margin_local = new(MainData.Margin_content);
 			controls.Transfer(control);
 
@@ -305,7 +305,7 @@ namespace IXVIRO.UI
 			// Overlaps the bottom two button sizes of the space that GetInput reserved, so the
 			// panel is not grown further.
 			Button button = ButtonPresets.DropdownBlack(new(0f, panel.Size_local.Y - MainData.Size_button * 2, 0f, MainData.Size_button, 1f), () => settings, engine);
-			button.horizontal_alignment = HorizontalAlignment.Stretched;
+			button.horizontal_alignment = HorizontalAlignment.Stretch;
 			button.Margin_local = new(MainData.Margin_content);
 			controls.Transfer(button);
 
@@ -316,10 +316,10 @@ namespace IXVIRO.UI
 		{
 			// Three columns. The middle column is a fixed margin gap, and cancel and accept take
 			// the outer two.
-			Grid grid = new(new(0f, panel.Size_local.Y, 0f, MainData.Size_button * 2 - MainData.Margin_content * 2, 1f), 3, 1, SizeType.Percentage);
-			grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid grid = new(new(0f, panel.Size_local.Y, 0f, MainData.Size_button * 2 - MainData.Margin_content * 2, 1f), 3, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			grid.Margin_local = new(MainData.Margin_content);
-			grid.SetColumn(1, SizeType.Absolute, MainData.Margin_content);
+			grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content);
 			controls.Transfer(grid);
 			float main_size = 0f;
 
@@ -341,9 +341,9 @@ namespace IXVIRO.UI
 				(i_cancel.Control.Content as ControlCollection).Transfer(icon_exit);
 				icon_exit.OnUpdate += () =>
 				{
-					if (engine.Keys.control_type == ControlType.Normal && icon_exit.Opacity == 0f)
+					if (engine.Keys.control_type == ControlType.Keyboard && icon_exit.Opacity == 0f)
 						icon_exit.SetAnimation(AnimationPresets.Opacity(1f, 0.2f));
-					else if (engine.Keys.control_type != ControlType.Normal && icon_exit.Opacity == 1f)
+					else if (engine.Keys.control_type != ControlType.Keyboard && icon_exit.Opacity == 1f)
 						icon_exit.SetAnimation(AnimationPresets.Opacity(0f, 0.2f));
 				};
 				grid.OnUpdate += () =>
@@ -361,12 +361,12 @@ namespace IXVIRO.UI
 					// SetupEnd, and only after the grace timer has run out.
 					if (engine.Keys.GetKey(Keys.Escape, KeyState.Pressed))
 					{
-						main_control.CloseWithAnimation(instantly: true);
+						main_control.CloseWithAnimation(close_if_no_animation: true);
 						on_cancel?.Invoke();
 					}
 					if (engine.Keys.GetKey(Keys.Enter, KeyState.Pressed) && (valid == null || valid()))
 					{
-						main_control.CloseWithAnimation(instantly: true);
+						main_control.CloseWithAnimation(close_if_no_animation: true);
 						on_agree?.Invoke();
 					}
 				};
@@ -398,7 +398,7 @@ namespace IXVIRO.UI
 			{
 				if (valid != null && !valid())
 					return;
-				main_control.CloseWithAnimation(instantly: true);
+				main_control.CloseWithAnimation(close_if_no_animation: true);
 				on_agree?.Invoke();
 			};
 			// With no cancel button, accept spans all three columns.
@@ -411,9 +411,9 @@ namespace IXVIRO.UI
 			(start.Control.Content as ControlCollection).Transfer(icon_accept);
 			icon_accept.OnUpdate += () =>
 			{
-				if (engine.Keys.control_type == ControlType.Normal && icon_accept.Opacity == 0f)
+				if (engine.Keys.control_type == ControlType.Keyboard && icon_accept.Opacity == 0f)
 					icon_accept.SetAnimation(AnimationPresets.Opacity(1f, 0.2f));
-				else if (engine.Keys.control_type != ControlType.Normal && icon_accept.Opacity == 1f)
+				else if (engine.Keys.control_type != ControlType.Keyboard && icon_accept.Opacity == 1f)
 					icon_accept.SetAnimation(AnimationPresets.Opacity(0f, 0.2f));
 			};
 

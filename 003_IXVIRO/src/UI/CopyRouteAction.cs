@@ -7,6 +7,7 @@ using JALVOTRO.UI.Control;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
 using Keys = Microsoft.Xna.Framework.Input.Keys;
+using JALVOTRO.UI;
 
 namespace IXVIRO.UI
 {
@@ -60,7 +61,7 @@ namespace IXVIRO.UI
 			// or left unchanged on cancel.
 			scene.SetOverrideAction(new CreateNewRouteAction(scene, null, route));
 			scene.EnableUI();
-			button.CloseWithAnimation(instantly: true);
+			button.CloseWithAnimation(close_if_no_animation: true);
 		}
 
 		private void TrySelectAVehicle()

@@ -1,6 +1,5 @@
 using IXVIRO.Data;
 using JALVOTRO.Utility;
-using STVisual.UI;
 using PriraVio.Utility;
 using System;
 using System.IO;

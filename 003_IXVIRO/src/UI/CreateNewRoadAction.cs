@@ -4,13 +4,11 @@ using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Commands;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.UI.Utility;
 using JALVOTRO.Engine;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.UI.Utility;
 using JALVOTRO.Utility;
-using STVisual.Input;
 using PriraVio.IO;
 using PriraVio.Utility;
 using System;
@@ -528,7 +526,7 @@ public class CreateNewRoadAction : IOverrideAction
         main_panel.Mouse_visible = false;
         finished = true;
 
-        PointerControl.Set(PointerControl.PointerType.Basic);
+        PointerControl.Set(PointerControl.PointerType.Default);
     }
     public void Clear()
     {
@@ -604,7 +602,7 @@ public class CreateNewRoadAction : IOverrideAction
     private void GetMainControl()
     {
         main_panel = new Panel(new ContentRectangle(0, 200, 650, 320, 1), MainData.Panel_general_back);
-        main_panel.horizontal_alignment = HorizontalAlignment.Centre;
+        main_panel.horizontal_alignment = HorizontalAlignment.Center;
         main_panel.vertical_alignment = VerticalAlignment.Bottom;
         main_panel.use_multi_texture = true;
         main_panel.Effect = MainData.Shader_overlay_with_back.Effect;
@@ -617,10 +615,10 @@ public class CreateNewRoadAction : IOverrideAction
         close_animation.Add(AnimationPresets.Location(main_panel.Location_local, 0.2f));
         main_panel.SetCloseAnimation(close_animation);
 
-        Grid grid_main = new(ContentRectangle.Stretched, 1, 3, SizeType.Pixels);
+        Grid grid_main = new(ContentRectangle.Stretched, 1, 3, SizeType.Weight);
         grid_main.Margin_local = new(MainData.Margin_content_items);
-        grid_main.SetRow(0, SizeType.Parts, MainData.Size_button);
-        grid_main.SetRow(1, SizeType.Parts, MainData.Margin_content_items);
+        grid_main.SetRow(0, SizeType.Pixels, MainData.Size_button);
+        grid_main.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
         main_panel.TransferContent(grid_main);
 
         Label title;
@@ -648,12 +646,12 @@ public class CreateNewRoadAction : IOverrideAction
             Close();
         };
 
-        main_grid = new(ContentRectangle.Stretched, 1, 5, SizeType.Pixels);
+        main_grid = new(ContentRectangle.Stretched, 1, 5, SizeType.Weight);
         main_grid.Margin_local = new(MainData.Margin_content_items);
-        main_grid.SetRow(1, SizeType.Parts, MainData.Margin_content_items);
-        main_grid.SetRow(2, SizeType.Parts, MainData.Size_button * 2);
-        main_grid.SetRow(3, SizeType.Parts, MainData.Margin_content_items);
-        main_grid.SetRow(4, SizeType.Parts, MainData.Size_button);
+        main_grid.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
+        main_grid.SetRow(2, SizeType.Pixels, MainData.Size_button * 2);
+        main_grid.SetRow(3, SizeType.Pixels, MainData.Margin_content_items);
+        main_grid.SetRow(4, SizeType.Pixels, MainData.Size_button);
         grid_main.Transfer(main_grid, 0, 2, 1, 1);
 
         Panel back = new(ContentRectangle.Stretched, MainData.Panel_general);
@@ -672,8 +670,8 @@ public class CreateNewRoadAction : IOverrideAction
     }
     private void GetButtons()
     {
-        Grid grid = new(ContentRectangle.Stretched, 3, 1, SizeType.Pixels);
-        grid.SetColumn(1, SizeType.Parts, MainData.Margin_content_items);
+        Grid grid = new(ContentRectangle.Stretched, 3, 1, SizeType.Weight);
+        grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
         main_grid.Transfer(grid, 0, 4, 1, 1);
 
         Button _clear = ButtonPresets.TextClose(ContentRectangle.Stretched, Localization.GetStats("clear"), scene.Engine, null).Control;
@@ -745,22 +743,22 @@ public class CreateNewRoadAction : IOverrideAction
         back.Color = Color.Black * 0.1f;
         main_grid.Transfer(back, 0, 2, 1, 1);
 
-        Grid main = new(ContentRectangle.Stretched, 3, 2, SizeType.Pixels);
-        main.SetColumn(1, SizeType.Parts, MainData.Margin_content_items);
+        Grid main = new(ContentRectangle.Stretched, 3, 2, SizeType.Weight);
+        main.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
         back.TransferContent(main);
 
         Label distance = LabelPresets.GetBold(Localization.GetGeneral("distance"), scene.Engine);
-        distance.horizontal_alignment = HorizontalAlignment.Centre;
+        distance.horizontal_alignment = HorizontalAlignment.Center;
         main.Transfer(distance, 0, 0, 1, 1);
         label_distance = LabelPresets.GetDefault(StrConversions.GetDistance(GetDistance()), scene.Engine);
-        label_distance.horizontal_alignment = HorizontalAlignment.Centre;
+        label_distance.horizontal_alignment = HorizontalAlignment.Center;
         main.Transfer(label_distance, 0, 1, 1, 1);
 
         Label price = LabelPresets.GetBold(Localization.GetGeneral("price"), scene.Engine);
-        price.horizontal_alignment = HorizontalAlignment.Centre;
+        price.horizontal_alignment = HorizontalAlignment.Center;
         main.Transfer(price, 2, 0, 1, 1);
         label_price = LabelPresets.GetDefault(StrConversions.GetBalance(GetPrice(), scene.currency, false), scene.Engine);
-        label_price.horizontal_alignment = HorizontalAlignment.Centre;
+        label_price.horizontal_alignment = HorizontalAlignment.Center;
         main.Transfer(label_price, 2, 1, 1, 1);
     }
     private double GetDistance()
@@ -779,10 +777,10 @@ public class CreateNewRoadAction : IOverrideAction
 
     private void GetModes()
     {
-        Grid main = new(ContentRectangle.Stretched, 5, 1, SizeType.Pixels);
+        Grid main = new(ContentRectangle.Stretched, 5, 1, SizeType.Weight);
         main.Margin_local = new(MainData.Margin_content);
-        main.SetColumn(1, SizeType.Parts, MainData.Margin_content);
-        main.SetColumn(3, SizeType.Parts, MainData.Margin_content);
+        main.SetColumn(1, SizeType.Pixels, MainData.Margin_content);
+        main.SetColumn(3, SizeType.Pixels, MainData.Margin_content);
         main_grid.Transfer(main, 0, 0, 1, 1);
 
         Button _mode_default = ButtonPresets.IconBlack(ContentRectangle.Stretched, MainData.Icon_road_default, scene.Engine, null).Control;
@@ -828,7 +826,7 @@ public class CreateNewRoadAction : IOverrideAction
     private void GetDefaultTooltip(IControl parent)
     {
         string key = "<!ck:<!cicon_select>>";
-        if (scene.Engine.Keys.control_type == ControlType.Controller)
+        if (scene.Engine.Keys.control_type == ControlType.Gamepad)
         {
             key = "<!cicon_sd_r2>";
         }
@@ -840,7 +838,7 @@ public class CreateNewRoadAction : IOverrideAction
     private void GetFreeTooltip(IControl parent)
     {
         string key = "<!ck:<!cicon_select>>";
-        if (scene.Engine.Keys.control_type == ControlType.Controller)
+        if (scene.Engine.Keys.control_type == ControlType.Gamepad)
         {
             key = "<!cicon_sd_r2>";
         }
@@ -852,7 +850,7 @@ public class CreateNewRoadAction : IOverrideAction
     private void GetDeleteTooltip(IControl parent)
     {
         string key = "<!ck:<!cicon_select>>";
-        if (scene.Engine.Keys.control_type == ControlType.Controller)
+        if (scene.Engine.Keys.control_type == ControlType.Gamepad)
         {
             key = "<!cicon_sd_r2>";
         }
@@ -973,11 +971,11 @@ public class CreateNewRoadAction : IOverrideAction
         {
             if (is_hovering)
             {
-                PointerControl.Set(PointerControl.PointerType.Select);
+                PointerControl.Set(PointerControl.PointerType.Hand);
             }
             else
             {
-                PointerControl.Set(PointerControl.PointerType.Basic);
+                PointerControl.Set(PointerControl.PointerType.Default);
             }
         }
 
@@ -1184,7 +1182,7 @@ public class CreateNewRoadAction : IOverrideAction
         float height_target = WorldMap.GetHeight(GameScene.World_grid.GetHeight(result));
         coors_target = new((double)result.Y, (double)result.X);
         location = new((float)coors_target.GetPositionX(400.75, 63.78134344407706), (float)coors_target.GetPositionYMercator(400.08, 63.674709632205484));
-        location = scene.main_camera.ToScreen2D(new(location.X, height_target, location.Y));
+        location = scene.main_camera.ToScreen2D(new Vector3(location.X, height_target, location.Y));
 
         if (Vector2.Distance(location, scene.Engine.Mouse.mouse_screen) < 2)
         {
@@ -1206,7 +1204,7 @@ public class CreateNewRoadAction : IOverrideAction
             result = origin + diff * i;
             coors_target = new((double)result.Y, (double)result.X);
             location = new((float)coors_target.GetPositionX(400.75, 63.78134344407706), (float)coors_target.GetPositionYMercator(400.08, 63.674709632205484));
-            location = scene.main_camera.ToScreen2D(new(location.X, height_target, location.Y));
+            location = scene.main_camera.ToScreen2D(new Vector3(location.X, height_target, location.Y));
 
             if (Vector2.Distance(location, scene.Engine.Mouse.mouse_screen) < 2)
             {

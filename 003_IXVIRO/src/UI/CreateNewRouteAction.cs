@@ -10,7 +10,6 @@ using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.UI.Utility;
 using JALVOTRO.Utility;
-using STVisual;
 using PriraVio.Utility;
 using System;
 
@@ -204,7 +203,7 @@ namespace IXVIRO.UI
             if (!Main.BlockInput())
             {
                 // Select takes priority over Accept within the same frame.
-                if (Hotkeys.SelectPressed())
+                if (Hotkeys.SelectPressed(true))
                 {
                     TryAddCity();
                 }
@@ -225,7 +224,7 @@ namespace IXVIRO.UI
                 {
                     drag_selected = null;
                 }
-                else if (Hotkeys.SelectPressed() || Hotkeys.SelectHolding())
+                else if (Hotkeys.SelectPressed(true) || Hotkeys.SelectHolding(true))
                 {
                     UpdateDrag();
                 }
@@ -422,8 +421,8 @@ namespace IXVIRO.UI
 
             main_panel = new Panel(new(0, 200, Width_base, height), MainData.Panel_general_back);
             main_panel.Effect = MainData.Shader_overlay_with_back.Effect;
-            main_panel.horizontal_alignment = HorizontalAlignment.center;
-            main_panel.vertical_alignment = VerticalAlignment.bottom;
+            main_panel.horizontal_alignment = HorizontalAlignment.Center;
+            main_panel.vertical_alignment = VerticalAlignment.Bottom;
             main_panel.use_multi_texture = true;
 
             main_panel.Opacity = 0;
@@ -434,10 +433,10 @@ namespace IXVIRO.UI
             animation.Add(AnimationPresets.Location(main_panel.Location_local, 0.2f));
             main_panel.SetCloseAnimation(animation);
 
-            Grid content = new(ContentRectangle.Stretched, 1, 3, SizeType.Max);
+            Grid content = new(ContentRectangle.Stretched, 1, 3, SizeType.Weight);
             content.Margin_local = new(MainData.Margin_content_items);
-            content.SetRow(0, SizeType.Exact, MainData.Size_button);
-            content.SetRow(1, SizeType.Exact, MainData.Margin_content_items);
+            content.SetRow(0, SizeType.Pixels, MainData.Size_button);
+            content.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
 
             main_panel.TransferContent(content);
 
@@ -447,7 +446,7 @@ namespace IXVIRO.UI
             content.Transfer(select_a_vehicle, 0, 0);
 
             ButtonItem close = ButtonPresets.IconClose(new(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_close, scene.Engine);
-            close.Control.horizontal_alignment = HorizontalAlignment.right;
+            close.Control.horizontal_alignment = HorizontalAlignment.Right;
             content.Transfer(close.Control, 0, 0);
             GeneralTooltips.AttachCloseAbove(close.Control, scene.Engine);
 
@@ -458,14 +457,14 @@ namespace IXVIRO.UI
             int num = -MainData.Size_button - MainData.Margin_content_items;
 
             ButtonItem copy = ButtonPresets.IconGeneral(new(num, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_duplicate, scene.Engine);
-            copy.Control.horizontal_alignment = HorizontalAlignment.right;
+            copy.Control.horizontal_alignment = HorizontalAlignment.Right;
             content.Transfer(copy.Control, 0, 0);
             copy.Control.OnMouseStillTime += () => { GetCopyTooltip(copy.Control); };
 
             copy.Control.OnButtonPress += CopyRoute;
 
             ButtonItem reverse = ButtonPresets.IconGeneral(new(num * 2, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_dir_updown, scene.Engine);
-            reverse.Control.horizontal_alignment = HorizontalAlignment.right;
+            reverse.Control.horizontal_alignment = HorizontalAlignment.Right;
             content.Transfer(reverse.Control, 0, 0);
             reverse.Control.OnMouseStillTime += () => { GetReverseTooltip(reverse.Control); };
 
@@ -476,12 +475,12 @@ namespace IXVIRO.UI
 
             content.Transfer(main, 0, 2);
 
-            main_grid = new Grid(ContentRectangle.Stretched, 1, 5, SizeType.Max);
+            main_grid = new Grid(ContentRectangle.Stretched, 1, 5, SizeType.Weight);
             main_grid.Margin_local = new(MainData.Margin_content_items);
-            main_grid.SetRow(1, SizeType.Exact, MainData.Margin_content_items);
-            main_grid.SetRow(2, SizeType.Exact, MainData.Size_button * 2);
-            main_grid.SetRow(3, SizeType.Exact, MainData.Margin_content_items);
-            main_grid.SetRow(4, SizeType.Exact, MainData.Size_button);
+            main_grid.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
+            main_grid.SetRow(2, SizeType.Pixels, MainData.Size_button * 2);
+            main_grid.SetRow(3, SizeType.Pixels, MainData.Margin_content_items);
+            main_grid.SetRow(4, SizeType.Pixels, MainData.Size_button);
 
             main.TransferContent(main_grid);
             scene.UI.AddControl(main_panel);
@@ -767,7 +766,7 @@ namespace IXVIRO.UI
         }
         private IControl GetVehicleControl(int id)
         {
-            Grid grid = new Grid(ContentRectangle.Stretched, 4, 1, SizeType.Max);
+            Grid grid = new Grid(ContentRectangle.Stretched, 4, 1, SizeType.Weight);
 
             Company player = scene.Session.GetPlayer();
 
@@ -782,19 +781,19 @@ namespace IXVIRO.UI
             name = vehicle is TrainEntity train ? StrConversions.OutOf(train.Capacity, train.Max_capacity) : StrConversions.CleanNumber(vehicle.Capacity);
 
             label = LabelPresets.GetDefault(name, scene.Engine);
-            label.horizontal_alignment = HorizontalAlignment.center;
+            label.horizontal_alignment = HorizontalAlignment.Center;
 
             grid.Transfer(label, 1, 0);
 
             name = StrConversions.GetSpeed(vehicle.Speed);
 
             label = LabelPresets.GetDefault(name, scene.Engine);
-            label.horizontal_alignment = HorizontalAlignment.center;
+            label.horizontal_alignment = HorizontalAlignment.Center;
 
             grid.Transfer(label, 2, 0);
 
             label = LabelPresets.GetDefault(StrConversions.GetBalance(vehicle.GetPrice(scene, player, route.Cities.TryGet(0, null)), scene.currency, false), scene.Engine);
-            label.horizontal_alignment = HorizontalAlignment.right;
+            label.horizontal_alignment = HorizontalAlignment.Right;
             label.Margin_local = new(MainData.Margin_content);
             label.Color = LabelPresets.Color_positive;
 
@@ -817,7 +816,7 @@ namespace IXVIRO.UI
                 string text = Localization.GetVehicle("editing_route");
 
                 Label vehicle = LabelPresets.GetBold(text.Replace("{vehicle}", v.GetName()), scene.Engine);
-                vehicle.vertical_alignment = VerticalAlignment.stretched;
+                vehicle.vertical_alignment = VerticalAlignment.Stretch;
                 vehicle.Mouse_visible = true;
                 vehicle.Margin_local = new(MainData.Margin_content);
                 vehicle.OnMouseStillTime += delegate
@@ -834,7 +833,7 @@ namespace IXVIRO.UI
                 string text = Localization.GetVehicle("editing_line");
 
                 Label vehicle = LabelPresets.GetBold(text.Replace("{route}", l.GetName(true)), scene.Engine);
-                vehicle.vertical_alignment = VerticalAlignment.stretched;
+                vehicle.vertical_alignment = VerticalAlignment.Stretch;
                 vehicle.Mouse_visible = true;
                 vehicle.Margin_local = new(MainData.Margin_content);
                 vehicle.OnMouseStillTime += delegate
@@ -858,7 +857,7 @@ namespace IXVIRO.UI
 
                 vehicle_control = button.Control;
 
-                button.Label.horizontal_alignment = HorizontalAlignment.left;
+                button.Label.horizontal_alignment = HorizontalAlignment.Left;
                 button.Label.Margin_local = new(MainData.Margin_content);
 
                 ControlCollection _collection = button.Control.Content as ControlCollection;
@@ -1141,34 +1140,34 @@ namespace IXVIRO.UI
 
             main_grid.Transfer(stats, 0, 2);
 
-            Grid content = new Grid(ContentRectangle.Stretched, 5, 2, SizeType.Max);
-            content.SetColumn(1, SizeType.Exact, MainData.Margin_content_items);
-            content.SetColumn(3, SizeType.Exact, MainData.Margin_content_items);
+            Grid content = new Grid(ContentRectangle.Stretched, 5, 2, SizeType.Weight);
+            content.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+            content.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
 
             stats.TransferContent(content);
 
             Label distance = LabelPresets.GetBold(Localization.GetGeneral("distance"), scene.Engine);
-            distance.horizontal_alignment = HorizontalAlignment.center;
+            distance.horizontal_alignment = HorizontalAlignment.Center;
             content.Transfer(distance, 0, 0);
 
             label_distance = LabelPresets.GetDefault(StrConversions.GetDistance(GetDistance()), scene.Engine);
-            label_distance.horizontal_alignment = HorizontalAlignment.center;
+            label_distance.horizontal_alignment = HorizontalAlignment.Center;
             content.Transfer(label_distance, 0, 1);
 
             distance = LabelPresets.GetBold(Localization.GetGeneral("journey_time"), scene.Engine);
-            distance.horizontal_alignment = HorizontalAlignment.center;
+            distance.horizontal_alignment = HorizontalAlignment.Center;
             content.Transfer(distance, 2, 0);
 
             label_time = LabelPresets.GetDefault(GetTime(), scene.Engine);
-            label_time.horizontal_alignment = HorizontalAlignment.center;
+            label_time.horizontal_alignment = HorizontalAlignment.Center;
             content.Transfer(label_time, 2, 1);
 
             distance = LabelPresets.GetBold(Localization.GetGeneral("price"), scene.Engine);
-            distance.horizontal_alignment = HorizontalAlignment.center;
+            distance.horizontal_alignment = HorizontalAlignment.Center;
             content.Transfer(distance, 4, 0);
 
             label_price = LabelPresets.GetDefault(StrConversions.GetBalance(GetPrice(), scene.currency, false), scene.Engine);
-            label_price.horizontal_alignment = HorizontalAlignment.center;
+            label_price.horizontal_alignment = HorizontalAlignment.Center;
             content.Transfer(label_price, 4, 1);
 
             ControlContainer journey = new ControlContainer(ContentRectangle.Stretched);
@@ -1442,7 +1441,7 @@ namespace IXVIRO.UI
         private void GetRoute()
         {
             route_collection = new ControlCollection(ContentRectangle.Zero);
-            route_collection.horizontal_alignment = HorizontalAlignment.stretched;
+            route_collection.horizontal_alignment = HorizontalAlignment.Stretch;
 
             IControl scroll = ScrollPreset.GetVertical(ContentRectangle.Stretched, route_collection, ContentPreset.GetScrollSettings());
             main_grid.Transfer(scroll, 0, 0);
@@ -1457,8 +1456,8 @@ namespace IXVIRO.UI
         private void GetRouteInfo()
         {
             Label _label = LabelPresets.GetBold(Localization.GetInfrastructure("route_press_city"), scene.Engine);
-            _label.horizontal_alignment = HorizontalAlignment.center;
-            _label.vertical_alignment = VerticalAlignment.top;
+            _label.horizontal_alignment = HorizontalAlignment.Center;
+            _label.vertical_alignment = VerticalAlignment.Top;
             _label.Margin_local = new(MainData.Margin_content * 2);
             _label.Location_local = new(0, MainData.Size_button);
 
@@ -1475,7 +1474,7 @@ namespace IXVIRO.UI
             IControl _add_city = ButtonPresets.TextGreenPulse(ContentRectangle.Zero, 
                 "<!cicon_city> " + Localization.GetCity("add_city"), scene.Engine).Control;
 
-            _add_city.horizontal_alignment = HorizontalAlignment.center;
+            _add_city.horizontal_alignment = HorizontalAlignment.Center;
             _add_city.Size_local = new Vector2(MainData.Size_button * 8, MainData.Size_button);
             _add_city.Margin_local = new(MainData.Margin_content);
             add_city = _add_city;
@@ -1568,14 +1567,14 @@ namespace IXVIRO.UI
             ControlCollection collection;
             IControl item = ButtonPresets.Get(ContentRectangle.Zero, scene.Engine, out collection, null, MainData.Panel_button_hover);
 
-            item.horizontal_alignment = HorizontalAlignment.stretched;
+            item.horizontal_alignment = HorizontalAlignment.Stretch;
 
             Label _label = LabelPresets.GetBold(name, scene.Engine);
             _label.Margin_local = new(MainData.Margin_content);
             collection.Transfer(_label);
 
             Label _label2 = LabelPresets.GetBold("<!cicon_star> " + StrConversions.CleanNumber(user.Level), scene.Engine);
-            _label2.horizontal_alignment = HorizontalAlignment.right;
+            _label2.horizontal_alignment = HorizontalAlignment.Right;
             _label2.Margin_local = new(MainData.Margin_content);
 
             collection.Transfer(_label2);
@@ -1591,7 +1590,7 @@ namespace IXVIRO.UI
             ControlCollection collection;
             IControl item = ButtonPresets.Get(ContentRectangle.Zero, scene.Engine, out collection, null, MainData.Panel_button_hover);
 
-            item.horizontal_alignment = HorizontalAlignment.stretched;
+            item.horizontal_alignment = HorizontalAlignment.Stretch;
 
             Label _label = LabelPresets.GetBold(name, scene.Engine);
             _label.Margin_local = new(MainData.Margin_content);
@@ -1603,7 +1602,7 @@ namespace IXVIRO.UI
             }
 
             Label _label2 = LabelPresets.GetBold("<!cicon_star><!cicon_passenger> " + StrConversions.CleanNumber(weight), scene.Engine);
-            _label2.horizontal_alignment = HorizontalAlignment.right;
+            _label2.horizontal_alignment = HorizontalAlignment.Right;
             _label2.Margin_local = new(MainData.Margin_content);
 
             collection.Transfer(_label2);
@@ -1692,9 +1691,9 @@ namespace IXVIRO.UI
         }
         private void GetButtons()
         {
-            Grid grid = new Grid(ContentRectangle.Stretched, 5, 1, SizeType.Max);
-            grid.SetColumn(1, SizeType.Exact, MainData.Margin_content_items);
-            grid.SetColumn(3, SizeType.Exact, MainData.Margin_content_items);
+            Grid grid = new Grid(ContentRectangle.Stretched, 5, 1, SizeType.Weight);
+            grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+            grid.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
 
             main_grid.Transfer(grid, 0, 4);
 
@@ -1717,7 +1716,7 @@ namespace IXVIRO.UI
             // width.
             if (toggle.Label.GetSizeText.X >= Width_base / 3)
             {
-                grid.SetColumn(2, SizeType.Exact, toggle.Label.GetSizeText.X + MainData.Margin_content * 2);
+                grid.SetColumn(2, SizeType.Pixels, toggle.Label.GetSizeText.X + MainData.Margin_content * 2);
             }
 
             if (edit == null)
@@ -1726,7 +1725,7 @@ namespace IXVIRO.UI
                 {
                     TooltipPreset tooltip = TooltipPreset.Get(Localization.GetGeneral("create"), scene.Engine);
 
-                    if (scene.Engine.Keys.control_type == ControlType.PC)
+                    if (scene.Engine.Keys.control_type == ControlType.Keyboard)
                     {
                         string hold = Localization.GetVehicle("hold_to_build_multiple");
                         hold = hold.Replace("{key}", "<!ck:" + Localization.Input.GetString("key_ctrl") + ">");
@@ -1740,14 +1739,14 @@ namespace IXVIRO.UI
             }
 
             ControlContainer _error = new ControlContainer(new ContentRectangle(0, 0, Width_base / 3, MainData.Size_button * 1.5f));
-            _error.horizontal_alignment = HorizontalAlignment.right;
-            _error.vertical_alignment = VerticalAlignment.bottom;
+            _error.horizontal_alignment = HorizontalAlignment.Right;
+            _error.vertical_alignment = VerticalAlignment.Bottom;
             _error.Mouse_visible = false;
             main_grid.Transfer(_error, 0, 3, 1, 2);
 
             Image _icon = new Image(MainData.Icon_error);
-            _icon.horizontal_alignment = HorizontalAlignment.right;
-            _icon.vertical_alignment = VerticalAlignment.top;
+            _icon.horizontal_alignment = HorizontalAlignment.Right;
+            _icon.vertical_alignment = VerticalAlignment.Top;
             _icon.Margin_local = new(MainData.Margin_content / 2, 0);
             _error.TransferContent(_icon);
 
@@ -2234,13 +2233,13 @@ namespace IXVIRO.UI
         private CityUI GetRouteUI(CityUser city, float y, bool flag)
         {
             Panel _panel = new Panel(new ContentRectangle(0, y, 0, MainData.Size_button), MainData.Panel_empty);
-            _panel.horizontal_alignment = HorizontalAlignment.stretched;
+            _panel.horizontal_alignment = HorizontalAlignment.Stretch;
             _panel.Color = Color.Black * 0.15f;
 
             route_collection.Transfer(_panel);
 
-            _panel.OnMouseEnter += delegate { PointerControl.Set(PointerControl.PointerType.move); };
-            _panel.OnMouseLeave += delegate { PointerControl.Set(PointerControl.PointerType.arrow); };
+            _panel.OnMouseEnter += delegate { PointerControl.Set(PointerControl.PointerType.Hand); };
+            _panel.OnMouseLeave += delegate { PointerControl.Set(PointerControl.PointerType.Default); };
 
             _panel.OnMousePress += delegate
             {
@@ -2263,14 +2262,14 @@ namespace IXVIRO.UI
 
             _panel.OnMouseStillTime += () => { GetCityTooltip(_panel, city); };
 
-            Grid _grid = new Grid(ContentRectangle.Stretched, 7, 1, SizeType.Max);
+            Grid _grid = new Grid(ContentRectangle.Stretched, 7, 1, SizeType.Weight);
             _grid.Margin_local = new(MainData.Margin_content_items, 0, MainData.Margin_content, 0);
-            _grid.SetColumn(0, SizeType.Exact, MainData.Size_button);
-            _grid.SetColumn(1, SizeType.Exact, MainData.Margin_content_items);
-            _grid.SetColumn(2, SizeType.Exact, MainData.Size_button);
-            _grid.SetColumn(3, SizeType.Exact, MainData.Margin_content_items);
-            _grid.SetColumn(5, SizeType.Exact, MainData.Margin_content_items);
-            _grid.SetColumn(6, SizeType.Exact, MainData.Size_button);
+            _grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
+            _grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+            _grid.SetColumn(2, SizeType.Pixels, MainData.Size_button);
+            _grid.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+            _grid.SetColumn(5, SizeType.Pixels, MainData.Margin_content_items);
+            _grid.SetColumn(6, SizeType.Pixels, MainData.Size_button);
 
             _panel.TransferContent(_grid);
 
@@ -2364,8 +2363,8 @@ namespace IXVIRO.UI
                 }
             }
 
-            Grid _grid = new Grid(new ContentRectangle(0, y, 0, MainData.Size_button), 4, 1, SizeType.Max);
-            _grid.horizontal_alignment = HorizontalAlignment.stretched;
+            Grid _grid = new Grid(new ContentRectangle(0, y, 0, MainData.Size_button), 4, 1, SizeType.Weight);
+            _grid.horizontal_alignment = HorizontalAlignment.Stretch;
             _grid.Margin_local = new(MainData.Margin_content_items, 0, MainData.Margin_content, 0);
 
             route_collection.Transfer(_grid);
@@ -2377,9 +2376,9 @@ namespace IXVIRO.UI
                 _grid.SetCloseAnimation(AnimationPresets.Opacity(0, 0.2f));
             }
 
-            _grid.SetColumn(0, SizeType.Exact, MainData.Size_button * 2 + MainData.Margin_content_items);
-            _grid.SetColumn(1, SizeType.Exact, MainData.Margin_content_items);
-            _grid.SetColumn(2, SizeType.Exact, MainData.Size_button * 4);
+            _grid.SetColumn(0, SizeType.Pixels, MainData.Size_button * 2 + MainData.Margin_content_items);
+            _grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+            _grid.SetColumn(2, SizeType.Pixels, MainData.Size_button * 4);
 
             Label label_distance = LabelPresets.GetDefault("", scene.Engine);
             label_distance.Opacity = 0.75f;
@@ -2417,8 +2416,8 @@ namespace IXVIRO.UI
             }
 
             Image _icon = new Image(route.cyclic ? MainData.Icon_dir_down : MainData.Icon_dir_updown);
-            _icon.horizontal_alignment = HorizontalAlignment.center;
-            _icon.vertical_alignment = VerticalAlignment.center;
+            _icon.horizontal_alignment = HorizontalAlignment.Center;
+            _icon.vertical_alignment = VerticalAlignment.Center;
             _grid.Transfer(_icon, 0, 0);
 
             _icon.OnUpdate += delegate
@@ -2488,8 +2487,8 @@ namespace IXVIRO.UI
                     if (!_path.Road[i].bought)
                     {
                         ButtonItem _button = ButtonPresets.TextGreen(ContentRectangle.Zero, Localization.GetInfrastructure("build_road"), scene.Engine);
-                        _button.Control.horizontal_alignment = HorizontalAlignment.right;
-                        _button.Control.vertical_alignment = VerticalAlignment.stretched;
+                        _button.Control.horizontal_alignment = HorizontalAlignment.Right;
+                        _button.Control.vertical_alignment = VerticalAlignment.Stretch;
                         _button.Control.Size_local = new(_button.Label.GetSizeText.X + MainData.Margin_content * 2);
 
                         _button.Control.Opacity = 0;
@@ -2538,8 +2537,8 @@ namespace IXVIRO.UI
                     if (!_path.Road[i].bought)
                     {
                         ButtonItem _button = ButtonPresets.TextGreen(ContentRectangle.Zero, Localization.GetInfrastructure("build_rails"), scene.Engine);
-                        _button.Control.horizontal_alignment = HorizontalAlignment.right;
-                        _button.Control.vertical_alignment = VerticalAlignment.stretched;
+                        _button.Control.horizontal_alignment = HorizontalAlignment.Right;
+                        _button.Control.vertical_alignment = VerticalAlignment.Stretch;
                         _button.Control.Size_local = new(_button.Label.GetSizeText.X + MainData.Margin_content * 2);
 
                         _button.Control.Opacity = 0;
@@ -2763,14 +2762,14 @@ namespace IXVIRO.UI
             int height = MainData.Size_button + MainData.Margin_content_items * 2;
 
             ControlCollection cont = new ControlCollection(new(0, 0, width, height));
-            cont.horizontal_alignment = HorizontalAlignment.center;
-            cont.vertical_alignment = VerticalAlignment.center;
+            cont.horizontal_alignment = HorizontalAlignment.Center;
+            cont.vertical_alignment = VerticalAlignment.Center;
             // The marker is lifted by its own height so that it sits above the city's location.
             cont.Location_local = new(0, -height);
 
             Image location = new Image(MainData.Icon_locate);
-            location.horizontal_alignment = HorizontalAlignment.center;
-            location.vertical_alignment = VerticalAlignment.center;
+            location.horizontal_alignment = HorizontalAlignment.Center;
+            location.vertical_alignment = VerticalAlignment.Center;
             location.Location_local = new(0, height / 2f);
 
             cont.Transfer(location);
@@ -2780,14 +2779,14 @@ namespace IXVIRO.UI
 
             cont.Transfer(_panel);
 
-            Grid _grid = new Grid(ContentRectangle.Stretched, 3, 1, SizeType.Max);
+            Grid _grid = new Grid(ContentRectangle.Stretched, 3, 1, SizeType.Weight);
             _grid.Margin_local = new(MainData.Margin_content_items);
 
             _panel.TransferContent(_grid);
-            _grid.SetColumn(1, SizeType.Exact, MainData.Margin_content_items);
+            _grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
 
             Label _label = LabelPresets.GetBold("", scene.Engine);
-            _label.horizontal_alignment = HorizontalAlignment.center;
+            _label.horizontal_alignment = HorizontalAlignment.Center;
 
             _grid.Transfer(_label, 0, 0);
 

@@ -3,7 +3,6 @@ using IXVIRO.Data;
 using IXVIRO.GameWorld;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
-using JALVOTRO.UI.Preset;
 using JALVOTRO.UI.Utility;
 
 namespace IXVIRO.UI
@@ -130,8 +129,8 @@ namespace IXVIRO.UI
         {
             // Five equal columns of Button_size, 500 by 100 at Button_size 100, centered at the
             // bottom and lifted by the content margin.
-            main_grid = new Grid(new ContentRectangle(0, -MainData.Margin_content, Button_size * 5, Button_size, 1), 5, 1, SizeType.Percentage);
-            main_grid.horizontal_alignment = HorizontalAlignment.Middle;
+            main_grid = new Grid(new ContentRectangle(0, -MainData.Margin_content, Button_size * 5, Button_size, 1), 5, 1, SizeType.Weight);
+            main_grid.horizontal_alignment = HorizontalAlignment.Center;
             main_grid.vertical_alignment = VerticalAlignment.Bottom;
 
             // Starts invisible and at zero zoom so the open animation grows it in; the close

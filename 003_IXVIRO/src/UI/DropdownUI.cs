@@ -4,7 +4,6 @@ using IXVIRO.Data;
 using JALVOTRO.Engine;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
-using JALVOTRO.UI.Preset;
 using JALVOTRO.UI.Utility;
 
 namespace IXVIRO.UI
@@ -168,7 +167,7 @@ namespace IXVIRO.UI
 
             // Keyboard and mouse users can type at once into the search box; other input focuses
             // the panel for navigation.
-            if (search_control != null && engine.Keys.control_type == JALVOTRO.Engine.ControlType.Keyboard_and_mouse)
+            if (search_control != null && engine.Keys.control_type == JALVOTRO.Engine.ControlType.Keyboard)
                 ui.Focus(search_control);
             else
                 ui.Focus(main_control);
@@ -363,10 +362,10 @@ namespace IXVIRO.UI
 
         private void GetSearch(int width, DropdownSettings settings)
         {
-            Grid main = new Grid(ContentRectangle.Stretched, 1, 2, SizeType.Percentage);
+            Grid main = new Grid(ContentRectangle.Stretched, 1, 2, SizeType.Weight);
 
             // The search row is a fixed 32 pixels; the list takes the rest.
-            main.SetRow(0, SizeType.Pixel, GetSearchHeight(settings));
+            main.SetRow(0, SizeType.Pixels, GetSearchHeight(settings));
 
             IControl itemsPanel = GetItems(width, settings);
 

@@ -1,6 +1,7 @@
 using IXVIRO.Data;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
+using IXVIRO.GameWorld;
 
 namespace IXVIRO.UI
 {
@@ -78,7 +79,7 @@ namespace IXVIRO.UI
             var tooltip = TooltipPreset.Get(label.Text, scene.Engine, false);
             // Only the pause case names the pause hotkey, substituted into the "{hotkey}"
             // placeholder.
-            if(scene.Session.Speed == Enums.Speed.Pause)
+            if(scene.Session.Speed == Session.PlaySpeed.Pause)
             {
                 string paused_text = Localization.GetInfo("game_paused");
                 paused_text = paused_text.Replace("{hotkey}", Hotkeys.GetHotkey(GameKeys.Toggle_pause));
@@ -99,7 +100,7 @@ namespace IXVIRO.UI
             {
                 text = Localization.GetInfrastructure("route_select_vehicle");
             }
-            else if(scene.Session.Speed == Enums.Speed.Pause)
+            else if(scene.Session.Speed == Session.PlaySpeed.Pause)
             {
                 text = Localization.GetGeneral("game_paused");
             }
@@ -119,7 +120,7 @@ namespace IXVIRO.UI
             // The starting width and height are replaced by the text-based size on every update
             // that has content.
             main_collection = new ControlCollection(new ContentRectangle(0, 150, 1000, 64));
-            main_collection.horizontal_alignment = HorizontalAlignment.center;
+            main_collection.horizontal_alignment = HorizontalAlignment.Center;
 
             var blur = new Image(ContentRectangle.Stretched, MainData.Panel_blur_shadow);
             blur.Opacity = 0.5f;
@@ -127,7 +128,7 @@ namespace IXVIRO.UI
             main_collection.Transfer(blur);
 
             label = LabelPresets.GetMainMenu("", scene.Engine, LabelPresets.Color_link);
-            label.horizontal_alignment = HorizontalAlignment.center;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             label.Zoom_local = 0.75f;
 
             main_collection.Transfer(label);

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework.Input;
 using IXVIRO.Data;
-using IXVIRO.Enums;
 using JALVOTRO.Engine;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
@@ -101,8 +100,8 @@ namespace IXVIRO.UI
             }
 
             Image gamepad = new Image(GetGamePad(out float zoom));
-            gamepad.horizontal_alignment = HorizontalAlignment.center;
-            gamepad.vertical_alignment = VerticalAlignment.center;
+            gamepad.horizontal_alignment = HorizontalAlignment.Center;
+            gamepad.vertical_alignment = VerticalAlignment.Center;
             gamepad.Color = LabelPresets.Color_main;
             gamepad.Zoom_local = zoom;
             Main_collection.Transfer(gamepad);
@@ -123,8 +122,8 @@ namespace IXVIRO.UI
         private void GetCursor()
         {
             var cursor = new Image(MainData.Icon_select);
-            cursor.horizontal_alignment = HorizontalAlignment.center;
-            cursor.vertical_alignment = VerticalAlignment.center;
+            cursor.horizontal_alignment = HorizontalAlignment.Center;
+            cursor.vertical_alignment = VerticalAlignment.Center;
             Main_collection.Transfer(cursor);
 
             // The cursor position is scaled by the same 0.85 as the gamepad image so it stays over
@@ -167,8 +166,8 @@ namespace IXVIRO.UI
             // A zero-size anchor 420 left of centre; labels are placed with offsets from it and
             // grow away from the pad.
             var left = new ControlCollection(new ContentRectangle(-420, 0, 0, 0));
-            left.horizontal_alignment = HorizontalAlignment.center;
-            left.vertical_alignment = VerticalAlignment.center;
+            left.horizontal_alignment = HorizontalAlignment.Center;
+            left.vertical_alignment = VerticalAlignment.Center;
             Main_collection.Transfer(left);
 
             AddControl(left, MainData.Icon_sd_l1, Buttons.LeftShoulder, true, 400, -180);
@@ -194,8 +193,8 @@ namespace IXVIRO.UI
         private void GetRight(bool add)
         {
             var right = new ControlCollection(new ContentRectangle(420, 0, 0, 0));
-            right.horizontal_alignment = HorizontalAlignment.center;
-            right.vertical_alignment = VerticalAlignment.center;
+            right.horizontal_alignment = HorizontalAlignment.Center;
+            right.vertical_alignment = VerticalAlignment.Center;
             Main_collection.Transfer(right);
 
             AddControl(right, MainData.Icon_sd_r1, Buttons.RightShoulder, false, -400, -180);
@@ -244,20 +243,20 @@ namespace IXVIRO.UI
                 var stack = new Stack(new ContentRectangle(x, y, 0, 0));
                 if (left)
                 {
-                    stack.horizontal_alignment = HorizontalAlignment.right;
+                    stack.horizontal_alignment = HorizontalAlignment.Right;
                 }
-                stack.vertical_alignment = VerticalAlignment.center;
+                stack.vertical_alignment = VerticalAlignment.Center;
                 if (left)
                 {
-                    stack.Content_direction = Stack.Direction.left;
+                    stack.Content_direction = Stack.Direction.RightLeft;
                 }
                 else
                 {
-                    stack.Content_direction = Stack.Direction.right;
+                    stack.Content_direction = Stack.Direction.LeftRight;
                 }
 
                 Image image = new Image(icon);
-                image.vertical_alignment = VerticalAlignment.center;
+                image.vertical_alignment = VerticalAlignment.Center;
                 image.Zoom_local = 0.75f;
                 stack.Transfer(image);
                 Label label = LabelPresets.GetDefault(Localization.GetGeneral("close"), engine);
@@ -272,20 +271,20 @@ namespace IXVIRO.UI
                 var stack = new Stack(new ContentRectangle(x, y, 0, 0));
                 if (left)
                 {
-                    stack.horizontal_alignment = HorizontalAlignment.right;
+                    stack.horizontal_alignment = HorizontalAlignment.Right;
                 }
-                stack.vertical_alignment = VerticalAlignment.center;
+                stack.vertical_alignment = VerticalAlignment.Center;
                 if (left)
                 {
-                    stack.Content_direction = Stack.Direction.left;
+                    stack.Content_direction = Stack.Direction.RightLeft;
                 }
                 else
                 {
-                    stack.Content_direction = Stack.Direction.right;
+                    stack.Content_direction = Stack.Direction.LeftRight;
                 }
 
                 Image image = new Image(icon);
-                image.vertical_alignment = VerticalAlignment.center;
+                image.vertical_alignment = VerticalAlignment.Center;
                 image.Zoom_local = 0.75f;
                 stack.Transfer(image);
                 Label label = LabelPresets.GetDefault(Localization.GetGeneral("select"), engine);
@@ -307,20 +306,20 @@ namespace IXVIRO.UI
             var stack = new Stack(new ContentRectangle(x, y, 0, 0));
             if (left)
             {
-                stack.horizontal_alignment = HorizontalAlignment.right;
+                stack.horizontal_alignment = HorizontalAlignment.Right;
             }
-            stack.vertical_alignment = VerticalAlignment.center;
+            stack.vertical_alignment = VerticalAlignment.Center;
             if (left)
             {
-                stack.Content_direction = Stack.Direction.left;
+                stack.Content_direction = Stack.Direction.RightLeft;
             }
             else
             {
-                stack.Content_direction = Stack.Direction.right;
+                stack.Content_direction = Stack.Direction.LeftRight;
             }
 
             Image image = new Image(icon);
-            image.vertical_alignment = VerticalAlignment.center;
+            image.vertical_alignment = VerticalAlignment.Center;
             image.Zoom_local = 0.75f;
             stack.Transfer(image);
             Label label = LabelPresets.GetDefault(text, engine);

@@ -1,19 +1,14 @@
 using Microsoft.Xna.Framework.Graphics;
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
-using IXVIRO.Data.Json;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI.Explorer;
-using STVisual.Input;
 using PriraVio.Utility;
 using JALVOTRO;
 using JALVOTRO.Engine;
 using JALVOTRO.UI;
-using JALVOTRO.UI.AdvancedPanel;
 using JALVOTRO.UI.Control;
-using JALVOTRO.UI.File.SADN;
-using JALVOTRO.UI.Popup;
 using System;
 
 namespace IXVIRO.UI
@@ -74,7 +69,7 @@ namespace IXVIRO.UI
         {
             // The right-button hint is shown only when the current control type is Mouse. Other
             // input types get the close icon and label alone.
-            if (engine.Keys.control_type == ControlType.Mouse) return TooltipPreset.Get("<!cicon_close> <!cicon_rmb> " +
+            if (engine.Keys.control_type == ControlType.Keyboard) return TooltipPreset.Get("<!cicon_close> <!cicon_rmb> " +
                 Localization.GetGeneral("close"), engine);
             return TooltipPreset.Get("<!cicon_close> " + Localization.GetGeneral("close"), engine);
         }
@@ -376,7 +371,7 @@ namespace IXVIRO.UI
             for (int j = 0; j < plane_list.Count; j++)
             {
                 tooltip.AddStatsLine($"<!cl:e.{plane_list[j].Name}:{plane_list[j].GetNameWithIcons()}>",
-                    plane_list[j].Range.GetDistance(),
+                    StrConversions.GetDistance(plane_list[j].Range),
                     j % 2 == 1);
             }
             return tooltip;
@@ -1040,7 +1035,7 @@ namespace IXVIRO.UI
             tooltip.AddStatsLine(Localization.GetVehicle("fuel_price"), entity.Cost_per_km.GetPricePerDistance(scene.currency));
             if (entity is PlaneEntity pe)
             {
-                tooltip.AddStatsLine("<!cl:range:" + Localization.GetGeneral("range") + ">", pe.Range.GetDistance());
+                tooltip.AddStatsLine("<!cl:range:" + Localization.GetGeneral("range") + ">", StrConversions.GetDistance(pe.Range));
             }
             if (local_company == null)
                 tooltip.AddPrice(entity.Price, scene.currency);

@@ -9,7 +9,6 @@ using IXVIRO.UI.Floating;
 using JALVOTRO.Engine;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
-using STVisual.Input;
 using PriraVio.Utility;
 using System;
 
@@ -169,8 +168,8 @@ namespace IXVIRO.UI
 			// back is tinted with the secondary color and the front with the main color.
 			Image back = new Image(MainData.Logos_back[Company.Info.Logo])
 			{
-				horizontal_alignment = HorizontalAlignment.Mid,
-				vertical_alignment = VerticalAlignment.Mid,
+				horizontal_alignment = HorizontalAlignment.Center,
+				vertical_alignment = VerticalAlignment.Center,
 				Location_local = new Vector2(-16, -8),
 				Color = Company.Color_secondary,
 				Zoom_local = 0.5f
@@ -179,8 +178,8 @@ namespace IXVIRO.UI
 
 			Image front = new Image(MainData.Logos_front[Company.Info.Logo])
 			{
-				horizontal_alignment = HorizontalAlignment.Mid,
-				vertical_alignment = VerticalAlignment.Mid,
+				horizontal_alignment = HorizontalAlignment.Center,
+				vertical_alignment = VerticalAlignment.Center,
 				Location_local = new Vector2(-16, -8),
 				Color = Company.Color_main,
 				Zoom_local = 0.5f
@@ -216,13 +215,13 @@ namespace IXVIRO.UI
 			ControlCollection back_content = new ControlCollection(ContentRectangle.Stretched);
 			back_panel.TransferContent(back_content);
 
-			Grid values = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Fill)
+			Grid values = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Weight)
 			{
 				mouse_pass = false
 			};
 			// The balance column gets a weight of 0.75 against the wealth column's default fill,
 			// so wealth takes the larger share.
-			values.SetColumn(1, SizeType.Fill, 0.75f);
+			values.SetColumn(1, SizeType.Weight, 0.75f);
 
 
 			wealth = LabelPresets.GetBold("", Session.Scene.Engine);
@@ -315,8 +314,8 @@ namespace IXVIRO.UI
 			button.vertical_alignment = VerticalAlignment.Stretch;
 
 			Image image = new Image(icon);
-			image.horizontal_alignment = HorizontalAlignment.Mid;
-			image.vertical_alignment = VerticalAlignment.Mid;
+			image.horizontal_alignment = HorizontalAlignment.Center;
+			image.vertical_alignment = VerticalAlignment.Center;
 			button_content.Transfer(image);
 
 			button.OnMouseStillTime += () =>
@@ -414,7 +413,7 @@ namespace IXVIRO.UI
 			{
 				// With all four types, the first cell uses the left-edge "a" sprite, the middle
 				// two use "b", and the last uses the right-edge "c".
-				Grid grid = new Grid(ContentRectangle.Stretched, 4, 1, SizeType.Fill);
+				Grid grid = new Grid(ContentRectangle.Stretched, 4, 1, SizeType.Weight);
 				back_panel.TransferContent(grid);
 
 				grid.Transfer(GetVehicleControl(MainData.Icon_road_vehicle, () =>
@@ -463,7 +462,7 @@ namespace IXVIRO.UI
 			// c is the next free column. It advances only for enabled types, so the columns stay
 			// contiguous in road, train, plane, ship order.
 			int c = 0;
-			Grid g = new Grid(ContentRectangle.Stretched, count, 1, SizeType.Fill);
+			Grid g = new Grid(ContentRectangle.Stretched, count, 1, SizeType.Weight);
 			back_panel.TransferContent(g);
 
 			if (Session.Scene.Settings.RoadVehicles())
@@ -536,14 +535,14 @@ namespace IXVIRO.UI
 
 		IControl GetVehicleControl(ISpriteUI icon, Func<int> get, Action<IControl> tooltip, Action<IControl> on_press, ISpriteUI hover, float offset)
 		{
-			Grid grid = new Grid(ContentRectangle.Stretched, 1, 1, SizeType.Fill);
+			Grid grid = new Grid(ContentRectangle.Stretched, 1, 1, SizeType.Weight);
 			// The margin shifts the content sideways by offset on the left and back on the right,
 			// keeping its width.
 			grid.Margin_local = new FloatSpace(offset, 0, -offset, 0);
 
 
 			Label count = LabelPresets.GetDefault("", Session.Scene.Engine);
-			count.horizontal_alignment = HorizontalAlignment.Mid;
+			count.horizontal_alignment = HorizontalAlignment.Center;
 			count.Color = new Color(187, 218, 255);
 			grid.Transfer(count, 0, 0);
 

@@ -324,7 +324,7 @@ namespace IXVIRO.UI
                 TooltipPreset _preset = TooltipPreset.Get(Localization.GetTasks("cities_shrink"), scene.Engine);
                 _preset.AddDescription(Localization.GetInfo("city_shrink").
                     Replace("{level}", StrConversions.CleanNumber(MainData.Defaults.City_shrink_level)).
-                    Replace("{percent}", StrConversions.Percent(MainData.Defaults.City_shrink_threshold)));
+                    Replace("{percent}", StrConversions.Percent((float)MainData.Defaults.City_shrink_threshold)));
                 _preset.AddSeparator();
 
                 for (int i = 0; i < _items.Length; i++)
@@ -386,7 +386,7 @@ namespace IXVIRO.UI
             _button.OnMouseStillTime += () =>
             {
                 TooltipPreset _preset = TooltipPreset.Get(Localization.GetTasks("destination_change"), scene.Engine);
-                _preset.AddDescription(Localization.GetInfo("destination_last").Replace("{percent}", StrConversions.Percent(MainData.Defaults.City_destination_change)));
+                _preset.AddDescription(Localization.GetInfo("destination_last").Replace("{percent}", StrConversions.Percent((float)MainData.Defaults.City_destination_change)));
                 _preset.AddSeparator();
 
                 // Destination_change is read in triples: the city, its old destination and its new

@@ -40,7 +40,7 @@ namespace IXVIRO.UI
                 // A lone link with no previewable segments still gets one zero-length item.
                 // DestroyHover reads items[0], so items must never be empty.
                 if(links.Count == 1 && items.Count == 0)
-                    items.Add(new(link.End_a.Location, link.End_a.Location, scene, 0));
+                    items.Add(new RoadBuildPreviewUser(link.End_a.Location, link.End_a.Location, scene, 0));
             }
             public void Destroy(GameScene scene)
             {
@@ -72,7 +72,7 @@ namespace IXVIRO.UI
                         // The links.Contains check keeps the mutual recursion with GenerateItems
                         // from looping back over links already taken.
                         if(user.Connections[i].User.bought && !links.Contains(user.Connections[i].User.Link)) {
-                            items.Add(new(user.Location, user.Connections[i].User.Location, scene, 0));
+                            items.Add(new RoadBuildPreviewUser(user.Location, user.Connections[i].User.Location, scene, 0));
                             GenerateItems(user.Connections[i].User.Link, scene);
                         }
                     }
@@ -91,7 +91,7 @@ namespace IXVIRO.UI
                     // Walks along this link only, never stepping back to last or to End_a, and
                     // only onto bought users that the player may remove.
                     if(current.Connections[i].User.Link == current.Link && current.Connections[i].User != last && current.Connections[i].User != current.Link.End_a && current.Connections[i].User.bought && current.Connections[i].User.CanRemove(scene.Session.Player, scene)) {
-                        items.Add(new(current.Location, current.Connections[i].User.Location, scene, 0));
+                        items.Add(new RoadBuildPreviewUser(current.Location, current.Connections[i].User.Location, scene, 0));
                         AddFurther(current.Connections[i].User, current, scene);
                     }
                 }
@@ -126,9 +126,9 @@ namespace IXVIRO.UI
             bool was_hover = hover != null;
             UpdateHover();
             if(was_hover && hover == null)
-                PointerControl.Set(PointerControl.PointerType.Normal);
+                PointerControl.Set(PointerControl.PointerType.Default);
             else if(!was_hover && hover != null)
-                PointerControl.Set(PointerControl.PointerType.Clickable);
+                PointerControl.Set(PointerControl.PointerType.Hand);
             if(Hotkeys.AcceptPressed() && !Main.BlockInput()) {
                 if(CanRemove())
                     Remove();
@@ -154,7 +154,7 @@ namespace IXVIRO.UI
             main_panel.CloseWithAnimation(true);
             main_panel.Mouse_visible = false;
             finished = true;
-            PointerControl.Set(PointerControl.PointerType.Normal);
+            PointerControl.Set(PointerControl.PointerType.Default);
         }
         public void Clear()
         {
@@ -277,10 +277,10 @@ namespace IXVIRO.UI
             animation = AnimationPresets.Opacity(0, 0.2f);
             animation.Add(AnimationPresets.Location(main_panel.Location_local, 0.2f));
             main_panel.SetCloseAnimation(animation);
-            Grid grid = new(ContentRectangle.Stretched, 1, 3, SizeType.Percentage);
+            Grid grid = new(ContentRectangle.Stretched, 1, 3, SizeType.Weight);
             grid.Margin_local = new(MainData.Margin_content_items);
-            grid.SetRow(0, SizeType.Pixel, MainData.Size_button);
-            grid.SetRow(1, SizeType.Pixel, MainData.Margin_content_items);
+            grid.SetRow(0, SizeType.Pixels, MainData.Size_button);
+            grid.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
             main_panel.TransferContent(grid);
             Label title = LabelPresets.GetBold("<!cicon_dozer:36> " + Localization.GetInfrastructure("remove_mode"), scene.Engine);
             title.Margin_local = new(MainData.Margin_content);
@@ -290,10 +290,10 @@ namespace IXVIRO.UI
             grid.Transfer(button_close.Control, 0, 0, 1, 1);
             GeneralTooltips.AttachCloseRight(button_close.Control, scene.Engine);
             button_close.Control.OnButtonPress += Close;
-            main_grid = new(ContentRectangle.Stretched, 1, 3, SizeType.Percentage);
+            main_grid = new(ContentRectangle.Stretched, 1, 3, SizeType.Weight);
             main_grid.Margin_local = new(MainData.Margin_content_items);
-            main_grid.SetRow(1, SizeType.Pixel, MainData.Margin_content_items);
-            main_grid.SetRow(2, SizeType.Pixel, MainData.Size_button);
+            main_grid.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
+            main_grid.SetRow(2, SizeType.Pixels, MainData.Size_button);
             grid.Transfer(main_grid, 0, 2, 1, 1);
             Panel stat_info = new(ContentRectangle.Stretched, MainData.Panel_general);
             stat_info.use_multi_texture = true;
@@ -306,8 +306,8 @@ namespace IXVIRO.UI
         }
         void GetButtons()
         {
-            Grid children = new(ContentRectangle.Stretched, 3, 1, SizeType.Percentage);
-            children.SetColumn(1, SizeType.Pixel, MainData.Margin_content_items);
+            Grid children = new(ContentRectangle.Stretched, 3, 1, SizeType.Weight);
+            children.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
             main_grid.Transfer(children, 0, 2, 1, 1);
             Button clear = ButtonPresets.TextClose(ContentRectangle.Stretched, Localization.GetStats("clear"), scene.Engine).Control;
             clear.OnButtonPress += Clear;
@@ -359,7 +359,7 @@ namespace IXVIRO.UI
             main_grid.Transfer(back, 0, 0, 1, 1);
             LongText text = LabelPresets.GetText(Localization.GetInfo("remove_mode_controls"), scene.Engine, 600);
             text.horizontal_alignment = HorizontalAlignment.Center;
-            text.custom = LongText.Custom.Centered;
+            text.custom = LongText.Custom.Center_alignment;
             back.TransferContent(text);
         }
     }

@@ -28,7 +28,7 @@ public class SandboxUI
 		main_grid.vertical_alignment = VerticalAlignment.Bottom;
 		if (scene.Session.GetPlayer().Cheats)
 		{
-			main_grid.SetColumn(1, SizeType.Absolute, Data.MainData.Size_button * 2);
+			main_grid.SetColumn(1, SizeType.Pixels, Data.MainData.Size_button * 2);
 		}
 		// The bar starts hidden at zero size and grows in over 0.2 s, and it shrinks back out the
 		// same way when closed.
@@ -85,20 +85,20 @@ public class SandboxUI
 	private DropdownSettings GetOptions()
 	{
 		GrowArray<SimpleDropdownItem> _items_extends = new(8);
-		_items_extends.Add(new(0, Data.Localization.GetCompany("set_inflation"), true));
+		_items_extends.Add(new SimpleDropdownItem(0, Data.Localization.GetCompany("set_inflation"), true));
 
 		string _buffer_text = Data.Localization.GetCompany("add_bank_amount");
-		_items_extends.Add(new(1, _buffer_text.Replace(
+		_items_extends.Add(new SimpleDropdownItem(1, _buffer_text.Replace(
 			"{amount}", StrConversions.GetBalance(100000000, scene.currency)), true));
-		_items_extends.Add(new(2, _buffer_text.Replace(
+		_items_extends.Add(new SimpleDropdownItem(2, _buffer_text.Replace(
 			"{amount}", StrConversions.GetBalance(1000000000, scene.currency)), true));
-		_items_extends.Add(new(3, _buffer_text.Replace(
+		_items_extends.Add(new SimpleDropdownItem(3, _buffer_text.Replace(
 			"{amount}", StrConversions.GetBalance(10000000000, scene.currency)), true));
-		_items_extends.Add(new(4, _buffer_text.Replace(
+		_items_extends.Add(new SimpleDropdownItem(4, _buffer_text.Replace(
 			"{amount}", StrConversions.GetBalance(100000000000, scene.currency)), true));
 
 		_buffer_text = Data.Localization.GetCompany("set_bank_amount");
-		_items_extends.Add(new(5, _buffer_text.Replace(
+		_items_extends.Add(new SimpleDropdownItem(5, _buffer_text.Replace(
 			"{amount}", StrConversions.GetBalance(0, scene.currency)), true));
 
 		// The selector always returns -1, so no entry is shown as selected.
@@ -123,9 +123,9 @@ public class SandboxUI
 	{
 		GrowArray<SimpleDropdownItem> _items = new(8);
 
-		_items.Add(new(0, Data.Localization.GetMainMenu("off"), true));
-		_items.Add(new(1, Data.Localization.GetGeneral("default"), true));
-		_items.Add(new(2, Data.Localization.GetGeneral("big"), true));
+		_items.Add(new SimpleDropdownItem(0, Data.Localization.GetMainMenu("off"), true));
+		_items.Add(new SimpleDropdownItem(1, Data.Localization.GetGeneral("default"), true));
+		_items.Add(new SimpleDropdownItem(2, Data.Localization.GetGeneral("big"), true));
 
 		return new(() => -1, _items, OnInflationOptionSelect){type = 2, on_sides = true};
 	}

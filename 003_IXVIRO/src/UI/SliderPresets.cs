@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using JALVOTRO.Engine;
-using JALVOTRO.IO;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.UI.Utility;
@@ -9,7 +8,6 @@ using PriraVio.Utility;
 using Microsoft.Xna.Framework.Graphics;
 using IXVIRO.Data;
 using Microsoft.Xna.Framework;
-using JALVOTRO.Audio;
 
 namespace IXVIRO.UI
 {
@@ -30,16 +28,16 @@ namespace IXVIRO.UI
         /// </summary>
         public static Grid GetHorizontalWithText(float min, float max, Func<float> get, Action<float> set, GameEngine engine, int text_width = 0, bool precent = false)
         {
-            var content = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Automatic);
+            var content = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Weight);
             
             if (text_width > 0)
             {
                 // Width 0 or less means the default width of 100 is used.
-                content.SetColumn(1, SizeType.Static, text_width);
+                content.SetColumn(1, SizeType.Pixels, text_width);
             }
             else
             {
-                content.SetColumn(1, SizeType.Static, 100);
+                content.SetColumn(1, SizeType.Pixels, 100);
             }
             
             content.Transfer(TextBlockPresets.GetNumber(min, max, get, set, engine, precent), 1, 0, 1, 1);
@@ -49,15 +47,15 @@ namespace IXVIRO.UI
         }
         public static Grid GetHorizontalWithText(int min, int max, Func<int> get, Action<int> set, GameEngine engine, int text_width = 0)
         {
-            var content = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Automatic);
+            var content = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Weight);
 
             if (text_width > 0)
             {
-                content.SetColumn(1, SizeType.Static, text_width);
+                content.SetColumn(1, SizeType.Pixels, text_width);
             }
             else
             {
-                content.SetColumn(1, SizeType.Static, 100);
+                content.SetColumn(1, SizeType.Pixels, 100);
             }
 
             content.Transfer(TextBlockPresets.GetNumber(min, max, get, set, engine), 1, 0, 1, 1);
@@ -351,8 +349,8 @@ namespace IXVIRO.UI
         private static Panel GetHorizontal(out ControlCollection button_container,GameEngine engine)
         {
             var track = new Panel(new ContentRectangle(0, 0, 0, 8, 1), MainData.Panel_slider_back);
-            track.horizontal_alignment = HorizontalAlignment.Fill;
-            track.vertical_alignment = VerticalAlignment.Middle;
+            track.horizontal_alignment = HorizontalAlignment.Stretch;
+            track.vertical_alignment = VerticalAlignment.Center;
             track.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
 
             var container = new ControlCollection(ContentRectangle.Stretched);
@@ -363,20 +361,20 @@ namespace IXVIRO.UI
 
             button_container = new ControlCollection(ContentRectangle.Zero);
             button_container.horizontal_alignment = HorizontalAlignment.Left;
-            button_container.vertical_alignment = VerticalAlignment.Middle;
+            button_container.vertical_alignment = VerticalAlignment.Center;
             // The knob ignores the mouse, so presses and drags land on the track and the knob
             // never captures input.
             button_container.Mouse_visible = false;
             container.Transfer(button_container);
 
             var button_back = new Image(MainData.Panel_slider_knob_back);
-            button_back.horizontal_alignment = HorizontalAlignment.Middle;
-            button_back.vertical_alignment = VerticalAlignment.Middle;
+            button_back.horizontal_alignment = HorizontalAlignment.Center;
+            button_back.vertical_alignment = VerticalAlignment.Center;
             button_container.Transfer(button_back);
 
             var button = new Button(MainData.Panel_slider_knob);
-            button.horizontal_alignment = HorizontalAlignment.Middle;
-            button.vertical_alignment = VerticalAlignment.Middle;
+            button.horizontal_alignment = HorizontalAlignment.Center;
+            button.vertical_alignment = VerticalAlignment.Center;
             button_container.Transfer(button);
 
             // The fill grows from the left edge up to the knob, drawing the chosen part of the
@@ -391,7 +389,7 @@ namespace IXVIRO.UI
             {
                 MainData.Sound_button_03_hover.Play();
 
-                PointerControl.Set(PointerControl.PointerType.crosshair3_diagonal);
+                PointerControl.Set(PointerControl.PointerType.Hand);
 
                 // The same animation object is given to the knob and the fill so they move
                 // together.
@@ -402,7 +400,7 @@ namespace IXVIRO.UI
             };
             track.OnMouseLeave += () =>
             {
-                PointerControl.Set(PointerControl.PointerType.none);
+                PointerControl.Set(PointerControl.PointerType.Default);
 
                 var anim = AnimationPresets.Location(Vector2.Zero, 0.15f);
 
@@ -413,7 +411,7 @@ namespace IXVIRO.UI
             {
                 MainData.Sound_button_03_press.Play();
 
-                PointerControl.Set(PointerControl.PointerType.none);
+                PointerControl.Set(PointerControl.PointerType.Default);
 
                 var anim = AnimationPresets.Location(new Vector2(1), 0.15f);
 
@@ -422,7 +420,7 @@ namespace IXVIRO.UI
             };
             track.OnMouseRelease += () =>
             {
-                PointerControl.Set(PointerControl.PointerType.crosshair3_diagonal);
+                PointerControl.Set(PointerControl.PointerType.Hand);
 
                 var anim = AnimationPresets.Location(new Vector2(-Hover_offset), 0.15f);
 
@@ -439,8 +437,8 @@ namespace IXVIRO.UI
         private static Panel GetHorizontalMinMax(out ControlCollection button_container_a, out ControlCollection button_container_b, GameEngine engine)
         {
             var track = new Panel(new ContentRectangle(0, 0, 0, 8, 1), MainData.Panel_slider_back);
-            track.horizontal_alignment = HorizontalAlignment.Fill;
-            track.vertical_alignment = VerticalAlignment.Middle;
+            track.horizontal_alignment = HorizontalAlignment.Stretch;
+            track.vertical_alignment = VerticalAlignment.Center;
             track.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
 
             var container = new ControlCollection(ContentRectangle.Stretched);
@@ -451,35 +449,35 @@ namespace IXVIRO.UI
 
             button_container_a = new ControlCollection(ContentRectangle.Zero);
             button_container_a.horizontal_alignment = HorizontalAlignment.Left;
-            button_container_a.vertical_alignment = VerticalAlignment.Middle;
+            button_container_a.vertical_alignment = VerticalAlignment.Center;
             button_container_a.Mouse_visible = false;
             container.Transfer(button_container_a);
 
             var button_back_a = new Image(MainData.Panel_slider_knob_back);
-            button_back_a.horizontal_alignment = HorizontalAlignment.Middle;
-            button_back_a.vertical_alignment = VerticalAlignment.Middle;
+            button_back_a.horizontal_alignment = HorizontalAlignment.Center;
+            button_back_a.vertical_alignment = VerticalAlignment.Center;
             button_container_a.Transfer(button_back_a);
 
             var button_a = new Button(MainData.Panel_slider_knob);
-            button_a.horizontal_alignment = HorizontalAlignment.Middle;
-            button_a.vertical_alignment = VerticalAlignment.Middle;
+            button_a.horizontal_alignment = HorizontalAlignment.Center;
+            button_a.vertical_alignment = VerticalAlignment.Center;
             button_container_a.Transfer(button_a);
 
 
             button_container_b = new ControlCollection(ContentRectangle.Zero);
             button_container_b.horizontal_alignment = HorizontalAlignment.Left;
-            button_container_b.vertical_alignment = VerticalAlignment.Middle;
+            button_container_b.vertical_alignment = VerticalAlignment.Center;
             button_container_b.Mouse_visible = false;
             container.Transfer(button_container_b);
 
             var button_back_b = new Image(MainData.Panel_slider_knob_back);
-            button_back_b.horizontal_alignment = HorizontalAlignment.Middle;
-            button_back_b.vertical_alignment = VerticalAlignment.Middle;
+            button_back_b.horizontal_alignment = HorizontalAlignment.Center;
+            button_back_b.vertical_alignment = VerticalAlignment.Center;
             button_container_b.Transfer(button_back_b);
 
             var button_b = new Button(MainData.Panel_slider_knob);
-            button_b.horizontal_alignment = HorizontalAlignment.Middle;
-            button_b.vertical_alignment = VerticalAlignment.Middle;
+            button_b.horizontal_alignment = HorizontalAlignment.Center;
+            button_b.vertical_alignment = VerticalAlignment.Center;
             button_container_b.Transfer(button_b);
 
             var _a = button_container_a;
@@ -499,7 +497,7 @@ namespace IXVIRO.UI
             // sound comes from the public overloads instead.
             track.OnMouseEnter += () =>
             {
-                PointerControl.Set(PointerControl.PointerType.crosshair3_diagonal);
+                PointerControl.Set(PointerControl.PointerType.Hand);
 
                 var anim = AnimationPresets.Location(new Vector2(-Hover_offset), 0.15f);
 
@@ -509,7 +507,7 @@ namespace IXVIRO.UI
             };
             track.OnMouseLeave += () =>
             {
-                PointerControl.Set(PointerControl.PointerType.none);
+                PointerControl.Set(PointerControl.PointerType.Default);
 
                 var anim = AnimationPresets.Location(Vector2.Zero, 0.15f);
 
@@ -519,7 +517,7 @@ namespace IXVIRO.UI
             };
             track.OnMousePress += () =>
             {
-                PointerControl.Set(PointerControl.PointerType.none);
+                PointerControl.Set(PointerControl.PointerType.Default);
 
                 var anim = AnimationPresets.Location(new Vector2(1), 0.15f);
 
@@ -529,7 +527,7 @@ namespace IXVIRO.UI
             };
             track.OnMouseRelease += () =>
             {
-                PointerControl.Set(PointerControl.PointerType.crosshair3_diagonal);
+                PointerControl.Set(PointerControl.PointerType.Hand);
 
                 var anim = AnimationPresets.Location(new Vector2(-Hover_offset), 0.15f);
 

@@ -1,6 +1,5 @@
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
-using STP.GraphicalHUD;
 using System;
 using System.Linq;
 using System.Text;
@@ -20,7 +19,7 @@ namespace IXVIRO.UI
          /// <summary>
         /// Converts a monetary value into a formatted string using the provided currency entity.
         /// </summary>
-        public static string GetBalanceWithPlus(long number, CurrencyEntity entity, bool full = false)
+        public static string GetBalanceWithPlus(this long number, CurrencyEntity entity, bool full = false)
         {
             // The product is rounded up with decimal.Ceiling, toward positive infinity, so 1234 at
             // factor 1 gives 12.34 and shows 13, while -1234 gives -12.34 and shows -12.
@@ -45,7 +44,7 @@ namespace IXVIRO.UI
                 /// <summary>
         /// Converts a monetary value into a formatted string using the provided currency entity.
         /// </summary>
-        public static string GetBalance(long number, CurrencyEntity entity, bool full = false)
+        public static string GetBalance(this long number, CurrencyEntity entity, bool full = false)
         {
             // Rounding matches GetBalanceWithPlus, so a signed and an unsigned display of one
             // balance show the same digits.
@@ -66,7 +65,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Returns the price per distance in the formatted string using the provided currency entity.
         /// </summary>
-        public static string GetPricePerDistance(long number, CurrencyEntity entity)
+        public static string GetPricePerDistance(this long number, CurrencyEntity entity)
         {
             // The amount is a whole number after Ceiling, so any decimals shown below come only
             // from the imperial conversion.
@@ -87,7 +86,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Converts a float value into a formatted percent string (e.g., "+10%").
         /// </summary>
-        public static string PercentChange(float value)
+        public static string PercentChange(this float value)
         {
             // The sign is taken off before rounding so that halves round away from zero on both
             // sides. The language's negative template then adds the sign back.
@@ -110,7 +109,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Converts a value into a formatted percent string.
         /// </summary>
-        public static string Percent(float value)
+        public static string Percent(this float value)
         {
             // This rounds to a whole percent. For example 0.456 becomes 45.6 + 0.5, truncated to
             // 46. Inputs are fractions, so 1 shows as 100.
@@ -159,7 +158,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Converts an integer into a formatted string with thousands separators.
         /// </summary>
-        public static string CleanNumber(int number)
+        public static string CleanNumber(this int number)
         {
             // The sign is taken off first so the digit grouping below counts only digits. The
             // language's negative template adds the sign back at the end.
@@ -204,7 +203,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Converts a long into a formatted string with thousands separators.
         /// </summary>
-        public static string CleanNumber(long number)
+        public static string CleanNumber(this long number)
         {
             bool flag = number < 0;
             if (flag)
@@ -260,7 +259,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Converts a float value into a formatted string with decimal points.
         /// </summary>
-        public static string CleanNumber(float number)
+        public static string CleanNumber(this float number)
         {
             bool neg = number < 0f;
             if (number < 0f)
@@ -294,7 +293,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Converts a decimal value into a formatted string with a specified number of decimal places.
         /// </summary>
-        public static string CleanNumber(decimal number, int numbers_behind = 1)
+        public static string CleanNumber(this decimal number, int numbers_behind = 1)
         {
             bool neg = number < decimal.Zero;
             if (neg)
@@ -384,7 +383,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Converts two integers into a formatted "out of" string.
         /// </summary>
-        public static string OutOf(int amount, int max)
+        public static string OutOf(this int amount, int max)
         {
             return Localization.GetOrder("value_max").Replace("{amount}", StrConversions.CleanNumber(amount)).Replace("{max}", StrConversions.CleanNumber(max));
         }
@@ -432,7 +431,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Returns a formatted string representing a value multiple times (e.g., "x2").
         /// </summary>
-        public static string GetTimes(int number)
+        public static string GetTimes(this int number)
         {
             return Localization.GetOrder("value_times").Replace("{amount}", StrConversions.CleanNumber(number));
         }
@@ -440,7 +439,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Returns a formatted string representing a float value multiple times.
         /// </summary>
-        public static string GetTimes(float number)
+        public static string GetTimes(this float number)
         {
             return Localization.GetOrder("value_times").Replace("{amount}", StrConversions.CleanNumber(number));
         }
@@ -518,7 +517,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Returns the speed formatted as "{amount} {unit}".
         /// </summary>
-        public static string GetSpeed(float value)
+        public static string GetSpeed(this float value)
         {
             return StrConversions.GetSpeed((double)value);
         }
@@ -675,7 +674,7 @@ namespace IXVIRO.UI
         /// <summary>
         /// Returns a formatted string representing time from the seconds input.
         /// </summary>
-        public static string GetTime(int seconds)
+        public static string GetTime(this int seconds)
         {
             // Each unit appears only once the total reaches it. For example 3725 s gives "1h 2m
             // 5s" and 59 gives "59s", using the language's unit suffixes.

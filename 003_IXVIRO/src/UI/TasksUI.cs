@@ -1,8 +1,6 @@
 using Steamworks;
 using IXVIRO.Data;
 using IXVIRO.GameWorld;
-using IXVIRO.GameWorld.Companies;
-using IXVIRO.GameWorld.Companies.Departments.Factories;
 using IXVIRO.GameWorld.Tasks;
 using IXVIRO.GameWorld.Tutorial;
 using JALVOTRO.UI;
@@ -541,7 +539,7 @@ namespace IXVIRO.UI
 
             Label label = LabelPresets.GetBold(Localization.GetMainMenu("tutorial") + " <!cicon_right> " + tutorial.Name, Scene.Engine);
             label.horizontal_alignment = HorizontalAlignment.Left;
-            label.vertical_alignment = VerticalAlignment.Stretched;
+            label.vertical_alignment = VerticalAlignment.Stretch;
             label.Margin_local = new(MainData.Margin_content);
             content.Transfer(label);
 
@@ -580,13 +578,13 @@ namespace IXVIRO.UI
 
             Label header = LabelPresets.GetBold(task.Header, Scene.Engine);
             header.horizontal_alignment = HorizontalAlignment.Left;
-            header.vertical_alignment = VerticalAlignment.Stretched;
+            header.vertical_alignment = VerticalAlignment.Stretch;
             header.Margin_local = new(MainData.Margin_content);
             content.Transfer(header);
 
             Label state = LabelPresets.GetDefault(task.State, Scene.Engine);
             state.horizontal_alignment = HorizontalAlignment.Right;
-            state.vertical_alignment = VerticalAlignment.Stretched;
+            state.vertical_alignment = VerticalAlignment.Stretch;
             state.Margin_local = new(MainData.Margin_content);
             content.Transfer(state);
 
@@ -638,7 +636,7 @@ namespace IXVIRO.UI
                 Color = new Microsoft.Xna.Framework.Color(26, 41, 255),
                 Opacity = 0,
                 Zoom_local = 4,
-                Location_local = new(-trim.Margin_local.left, -trim.Margin_local.top) / 4,
+                Location_local = new Microsoft.Xna.Framework.Vector2(-trim.Margin_local.left, -trim.Margin_local.top) / 4,
                 Size_local = button.Size_local / 4
             };
             progress_bonus.SetAnimation(AnimationPresets.Opacity(1, 1));

@@ -1,10 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using IXVIRO.Data;
-using IXVIRO.GameMap.UI;
-using IXVIRO.GameMap.UI.Forms;
 using IXVIRO.GameWorld;
-using IXVIRO.GameWorld.Companies;
 using JALVOTRO.Engine;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
@@ -12,7 +9,6 @@ using JALVOTRO.UI.Utility;
 using JALVOTRO.Utility;
 using System;
 using System.Security.Policy;
-using static IXVIRO.UI.ListControl;
 
 namespace IXVIRO.UI
 {
@@ -74,7 +70,7 @@ namespace IXVIRO.UI
             _text_block.character_limit = 20;
             // Graphics are applied after alignment, margin and text are set, so the first layout
             // uses these values.
-            _text_block.ApplyGraphics();
+            ContentPreset.ApplyGraphics(_text_block, true);
             _text_block.OnGetFocus += delegate
             {
                 MainData.Sound_button_04_press.Play();
@@ -93,11 +89,11 @@ namespace IXVIRO.UI
                 MainData.Sound_button_04_hover.Play();
                 // The pointer becomes the write cursor on hover and goes back to standard on
                 // leave.
-                PointerControl.Set(PointerControl.PointerType.Write);
+                PointerControl.Set(PointerControl.PointerType.Text);
             };
             _text_block.OnMouseLeave += delegate
             {
-                PointerControl.Set(PointerControl.PointerType.Standard);
+                PointerControl.Set(PointerControl.PointerType.Default);
             };
             return _text_block;
         }
@@ -113,7 +109,7 @@ namespace IXVIRO.UI
             _text_block.Margin_local = new(200);
             _text_block.Text = text;
             _text_block.character_limit = 20;
-            _text_block.ApplyGraphics();
+            ContentPreset.ApplyGraphics(_text_block, false);
             _text_block.OnGetFocus += delegate
             {
                 MainData.Sound_button_04_press.Play();
@@ -128,11 +124,11 @@ namespace IXVIRO.UI
             _text_block.OnMouseEnter += delegate
             {
                 MainData.Sound_button_04_hover.Play();
-                PointerControl.Set(PointerControl.PointerType.Write);
+                PointerControl.Set(PointerControl.PointerType.Text);
             };
             _text_block.OnMouseLeave += delegate
             {
-                PointerControl.Set(PointerControl.PointerType.Standard);
+                PointerControl.Set(PointerControl.PointerType.Default);
             };
             return _text_block;
         }

@@ -4,12 +4,10 @@ using IXVIRO.Data;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Commands;
 using JALVOTRO.Engine;
-using JALVOTRO.Generator.Interfaces;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.UI.Utility;
 using JALVOTRO.Utility;
-using JALVOTRO.Utility.Graphics;
 using System;
 using static IXVIRO.GameWorld.Session;
 
@@ -123,15 +121,15 @@ namespace IXVIRO.UI
                 use_multi_texture = true
             };
             main_collection.Transfer(panel_controls);
-            Grid grid_controls = new(ContentRectangle.Stretched, 4, 1, SizeType.Percentage)
+            Grid grid_controls = new(ContentRectangle.Stretched, 4, 1, SizeType.Weight)
             {
                 Margin_local = new(0, 1, 0, 0)
             };
             panel_controls.TransferContent(grid_controls);
             // The outer pause and fastest columns are weighted 1.2 against 1 for the middle ones,
             // since their button art is wider at the ends.
-            grid_controls.SetColumn(0, SizeType.Percentage, 1.2f);
-            grid_controls.SetColumn(3, SizeType.Percentage, 1.2f);
+            grid_controls.SetColumn(0, SizeType.Weight, 1.2f);
+            grid_controls.SetColumn(3, SizeType.Weight, 1.2f);
 
             ButtonItem button_pause = ButtonPresets.Icon(ContentRectangle.Stretched, MainData.Icon_pause, Session.Scene.Engine, null, MainData.Panel_time_controls_button_a, MainData.Sound_button_04_press, MainData.Sound_button_04_hover);
             // The end icons are moved by a few pixels, inward for pause and outward for fastest,
@@ -333,7 +331,7 @@ namespace IXVIRO.UI
             };
 
             // The origin is at the left edge, halfway down, so the arrow turns around its base.
-            arrow_sprite = new(MainData.Plane_arrow, new(0, MainData.Plane_arrow.Height / 2f));
+            arrow_sprite = new((GameSprite)MainData.Plane_arrow, new(0, MainData.Plane_arrow.Height / 2f));
             sky_d.OnMouseStillTime += delegate
             {
                 GeneralTooltips.GetMonth(Session.Scene.Engine).AddToControlBellow(sky_d);

@@ -191,7 +191,7 @@ namespace IXVIRO.UI
         public IControl AddSlider(string text, Func<long> get, Action<long> set, long min, long max, Func<long, string> get_value, string tooltip = null, string tag = null)
         {
             // The two-row grid puts the caption and value in row 0 and the slider in row 1.
-            Grid grid = new Grid(new ContentRectangle(0, 0, 500, MainData.Size_button * 2 + MainData.Margin_content_items), 1, 2, SizeType.Relative);
+            Grid grid = new Grid(new ContentRectangle(0, 0, 500, MainData.Size_button * 2 + MainData.Margin_content_items), 1, 2, SizeType.Weight);
             grid.horizontal_alignment = HorizontalAlignment.Stretch;
             Label t_label = LabelPresets.GetDefault(text, engine);
             t_label.Margin_local = new FloatSpace(MainData.Margin_content);
@@ -374,7 +374,7 @@ namespace IXVIRO.UI
         {
             return AddChange(name, StrConversions.GetBalance(from, entity), StrConversions.GetBalance(to, entity), indent, tag);
         }
-        public IControl AddChange(string text, string from, string to, int indent, string tag = null)
+        public IControl AddChange(string text, string from, string to, int indent = 0, string tag = null)
         {
             // The "<!cicon_right>" token is inline markup placed between the old and new value.
             return AddTooltipStatsLine(text, () => { return from + " <!cicon_right> " + to; }, indent, tag);
@@ -927,7 +927,7 @@ namespace IXVIRO.UI
                     timer -= engine.Metrics.Delta / 1000f;
                 }
                 // A left click also locks the panel before the timer runs out.
-                if (timer <= 0 || engine.Mouse.left == KeyState.Press)
+                if (timer <= 0 || engine.Mouse.left == KeyState.Pressed)
                 {
                     MarkLocked();
                 }

@@ -7,7 +7,6 @@ using JALVOTRO.Engine;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.UI.Utility;
-using STVisual.UI;
 using PriraVio.Utility;
 
 namespace IXVIRO.UI;
@@ -32,7 +31,7 @@ public static class TypeBarUI
 		};
 		ControlCollection controlCollection = new ControlCollection(ContentRectangle.Stretched);
 		result.TransferContent(controlCollection);
-		text_block = TextBlockPresets.Get("", engine, do_not_update_text_box: true);
+		text_block = TextBlockPresets.Get("", engine);
 		text_block.horizontal_alignment = HorizontalAlignment.Left;
 		// The very large right margin keeps typed text from running under anything placed on the
 		// right side of the bar.

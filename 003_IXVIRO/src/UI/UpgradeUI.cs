@@ -6,12 +6,9 @@ using IXVIRO.GameWorld.Commands;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI.Explorer;
 using JALVOTRO.Engine;
-using JALVOTRO.Engine.Core;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.UI.Utility;
-using STVisual.Engine;
-using STVisual.UI;
 using PriraVio.Utility;
 using System;
 
@@ -42,7 +39,7 @@ public class UpgradeUI
 		this.scene = scene;
 		this.vehicle = vehicle;
 		this.after = after;
-		tooltip = TooltipPreset.Get("<!cicon_replace> " + Localization.GetGeneral("replace"), scene.Engine, auto_background: true);
+		tooltip = TooltipPreset.Get("<!cicon_replace> " + Localization.GetGeneral("replace"), scene.Engine, can_lock: true);
 		// GetOptions leaves option null when there is no other buyable model. The popup is then
 		// never built, and Get does not attach it.
 		GetOptions();
@@ -81,7 +78,7 @@ public class UpgradeUI
 		{
 			OnVehicleSelect(item, vehicles, scene);
 			after?.Invoke();
-		}, (ExplorerVehicleEntity item) => false, new_route_settings, parent, scene, do_not_check_airports: false, "", vehicles[0].Entity_base.Vehicle_flag, 0L, vehicles);
+		}, (ExplorerVehicleEntity item) => false, new_route_settings, parent, scene, above: false, "", vehicles[0].Entity_base.Vehicle_flag, 0L, vehicles);
 	}
 
 	/// <summary>
@@ -344,7 +341,7 @@ public class UpgradeUI
 	private void GetVehicles()
 	{
 		Grid grid = new Grid(ContentRectangle.Stretched, 3, 1);
-		grid.SetColumn(1, SizeType.STATIC, MainData.Size_button);
+		grid.SetColumn(1, SizeType.Pixels, MainData.Size_button);
 		Label label = LabelPresets.GetBold(vehicle.Entity_base.GetNameWithIcons(), scene.Engine);
 		label.horizontal_alignment = HorizontalAlignment.Right;
 		label.Margin_local = new FloatSpace(MainData.Margin_content);
@@ -376,7 +373,7 @@ public class UpgradeUI
 			dropdown = null;
 			return null;
 		}, scene.Engine);
-		button.horizontal_alignment = HorizontalAlignment.Stretched;
+		button.horizontal_alignment = HorizontalAlignment.Stretch;
 		tooltip.AddContent(button);
 	}
 
@@ -413,8 +410,8 @@ public class UpgradeUI
 	private void GetIcons()
 	{
 		Grid grid = new Grid(new ContentRectangle(0f, 0f, 400 + MainData.Size_button, 150f), 3, 1);
-		grid.horizontal_alignment = HorizontalAlignment.Stretched;
-		grid.SetColumn(1, SizeType.STATIC, MainData.Size_button);
+		grid.horizontal_alignment = HorizontalAlignment.Stretch;
+		grid.SetColumn(1, SizeType.Pixels, MainData.Size_button);
 		tooltip.AddContent(grid);
 		CityUser user = scene.Cities[vehicle.Hub.City].User;
 		Country _country = user.City.GetCountry(scene);
@@ -466,8 +463,8 @@ public class UpgradeUI
 		// Planes get two extra rows for range. Each stat takes two rows, a title row above a
 		// from/arrow/to row, so profit always lands in the last two rows.
 		Grid grid = new Grid(ContentRectangle.Zero, 3, (vehicle is PlaneUser) ? 8 : 6);
-		grid.horizontal_alignment = HorizontalAlignment.Stretched;
-		grid.SetColumn(1, SizeType.STATIC, MainData.Size_button);
+		grid.horizontal_alignment = HorizontalAlignment.Stretch;
+		grid.SetColumn(1, SizeType.Pixels, MainData.Size_button);
 		tooltip.AddContent(grid);
 		AddLine(grid, 0, "<!cl:top_speed:" + Localization.GetStats("speed") + ">", StrConversions.GetSpeed(vehicle.Entity_base.Speed), () => StrConversions.GetSpeed(option.Speed), () => option.Speed >= vehicle.Entity_base.Speed);
 		if (vehicle.Entity_base is TrainEntity trainEntity && option is TrainEntity _train)
@@ -500,7 +497,7 @@ public class UpgradeUI
 	{
 		// Integer division truncates the profit to whole multiples of 100000 before display; for
 		// example, 1234567 is shown as 1200000.
-		return StrConversions.GetBalance(entity.GetEstimatedProfit() / 100000 * 100000, scene.currency, use_symbol: false);
+		return StrConversions.GetBalance(entity.GetEstimatedProfit() / 100000 * 100000, scene.currency, full: false);
 	}
 
 	private void AddLine(Grid grid, int row, string name, string from, Func<string> to, Func<bool> positive)
@@ -538,7 +535,7 @@ public class UpgradeUI
 	private void GetControls()
 	{
 		Button button = ButtonPresets.TextGreen(new ContentRectangle(0f, 0f, 0f, MainData.Size_button), Localization.GetGeneral("replace"), scene.Engine).Control;
-		button.horizontal_alignment = HorizontalAlignment.Stretched;
+		button.horizontal_alignment = HorizontalAlignment.Stretch;
 		tooltip.AddContent(button);
 		button.OnButtonPress += Upgrade;
 	}

@@ -31,7 +31,7 @@ public class VehicleSprite : ISpriteUI, INamedData {
   public IGameTexture Texture { get => Graphics.Main.Texture; }
   //---------------------------------------------------
 
-  public VehicleSprite(VehicleGraphicsSprite graphics, ICompanyInfo info) {
+  public VehicleSprite(VehicleGraphicsSprite graphics, ICompanyInfo info = null) {
     Graphics = graphics;
     Info = info;
     layer = new DrawBatchLayer<VertexPosition2Color2Texture, DrawTexture>();

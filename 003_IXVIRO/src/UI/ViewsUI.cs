@@ -1,15 +1,11 @@
 using Microsoft.Xna.Framework;
 using IXVIRO.Data;
 using IXVIRO.GameWorld;
-using JALVOTRO.Exceptions;
 using JALVOTRO.Engine;
 using JALVOTRO.UI.Control;
 using JALVOTRO.UI.Utility;
 using JALVOTRO.UI;
-using STVisual.Rendering;
-using STVisual.Shapes;
 using PriraVio.Utility;
-using STVisual.Resolvers;
 
 namespace IXVIRO.UI;
 /// <summary>
@@ -74,10 +70,10 @@ public class ViewsUI {
     float x = CreateUI.Button_size * 1.5f + (w / 2) + MainData.Margin_content;
     main_grid = new Grid(
       new ContentRectangle(x, 0, CreateUI.Button_size * columns, h, 1),
-      columns, rows + 1, SizeType.Percentage);
+      columns, rows + 1, SizeType.Weight);
     main_grid.horizontal_alignment = HorizontalAlignment.Center;
     main_grid.vertical_alignment = VerticalAlignment.Bottom;
-    main_grid.SetRow(main_grid.Rows_count - 1, SizeType.Pixel, CreateUI.Button_size);
+    main_grid.SetRow(main_grid.Rows_count - 1, SizeType.Pixels, CreateUI.Button_size);
 
     // Starts invisible and zero-sized so the open animation fades and zooms it in over 0.2 s.
     main_grid.Opacity = 0.0f;

@@ -1,6 +1,5 @@
 using Steamworks;
 using IXVIRO.Data;
-using IXVIRO.GameMain;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Users;
 using PriraVio.DefReader;
@@ -8,7 +7,6 @@ using PriraVio.Utility;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.UI.Utility;
-using JALVOTRO.UI.Utility.ControlAnimTemplates;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;
@@ -142,7 +140,7 @@ namespace IXVIRO.UI
 
             finished = true;
 
-            PointerControl.Set(PointerControl.PointerType.NORMAL);
+            PointerControl.Set(PointerControl.PointerType.Default);
 
             Main.Tasks.Add(scene.ExitModdingScene);
         }
@@ -1241,8 +1239,8 @@ namespace IXVIRO.UI
             // Margin_content and returns to its resting location when it closes.
             main_panel = new Panel(new ContentRectangle(0, 200, 1000, 200, 1), MainData.Panel_general_back);
 
-            main_panel.horizontal_alignment = HorizontalAlignment.CENTER;
-            main_panel.vertical_alignment = VerticalAlignment.BOTTOM;
+            main_panel.horizontal_alignment = HorizontalAlignment.Center;
+            main_panel.vertical_alignment = VerticalAlignment.Bottom;
 
             main_panel.use_multi_texture = true;
             main_panel.Effect = MainData.Shader_overlay_with_back.Effect;
@@ -1258,24 +1256,24 @@ namespace IXVIRO.UI
 
             // There are five rows: the title with the close button, a gap, the tabs, a gap, and
             // the content, which takes the rest. The background and content share the last row.
-            Grid pl = new Grid(ContentRectangle.Stretched, 1, 5, SizeType.RELATIVE);
-            pl.Margin_local = new Utility.FloatSpace(MainData.Margin_content_items);
+            Grid pl = new Grid(ContentRectangle.Stretched, 1, 5, SizeType.Weight);
+            pl.Margin_local = new FloatSpace(MainData.Margin_content_items);
 
-            pl.SetRow(0, SizeType.ABSOLUTE, MainData.Size_button);
-            pl.SetRow(1, SizeType.ABSOLUTE, MainData.Margin_content_items);
-            pl.SetRow(2, SizeType.ABSOLUTE, MainData.Size_button);
-            pl.SetRow(3, SizeType.ABSOLUTE, MainData.Margin_content_items);
+            pl.SetRow(0, SizeType.Pixels, MainData.Size_button);
+            pl.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
+            pl.SetRow(2, SizeType.Pixels, MainData.Size_button);
+            pl.SetRow(3, SizeType.Pixels, MainData.Margin_content_items);
 
             main_panel.TransferContent(pl);
 
             // Title
             Label label_title = LabelPresets.GetBold(Localization.GetMods("edit_world"), scene.Engine);
-            label_title.Margin_local = new Utility.FloatSpace(MainData.Margin_content);
+            label_title.Margin_local = new FloatSpace(MainData.Margin_content);
             pl.Transfer(label_title, 0, 0);
 
             // Close
             ButtonItem close = ButtonPresets.IconClose(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button, 1), MainData.Icon_close, scene.Engine);
-            close.Control.horizontal_alignment = HorizontalAlignment.RIGHT;
+            close.Control.horizontal_alignment = HorizontalAlignment.Right;
             pl.Transfer(close.Control, 0, 0);
             GeneralTooltips.AttachCloseRight(close.Control, scene.Engine);
             close.Control.OnButtonPress += Close;
@@ -1307,11 +1305,11 @@ namespace IXVIRO.UI
         {
             // Seven columns: the four tab buttons sit in the even columns, and the odd columns are
             // fixed gaps.
-            Grid des = new Grid(ContentRectangle.Stretched, 7, 1, SizeType.RELATIVE);
+            Grid des = new Grid(ContentRectangle.Stretched, 7, 1, SizeType.Weight);
 
-            des.SetColumn(1, SizeType.ABSOLUTE, MainData.Margin_content_items);
-            des.SetColumn(3, SizeType.ABSOLUTE, MainData.Margin_content_items);
-            des.SetColumn(5, SizeType.ABSOLUTE, MainData.Margin_content_items);
+            des.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+            des.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+            des.SetColumn(5, SizeType.Pixels, MainData.Margin_content_items);
 
             tabs = new Button[4];
 
@@ -1366,11 +1364,11 @@ namespace IXVIRO.UI
         }
         private void PopulateCityContent()
         {
-            Grid des = new(ContentRectangle.Stretched, 3, 1, SizeType.RELATIVE);
+            Grid des = new(ContentRectangle.Stretched, 3, 1, SizeType.Weight);
 
-            des.Margin_local = new Utility.FloatSpace(MainData.Margin_content_items);
+            des.Margin_local = new FloatSpace(MainData.Margin_content_items);
 
-            des.SetColumn(1, SizeType.ABSOLUTE, MainData.Margin_content_items);
+            des.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
 
             content.Transfer(des);
 
@@ -1403,11 +1401,11 @@ namespace IXVIRO.UI
         }    
         private void PopulateRoadContent()
         {
-            Grid des = new(ContentRectangle.Stretched, 3, 1, SizeType.RELATIVE);
+            Grid des = new(ContentRectangle.Stretched, 3, 1, SizeType.Weight);
 
-            des.Margin_local = new Utility.FloatSpace(MainData.Margin_content_items);
+            des.Margin_local = new FloatSpace(MainData.Margin_content_items);
 
-            des.SetColumn(1, SizeType.ABSOLUTE, MainData.Margin_content_items);
+            des.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
 
             content.Transfer(des);
 
@@ -1438,11 +1436,11 @@ namespace IXVIRO.UI
         }  
         private void PopulateRailContent()
         {
-            Grid des = new(ContentRectangle.Stretched, 3, 1, SizeType.RELATIVE);
+            Grid des = new(ContentRectangle.Stretched, 3, 1, SizeType.Weight);
 
-            des.Margin_local = new Utility.FloatSpace(MainData.Margin_content_items);
+            des.Margin_local = new FloatSpace(MainData.Margin_content_items);
 
-            des.SetColumn(1, SizeType.ABSOLUTE, MainData.Margin_content_items);
+            des.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
 
             content.Transfer(des);
 
@@ -1473,11 +1471,11 @@ namespace IXVIRO.UI
         }
         private void PopulateSeaContent()
         {
-            Grid des = new(ContentRectangle.Stretched, 3, 1, SizeType.RELATIVE);
+            Grid des = new(ContentRectangle.Stretched, 3, 1, SizeType.Weight);
 
-            des.Margin_local = new Utility.FloatSpace(MainData.Margin_content_items);
+            des.Margin_local = new FloatSpace(MainData.Margin_content_items);
 
-            des.SetColumn(1, SizeType.ABSOLUTE, MainData.Margin_content_items);
+            des.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
 
             content.Transfer(des);
 

@@ -78,7 +78,7 @@ namespace JALVOTRO.Drawing.FreeType {
         /// <param name="path">The font path</param>
         /// <param name="size">The font size.</param>
         /// <param name="resolution">The resolution of the glyphs textures.</param>
-        public FreeFontSystem(string path, int size, float resolution) {
+        public FreeFontSystem(string path, int size, float resolution = 1f) {
             this.line_spacing = size;
             Font = new FreeFont(path, size, resolution);
         }
@@ -87,7 +87,7 @@ namespace JALVOTRO.Drawing.FreeType {
         /// <param name="file">The font in bytes.</param>
         /// <param name="size">The font size.</param>
         /// <param name="resolution">The resolution of the glyphs textures.</param>
-        public FreeFontSystem(byte[] file, int size, float resolution) {
+        public FreeFontSystem(byte[] file, int size, float resolution = 1f) {
             this.line_spacing = size;
             Font = new FreeFont(file, size, resolution);
         }
@@ -171,7 +171,8 @@ namespace JALVOTRO.Drawing.FreeType {
                    SystemHelp.TryLoadLibrary($"freetype6{ds}26msvc12{ds}freetype6.dll") ||
                    SystemHelp.TryLoadLibrary($"freetype6{ds}26msvc11{ds}freetype6.dll") ||
                    SystemHelp.TryLoadLibrary($"freetype6{ds}26msvc10{ds}freetype6.dll") ||
-                   SystemHelp.TryLoadLibrary($"freetype6{ds}26msvc9{ds}freetype6.dll");
+                   SystemHelp.TryLoadLibrary($"freetype6{ds}26msvc9{ds}freetype6.dll") ||
+                   SystemHelp.TryLoadLibrary("libfreetype.so.6");
         }
 
         /// <summary>Loads the render array formed by the rasterized glyphs. Allows drawing and measurements.</summary>
@@ -1016,7 +1017,7 @@ namespace JALVOTRO.Drawing.FreeType {
         /// <param name="character">The character to be checked.</param>
         /// <param name="no_break">Whether a no break was issued prior to this character.</param>
         /// <returns>Whether a new line can be placed after this characters. </returns>
-        public static bool CanSplitAfter(char character, bool no_break) {
+        public static bool CanSplitAfter(char character, bool no_break = false) {
             // Breaks are allowed after whitespace, separators, the CJK comma, enumeration comma
             // and full stop, any Hangul syllable (U+AC00–U+D7A3), and anything from CJK symbols
             // through Katakana (U+3000–U+30FF). These scripts have no spaces between words.

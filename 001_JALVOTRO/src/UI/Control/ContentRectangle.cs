@@ -34,7 +34,7 @@ namespace JALVOTRO.UI.Control
         /// The zoom passed here becomes the control's own factor, which Calculate multiplies by the
         /// parent's zoom unless absolute_zoom is set.
         /// </summary>
-        public ContentRectangle(float x, float y, float width, float height, float zoom)
+        public ContentRectangle(float x, float y, float width, float height, float zoom = 1)
         {
             local = new()
             {

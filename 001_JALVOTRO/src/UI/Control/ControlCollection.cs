@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using JALVOTRO.Drawing;
-using static STVisual.Drawing.DrawBatch_Base;
 using PriraVio.Utility;
 
 namespace JALVOTRO.UI.Control
@@ -76,7 +75,7 @@ namespace JALVOTRO.UI.Control
                 items[i].CloseWithAnimation(true);
             }
         }
-        public override void CloseWithAnimation(bool close_if_no_animation)
+        public override void CloseWithAnimation(bool close_if_no_animation = true)
         {
             base.CloseWithAnimation(close_if_no_animation);
             // Passes false so that children without an animation are not closed on their own.
@@ -152,7 +151,7 @@ namespace JALVOTRO.UI.Control
             {
                 for (int i = 0; i < Count; i++)
                 {
-                    items[i]?.Draw(layer, this.opacity * opacity, offset);
+                    items[i]?.Draw(layer, this.opacity * opacity, offset + GetItemOffset(items[i]));
                 }
             }
         }
@@ -161,9 +160,10 @@ namespace JALVOTRO.UI.Control
             bool active = false;
             for (int i = 0; i < Count; i++)
             {
-                if (items[i].GetRectangle().GetDrawRectangle(offset).Intersects(cull))
+                Vector2 item_offset = offset + GetItemOffset(items[i]);
+                if (items[i].GetRectangle().GetDrawRectangle(item_offset).Intersects(cull))
                 {
-                    items[i]?.Draw(layer, this.opacity * opacity, offset);
+                    items[i]?.Draw(layer, this.opacity * opacity, item_offset);
                     active = true;
                 }
                 else if (Optimized & active)
@@ -198,6 +198,14 @@ namespace JALVOTRO.UI.Control
         {
             Remove(control);
         }
+        /// <summary>
+        /// Where an item sits inside this control, added to its own location when drawing and
+        /// hit-testing; a Grid gives the item's cell and a Stack its place in the stack.
+        /// </summary>
+        protected virtual Vector2 GetItemOffset(IControl item)
+        {
+            return Vector2.Zero;
+        }
         internal override IControl GetCollision(Vector2 location, Vector2 global)
         {
             // When always_collide is set, children are tested even outside this control's own
@@ -214,7 +222,7 @@ namespace JALVOTRO.UI.Control
                 {
                     if (items[i] != null)
                     {
-                        IControl control = items[i].GetCollision(location, global);
+                        IControl control = items[i].GetCollision(location - GetItemOffset(items[i]), global);
                         if (control != null)
                         {
                             return control;

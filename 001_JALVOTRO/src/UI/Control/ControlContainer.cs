@@ -1,9 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using JALVOTRO.Drawing;
-using STVisual.Drawing.Sprite;
 using PriraVio.Utility;
-using static STVisual.Drawing.DrawBatch_Base;
 
 namespace JALVOTRO.UI.Control
 {
@@ -70,7 +68,7 @@ namespace JALVOTRO.UI.Control
             }
             RemoveItem(content);
         }
-        public override void CloseWithAnimation(bool close_if_no_animation)
+        public override void CloseWithAnimation(bool close_if_no_animation = true)
         {
             base.CloseWithAnimation(close_if_no_animation);
             // Content owned by someone else is only dropped, never closed.

@@ -1,9 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using JALVOTRO.Drawing;
-using STVisual.Drawing.Sprite;
 using PriraVio.Utility;
-using static STVisual.Drawing.DrawBatch_Base;
 
 namespace JALVOTRO.UI.Control
 {

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using JALVOTRO.Drawing;
-using static STVisual.Drawing.DrawBatch_Base;
 
 namespace JALVOTRO.UI.Control
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Sweet_Transit.Helper;
 using System.Security.Principal;
 using System.Xml.Linq;
 using PriraVio.Utility;
@@ -420,7 +419,7 @@ namespace JALVOTRO.UI.Control
         /// earlier OnAnimationEnd handlers are dropped, so the end of the animation only closes the
         /// control.
         /// </summary>
-        public virtual void CloseWithAnimation(bool close_if_no_animation)
+        public virtual void CloseWithAnimation(bool close_if_no_animation = true)
         {
             if (close_animation == null)
             {
@@ -684,7 +683,7 @@ namespace JALVOTRO.UI.Control
             if (reference != null)
                 rectangle.Calculate(reference.Value);
             else if (Parent != null)
-                rectangle.Calculate(Parent.rectangle);
+                rectangle.Calculate(Parent.GetItemReference(this));
             else if (Ui != null)
                 rectangle.Calculate(Ui.Rectangle);
             else
@@ -696,6 +695,13 @@ namespace JALVOTRO.UI.Control
         protected virtual Vector2 GetPositionOffset(IControl item)
         {
             return Vector2.Zero;
+        }
+        /// <summary>
+        /// The rectangle an item is laid out against; a Grid gives the item's cell.
+        /// </summary>
+        internal virtual ContentRectangle GetItemReference(IControl item)
+        {
+            return rectangle;
         }
         /// <summary>
         /// These divide by the local size, so a zero width or height gives an infinite zoom.
@@ -768,7 +774,7 @@ namespace JALVOTRO.UI.Control
         {
             if (rectangle.absolute_position)
                 location = global;
-            return Mouse_visible && rectangle.CollisionRectangle.Intersects(location) ? this : null;
+            return Mouse_visible && rectangle.CollisionRectangle.Intersects(location.X, location.Y) ? this : null;
         }
 
         internal virtual void MouseEnter(Mouse mouse)

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Sweet_Transit.Util;
 using JALVOTRO.Drawing;
 using PriraVio.Utility;
 using System;

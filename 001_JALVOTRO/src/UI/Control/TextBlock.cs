@@ -6,7 +6,7 @@ using PriraVio.Utility;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using JALVOTRO.Drawing.Loader;
+using KeyState = JALVOTRO.Utility.KeyState;
 
 namespace JALVOTRO.UI.Control;
 

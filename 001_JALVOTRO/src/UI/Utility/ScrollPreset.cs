@@ -3,11 +3,10 @@ using PriraVio.Utility;
 using Microsoft.Xna.Framework.Graphics;
 using JALVOTRO.Utility;
 using Microsoft.Xna.Framework;
-using JALVOTRO.UI.Animation;
 using JALVOTRO.UI.Control;
-using JALVOTRO.UI.Location;
 
 namespace JALVOTRO.UI.Utility;
+using Image = JALVOTRO.UI.Control.Image;
 
 /// <summary>
 /// Builds a scroll view and hands back only its main control; the preset object lives on through

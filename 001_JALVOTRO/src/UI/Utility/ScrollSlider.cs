@@ -4,6 +4,7 @@ using JALVOTRO.UI.Control;
 using PriraVio.Utility;
 
 namespace JALVOTRO.UI.Utility;
+using Image = JALVOTRO.UI.Control.Image;
 
 /// <summary>
 /// One axis of a scroll view. Child positions are kept between distance (negative or zero) and 0,

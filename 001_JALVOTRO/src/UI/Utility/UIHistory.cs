@@ -1,7 +1,6 @@
 using JALVOTRO.Utility;
 using System.Collections.Generic;
 using PriraVio.Utility;
-using JALVOTRO.Data;
 
 namespace JALVOTRO.UI.Utility;
 
@@ -36,7 +35,7 @@ public static class UIHistory
 		}
 
 		// New
-		items.Add(new(name, value));
+		items.Add(new Item(name, value));
 	}
 
 	public static T Get<T>(string name, T default_value)
@@ -106,10 +105,10 @@ public static class UIHistory
 			// writer.
 			switch (byte_type)
 			{
-				case 0: items.Add(new(name, (float)stream)); break;
-				case 1: items.Add(new(name, (int)stream)); break;
-				case 2: items.Add(new(name, (string)stream)); break;
-				case 3: items.Add(new(name, (bool)stream)); break;
+				case 0: items.Add(new Item(name, (float)stream)); break;
+				case 1: items.Add(new Item(name, (int)stream)); break;
+				case 2: items.Add(new Item(name, (string)stream)); break;
+				case 3: items.Add(new Item(name, (bool)stream)); break;
 			}
 		}
 	}

@@ -1,4 +1,3 @@
-using IXVIRO.Data.Entities.EntityComponents;
 using JALVOTRO.Engine;
 using PriraVio.DefReader;
 

@@ -7,11 +7,8 @@ using PriraVio.DefReader;
 using PriraVio.Image;
 using System.Diagnostics.CodeAnalysis;
 using JALVOTRO.Utility;
-using STVisual.Data;
-using STVisual.OptionsMenu;
 using JALVOTRO.Drawing;
 using Microsoft.Xna.Framework.Graphics;
-using JALVOTRO.Interfaces;
 
 namespace IXVIRO.Data.Entities;
 

@@ -344,7 +344,7 @@ namespace IXVIRO.GameWorld.AI
 
             for (int i = 0; i < company.Shares.Shares_owned.Count; i++)
             {
-                CompanyShares.Share share = company.Shares.Shares_owned[i];
+                Company share = company.Shares.Shares_owned[i];
                 options.AddSingle(share.ID);
             }
 
@@ -648,7 +648,7 @@ namespace IXVIRO.GameWorld.AI
                 {
                     for (int i = 0; i < city.Destinations.Items.Count; i++)
                     {
-                        CityPair pair = city.Destinations.Items[i];
+                        CityDestination pair = city.Destinations.Items[i];
                         if (pair.Destination.User.Road != null)
                             score += pair.Demand_price * pair.Level;
                     }
@@ -663,7 +663,7 @@ namespace IXVIRO.GameWorld.AI
                 {
                     for (int i = 0; i < city.Destinations.Items.Count; i++)
                     {
-                        CityPair pair = city.Destinations.Items[i];
+                        CityDestination pair = city.Destinations.Items[i];
                         if (pair.Destination.User.Rail != null)
                             score += pair.Demand_price * pair.Level;
                     }
@@ -678,7 +678,7 @@ namespace IXVIRO.GameWorld.AI
                 {
                     for (int i = 0; i < city.Destinations.Items.Count; i++)
                     {
-                        CityPair pair = city.Destinations.Items[i];
+                        CityDestination pair = city.Destinations.Items[i];
                         if (pair.Destination.User.Sea != null)
                             score += pair.Demand_price * pair.Level;
                     }
@@ -698,7 +698,7 @@ namespace IXVIRO.GameWorld.AI
             {
                 for (int i = 0; i < city.Destinations.Items.Count; i++)
                 {
-                    CityPair pair = city.Destinations.Items[i];
+                    CityDestination pair = city.Destinations.Items[i];
                     score += pair.Demand_price * pair.Level;
                 }
                 for (int i = 0; i < city.Cities_interest.Count; i++)

@@ -4,10 +4,8 @@ using IXVIRO.GameWorld.Commands;
 using IXVIRO.UI;
 using IXVIRO.GameWorld.Users;
 using JALVOTRO.Utility;
-using JALVOTRO.UI.MessageBox;
 using IXVIRO.Data;
 using Steamworks;
-using IXVIRO.GameWorld.AI.Objects;
 
 namespace IXVIRO.GameWorld.AI
 {

@@ -4,13 +4,9 @@ using IXVIRO.Data.Entities;
 using IXVIRO.Data;
 using IXVIRO.GameWorld.Users;
 using JALVOTRO.Utility;
-using JALVOTRO.UI.MessageBox;
 using Microsoft.Xna.Framework;
-using IXVIRO.GameWorld.Hubs;
 using IXVIRO.GameWorld.Commands;
-using IXVIRO.GameWorld.Data.Calendars;
 using PriraVio.Utility;
-using IXVIRO.GameWorld.Objects;
 
 namespace IXVIRO.GameWorld.AI
 {

@@ -3,8 +3,6 @@ using IXVIRO.Data;
 using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld.Commands;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.GameWorld.Utility;
-using IXVIRO.Utility;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
 
@@ -252,13 +250,13 @@ namespace IXVIRO.GameWorld.AI
 					    	_settings.SetVehicleEntity(_downgrade);
 					    	_settings.upgrade = new UpgradeSettings(_worst, scene);
 
-					    	scene.Session.Commands.Add(new CommandSell(company.ID, _worst.ID, _worst.Type, hub_planning: manager));
-					        scene.Session.Commands.Add(new CommandNewRoute(company.ID, _settings, hub_planning: manager));
+					    	scene.Session.Commands.Add(new CommandSell(company.ID, _worst.ID, _worst.Type, manager: manager));
+					        scene.Session.Commands.Add(new CommandNewRoute(company.ID, _settings, manager: manager));
 	                    });
 					}
 					else
 					{
-						scene.Session.Commands.Add(new CommandSell(company.ID, _worst.ID, _worst.Type, hub_planning: manager));
+						scene.Session.Commands.Add(new CommandSell(company.ID, _worst.ID, _worst.Type, manager: manager));
 					}
 
 	                var _evaluation = new VehicleEvaluation(_worst);
@@ -282,17 +280,17 @@ namespace IXVIRO.GameWorld.AI
 							_settings.SetVehicleEntity(_downgrade);
 							_settings.upgrade = new UpgradeSettings(_worst, scene);
 
-							scene.Session.Commands.Add(new CommandSell(company.ID, _worst.ID, _worst.Type, hub_planning: manager));
-							scene.Session.Commands.Add(new CommandNewRoute(company.ID, _settings, hub_planning: manager));
+							scene.Session.Commands.Add(new CommandSell(company.ID, _worst.ID, _worst.Type, manager: manager));
+							scene.Session.Commands.Add(new CommandNewRoute(company.ID, _settings, manager: manager));
 						});
 					} else {
 						// A lone vehicle with no cheaper model is sold only if it is tier 1 and on
 						// a company-wide pass. It must be aged at least 6 with yearly losses over
 						// 10,000,000, or aged at least 12 with losses over 5,000,000.
 						if (_worst.Entity_base.Tier == 1 && _worst.Age >= 6 && _worst.Balance.GetRollingYear() < -10000000L && manager == null) {
-							scene.Session.Commands.Add(new CommandSell(company.ID, _worst.ID, _worst.Type, hub_planning: manager));
+							scene.Session.Commands.Add(new CommandSell(company.ID, _worst.ID, _worst.Type, manager: manager));
 						} else if (_worst.Entity_base.Tier == 1 && _worst.Age >= 12 && _worst.Balance.GetRollingYear() < -5000000L && manager == null) {
-							scene.Session.Commands.Add(new CommandSell(company.ID, _worst.ID, _worst.Type, hub_planning: manager));
+							scene.Session.Commands.Add(new CommandSell(company.ID, _worst.ID, _worst.Type, manager: manager));
 						}
 					}
 				}
@@ -355,7 +353,7 @@ namespace IXVIRO.GameWorld.AI
 								// its riders move to the upgrade.
 								passengers += _next.Efficiency.GetBestOfTwo() * _next.Passengers.Capacity / new decimal(90);
 								if (passengers > upgrade.Real_min_passengers) {
-									scene.Session.Commands.Add(new CommandSell(company.ID, _next.ID, _next.Type, hub_planning: manager));
+									scene.Session.Commands.Add(new CommandSell(company.ID, _next.ID, _next.Type, manager: manager));
 									if (manager != null) {
 										long price = upgrade.GetPrice(scene, company, scene.Cities[_best.Hub.City].User);
 										price -= _best.GetValue();
@@ -423,7 +421,7 @@ namespace IXVIRO.GameWorld.AI
                     // On a line with no upgrade demand, the worst vehicle is sold only after age 3
                     // and a yearly loss.
                     if (worst.Age > 3 && worst.Balance.GetRollingYear() < 0) {
-                        scene.Session.Commands.Add(new CommandSell(company.ID, worst.ID, worst.Type, hub_planning: manager));
+                        scene.Session.Commands.Add(new CommandSell(company.ID, worst.ID, worst.Type, manager: manager));
                     }
                 }
             } else {

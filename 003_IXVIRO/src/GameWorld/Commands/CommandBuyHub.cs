@@ -52,7 +52,7 @@ namespace IXVIRO.GameWorld.Commands
         /// <param name="city">Index of city</param>
         /// <param name="sound">Play sound</param>
         /// <param name="sell">Sell instead</param>
-        public CommandBuyHub(ushort company, ushort city, bool sound, bool sell = false)
+        public CommandBuyHub(ushort company, ushort city, bool sound = false, bool sell = false)
         {
             Company = company;
             City = city;

@@ -1,6 +1,5 @@
 using JALVOTRO.Utility;
 using IXVIRO.Data;
-using IXVIRO.Data.Vehicles;
 using System;
 using System.Linq;
 

@@ -2,7 +2,6 @@ using IXVIRO.Data;
 using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld.Users;
 using JALVOTRO.Utility;
-using STVisual;
 using PriraVio.Utility;
 using System;
 using System.Linq;
@@ -28,7 +27,7 @@ namespace IXVIRO.GameWorld.Commands
 		/// <summary>
 		/// For single vehicle
 		/// </summary>
-		public CommandNewRoute(ushort company, NewRouteSettings settings, bool open, HubManager manager = null)
+		public CommandNewRoute(ushort company, NewRouteSettings settings, bool open = false, HubManager manager = null)
 		{
 			this.Company = company;
 			this.settings = settings;

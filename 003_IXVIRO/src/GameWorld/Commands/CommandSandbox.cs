@@ -1,7 +1,6 @@
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
 using JALVOTRO.Utility;
-using STVisual;
 using System.Numerics;
 
 namespace IXVIRO.GameWorld.Commands

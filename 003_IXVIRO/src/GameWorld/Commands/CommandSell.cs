@@ -1,7 +1,6 @@
 using IXVIRO.Data;
 using IXVIRO.GameWorld.Users;
 using JALVOTRO.Utility;
-using STVisual;
 using PriraVio.Utility;
 using System;
 using System.Numerics;

@@ -1,5 +1,4 @@
 using JALVOTRO.Utility;
-using STVisual;
 using System.Numerics;
 
 namespace IXVIRO.GameWorld.Commands

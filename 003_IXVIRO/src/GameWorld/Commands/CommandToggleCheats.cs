@@ -1,6 +1,5 @@
 using IXVIRO.Data;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.GameWorld.Users.Citizens.Needs;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
 

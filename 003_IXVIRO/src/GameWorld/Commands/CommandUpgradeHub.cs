@@ -1,8 +1,8 @@
 using IXVIRO.Data;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.GameWorld.Users.Post;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 
 namespace IXVIRO.GameWorld.Commands
 {

@@ -1,5 +1,4 @@
 using JALVOTRO.Utility;
-using STVisual;
 using PriraVio.Utility;
 using System;
 using System.Linq;

@@ -1,4 +1,3 @@
-using IXVIRO.GameWorld.Events;
 using JALVOTRO.Utility;
 
 namespace IXVIRO.GameWorld.Commands

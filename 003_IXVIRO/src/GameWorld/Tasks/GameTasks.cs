@@ -3,7 +3,7 @@ namespace IXVIRO.GameWorld.Tasks
     using IXVIRO.Data;
     using IXVIRO.Data.Entities;
     using IXVIRO.GameWorld.Users;
-    using IXVIRO.Main;
+    using static IXVIRO.Main;
     using IXVIRO.UI;
     using JALVOTRO.Utility;
     using PriraVio.Utility;

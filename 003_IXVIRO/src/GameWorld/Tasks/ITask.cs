@@ -1,6 +1,5 @@
 using IXVIRO.Data.Entities;
 using IXVIRO.UI;
-using IXVIRO.UI.Pages;
 using JALVOTRO.Utility;
 using System;
 

@@ -2,7 +2,6 @@ using IXVIRO.Data;
 using IXVIRO.GameWorld.Commands;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI;
-using IXVIRO.UI.LineDrawer;
 using JALVOTRO.UI.Control;
 using JALVOTRO.Utility;
 using PriraVio.Utility;

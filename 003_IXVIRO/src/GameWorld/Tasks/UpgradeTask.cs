@@ -240,7 +240,7 @@ namespace IXVIRO.GameWorld.Tasks
             for (int i = 0; i < vehicles.Length; i++)
             {
                 Button button = ButtonPresets.GetBlack(ContentRectangle.Zero, scene.Engine, out ControlCollection collection);
-                button.horizontal_alignment = HorizontalAlignment.center;
+                button.horizontal_alignment = HorizontalAlignment.Center;
                 _paths[i] = new PathArrow(vehicles[i], scene);
                 _paths[i].strength = 2;
                 Label name = LabelPresets.GetDefault(vehicles[i].GetName(), scene.Engine);
@@ -248,7 +248,7 @@ namespace IXVIRO.GameWorld.Tasks
                 collection.Transfer(name);
                 Label target = LabelPresets.GetDefault(vehicles[i].Route.Destination.GetNameWithIcon(scene), scene.Engine, LabelPresets.Color_stats);
                 target.Margin_local = new FloatSpace((float)Data.MainData.Margin_content, Data.MainData.Margin_content_items);
-                target.horizontal_alignment = HorizontalAlignment.right;
+                target.horizontal_alignment = HorizontalAlignment.Right;
                 collection.Transfer(target);
                 Vector2 name_size = name.GetSizeText;
                 Vector2 target_size = target.GetSizeText;

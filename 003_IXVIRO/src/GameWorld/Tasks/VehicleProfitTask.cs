@@ -187,7 +187,7 @@ namespace IXVIRO.GameWorld.Tasks
             for (int i = 0; i < vehicles.Length; i++)
             {
                 Button button = ButtonPresets.GetBlack(ContentRectangle.Zero, scene.Engine, out ControlCollection collection);
-                button.horizontal_alignment = HorizontalAlignment.center;
+                button.horizontal_alignment = HorizontalAlignment.Center;
                 tooltip.AddContent(button, null, false);
                 _paths[i] = new PathArrow(vehicles[i], scene);
                 _paths[i].strength = 2;
@@ -198,7 +198,7 @@ namespace IXVIRO.GameWorld.Tasks
                 // with the current month's value and colour.
                 Label balance = LabelPresets.GetDefault(StrConversions.GetBalance(vehicles[i].Balance.GetLastMonth(), scene.currency, false), scene.Engine);
                 balance.Margin_local = new PriraVio.Utility.FloatSpace((float)Data.MainData.Margin_content, Data.MainData.Margin_content_items);
-                balance.horizontal_alignment = HorizontalAlignment.right;
+                balance.horizontal_alignment = HorizontalAlignment.Right;
                 collection.Transfer(balance);
                 Vector2 name_size = name.GetSizeText;
                 Vector2 balance_size = balance.GetSizeText;

@@ -25,7 +25,7 @@ namespace IXVIRO.GameWorld.Tutorial
                     text = Localization.GetTutorial("navigation_info_01");
                     // Controller players see stick icons; others see the middle mouse button and
                     // their bound move hotkeys.
-                    if (Tooltip.Engine.Keys.control_type == JALVOTRO.Engine.ControlType.Controller)
+                    if (Tooltip.Engine.Keys.control_type == JALVOTRO.Engine.ControlType.Gamepad)
                     {
                         text = text.Replace("{keys}", "<!cicon_sd_lstick_left:38> / <!cicon_sd_lstick_right:38> / <!cicon_sd_lstick_up:38> / <!cicon_sd_lstick_down:38>");
                     }
@@ -39,7 +39,7 @@ namespace IXVIRO.GameWorld.Tutorial
                     break;
                 default:
                     text = Localization.GetTutorial("navigation_info_02");
-                    if (Tooltip.Engine.Keys.control_type == JALVOTRO.Engine.ControlType.Controller)
+                    if (Tooltip.Engine.Keys.control_type == JALVOTRO.Engine.ControlType.Gamepad)
                     {
                         text = text.Replace("{keys}", "<!cicon_sd_rstick_up:38> / <!cicon_sd_rstick_down:38>");
                     }

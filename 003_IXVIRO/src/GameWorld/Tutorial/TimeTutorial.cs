@@ -32,7 +32,7 @@ namespace IXVIRO.GameWorld.Tutorial
                 Tooltip.AddDescription(text);
 
                 // Direct speed keys are listed only for keyboard control.
-                if (GameEngine.Last.Keys.control_type == ControlType.Key)
+                if (GameEngine.Last.Keys.control_type == ControlType.Keyboard)
                 {
                     Tooltip.AddSeparator();
 

@@ -18,7 +18,7 @@ namespace IXVIRO.GameWorld.Tutorial
             {
                 string text = Localization.GetTutorial("tooltips_info_01");
 
-                if (Tooltip.Engine.Keys.control_type == ControlType.Controller)
+                if (Tooltip.Engine.Keys.control_type == ControlType.Gamepad)
                     text = text.Replace("{key}", "<!cicon_sd_l2:38>");
                 else
                     text = text.Replace("{key}", "<!cicon_mmb_x2:34> / <!ck:" + Localization.GetInput("key_alt") + ">");
@@ -30,7 +30,7 @@ namespace IXVIRO.GameWorld.Tutorial
             {
                 string text = Localization.GetTutorial("tooltips_info_02");
 
-                if (Tooltip.Engine.Keys.control_type == ControlType.Controller)
+                if (Tooltip.Engine.Keys.control_type == ControlType.Gamepad)
                     text = text.Replace("{key}", "<!cicon_sd_x:38>");
                 else
                     text = text.Replace("{key}", "<!cicon_rmb_x2:34>");

@@ -1,18 +1,12 @@
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
-using IXVIRO.GameWorld.RouteFinder;
-using IXVIRO.Data.Entities.Universals;
 using IXVIRO.UI;
 using IXVIRO.UI.Floating;
 using JALVOTRO.Utility;
 using System;
 using System.Collections.Generic;
-using STVisual.Graphics;
-using JALVOTRO.Threading;
 using PriraVio.Utility;
-using IXVIRO.Data.ImportEntities;
 using System.Runtime.CompilerServices;
-using IXVIRO.UI.Adding;
 
 namespace IXVIRO.GameWorld.Users
 {

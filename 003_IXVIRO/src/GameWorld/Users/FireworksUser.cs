@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Graphics;
 using PriraVio.Utility;
 using IXVIRO.Data;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.GameWorld.WorldGrids;
 using IXVIRO.UI;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
@@ -80,7 +79,7 @@ namespace IXVIRO.GameWorld.Users
                 DrawParticle(particles[i], offset, location, _height, layers, engine);
             }
 
-            if(layers.Scene.Camera.Zoom <= 8f && layers.Scene.Session.Speed != GameSessionSpeed.Paused && particles_alive > 10)
+            if(layers.Scene.Camera.Zoom <= 8f && layers.Scene.Session.Speed != Session.PlaySpeed.Pause && particles_alive > 10)
             {
                 // Volume falls linearly from 1 at the minimum zoom to 0 at a zoom of 8. It is then
                 // scaled down again by the camera's distance from the show, reaching 0 at a

@@ -29,6 +29,6 @@ namespace IXVIRO.GameWorld.Users
         /// <summary>
         /// A limit of -1 is the default for the search bound.
         /// </summary>
-        CityPath? GetIndirect(City city, int best_path, GameScene scene, int limit = -1);
+        CityPath GetIndirect(City city, int best_path, GameScene scene, int limit = -1);
     }
 }

@@ -2,12 +2,10 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using IXVIRO.Data;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.GameWorld.WorldGrids;
 using IXVIRO.UI;
 using PriraVio.DefReader;
 using PriraVio.Utility;
 using JALVOTRO.Engine;
-using JALVOTRO.Engine.Sound;
 using System;
 using System.Collections.Generic;
 

@@ -121,14 +121,14 @@ public class RoadBuildPreviewUser : IUser, IStaticUser
 		array[1].TextureCoordinate = new Vector2(1f, 0f);
 		array[2].TextureCoordinate = new Vector2(0f, 1f);
 		array[3].TextureCoordinate = new Vector2(1f, 1f);
-		RoadUser.RenderMiddle(vector, height, array, layers, drawTexture, drawTexture2, roadsB, roadsBTop, road, From_water ? (RoadUser.Road_size * 1.5f) : RoadUser.Road_size, only_corners: false);
-		RoadUser.RenderMiddle(vector2, height2, array, layers, drawTexture, drawTexture2, roadsB, roadsBTop, road, To_water ? (RoadUser.Road_size * 1.5f) : RoadUser.Road_size, only_corners: false);
+		RoadUser.RenderMiddle(vector, height, array, layers, drawTexture, drawTexture2, roadsB, roadsBTop, road, From_water ? (RoadUser.Road_size * 1.5f) : RoadUser.Road_size, colors: false);
+		RoadUser.RenderMiddle(vector2, height2, array, layers, drawTexture, drawTexture2, roadsB, roadsBTop, road, To_water ? (RoadUser.Road_size * 1.5f) : RoadUser.Road_size, colors: false);
 		drawTexture = MainData.Texture_road_bottom.GetDrawTexture(layers.Scene.Engine);
 		drawTexture2 = MainData.Texture_rbuild_top.GetDrawTexture(layers.Scene.Engine);
 		roadsB = layers.RoadsBottom();
 		roadsBTop = layers.RBuildTop();
 		float road_multip = 1f;
-		RoadUser.DrawConnection(vector, height, vector2, height2, 0f, road_multip, array, layers, drawTexture, drawTexture2, roadsB, roadsBTop, road, (From_water || To_water) ? (RoadUser.Road_size * 1.2f) : RoadUser.Road_size, road ? layers.Color_roads : layers.Color_rails, only_corners: false);
+		RoadUser.DrawConnection(vector, height, vector2, height2, 0f, road_multip, array, layers, drawTexture, drawTexture2, roadsB, roadsBTop, road, (From_water || To_water) ? (RoadUser.Road_size * 1.2f) : RoadUser.Road_size, road ? layers.Color_roads : layers.Color_rails, colors: false);
 	}
 
 	public void Destroy(GameScene scene)

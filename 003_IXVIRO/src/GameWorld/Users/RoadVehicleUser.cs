@@ -1,13 +1,10 @@
 using Microsoft.Xna.Framework;
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
-using IXVIRO.Data.Files;
 using IXVIRO.UI.Floating;
-using IXVIRO.UI.Menus;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
 using JALVOTRO.Utility;
-using STVisual.Drawing;
 using PriraVio.Utility;
 using System;
 
@@ -64,7 +61,7 @@ namespace IXVIRO.GameWorld.Users
 
             Company c = GetCompany(layers.Scene);
 
-            Coordinates co = new Coordinates(Location.Y, Location.X + offset);
+            Coordinates co = new Coordinates((double)Location.Y, (double)Location.X + offset);
             float height = GetHeight();
 
             Vector2 pos = new Vector2((float)co.GetPositionX(400.75, 63.78134344407706),
@@ -362,7 +359,7 @@ namespace IXVIRO.GameWorld.Users
             int count = (int)stream;
             for (int i = 0; i < count; i++)
             {
-                paths.Add(new(header, stream, scene));
+                paths.Add(new CityPath(header, stream, scene));
             }
             if ((bool)stream)
             {
@@ -381,7 +378,7 @@ namespace IXVIRO.GameWorld.Users
             int count = (int)stream;
             for (int i = 0; i < count; i++)
             {
-                paths.Add(new(header, stream, scene));
+                paths.Add(new CityPath(header, stream, scene));
             }
             if ((bool)stream)
             {

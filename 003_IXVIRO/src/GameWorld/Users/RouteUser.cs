@@ -5,13 +5,9 @@ using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld.Commands;
 using IXVIRO.UI;
 using IXVIRO.UI.Floating;
-using IXVIRO.UI.Menus;
-using IXVIRO.UI.Options;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
 using JALVOTRO.Utility;
-using STVisual.Drawing;
-using STVisual.Sound;
 using PriraVio.Utility;
 
 namespace IXVIRO.GameWorld.Users
@@ -44,7 +40,7 @@ namespace IXVIRO.GameWorld.Users
             if (!layers.Scene.show_ui) return;
             var palettes = layers.Route();
 
-            Coordinates co = new Coordinates(Location.Y, Location.X + offset);
+            Coordinates co = new Coordinates((double)Location.Y, (double)Location.X + offset);
 
             Vector2 pos = new Vector2((float)co.GetPositionX(400.75, 63.78134344407706),
                                         (float)co.GetPositionYMercator(400.08, 63.674709632205484));

@@ -3,9 +3,8 @@ using IXVIRO.Data;
 using IXVIRO.UI;
 using JALVOTRO.Engine;
 using JALVOTRO.Utility;
-using STVisual.Drawing;
-using STVisual.Sound;
 using PriraVio.Utility;
+using Version = PriraVio.Utility.Version;
 
 namespace IXVIRO.GameWorld.Users
 {
@@ -102,7 +101,7 @@ namespace IXVIRO.GameWorld.Users
 
             var sprite = MainData.Panel_circle_node;
             VectorRectangle bb = new VectorRectangle(0.05f);
-            Coordinates co = new Coordinates(Location.Y, Location.X + offset);
+            Coordinates co = new Coordinates((double)Location.Y, (double)Location.X + offset);
             Coordinates self_co = co;
 
             bb.Offset((float)co.GetPositionX(400.75, 63.78134344407706),
@@ -125,18 +124,18 @@ namespace IXVIRO.GameWorld.Users
                 {
                     continue;
                 }
-                co = new Coordinates(Connections[i].Location.Y, Connections[i].Location.X);
+                co = new Coordinates((double)Connections[i].Location.Y, (double)Connections[i].Location.X);
 
                 // Picks whichever of the neighbour's longitude, or that value shifted by 360
                 // either way, lies nearest, so lines across the date line take the short way.
                 double diff = System.Math.Abs((double)Connections[i].Location.X - self_co.Longitude);
                 if (diff > System.Math.Abs((double)Connections[i].Location.X + 360 - self_co.Longitude))
                 {
-                    co = new Coordinates(Connections[i].Location.Y, (double)Connections[i].Location.X + 360);
+                    co = new Coordinates((double)Connections[i].Location.Y, (double)Connections[i].Location.X + 360);
                 }
                 else if (diff > System.Math.Abs((double)Connections[i].Location.X - 360 - self_co.Longitude))
                 {
-                    co = new Coordinates(Connections[i].Location.Y, (double)Connections[i].Location.X - 360);
+                    co = new Coordinates((double)Connections[i].Location.Y, (double)Connections[i].Location.X - 360);
                 }
 
                 Vector2 bb2 = new Vector2((float)co.GetPositionX(400.75, 63.78134344407706),

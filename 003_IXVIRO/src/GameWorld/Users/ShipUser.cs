@@ -345,7 +345,7 @@ namespace IXVIRO.GameWorld.Users
             int count = stream;
             for (int i = 0; i < count; i++)
             {
-                paths.Add(new(header, stream, scene));
+                paths.Add(new CityPath(header, stream, scene));
             }
             if (stream)
             {
@@ -361,7 +361,7 @@ namespace IXVIRO.GameWorld.Users
             int count = stream;
             for (int i = 0; i < count; i++)
             {
-                paths.Add(new(header, stream, scene));
+                paths.Add(new CityPath(header, stream, scene));
             }
             if (stream)
             {

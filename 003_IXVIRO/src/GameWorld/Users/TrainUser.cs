@@ -405,7 +405,7 @@ namespace IXVIRO.GameWorld.Users
             int count = stream;
             for (int i = 0; i < count; i++)
             {
-                paths.Add(new(header, stream, scene));
+                paths.Add(new CityPath(header, stream, scene));
             }
             if (stream)
             {
@@ -422,7 +422,7 @@ namespace IXVIRO.GameWorld.Users
             int count = stream;
             for (int i = 0; i < count; i++)
             {
-                paths.Add(new(header, stream, scene));
+                paths.Add(new CityPath(header, stream, scene));
             }
             if (stream)
             {

@@ -62,15 +62,15 @@ namespace IXVIRO.GameWorld.Users
             position /= ((IControl)layers.Scene.World_ui).Zoom;
             IControl parent = GetParent(layers.Scene.World_ui);
             // Mid-aligned controls are centred on the world point along each aligned axis.
-            if (Control.horizontal_alignment == HorizontalAlignment.Mid && Control.vertical_alignment == VerticalAlignment.Mid)
+            if (Control.horizontal_alignment == HorizontalAlignment.Center && Control.vertical_alignment == VerticalAlignment.Center)
             {
                 parent.Location_local = position - parent.Size_local / 2;
             }
-            else if (Control.horizontal_alignment == HorizontalAlignment.Mid)
+            else if (Control.horizontal_alignment == HorizontalAlignment.Center)
             {
                 parent.Location_local = position - new Vector2(parent.Size_local.X / 2, 0);
             }
-            else if (Control.vertical_alignment == VerticalAlignment.Mid)
+            else if (Control.vertical_alignment == VerticalAlignment.Center)
             {
                 parent.Location_local = position - new Vector2(0, parent.Size_local.Y / 2);
             }

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using JALVOTRO.Engine;
-using JALVOTRO.Toolkit.Lists;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
 using IXVIRO.Data;
@@ -8,7 +7,6 @@ using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld.Commands;
 using IXVIRO.UI;
 using IXVIRO.UI.Floating;
-using IXVIRO.UI.Pages;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -148,7 +146,7 @@ namespace IXVIRO.GameWorld.Users
         {
             // Sound plays only when zoomed in to 8 or closer, when not loading and when the game
             // is not paused.
-            if (layers.Scene.Camera.Zoom <= 8f && !Route.Loading && layers.Scene.Session.Speed != GameSession.Speed_type.Stop)
+            if (layers.Scene.Camera.Zoom <= 8f && !Route.Loading && layers.Scene.Session.Speed != Session.PlaySpeed.Pause)
             {
                 float volume = 1;
                 // Volume falls linearly from 1 at Zoom_min to 0 at zoom 8.

@@ -199,7 +199,7 @@ namespace IXVIRO.UI.Explorer
             // The last column is skipped and stays DYNAMIC, as the grid was created.
             for (int i = 0; i < sizes.Length - 1; i++)
             {
-                main_grid.SetColumn(i, SizeType.FIXED, sizes[i]);
+                main_grid.SetColumn(i, SizeType.Pixels, sizes[i]);
             }
         }
 
@@ -224,25 +224,25 @@ namespace IXVIRO.UI.Explorer
                 scene.Engine, out temp, null,
                 MainData.Panel_button_hover, false, MainData.Sound_button_03_press, MainData.Sound_button_03_hover);
             main_button.Opacity = 0.0f;
-            main_button.horizontal_alignment = HorizontalAlignment.CENTER;
+            main_button.horizontal_alignment = HorizontalAlignment.Center;
             main_button.OnMouseStillTime += () => { GetTooltip(scene); };
 
             alt = new Image(ContentRectangle.Stretched, MainData.Panel_empty);
             alt.Opacity = 0.0f;
             temp.Transfer(alt);
 
-            main_grid = new Grid(ContentRectangle.Stretched, Labels.Length, 1, SizeType.DYNAMIC);
+            main_grid = new Grid(ContentRectangle.Stretched, Labels.Length, 1, SizeType.Weight);
             main_grid.OnFirstUpdate += () => { main_grid.update_children = false; };
             temp.Transfer(main_grid);
 
             var logo = new Image(MainData.Logos_back[Company.Info.Logo]);
-            logo.vertical_alignment = VerticalAlignment.TOP;
+            logo.vertical_alignment = VerticalAlignment.Top;
             logo.Color = Company.Color_secondary;
             logo.Zoom_local = 0.2f;
             main_grid.Transfer(logo, 0, 0, 1, 1);
 
             var logo_front = new Image(MainData.Logos_front[Company.Info.Logo]);
-            logo_front.vertical_alignment = VerticalAlignment.TOP;
+            logo_front.vertical_alignment = VerticalAlignment.Top;
             logo_front.Color = Company.Color_main;
             logo_front.Zoom_local = 0.2f;
             main_grid.Transfer(logo_front, 0, 0, 1, 1);
@@ -273,13 +273,13 @@ namespace IXVIRO.UI.Explorer
             // current.
             label = LabelPresets.GetDefault("WWWWWWWW", scene.Engine);
             label.Margin_local = new FloatSpace(MainData.Margin_content);
-            label.horizontal_alignment = HorizontalAlignment.RIGHT;
+            label.horizontal_alignment = HorizontalAlignment.Right;
             main_grid.Transfer(label, 1, 0, 1, 1);
             Labels[1] = label;
 
             label = LabelPresets.GetDefault("WWWWWWW", scene.Engine);
             label.Margin_local = new FloatSpace(MainData.Margin_content);
-            label.horizontal_alignment = HorizontalAlignment.RIGHT;
+            label.horizontal_alignment = HorizontalAlignment.Right;
             main_grid.Transfer(label, 2, 0, 1, 1);
             Labels[2] = label;
         }

@@ -170,7 +170,7 @@ namespace IXVIRO.UI.Explorer
         {
             for (int i = 0; i < sizes.Length - 1; i++)
             {
-                main_grid.SetColumn(i, SizeType.FIXED, sizes[i]);
+                main_grid.SetColumn(i, SizeType.Pixels, sizes[i]);
             }
         }
 
@@ -195,14 +195,14 @@ namespace IXVIRO.UI.Explorer
                 scene.Engine, out temp, null,
                 MainData.Panel_button_hover, false, MainData.Sound_button_03_press, MainData.Sound_button_03_hover);
             main_button.Opacity = 0.0f;
-            main_button.horizontal_alignment = HorizontalAlignment.CENTER;
+            main_button.horizontal_alignment = HorizontalAlignment.Center;
             main_button.OnMouseStillTime += () => { GetTooltip(scene); };
 
             alt = new Image(ContentRectangle.Stretched, MainData.Panel_empty);
             alt.Opacity = 0.0f;
             temp.Transfer(alt);
 
-            main_grid = new Grid(ContentRectangle.Stretched, Labels.Length, 1, SizeType.DYNAMIC);
+            main_grid = new Grid(ContentRectangle.Stretched, Labels.Length, 1, SizeType.Weight);
             main_grid.OnFirstUpdate += () => { main_grid.update_children = false; };
             temp.Transfer(main_grid);
 
@@ -225,7 +225,7 @@ namespace IXVIRO.UI.Explorer
 
             label = LabelPresets.GetDefault(StrConversions.CleanNumber(Country.GetVisibleCities()), scene.Engine);
             label.Margin_local = new FloatSpace(MainData.Margin_content);
-            label.horizontal_alignment = HorizontalAlignment.LEFT;
+            label.horizontal_alignment = HorizontalAlignment.Left;
             main_grid.Transfer(label, 1, 0, 1, 1);
             Labels[1] = label;
 
@@ -234,7 +234,7 @@ namespace IXVIRO.UI.Explorer
 
             label = LabelPresets.GetDefault($"<!cicon_star> {StrConversions.CleanNumber(level)}", scene.Engine);
             label.Margin_local = new FloatSpace(MainData.Margin_content);
-            label.horizontal_alignment = HorizontalAlignment.LEFT;
+            label.horizontal_alignment = HorizontalAlignment.Left;
             main_grid.Transfer(label, 2, 0, 1, 1);
             Labels[2] = label;
         }

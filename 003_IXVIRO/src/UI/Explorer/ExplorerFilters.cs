@@ -296,7 +296,7 @@ namespace IXVIRO.UI.Explorer
             main_panel.TransferContent(inner);
 
             main_collection = new ControlCollection(ContentRectangle.Zero);
-            main_collection.horizontal_alignment = HorizontalAlignment.Centre;
+            main_collection.horizontal_alignment = HorizontalAlignment.Center;
             // The top margin is the content margin minus the item margin. Per-item margins then
             // add up so the first item lines up with the content margin.
             main_collection.Margin_local = new FloatSpace(0, 0, MainData.Margin_content - MainData.Margin_content_items, 0);
@@ -312,7 +312,7 @@ namespace IXVIRO.UI.Explorer
         private void PopulateCategories(GameEngine engine) 
         {
             ButtonItem _clear = ButtonPresets.TextClose(new ContentRectangle(0, 0, 0, MainData.Size_button), Localization.GetStats("clear"), engine);
-            _clear.Control.horizontal_alignment = HorizontalAlignment.Centre;
+            _clear.Control.horizontal_alignment = HorizontalAlignment.Center;
             _clear.Control.Margin_local = new FloatSpace(MainData.Margin_content_items);
             main_collection.Transfer(_clear.Control);
 
@@ -369,7 +369,7 @@ namespace IXVIRO.UI.Explorer
         private void GetCategory(FilterCategory category, ref int y, GameEngine engine)
         {
             Panel _btn_collection = new Panel(new ContentRectangle(0, y, 0, MainData.Size_button), MainData.Panel_button);
-            _btn_collection.horizontal_alignment = HorizontalAlignment.Centre;
+            _btn_collection.horizontal_alignment = HorizontalAlignment.Center;
             _btn_collection.Margin_local = new FloatSpace(MainData.Margin_content_items);
             _btn_collection.use_multi_texture = true;
             _btn_collection.Color = Color.White * 0.75f;
@@ -400,7 +400,7 @@ namespace IXVIRO.UI.Explorer
             long max = category.Items[1].Start_value;
 
             ControlCollection _section = new ControlCollection(new ContentRectangle(0, y, 0, 32));
-            _section.horizontal_alignment = HorizontalAlignment.Centre;
+            _section.horizontal_alignment = HorizontalAlignment.Center;
             _section.Margin_local = new FloatSpace(MainData.Margin_content_items, 0);
             main_collection.Transfer(_section);
             y += (int)_section.Size_local_total.Y;
@@ -411,7 +411,7 @@ namespace IXVIRO.UI.Explorer
             for (int i = 0; i < category.Items.Length; i++)
             {
                 _section = new ControlCollection(new ContentRectangle(0, y, 0, 32));
-                _section.horizontal_alignment = HorizontalAlignment.Centre;
+                _section.horizontal_alignment = HorizontalAlignment.Center;
                 _section.Margin_local = new FloatSpace(MainData.Margin_content_items, 0);
                 main_collection.Transfer(_section);
                 y += (int)_section.Size_local_total.Y;
@@ -435,7 +435,7 @@ namespace IXVIRO.UI.Explorer
                     // 1. For example, a stored 25 shows as 0.25, and entering 0.5 stores 50.
                     NumberBlock _number = TextBlockPresets.GetNumber(0, 1, () => { return item.Value / 100f; }, v =>
                     { SetValue(category, item, (int)(v * 100)); }, engine, true);
-                    _number.horizontal_alignment = HorizontalAlignment.Centre;
+                    _number.horizontal_alignment = HorizontalAlignment.Center;
                     _btn_collection.TransferContent(_number);
                 }
                 else
@@ -444,7 +444,7 @@ namespace IXVIRO.UI.Explorer
                     // Room for the widest bound's digits plus 5 characters for separators or
                     // signs.
                     _text.character_limit = max.ToString().Length + 5;
-                    _text.horizontal_alignment = HorizontalAlignment.Centre;
+                    _text.horizontal_alignment = HorizontalAlignment.Center;
                     _btn_collection.TransferContent(_text);
 
                     GameScene scene = engine.Main_scene as GameScene;
@@ -514,7 +514,7 @@ namespace IXVIRO.UI.Explorer
             {
                 ControlCollection _section;
                 Button _btn = ButtonPresets.Get(new ContentRectangle(0, y, 0, 32), engine, out _section, null, MainData.Panel_button_hover, false, MainData.Sound_button_03_press, MainData.Sound_button_03_hover);
-                _btn.horizontal_alignment = HorizontalAlignment.Centre;
+                _btn.horizontal_alignment = HorizontalAlignment.Center;
                 _btn.Margin_local = new FloatSpace(MainData.Margin_content_items, 0);
                 main_collection.Transfer(_btn);
                 y += (int)_btn.Size_local_total.Y;
@@ -546,7 +546,7 @@ namespace IXVIRO.UI.Explorer
         private void FillButtonContent(FilterCategoryItem item, ControlCollection content, GameEngine engine) 
         {
             Image _image = new Image(MainData.Panel_filter_off);
-            _image.vertical_alignment = VerticalAlignment.Middle;
+            _image.vertical_alignment = VerticalAlignment.Center;
             // Centres the icon on x = 16, inside the 32-pixel column left of the label.
             _image.Location_local = new Vector2(16 - _image.Size_local.X / 2, 0);
             content.Transfer(_image);

@@ -256,7 +256,7 @@ namespace IXVIRO.UI.Explorer
         public void SetSizes(int[] sizes)
         {
             for(int i = 0; i < sizes.Length - 1; i++)
-                main_grid.SetColumn(i + 2, SizeType.Fixed, sizes[i]);
+                main_grid.SetColumn(i + 2, SizeType.Pixels, sizes[i]);
         }
 
         public void FillCategories(FilterCategory[] categories) { }
@@ -271,8 +271,8 @@ namespace IXVIRO.UI.Explorer
 
             int height = 32;
             main_button = ButtonPresets.Get(new ContentRectangle(0, 0, 0, height, 1), 
-                scene.Engine, out ControlCollection controls, panel_hover: MainData.Panel_button_hover, hovering: true, 
-                sound_on_press: MainData.Sound_button_03_press, sound_on_hover: MainData.Sound_button_03_hover);
+                scene.Engine, out ControlCollection controls, null, hover: MainData.Panel_button_hover, mouse_pass: true, 
+                click_sound: MainData.Sound_button_03_press, hover_sound: MainData.Sound_button_03_hover);
             main_button.Opacity = 0;
             main_button.horizontal_alignment = HorizontalAlignment.Stretch;
             main_button.OnMouseStillTime += () => GetTooltip(scene);
@@ -289,12 +289,12 @@ namespace IXVIRO.UI.Explorer
 
 
 
-            main_grid = new Grid(ContentRectangle.Stretched, Labels.Length + 2, 1, SizeType.Fill);
+            main_grid = new Grid(ContentRectangle.Stretched, Labels.Length + 2, 1, SizeType.Weight);
             main_grid.OnFirstUpdate += () => main_grid.update_children = false;
             controls.Transfer(main_grid);
 
-            main_grid.SetColumn(0, SizeType.Fixed, MainData.Size_button);
-            main_grid.SetColumn(1, SizeType.Fixed, MainData.Margin_content_items);
+            main_grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
+            main_grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
 
 
 

@@ -279,7 +279,7 @@ namespace IXVIRO.UI.Explorer
         public void SetSizes(int[] sizes)
         {
             for(int i = 0; i < sizes.Length - 1; i++)
-                main_grid.SetColumn(i, SizeType.Fixed, sizes[i]);
+                main_grid.SetColumn(i, SizeType.Pixels, sizes[i]);
         }
 
 
@@ -290,8 +290,8 @@ namespace IXVIRO.UI.Explorer
 
             int height = 32;
             main_button = ButtonPresets.Get(new ContentRectangle(0, 0, 0, height, 1), 
-                scene.Engine, out ControlCollection controls, panel_hover: MainData.Panel_button_hover, hovering: false, 
-                sound_on_press: MainData.Sound_button_03_press, sound_on_hover: MainData.Sound_button_03_hover);
+                scene.Engine, out ControlCollection controls, null, hover: MainData.Panel_button_hover, mouse_pass: false, 
+                click_sound: MainData.Sound_button_03_press, hover_sound: MainData.Sound_button_03_hover);
             main_button.Opacity = 0;
             main_button.horizontal_alignment = HorizontalAlignment.Stretch;
             main_button.OnMouseStillTime += () => GetTooltip(scene);
@@ -302,9 +302,9 @@ namespace IXVIRO.UI.Explorer
 
 
 
-            main_grid = new Grid(ContentRectangle.Stretched, Labels.Length, 1, SizeType.Fill);
+            main_grid = new Grid(ContentRectangle.Stretched, Labels.Length, 1, SizeType.Weight);
             main_grid.OnFirstUpdate += () => main_grid.update_children = false;
-            main_grid.OnUpdate += () => main_grid[1].OnUpdate();
+            main_grid.OnUpdate += () => main_grid[1].OnUpdate.Invoke();
             controls.Transfer(main_grid);
 
 

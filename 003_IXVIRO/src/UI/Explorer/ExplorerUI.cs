@@ -2,8 +2,6 @@ using IXVIRO.Data;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI.Floating;
-using IXVIRO.UI.Parts;
-using IXVIRO.Utility;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.UI.Utility;
@@ -653,7 +651,7 @@ namespace IXVIRO.UI.Explorer
             {
                 // Header columns sit at even indices, shifted by 2 when the toggle-button column
                 // exists. The item margin is taken off for the gap column.
-                category_grid.SetColumn(i * 2 + (options != null ? 2 : 0), SizeType.Absolute, sizes[i] - MainData.Margin_content_items);
+                category_grid.SetColumn(i * 2 + (options != null ? 2 : 0), SizeType.Pixels, sizes[i] - MainData.Margin_content_items);
 
                 width += sizes[i];
             }
@@ -714,18 +712,18 @@ namespace IXVIRO.UI.Explorer
 
             // Rows are: 0 header, 1 gap, 2 first bar, 3 gap, then with options 4 categories and 5
             // gap. The last row always holds the scrolled items.
-            main_grid = new(ContentRectangle.Stretched, 1, options ? 7 : 5, SizeType.Full);
+            main_grid = new(ContentRectangle.Stretched, 1, options ? 7 : 5, SizeType.Weight);
             main_grid.Margin_local = new(MainData.Margin_content_items);
 
-            main_grid.SetRow(0, SizeType.Absolute, MainData.Tooltip_header);
-            main_grid.SetRow(1, SizeType.Absolute, MainData.Margin_content_items);
-            main_grid.SetRow(2, SizeType.Absolute, MainData.Size_button);
-            main_grid.SetRow(3, SizeType.Absolute, MainData.Margin_content_items);
+            main_grid.SetRow(0, SizeType.Pixels, MainData.Tooltip_header);
+            main_grid.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
+            main_grid.SetRow(2, SizeType.Pixels, MainData.Size_button);
+            main_grid.SetRow(3, SizeType.Pixels, MainData.Margin_content_items);
 
             if (options)
             {
-                main_grid.SetRow(4, SizeType.Absolute, MainData.Size_button);
-                main_grid.SetRow(5, SizeType.Absolute, MainData.Margin_content_items);
+                main_grid.SetRow(4, SizeType.Pixels, MainData.Size_button);
+                main_grid.SetRow(5, SizeType.Pixels, MainData.Margin_content_items);
             }
 
             main_panel_underlay.TransferContent(main_grid);
@@ -747,14 +745,14 @@ namespace IXVIRO.UI.Explorer
         private void GetTop()
         {
             // Columns are: 0 filter button, 1 gap, 2 search, 3 gap, 4 close button.
-            Grid top = new(ContentRectangle.Stretched, 5, 1, SizeType.Full);
+            Grid top = new(ContentRectangle.Stretched, 5, 1, SizeType.Weight);
 
             main_grid.Transfer(top, 0, 0, 1, 1);
 
-            top.SetColumn(1, SizeType.Absolute, MainData.Margin_content_items);
+            top.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
 
-            top.SetColumn(3, SizeType.Absolute, MainData.Margin_content_items);
-            top.SetColumn(top.Columns_count - 1, SizeType.Absolute, MainData.Tooltip_header);
+            top.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+            top.SetColumn(top.Columns_count - 1, SizeType.Pixels, MainData.Tooltip_header);
 
             Button close = ButtonPresets.IconClose(ContentRectangle.Stretched, MainData.Icon_close, Scene.Engine).Control;
             top.Transfer(close, top.Columns_count - 1, 0, 1, 1);
@@ -770,7 +768,7 @@ namespace IXVIRO.UI.Explorer
             {
                 var _filters = ButtonPresets.TextBlackPulse(ContentRectangle.Stretched, GetFiltersIcon() + " " + Localization.GetGeneral("filter"), Scene.Engine);
                 top.Transfer(_filters.Control, 0, 0, 1, 1);
-                top.SetColumn(0, SizeType.Absolute, _filters.Label.Size_local.X + MainData.Margin_content * 2);
+                top.SetColumn(0, SizeType.Pixels, _filters.Label.Size_local.X + MainData.Margin_content * 2);
 
                 _filters.Control.OnButtonPress += () => { ToggleFilters(_filters.Label); };
             }
@@ -912,15 +910,15 @@ namespace IXVIRO.UI.Explorer
             
             // Columns are: 0 toggle button, then gap and option pairs, with options at even
             // indices 2, 4, and so on.
-            Grid grid = new(ContentRectangle.Stretched, options.Length * 2 + 1, 1, SizeType.Full);
+            Grid grid = new(ContentRectangle.Stretched, options.Length * 2 + 1, 1, SizeType.Weight);
 
             main_grid.Transfer(grid, 0, 2, 1, 1);
 
             for (int i = 1; i < grid.Columns_count; i += 2)
             {
-                grid.SetColumn(i, SizeType.Absolute, MainData.Margin_content_items);
+                grid.SetColumn(i, SizeType.Pixels, MainData.Margin_content_items);
             }
-            grid.SetColumn(0, SizeType.Absolute, MainData.Size_button);
+            grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
 
             Button _select = ButtonPresets.IconBlack(ContentRectangle.Stretched, MainData.Icon_toggle, Scene.Engine).Control;
             grid.Transfer(_select, 0, 0, 1, 1);
@@ -937,7 +935,7 @@ namespace IXVIRO.UI.Explorer
 
                 if (options[i].Icon != null)
                 {
-                    grid.SetColumn(index, SizeType.Absolute, MainData.Size_button);
+                    grid.SetColumn(index, SizeType.Pixels, MainData.Size_button);
 
                     if (_option.Button_type == ButtonPresets.ButtonType.Black)
                     {
@@ -964,7 +962,7 @@ namespace IXVIRO.UI.Explorer
                 {
                     // Text buttons share the leftover width in proportion to the length of their
                     // text.
-                    grid.SetColumn(index, SizeType.Full, options[i].Text.Length);
+                    grid.SetColumn(index, SizeType.Weight, options[i].Text.Length);
 
                     if (_option.Button_type == ButtonPresets.ButtonType.Black)
                     {
@@ -996,7 +994,7 @@ namespace IXVIRO.UI.Explorer
                 {
                     // Refreshes Enabled before acting, so a press cannot run an action the current
                     // selection no longer allows.
-                    _button.OnUpdate();
+                    _button.OnUpdate.Invoke();
 
                     if (_button.Enabled)
                     {
@@ -1026,18 +1024,18 @@ namespace IXVIRO.UI.Explorer
             // The grid has one column per category, with gaps between them. Two leading columns
             // are added when options exist, so the headers line up with the row content past the
             // toggle column.
-            category_grid = new(ContentRectangle.Stretched, Categories.Length * 2 - 1 + (options ? 2 : 0), 1, SizeType.Full);
+            category_grid = new(ContentRectangle.Stretched, Categories.Length * 2 - 1 + (options ? 2 : 0), 1, SizeType.Weight);
 
             main_grid.Transfer(category_grid, 0, options ? 4 : 2, 1, 1);
 
             for (int i = 1; i < category_grid.Columns_count; i += 2)
             {
-                category_grid.SetColumn(i, SizeType.Absolute, MainData.Margin_content_items);
+                category_grid.SetColumn(i, SizeType.Pixels, MainData.Margin_content_items);
             }
 
             if (options)
             {
-                category_grid.SetColumn(0, SizeType.Absolute, MainData.Size_button);
+                category_grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
             }
 
             category_labels = new Label[Categories.Length];
@@ -1107,7 +1105,7 @@ namespace IXVIRO.UI.Explorer
         private void GetItemsCollection()
         {
             items_collection = new(ContentRectangle.Zero);
-            items_collection.horizontal_alignment = HorizontalAlignment.Full;
+            items_collection.horizontal_alignment = HorizontalAlignment.Stretch;
             items_collection.draw_only_on_parent = true;
             items_collection.Optimized = true;
 

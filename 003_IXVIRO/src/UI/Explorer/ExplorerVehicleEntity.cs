@@ -243,7 +243,7 @@ public class ExplorerVehicleEntity : IExplorerItem
     {
         // The last column is left out and keeps its default sizing from the grid.
         for (int i = 0; i < sizes.Length - 1; i++)
-            main_grid.SetColumn(i, SizeType.Stretched_relative, sizes[i]);
+            main_grid.SetColumn(i, SizeType.Pixels, sizes[i]);
     }
 
     public bool Smaller(IExplorerItem item, int sort_id)
@@ -387,14 +387,14 @@ public class ExplorerVehicleEntity : IExplorerItem
         
         main_button = ButtonPresets.Get(new ContentRectangle(0f, 0f, 0f, height), scene.Engine, out ControlCollection child, null, MainData.Panel_button_hover, false, MainData.Sound_button_03_press, MainData.Sound_button_03_hover);
         main_button.Opacity = 0f;
-        main_button.horizontal_alignment = HorizontalAlignment.Stretched_relative;
+        main_button.horizontal_alignment = HorizontalAlignment.Stretch;
         main_button.OnMouseStillTime += () => GetTooltip(scene);
         
         alt = new Image(ContentRectangle.Stretched, MainData.Panel_empty);
         alt.Opacity = 0f;
         child.Transfer(alt);
         
-        main_grid = new Grid(ContentRectangle.Stretched, Labels.Length, 1, SizeType.Stretched);
+        main_grid = new Grid(ContentRectangle.Stretched, Labels.Length, 1, SizeType.Weight);
         // Children are updated only on the first frame; after that the grid stops updating them.
         main_grid.OnFirstUpdate += () => main_grid.update_children = false;
         child.Transfer(main_grid);

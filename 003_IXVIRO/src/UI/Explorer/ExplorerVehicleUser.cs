@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld;
-using IXVIRO.GameWorld.Stats;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI;
 using IXVIRO.UI.Stats;
@@ -207,7 +206,7 @@ public class ExplorerVehicleUser : IExplorerItem
     {
         for (int i = 0; i < sizes.Length - 1; i++)
         {
-            main_grid.SetColumn(i + 2, SizeType.Absolute, sizes[i]);
+            main_grid.SetColumn(i + 2, SizeType.Pixels, sizes[i]);
         }
     }
     /// <summary>
@@ -375,7 +374,7 @@ public class ExplorerVehicleUser : IExplorerItem
         selection.Color = LabelPresets.Color_main;
         collection.Transfer(selection);
 
-        main_grid = new Grid(ContentRectangle.Stretched, Labels.Length + 2, 1, SizeType.Stretch);
+        main_grid = new Grid(ContentRectangle.Stretched, Labels.Length + 2, 1, SizeType.Weight);
         // After the first pass, children stop updating automatically. Only the route radio at
         // column 2 of the child list is still updated each frame, which it needs to scroll.
         main_grid.OnFirstUpdate += () =>
@@ -384,12 +383,12 @@ public class ExplorerVehicleUser : IExplorerItem
         };
         main_grid.OnUpdate += () =>
         {
-            main_grid[2].OnUpdate();
+            main_grid[2].OnUpdate.Invoke();
         };
         collection.Transfer(main_grid);
 
-        main_grid.SetColumn(0, SizeType.Absolute, MainData.Size_button);
-        main_grid.SetColumn(1, SizeType.Absolute, MainData.Margin_content_items);
+        main_grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
+        main_grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
 
         // Toggler
         var b = ButtonPresets.IconBlack(new ContentRectangle(0, 0, MainData.Size_button, button_size, 1), Selected ? MainData.Icon_toggle_on : MainData.Icon_toggle_off, scene.Engine, null);

@@ -1,7 +1,6 @@
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Users;
 using JALVOTRO.UI.Control;
-using STVisual.Rendering;
 using PriraVio.Utility;
 
 namespace IXVIRO.UI.Explorer

@@ -294,7 +294,7 @@ namespace IXVIRO.UI.Floating
             var grid = new JALVOTRO.UI.Control.Grid(new JALVOTRO.UI.Control.ContentRectangle(0, 0, 0, MainData.Size_button * 2, 1), 2, 2);
             grid.horizontal_alignment = JALVOTRO.UI.Control.HorizontalAlignment.Stretch;
             grid.Margin_local = new PriraVio.Utility.FloatSpace(0, MainData.Margin_content_items);
-            grid.SetColumn(1, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button * 2);
+            grid.SetColumn(1, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button * 2);
             grid.Opacity = 0;
             passengers.Transfer(grid);
             var _p = new PassengersItem(grid, from, to);
@@ -440,7 +440,7 @@ namespace IXVIRO.UI.Floating
 
             JALVOTRO.UI.Control.Grid grid = new JALVOTRO.UI.Control.Grid(new JALVOTRO.UI.Control.ContentRectangle(0, 0, 0, MainData.Size_button, 1), 2, 1);
             grid.horizontal_alignment = JALVOTRO.UI.Control.HorizontalAlignment.Stretch;
-            grid.SetColumn(0, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
+            grid.SetColumn(0, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
             this.route.Transfer(grid);
             
             grid.Opacity = 0;
@@ -467,7 +467,7 @@ namespace IXVIRO.UI.Floating
             };
 
             var grid_b = new JALVOTRO.UI.Control.Grid(JALVOTRO.UI.Control.ContentRectangle.Stretched, 2, 1);
-            grid_b.SetColumn(0, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
+            grid_b.SetColumn(0, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
             buttonCollection.Transfer(grid_b);
 
             var id = LabelPresets.GetBold(StrConversions.CleanNumber(cycle.Current + 1) + ".", this.Scene.Engine);
@@ -483,16 +483,16 @@ namespace IXVIRO.UI.Floating
         {
             var grid = new JALVOTRO.UI.Control.Grid(new JALVOTRO.UI.Control.ContentRectangle(0, 0, 0, MainData.Size_button, 1), 11, 1);
             grid.Margin_local = new PriraVio.Utility.FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
-            grid.SetColumn(1, JALVOTRO.UI.Control.SizeType.Set, MainData.Margin_content_items);
-            grid.SetColumn(2, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
-            grid.SetColumn(3, JALVOTRO.UI.Control.SizeType.Set, MainData.Margin_content_items);
-            grid.SetColumn(4, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
-            grid.SetColumn(5, JALVOTRO.UI.Control.SizeType.Set, MainData.Margin_content_items);
-            grid.SetColumn(6, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
-            grid.SetColumn(7, JALVOTRO.UI.Control.SizeType.Set, MainData.Margin_content_items);
-            grid.SetColumn(8, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
-            grid.SetColumn(9, JALVOTRO.UI.Control.SizeType.Set, MainData.Margin_content_items);
-            grid.SetColumn(10, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
+            grid.SetColumn(1, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
+            grid.SetColumn(2, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
+            grid.SetColumn(3, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
+            grid.SetColumn(4, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
+            grid.SetColumn(5, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
+            grid.SetColumn(6, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
+            grid.SetColumn(7, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
+            grid.SetColumn(8, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
+            grid.SetColumn(9, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
+            grid.SetColumn(10, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
             var edit = ButtonPresets.DropdownBlack(JALVOTRO.UI.Control.ContentRectangle.Stretched, GetEditRouteOptions, Scene.Engine);
             grid.Transfer(edit, 0, 0, 1, 1);
             var locate = ButtonPresets.IconGeneral(JALVOTRO.UI.Control.ContentRectangle.Stretched, MainData.Icon_locate, Scene.Engine).Control;
@@ -705,7 +705,7 @@ namespace IXVIRO.UI.Floating
         }
         private void GetUpgrade(JALVOTRO.UI.Control.IControl parent)
         {
-            Floating.UpgradeUI.Get(parent, Vehicle, Scene);
+            UpgradeUI.Get(parent, Vehicle, Scene);
         }
         private void SellVehicle()
         {
@@ -1082,7 +1082,7 @@ namespace IXVIRO.UI.Floating
             var name = LabelPresets.GetText(company.Info.Name, scene.Engine, LabelPresets.Color_main, 400);
             name.horizontal_alignment = JALVOTRO.UI.Control.HorizontalAlignment.Center;
             name.Font = MainData.Font_bold.Get(scene.Engine);
-            name.custom = JALVOTRO.UI.Control.LongText.Custom.Scroll;
+            name.custom = JALVOTRO.UI.Control.LongText.Custom.Center_alignment;
             collection.Transfer(name);
 
             var pos = name.GetSizeText;
@@ -1134,10 +1134,10 @@ namespace IXVIRO.UI.Floating
             var grid = new JALVOTRO.UI.Control.Grid(new JALVOTRO.UI.Control.ContentRectangle(0, 0, 0, height, 1), 3, 5);
             grid.Margin_local = new PriraVio.Utility.FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
             this.AddControl(grid, "perf");
-            grid.SetColumn(0, JALVOTRO.UI.Control.SizeType.Set, height);
-            grid.SetColumn(1, JALVOTRO.UI.Control.SizeType.Set, MainData.Margin_content_items);
-            grid.SetRow(1, JALVOTRO.UI.Control.SizeType.Set, MainData.Margin_content_items);
-            grid.SetRow(3, JALVOTRO.UI.Control.SizeType.Set, MainData.Margin_content_items);
+            grid.SetColumn(0, JALVOTRO.UI.Control.SizeType.Pixels, height);
+            grid.SetColumn(1, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
+            grid.SetRow(1, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
+            grid.SetRow(3, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
 
             var company = Vehicle.GetCompany(Scene);
 
@@ -1193,16 +1193,16 @@ namespace IXVIRO.UI.Floating
             // id is the hovered chart step, used as a month offset from the session date.
             data_date.month_offset = id;
             tooltip.Header.Text = settings.get(id).GetBalance(Scene.currency);
-            tooltip.AddStatsLine(Localization.GetGeneral("time_date"), data_date.ToString(), id: "date");
-            tooltip.AddSeparator(id: "sep");
+            tooltip.AddStatsLine(Localization.GetGeneral("time_date"), data_date.ToString(), tag: "date");
+            tooltip.AddSeparator(tag: "sep");
             tooltip.AddStatsLine(Localization.GetGeneral("efficiency"), () =>
             {
                 return (Vehicle.Efficiency.Get(data_date) / 100f).Percent();
-            }, id: "eff");
+            }, tag: "eff");
             tooltip.AddStatsLine(Localization.GetGeneral("passengers"), () =>
             {
                 return Vehicle.Throughput.Get(data_date).CleanNumber();
-            }, id: "pax");
+            }, tag: "pax");
         }
         private long GetValue(int step)
         {
@@ -1287,9 +1287,9 @@ namespace IXVIRO.UI.Floating
             grid.Margin_local = new PriraVio.Utility.FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
             grid.mouse_pass = false;
             this.AddControl(grid, "route");
-            grid.SetRow(0, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
-            grid.SetRow(1, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
-            grid.SetRow(2, JALVOTRO.UI.Control.SizeType.Set, MainData.Margin_content_items);
+            grid.SetRow(0, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
+            grid.SetRow(1, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
+            grid.SetRow(2, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
 
 
             var panel_p = new JALVOTRO.UI.Control.Panel(JALVOTRO.UI.Control.ContentRectangle.Stretched, MainData.Panel_progress_back);
@@ -1344,7 +1344,7 @@ namespace IXVIRO.UI.Floating
                 }
             };
             var current_grid = new JALVOTRO.UI.Control.Grid(JALVOTRO.UI.Control.ContentRectangle.Stretched, 2, 1);
-            current_grid.SetColumn(0, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
+            current_grid.SetColumn(0, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
             current_collection.Transfer(current_grid);
 
             var label_b_id = LabelPresets.GetBold(string.Empty, Scene.Engine);
@@ -1457,8 +1457,8 @@ namespace IXVIRO.UI.Floating
             var grid = new JALVOTRO.UI.Control.Grid(new JALVOTRO.UI.Control.ContentRectangle(0, 0, 0, height, 1), 1, 3);
             grid.Margin_local = new PriraVio.Utility.FloatSpace(MainData.Margin_content_items, MainData.Margin_content + MainData.Margin_content_items, MainData.Margin_content_items, MainData.Margin_content_items);
             this.AddControl(grid, "cargo");
-            grid.SetRow(0, JALVOTRO.UI.Control.SizeType.Set, MainData.Size_button);
-            grid.SetRow(1, JALVOTRO.UI.Control.SizeType.Set, MainData.Margin_content_items);
+            grid.SetRow(0, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
+            grid.SetRow(1, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
 
             this.passengers = new JALVOTRO.UI.Control.ControlCollection(JALVOTRO.UI.Control.ContentRectangle.Zero);
             passengers.horizontal_alignment = JALVOTRO.UI.Control.HorizontalAlignment.Stretch;

@@ -6,11 +6,9 @@ using IXVIRO.Data;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.AI;
 using IXVIRO.GameWorld.Commands;
-using IXVIRO.GameWorld.Modules;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI.Explorer;
 using IXVIRO.UI.Stats;
-using IXVIRO.UI.Utility;
 using JALVOTRO;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
@@ -210,10 +208,10 @@ namespace IXVIRO.UI.Floating
         }
         void GetInfo()
         {
-            Grid grid_info = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button * 2), 3, 2, SizeType.Relative);
+            Grid grid_info = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button * 2), 3, 2, SizeType.Weight);
             grid_info.Margin_local = new FloatSpace(MainData.Margin_content, 0f);
-            grid_info.SetColumn(0, SizeType.Absolute, MainData.Size_button * 3);
-            grid_info.SetColumn(2, SizeType.Absolute, MainData.Size_button * 3);
+            grid_info.SetColumn(0, SizeType.Pixels, MainData.Size_button * 3);
+            grid_info.SetColumn(2, SizeType.Pixels, MainData.Size_button * 3);
             grid_info.mouse_pass = false;
             AddControl(grid_info, "info");
             // The empty handler makes the info row respond to hover, presumably so it blocks
@@ -222,7 +220,7 @@ namespace IXVIRO.UI.Floating
             Country country = City.City.GetCountry(Scene);
             ISpriteUI country_sprite = Scene.Engine.Data.GetSprite("icon_" + country.ISO3166_1 + "_x2");
             Button button_country = ButtonPresets.Icon(new ContentRectangle(0, 0, country_sprite.Width, country_sprite.Height), country_sprite, Scene.Engine).Control;
-            button_country.horizontal_alignment = HorizontalAlignment.Centered; button_country.vertical_alignment = VerticalAlignment.Centered;
+            button_country.horizontal_alignment = HorizontalAlignment.Center; button_country.vertical_alignment = VerticalAlignment.Center;
             grid_info.Transfer(button_country, 0, 0, 1, 2);
             button_country.OnButtonPress += () => {
                 if (!Scene.Selection.IsSelected(country))
@@ -266,9 +264,9 @@ namespace IXVIRO.UI.Floating
             grid_info.Transfer(fill, 1, 0, 1, 2);
 
             LongText label = LabelPresets.GetText(country.Name.GetTranslation(Localization.Language), Scene.Engine, 280);
-            label.horizontal_alignment = HorizontalAlignment.Centered; label.vertical_alignment = VerticalAlignment.Centered;
+            label.horizontal_alignment = HorizontalAlignment.Center; label.vertical_alignment = VerticalAlignment.Center;
             label.Font = MainData.Font_bold.Get(Scene.Engine);
-            label.custom = LongText.Custom.TextAndResize;
+            label.custom = LongText.Custom.Center_alignment;
             grid_info.Transfer(label, 1, 0, 1, 2);
             Button_hub = _hub;
         }
@@ -296,12 +294,12 @@ namespace IXVIRO.UI.Floating
                 // Only the first hub's company is shown as owner.
                 Company comp = Scene.Session.Companies[City.Hubs[0].Company];
                 Image image_back = new Image(MainData.Logos_back[comp.Info.Logo]);
-                image_back.horizontal_alignment = HorizontalAlignment.Centered; image_back.vertical_alignment = VerticalAlignment.Centered;
+                image_back.horizontal_alignment = HorizontalAlignment.Center; image_back.vertical_alignment = VerticalAlignment.Center;
                 image_back.Color = comp.Color_secondary;
                 image_back.Zoom_local = 0.5f;
                 content.Transfer(image_back);
                 Image image_front = new Image(MainData.Logos_front[comp.Info.Logo]);
-                image_front.horizontal_alignment = HorizontalAlignment.Centered; image_front.vertical_alignment = VerticalAlignment.Centered;
+                image_front.horizontal_alignment = HorizontalAlignment.Center; image_front.vertical_alignment = VerticalAlignment.Center;
                 image_front.Color = comp.Color_main;
                 image_front.Zoom_local = 0.5f;
                 content.Transfer(image_front);
@@ -310,7 +308,7 @@ namespace IXVIRO.UI.Floating
             {
                 content.ClearWithAnimation();
                 Image image = new Image(MainData.Icon_storage.Upscale);
-                image.horizontal_alignment = HorizontalAlignment.Centered; image.vertical_alignment = VerticalAlignment.Centered;
+                image.horizontal_alignment = HorizontalAlignment.Center; image.vertical_alignment = VerticalAlignment.Center;
                 content.Transfer(image);
                 // The storage icon pulses between 0.75 and 1 opacity in an endless loop to draw
                 // attention to the purchase.
@@ -328,7 +326,7 @@ namespace IXVIRO.UI.Floating
         void GetTrust()
         {
             ControlCollection _trust = new ControlCollection(new ContentRectangle(0f, 0f, 0f, 18));
-            _trust.horizontal_alignment = HorizontalAlignment.Expanded;
+            _trust.horizontal_alignment = HorizontalAlignment.Stretch;
             _trust.Margin_local = new FloatSpace(MainData.Margin_content_items, 0f);
             _trust.mouse_pass = false;
             AddControl(_trust, "trust");
@@ -352,7 +350,7 @@ namespace IXVIRO.UI.Floating
                         CompanyTrust.TrustItem item = sorted[i];
                         tooltip.AddStatsLine(Scene.Session.Companies[item.Company].GetName(), () =>
                         {
-                            return StrConversions.Percent(City.Trust.GetPercent(item.Company));
+                            return StrConversions.Percent((float)City.Trust.GetPercent(item.Company));
                         }, i % 2 == 1);
                         // The company that dominates the country gets an extra row showing the
                         // country trust bonus. The default bonus value is divided by 10 to give
@@ -373,7 +371,7 @@ namespace IXVIRO.UI.Floating
             ControlCollection label_content = new ControlCollection(ContentRectangle.Stretched);
             label_back.TransferContent(label_content);
             Label label = LabelPresets.GetBold(Localization.GetCity("company_trust"), Scene.Engine);
-            label.horizontal_alignment = HorizontalAlignment.Centered;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             label.Zoom_local = 0.9f; label.Opacity = 0.5f;
             label_content.Transfer(label);
             trust_collection = new ControlCollection(ContentRectangle.Stretched);
@@ -396,7 +394,7 @@ namespace IXVIRO.UI.Floating
             if (grid == null || grid.Columns_count != column_count)
             {
                 trust_collection.ClearWithAnimation();
-                grid = new Grid(ContentRectangle.Stretched, column_count, 1, SizeType.Relative);
+                grid = new Grid(ContentRectangle.Stretched, column_count, 1, SizeType.Weight);
                 trust_collection.Transfer(grid);
                 for (int i = 0; i < grid.Columns_count; i += 2)
                 {
@@ -408,7 +406,7 @@ namespace IXVIRO.UI.Floating
                 }
                 for (int i = 1; i < grid.Columns_count; i += 2)
                 {
-                    grid.SetColumn(i, SizeType.Absolute, MainData.Margin_content_items);
+                    grid.SetColumn(i, SizeType.Pixels, MainData.Margin_content_items);
                 }
             }
             for (int i = 0; i < grid.Columns_count; i += 2)
@@ -416,7 +414,7 @@ namespace IXVIRO.UI.Floating
                 int index = i / 2;
                 // Relative column widths make each company's segment proportional to its trust
                 // value.
-                grid.SetColumn(i, SizeType.Relative, City.Trust.Items[index].trust);
+                grid.SetColumn(i, SizeType.Weight, City.Trust.Items[index].trust);
                 grid[i].Color = Scene.Session.Companies[City.Trust.Items[index].Company].Color_main;
                 grid[i + 1].Color = Scene.Session.Companies[City.Trust.Items[index].Company].Color_secondary;
             }
@@ -429,7 +427,7 @@ namespace IXVIRO.UI.Floating
         void GetLevel()
         {
             ControlCollection _level = new ControlCollection(new ContentRectangle(0, 0, 0, MainData.Size_button));
-            _level.horizontal_alignment = HorizontalAlignment.Expanded;
+            _level.horizontal_alignment = HorizontalAlignment.Stretch;
             _level.Margin_local = new FloatSpace(MainData.Margin_content_items, 0f);
             _level.mouse_pass = false;
             AddControl(_level, "level");
@@ -453,7 +451,7 @@ namespace IXVIRO.UI.Floating
             _level.Transfer(lvl);
             // The 4-pixel-wide marker shows last month's progress.
             Image _last = new Image(new ContentRectangle(0f, 0f, 4f, 0f), MainData.Panel_empty);
-            _last.vertical_alignment = VerticalAlignment.Expanded;
+            _last.vertical_alignment = VerticalAlignment.Stretch;
             _last.Color = Color.Black * 0.5f;
             _level.Transfer(_last);
             Label _count = LabelPresets.GetBold("", Scene.Engine);
@@ -461,7 +459,7 @@ namespace IXVIRO.UI.Floating
             _count.Margin_local = new FloatSpace(MainData.Margin_content);
             _level.Transfer(_count);
             _fill = new Panel(ContentRectangle.Zero, MainData.Panel_fill_box);
-            _fill.vertical_alignment = VerticalAlignment.Expanded;
+            _fill.vertical_alignment = VerticalAlignment.Stretch;
             _fill.use_multi_texture = true;
             _fill.Opacity = 0f;
             _fill.Mouse_visible = false;
@@ -530,11 +528,11 @@ namespace IXVIRO.UI.Floating
         /// </summary>
         void GetStats()
         {
-            Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 3, 1, SizeType.Relative);
-            grid.horizontal_alignment = HorizontalAlignment.Expanded;
+            Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 3, 1, SizeType.Weight);
+            grid.horizontal_alignment = HorizontalAlignment.Stretch;
             grid.Margin_local = new FloatSpace(0f, MainData.Margin_content, 0, 0);
             AddControl(grid, "stats");
-            grid.SetColumn(2, SizeType.Absolute, MainData.Size_button * 3);
+            grid.SetColumn(2, SizeType.Pixels, MainData.Size_button * 3);
 
             ButtonItem _capacity = ButtonPresets.TextBlack(ContentRectangle.Stretched, "<!cicon_passenger>", Scene.Engine);
             _capacity.Control.Margin_local = new FloatSpace(MainData.Margin_content, 0, MainData.Margin_content_items / 2, 0);
@@ -542,7 +540,7 @@ namespace IXVIRO.UI.Floating
             // The scissor container sits under the capacity label. Its width is the used share of
             // connecting capacity, so the red overlay shows how full it is.
             ControlContainer _trim = new ControlContainer(ContentRectangle.Zero);
-            _trim.vertical_alignment = VerticalAlignment.Expanded; _trim.Use_scissors = true;
+            _trim.vertical_alignment = VerticalAlignment.Stretch; _trim.Use_scissors = true;
             ControlCollection parent = _capacity.Label.Parent as ControlCollection;
             parent.Transfer(_trim); parent.MoveToBottom(_trim);
             parent = new ControlCollection(ContentRectangle.Stretched);
@@ -560,7 +558,7 @@ namespace IXVIRO.UI.Floating
 
             if (Scene.Demo)
             {
-                grid.SetColumn(2, SizeType.Absolute, 0);
+                grid.SetColumn(2, SizeType.Pixels, 0);
             }
             else
             {
@@ -623,25 +621,25 @@ namespace IXVIRO.UI.Floating
         void GetDestinations()
         {
             ControlCollection header = new ControlCollection(new ContentRectangle(0, 0, 0, MainData.Size_button));
-            header.horizontal_alignment = HorizontalAlignment.Expanded;
+            header.horizontal_alignment = HorizontalAlignment.Stretch;
             header.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content, MainData.Margin_content, 0);
             AddControl(header, "destinations_header");
             Label label = LabelPresets.GetBold(Localization.GetVehicle("travel_destinations"), Scene.Engine);
-            label.horizontal_alignment = HorizontalAlignment.Centered;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             label.Opacity = 0.75f;
             header.Transfer(label);
             destinations = new ControlCollection(ContentRectangle.Zero);
-            destinations.horizontal_alignment = HorizontalAlignment.Expanded;
+            destinations.horizontal_alignment = HorizontalAlignment.Stretch;
             destinations_scroll = ContentPreset.GetScrollSettingsNoMargin();
             // The scroll position is remembered per city.
             destinations_scroll.history = "c_" + City.City.City_id.ToString() + "ds";
             IControl scroll = ScrollPreset.GetVertical(new ContentRectangle(0, 0, 0, 300), destinations, destinations_scroll);
-            scroll.horizontal_alignment = HorizontalAlignment.Expanded;
+            scroll.horizontal_alignment = HorizontalAlignment.Stretch;
             scroll.Margin_local = new FloatSpace(MainData.Margin_content, 0f, MainData.Margin_content, MainData.Margin_content);
             AddControl(scroll, "destinations");
             Button button = ButtonPresets.IconGreen(new ContentRectangle(0f, 0f, MainData.Size_button, MainData.Size_button), MainData.Icon_cogwheel, Scene.Engine).Control;
             button.horizontal_alignment = HorizontalAlignment.Right;
-            button.vertical_alignment = VerticalAlignment.Centered;
+            button.vertical_alignment = VerticalAlignment.Center;
             button.Margin_local = new FloatSpace(MainData.Margin_content, 0f);
             header.Transfer(button);
             button.OnButtonPress += () => ButtonPresets.OpenDropdown(button, () => GetSortOptions(), Scene.Engine);
@@ -671,7 +669,7 @@ namespace IXVIRO.UI.Floating
         /// </summary>
         void OpenCapacity()
         {
-            TooltipPreset tooltip = TooltipPreset.Get(Localization.GetCity("indirect_capacity"), Scene.Engine, open_up: true);
+            TooltipPreset tooltip = TooltipPreset.Get(Localization.GetCity("indirect_capacity"), Scene.Engine, can_lock: true);
             tooltip.AddDescription(Localization.GetInfo("indirect_capacity"));
             tooltip.AddSeparator();
             tooltip.AddBoldLabel(Localization.GetGeneral("from"));
@@ -760,7 +758,7 @@ namespace IXVIRO.UI.Floating
 
         void OpenInfo()
         {
-            TooltipPreset tooltip = TooltipPreset.Get(City.GetNameWithIcon(Scene), Scene.Engine, open_up: true);
+            TooltipPreset tooltip = TooltipPreset.Get(City.GetNameWithIcon(Scene), Scene.Engine, can_lock: true);
             tooltip.AddBoldLabel(Localization.GetInfrastructure("vehicles"));
             AttachVehicles(tooltip);
             tooltip.AddSeparator();
@@ -780,7 +778,7 @@ namespace IXVIRO.UI.Floating
                 {
                     ControlCollection tooltip_content;
                     Button _button = ButtonPresets.GetBlack(ContentRectangle.Zero, Scene.Engine, out tooltip_content);
-                    _button.horizontal_alignment = HorizontalAlignment.Expanded;
+                    _button.horizontal_alignment = HorizontalAlignment.Stretch;
                     _button.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
                     tooltip.AddContent(_button);
 
@@ -818,7 +816,7 @@ namespace IXVIRO.UI.Floating
                 if (City.Vehicles[i].Company != Scene.Session.Player)
                 {
                     ControlCollection _content = new ControlCollection(ContentRectangle.Zero);
-                    _content.horizontal_alignment = HorizontalAlignment.Expanded;
+                    _content.horizontal_alignment = HorizontalAlignment.Stretch;
                     tooltip.AddContent(_content, null, false);
 
                     Label _label = LabelPresets.GetBold(City.Vehicles[i].GetName(), Scene.Engine);
@@ -1025,7 +1023,7 @@ namespace IXVIRO.UI.Floating
         {
             ControlCollection content;
             Button button = ButtonPresets.GetBlack(new ContentRectangle(0f, y, 0, MainData.Size_button * 2), Scene.Engine, out content);
-            button.horizontal_alignment = HorizontalAlignment.Expanded;
+            button.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Margin_local = new FloatSpace(MainData.Margin_content_items, MainData.Margin_content / 2);
             button.use_multi_texture = true;
             destinations.Transfer(button);
@@ -1049,22 +1047,22 @@ namespace IXVIRO.UI.Floating
             };
             // Rows start invisible. SortDestinations fades them in at their slot.
             button.Opacity = 0f;
-            Grid grid = new Grid(ContentRectangle.Stretched, 2, 2, SizeType.Relative);
-            grid.horizontal_alignment = HorizontalAlignment.Expanded;
+            Grid grid = new Grid(ContentRectangle.Stretched, 2, 2, SizeType.Weight);
+            grid.horizontal_alignment = HorizontalAlignment.Stretch;
             grid.Margin_local = new FloatSpace(0, MainData.Margin_content_items);
-            grid.SetColumn(1, SizeType.Absolute, MainData.Size_button * 2);
+            grid.SetColumn(1, SizeType.Pixels, MainData.Size_button * 2);
             content.Transfer(grid);
             string destination_name = destination.Destination.User.GetNameWithIcon(Scene);
             Label _label = LabelPresets.GetBold(destination_name, Scene.Engine);
             _label.Margin_local = new FloatSpace(MainData.Margin_content);
             grid.Transfer(_label, 0, 0, 1, 1);
             Image traffic = new Image(MainData.Icon_passenger.Upscale);
-            traffic.horizontal_alignment = HorizontalAlignment.Centered;
-            traffic.vertical_alignment = VerticalAlignment.Centered;
+            traffic.horizontal_alignment = HorizontalAlignment.Center;
+            traffic.vertical_alignment = VerticalAlignment.Center;
             traffic.Opacity = 0.25f;
             grid.Transfer(traffic, 1, 0, 1, 2);
             Label _traffic = LabelPresets.GetBold("", Scene.Engine, LabelPresets.Color_stats);
-            _traffic.horizontal_alignment = HorizontalAlignment.Centered;
+            _traffic.horizontal_alignment = HorizontalAlignment.Center;
             grid.Transfer(_traffic, 1, 0, 1, 2);
             Label _demand = LabelPresets.GetBold("", Scene.Engine, LabelPresets.Color_positive);
             _demand.horizontal_alignment = HorizontalAlignment.Right;
@@ -1100,7 +1098,7 @@ namespace IXVIRO.UI.Floating
             };
 
             ControlCollection v_level = new ControlCollection(new ContentRectangle(0f, 0f, 0f, MainData.Size_button));
-            v_level.horizontal_alignment = HorizontalAlignment.Expanded;
+            v_level.horizontal_alignment = HorizontalAlignment.Stretch;
             v_level.Mouse_visible = false;
             grid.Transfer(v_level, 0, 1, 1, 1);
 
@@ -1113,7 +1111,7 @@ namespace IXVIRO.UI.Floating
             lvl.Color *= 0.5f;
             v_level.Transfer(lvl);
             Image _last = new Image(new ContentRectangle(0f, 0f, 4f, 0f), MainData.Panel_empty);
-            _last.vertical_alignment = VerticalAlignment.Expanded;
+            _last.vertical_alignment = VerticalAlignment.Stretch;
             _last.Color = Color.Black * 0.5f;
             v_level.Transfer(_last);
             Label _count_a = LabelPresets.GetBold("", Scene.Engine);
@@ -1121,7 +1119,7 @@ namespace IXVIRO.UI.Floating
             _count_a.Margin_local = new FloatSpace(MainData.Margin_content);
             v_level.Transfer(_count_a);
             _fill = new Panel(ContentRectangle.Zero, MainData.Panel_fill_box);
-            _fill.vertical_alignment = VerticalAlignment.Expanded;
+            _fill.vertical_alignment = VerticalAlignment.Stretch;
             _fill.use_multi_texture = true;
             _fill.Opacity = 0f;
             _fill.Mouse_visible = false;
@@ -1240,7 +1238,7 @@ namespace IXVIRO.UI.Floating
         }
         void GetDestinationTooltip(IControl parent, CityDestination destination)
         {
-            TooltipPreset tooltip = TooltipPreset.Get(Localization.GetVehicle("destination"), Scene.Engine, open_up: true);
+            TooltipPreset tooltip = TooltipPreset.Get(Localization.GetVehicle("destination"), Scene.Engine, can_lock: true);
             string route = City.GetNameWithIcon(Scene) + " <!cicon_right> " + destination.Destination.User.GetNameWithIcon(Scene);
             tooltip.AddBoldLabel(route);
             tooltip.AddSeparator();
@@ -1429,9 +1427,9 @@ namespace IXVIRO.UI.Floating
                                 }
                             }
                             ButtonItem button = ButtonPresets.TextBlack(ContentRectangle.Zero, route.Path[most].User.GetNameWithIcon(scene), scene.Engine);
-                            button.Control.horizontal_alignment = HorizontalAlignment.Centered;
+                            button.Control.horizontal_alignment = HorizontalAlignment.Center;
                             button.Control.Size_local = new Vector2(button.Label.Size_local.X + MainData.Size_button, MainData.Size_button);
-                            tooltip.AddContent(button.Control, null, open_up: false);
+                            tooltip.AddContent(button.Control, null, can_lock: false);
                             button.Control.OnButtonPress += () =>
                             {
                                 if (scene.tracking == route.Path[most].User)
@@ -1482,7 +1480,7 @@ namespace IXVIRO.UI.Floating
             {
                 ControlCollection tooltip_content;
                 Button _button = ButtonPresets.GetBlack(ContentRectangle.Zero, scene.Engine, out tooltip_content);
-                _button.horizontal_alignment = HorizontalAlignment.Expanded;
+                _button.horizontal_alignment = HorizontalAlignment.Stretch;
                 _button.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
                 tooltip.AddContent(_button);
 
@@ -1542,7 +1540,7 @@ namespace IXVIRO.UI.Floating
             {
                 return;
             }
-            TooltipPreset tooltip = TooltipPreset.Get(line.GetName(true), scene.Engine, open_up: true);
+            TooltipPreset tooltip = TooltipPreset.Get(line.GetName(true), scene.Engine, can_lock: true);
             tooltip.AddBoldLabel(Localization.GetGeneral("balance"));
             Company company = scene.Session.Companies[line.Routes[0].Vehicle.Company];
             IControl tooltip_graph = ChartLine.GetSingle(new GraphSettings(t => GetValue(t, line), 12, -1, -1, 2, 2f) { update_tooltip = (t, s, id) => UpdateGraphTooltip(t, s, id, line, scene) }, true, company.GetGridColor());
@@ -1691,13 +1689,13 @@ namespace IXVIRO.UI.Floating
         /// </summary>
         void GetTravelers()
         {
-            Grid grid = new Grid(new ContentRectangle(0, 0, 0, 304), 1, 2, SizeType.Relative);
-            grid.horizontal_alignment = HorizontalAlignment.Expanded;
+            Grid grid = new Grid(new ContentRectangle(0, 0, 0, 304), 1, 2, SizeType.Weight);
+            grid.horizontal_alignment = HorizontalAlignment.Stretch;
             grid.Margin_local = new FloatSpace(0, MainData.Margin_content, 0, 0);
             AddControl(grid, "travelers");
-            grid.SetRow(0, SizeType.Absolute, MainData.Size_button);
+            grid.SetRow(0, SizeType.Pixels, MainData.Size_button);
             Label label = LabelPresets.GetBold(Localization.GetGeneral("travelers"), Scene.Engine);
-            label.horizontal_alignment = HorizontalAlignment.Expanded;
+            label.horizontal_alignment = HorizontalAlignment.Stretch;
             label.Opacity = 0.75f;
             grid.Transfer(label, 0, 0, 1, 1);
             ButtonItem _button = ButtonPresets.TextGreenPulse(ContentRectangle.Stretched, "", Scene.Engine);
@@ -1714,7 +1712,7 @@ namespace IXVIRO.UI.Floating
             };
 
             travelers = new ControlCollection(ContentRectangle.Zero);
-            travelers.horizontal_alignment = HorizontalAlignment.Expanded;
+            travelers.horizontal_alignment = HorizontalAlignment.Stretch;
             ScrollSettings scroll_settings = ContentPreset.GetScrollSettingsNoMargin();
             scroll_settings.history = "c_" + City.City.City_id.ToString() + "ts";
             IControl content = ScrollPreset.GetVertical(ContentRectangle.Stretched, travelers, scroll_settings);
@@ -1885,7 +1883,7 @@ namespace IXVIRO.UI.Floating
             // Traveler rows are passive panels with a tooltip. Unlike traffic rows, they are not
             // clickable.
             Panel button = new Panel(new ContentRectangle(0f, 0f, 0, MainData.Size_button), MainData.Panel_general);
-            button.horizontal_alignment = HorizontalAlignment.Expanded;
+            button.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Margin_local = new FloatSpace(MainData.Margin_content_items, MainData.Margin_content_items / 2);
             button.use_multi_texture = true;
             button.Opacity = 0f;
@@ -1926,7 +1924,7 @@ namespace IXVIRO.UI.Floating
             }
             //if doesn't exist
             Button button = ButtonPresets.GetBlack(new ContentRectangle(0f, 0f, 0, MainData.Size_button), Scene.Engine, out ControlCollection content);
-            button.horizontal_alignment = HorizontalAlignment.Expanded;
+            button.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Margin_local = new FloatSpace(MainData.Margin_content_items, MainData.Margin_content_items / 2);
             button.use_multi_texture = true;
             button.Opacity = 0f;
@@ -1980,13 +1978,13 @@ namespace IXVIRO.UI.Floating
         }
         void GetToggleTooltip(IControl parent)
         {
-            TooltipPreset tooltip = TooltipPreset.Get(Localization.GetInfrastructure("traffic_toggle"), Scene.Engine, open_up: true);
+            TooltipPreset tooltip = TooltipPreset.Get(Localization.GetInfrastructure("traffic_toggle"), Scene.Engine, can_lock: true);
             tooltip.AddDescription(Localization.GetInfo("traffic"));
             tooltip.AddToControlAbove(parent);
         }
         void GetTrafficTooltip(TravelersDest destination)
         {
-            TooltipPreset tooltip = TooltipPreset.Get(Localization.GetInfrastructure("traffic"), Scene.Engine, open_up: true);
+            TooltipPreset tooltip = TooltipPreset.Get(Localization.GetInfrastructure("traffic"), Scene.Engine, can_lock: true);
             string route = City.GetNameWithIcon(Scene) + " " + destination.GetTrafficIcon() + destination.Destination.GetNameWithIcon(Scene);
             tooltip.AddBoldLabel(route);
             tooltip.AddSeparator();

@@ -8,12 +8,9 @@ using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Commands;
 using IXVIRO.UI.Stats;
-using IXVIRO.UI.Tutorial;
-using IXVIRO.UI.Tutorials;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.Utility;
-using STVisual.Input;
 using PriraVio.Utility;
 
 namespace IXVIRO.UI.Floating
@@ -207,7 +204,7 @@ namespace IXVIRO.UI.Floating
 
             shares_cc.Transfer(back);
 
-            JALVOTRO.UI.Control.Grid shares = new JALVOTRO.UI.Control.Grid(ContentRectangle.Stretched, 1, 5, SizeType.Relative);
+            JALVOTRO.UI.Control.Grid shares = new JALVOTRO.UI.Control.Grid(ContentRectangle.Stretched, 1, 5, SizeType.Weight);
             shares_cc.Transfer(shares);
 
             Label title = LabelPresets.GetBold(Localization.GetCompany("company_shares"), Scene.Engine);
@@ -263,8 +260,8 @@ namespace IXVIRO.UI.Floating
                 // gives (0.05 + 0.75) * 2π ≈ 5.03 rad.
                 float angle = ((to - from) / 2 + from + 0.75f) * MathHelper.Pi * 2;
 
-                RadialButtonGraphics graph = new RadialButtonGraphics(MainData.Panel_settings_white, 32, from, to);
-                RadialButtonGraphics graph_hover = new RadialButtonGraphics(MainData.Panel_settings_white, 32, from, to);
+                RadialButtonGraphics graph = new RadialButtonGraphics((JALVOTRO.Engine.GamePanel)MainData.Panel_settings_white, 32, from, to);
+                RadialButtonGraphics graph_hover = new RadialButtonGraphics((JALVOTRO.Engine.GamePanel)MainData.Panel_settings_white, 32, from, to);
 
                 var button = ButtonPresets.GetRadial(new ContentRectangle(0, 0, shares_cc.Size_local.Y, 0, 1), graph, graph_hover, Scene.Engine, out var cc);
                 button.horizontal_alignment = HorizontalAlignment.Right;
@@ -281,13 +278,13 @@ namespace IXVIRO.UI.Floating
                     GetSharesTooltip(button);
                 };
 
-                RadialButtonGraphics graph_back = new RadialButtonGraphics(MainData.Panel_company_back_bottom, 32, from, to);
+                RadialButtonGraphics graph_back = new RadialButtonGraphics((JALVOTRO.Engine.GamePanel)MainData.Panel_company_back_bottom, 32, from, to);
                 Image image = new Image(ContentRectangle.Stretched, graph_back);
 
                 cc.Transfer(image);
 
                 Label label = LabelPresets.GetDefault("+", Scene.Engine);
-                label.horizontal_alignment = HorizontalAlignment.Centre;
+                label.horizontal_alignment = HorizontalAlignment.Center;
                 label.Zoom_local = 1.2f;
 
                 cc.Transfer(label);
@@ -360,7 +357,7 @@ namespace IXVIRO.UI.Floating
             // actions. Cheat mode skips this overlay so single slices stay clickable.
             if (!player.Cheats && Company.Shares.AllAreOwnedBySingleCompany())
             {
-                RadialButtonGraphics graph_hover = new RadialButtonGraphics(MainData.Panel_settings_white, 32, 0, 1);
+                RadialButtonGraphics graph_hover = new RadialButtonGraphics((JALVOTRO.Engine.GamePanel)MainData.Panel_settings_white, 32, 0, 1);
 
                 var button = ButtonPresets.GetRadial(new ContentRectangle(0, 0, shares_cc.Size_local.Y, 0, 1), null, graph_hover, Scene.Engine, out var cc);
                 button.horizontal_alignment = HorizontalAlignment.Right;
@@ -423,7 +420,7 @@ namespace IXVIRO.UI.Floating
                 // Dividends are committed only while the mouse is held down, and only when the
                 // slider value differs from the stored one. This avoids sending a command on every
                 // frame the tooltip is open.
-                if (tooltip.Main_control.Ui != null && tooltip.Main_control.Ui.Mouse.State == JALVOTRO.UI.MouseState.Down)
+                if (tooltip.Main_control.Ui != null && tooltip.Main_control.Ui.Mouse.State == JALVOTRO.UI.MouseState.Holding)
                 {
                     if (dividends != Company.Shares.GetDividends())
                     {
@@ -497,10 +494,10 @@ namespace IXVIRO.UI.Floating
         {
             var tooltip = TooltipPreset.Get(Localization.GetCompany("company_liquidate"), Scene.Engine);
             tooltip.AddDescription(Localization.GetInfo("company_liquidate"));
-            tooltip.AddPrice(() => Company.GetValue(Scene) - Company.Loan - Company.Value_infrastructure, Scene.currency, Localization.GetCompany("company_value"), text: 0);
-            tooltip.AddPrice(() => Company.GetValue(Scene), Scene.currency, Localization.GetCompany("company"), text: 1);
-            tooltip.AddPrice(() => -Company.Loan, Scene.currency, Localization.GetGeneral("loan"), text: 1);
-            tooltip.AddPrice(() => -Company.Value_infrastructure, Scene.currency, Localization.GetInfrastructure("infrastructure"), text: 1);
+            tooltip.AddPrice(() => Company.GetValue(Scene) - Company.Loan - Company.Value_infrastructure, Scene.currency, Localization.GetCompany("company_value"), indent: 0);
+            tooltip.AddPrice(() => Company.GetValue(Scene), Scene.currency, Localization.GetCompany("company"), indent: 1);
+            tooltip.AddPrice(() => -Company.Loan, Scene.currency, Localization.GetGeneral("loan"), indent: 1);
+            tooltip.AddPrice(() => -Company.Value_infrastructure, Scene.currency, Localization.GetInfrastructure("infrastructure"), indent: 1);
 
             tooltip.AddToControlAuto(parent);
         }
@@ -588,7 +585,7 @@ namespace IXVIRO.UI.Floating
                 {
                     MainData.Sound_error.Play();
                 }
-            }, Scene.Engine, button: Localization.GetCompany("buy_shares"), price: Company.Shares.GetSharePrice(Scene, true));
+            }, Scene.Engine, agree: Localization.GetCompany("buy_shares"), price: Company.Shares.GetSharePrice(Scene, true));
         }
 
         void SellShares()
@@ -597,7 +594,7 @@ namespace IXVIRO.UI.Floating
             {
                 MainData.Sound_sell.Play();
                 Scene.Session.Commands.Add(new CommandBuyShares(Scene.Session.Player, Company.ID, false, 0));
-            }, Scene.Engine, button: Localization.GetCompany("sell_shares"), price: Company.Shares.GetShareSellPrice(Scene, true));
+            }, Scene.Engine, agree: Localization.GetCompany("sell_shares"), price: Company.Shares.GetShareSellPrice(Scene, true));
         }
 
         void SharesAreOwned()
@@ -625,11 +622,11 @@ namespace IXVIRO.UI.Floating
         void GetOtherPresentation()
         {
             var pres = new JALVOTRO.UI.Control.Grid(new ContentRectangle(0, 0, 0, MainData.Size_button * 2 + MainData.Margin_content_items, 1),
-                2, 1, SizeType.Relative);
+                2, 1, SizeType.Weight);
             pres.horizontal_alignment = HorizontalAlignment.Stretch;
             pres.Margin_local = new FloatSpace(MainData.Margin_content);
             AddControl(pres, "pres");
-            pres.SetColumn(0, SizeType.Absolute, MainData.Size_button * 2 + MainData.Margin_content_items);
+            pres.SetColumn(0, SizeType.Pixels, MainData.Size_button * 2 + MainData.Margin_content_items);
 
             Panel back = new Panel(ContentRectangle.Stretched, MainData.Panel_company_back);
             back.Margin_local = new FloatSpace(-MainData.Margin_content + MainData.Margin_content_items + 2, MainData.Size_button + MainData.Margin_content_items, -MainData.Margin_content + MainData.Margin_content_items + 2, 0);
@@ -639,16 +636,16 @@ namespace IXVIRO.UI.Floating
             pres.Transfer(back, 0, pres.Rows_count - 1, pres.Columns_count, 1);
 
             logo_back = new Image(MainData.Logos_back[Company.Info.Logo]);
-            logo_back.horizontal_alignment = HorizontalAlignment.Centre;
-            logo_back.vertical_alignment = VerticalAlignment.Centre;
+            logo_back.horizontal_alignment = HorizontalAlignment.Center;
+            logo_back.vertical_alignment = VerticalAlignment.Center;
             logo_back.Color = Company.Color_secondary;
             logo_back.Zoom_local = 0.6f;
 
             pres.Transfer(logo_back, 0, 0, 1, 1);
 
             logo_front = new Image(MainData.Logos_front[Company.Info.Logo]);
-            logo_front.horizontal_alignment = HorizontalAlignment.Centre;
-            logo_front.vertical_alignment = VerticalAlignment.Centre;
+            logo_front.horizontal_alignment = HorizontalAlignment.Center;
+            logo_front.vertical_alignment = VerticalAlignment.Center;
             logo_front.Color = Company.Color_main;
             logo_front.Zoom_local = 0.6f;
 
@@ -669,14 +666,14 @@ namespace IXVIRO.UI.Floating
         {
             var pres = new JALVOTRO.UI.Control.Grid(
                 new ContentRectangle(0, 0, 0, MainData.Size_button * 2 + MainData.Margin_content_items, 1),
-                4, 3, SizeType.Relative);
+                4, 3, SizeType.Weight);
             pres.horizontal_alignment = HorizontalAlignment.Stretch;
             pres.Margin_local = new FloatSpace(MainData.Margin_content);
             AddControl(pres, "pres");
-            pres.SetColumn(0, SizeType.Absolute, MainData.Size_button * 2 + MainData.Margin_content_items);
-            pres.SetColumn(1, JALVOTRO.UI.Control.SizeType.Absolute, MainData.Size_button);
-            pres.SetColumn(2, JALVOTRO.UI.Control.SizeType.Absolute, MainData.Margin_content_items);
-            pres.SetRow(1, JALVOTRO.UI.Control.SizeType.Absolute, MainData.Margin_content_items);
+            pres.SetColumn(0, SizeType.Pixels, MainData.Size_button * 2 + MainData.Margin_content_items);
+            pres.SetColumn(1, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Size_button);
+            pres.SetColumn(2, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
+            pres.SetRow(1, JALVOTRO.UI.Control.SizeType.Pixels, MainData.Margin_content_items);
 
             Panel back = new Panel(ContentRectangle.Stretched, MainData.Panel_company_back);
             back.Margin_local = new FloatSpace(-MainData.Margin_content + MainData.Margin_content_items + 2, 0);
@@ -686,16 +683,16 @@ namespace IXVIRO.UI.Floating
             pres.Transfer(back, 0, pres.Rows_count - 1, pres.Columns_count, 1);
 
             logo_back = new Image(MainData.Logos_back[Company.Info.Logo]);
-            logo_back.horizontal_alignment = HorizontalAlignment.Centre;
-            logo_back.vertical_alignment = VerticalAlignment.Centre;
+            logo_back.horizontal_alignment = HorizontalAlignment.Center;
+            logo_back.vertical_alignment = VerticalAlignment.Center;
             logo_back.Color = Company.Color_secondary;
             logo_back.Zoom_local = 0.6f;
 
             pres.Transfer(logo_back, 0, 0, 1, pres.Rows_count);
 
             logo_front = new Image(MainData.Logos_front[Company.Info.Logo]);
-            logo_front.horizontal_alignment = HorizontalAlignment.Centre;
-            logo_front.vertical_alignment = VerticalAlignment.Centre;
+            logo_front.horizontal_alignment = HorizontalAlignment.Center;
+            logo_front.vertical_alignment = VerticalAlignment.Center;
             logo_front.Color = Company.Color_main;
             logo_front.Zoom_local = 0.6f;
 
@@ -769,7 +766,7 @@ namespace IXVIRO.UI.Floating
         void Rename()
         {
             ConfirmUI.Get(Localization.GetCompany("rename"), Company.Info.Name,
-                NameIsValid, () => { }, Rename, Scene.Engine, button: Localization.GetGeneral("rename"));
+                NameIsValid, () => { }, Rename, Scene.Engine, agree: Localization.GetGeneral("rename"));
         }
 
         bool NameIsValid(string name)
@@ -806,7 +803,7 @@ namespace IXVIRO.UI.Floating
 
         void GetStats()
         {
-            var stats = new JALVOTRO.UI.Control.Grid(new ContentRectangle(0, 0, 0, MainData.Size_button * 3, 1), 1, 3, SizeType.Relative);
+            var stats = new JALVOTRO.UI.Control.Grid(new ContentRectangle(0, 0, 0, MainData.Size_button * 3, 1), 1, 3, SizeType.Weight);
             stats.horizontal_alignment = HorizontalAlignment.Stretch;
             stats.Margin_local = new FloatSpace(MainData.Margin_content, 0);
 
@@ -867,7 +864,7 @@ namespace IXVIRO.UI.Floating
 
         void GetFinances()
         {
-            var grid = new JALVOTRO.UI.Control.Grid(new ContentRectangle(0, 0, 0, MainData.Size_button * 5, 1), 1, 5, SizeType.Relative);
+            var grid = new JALVOTRO.UI.Control.Grid(new ContentRectangle(0, 0, 0, MainData.Size_button * 5, 1), 1, 5, SizeType.Weight);
             grid.horizontal_alignment = HorizontalAlignment.Stretch;
             grid.mouse_pass = false;
 
@@ -880,7 +877,7 @@ namespace IXVIRO.UI.Floating
             AddStats(grid, 1, Localization.GetCompany("company_value"), () => StrConversions.GetBalance(Company.GetValue(Scene), c), true);
 
 
-            var value = ChartLine.GetSingle(new GraphSettings(GetValue, 12, -1, 0, 2, 2) { update_tooltip = UpdateGraphTooltip }, with_labels: true, color: Company.GetGridColor());
+            var value = ChartLine.GetSingle(new GraphSettings(GetValue, 12, -1, 0, 2, 2) { update_tooltip = UpdateGraphTooltip }, fill: true, color: Company.GetGridColor());
             grid.Transfer(value, 0, 2, 1, 2);
 
             var button = ButtonPresets.TextBlackPulse(ContentRectangle.Stretched, Localization.GetCompany("view_finances"), Scene.Engine);
@@ -902,10 +899,10 @@ namespace IXVIRO.UI.Floating
             date.month_offset = id;
             tooltip.Header.Text = StrConversions.GetBalance(settings.get(id), Scene.currency);
 
-            tooltip.AddStatsLine(Localization.GetGeneral("time_date"), date.ToString(), name: "date");
+            tooltip.AddStatsLine(Localization.GetGeneral("time_date"), date.ToString(), tag: "date");
             tooltip.AddSeparator("sep");
-            tooltip.AddStatsLine(Localization.GetCompany("operating_profit"), () => StrConversions.GetBalance(Company.GetOperatingProfit(date), Scene.currency), name: "pr");
-            tooltip.AddStatsLine(Localization.GetGeneral("balance"), () => StrConversions.GetBalance(Company.Balance.Get(date), Scene.currency), name: "eff");
+            tooltip.AddStatsLine(Localization.GetCompany("operating_profit"), () => StrConversions.GetBalance(Company.GetOperatingProfit(date), Scene.currency), tag: "pr");
+            tooltip.AddStatsLine(Localization.GetGeneral("balance"), () => StrConversions.GetBalance(Company.Balance.Get(date), Scene.currency), tag: "eff");
         }
 
         void OpenWealth()
@@ -1004,8 +1001,8 @@ namespace IXVIRO.UI.Floating
                 return Scene.Session.GetPlayer().Wealth;
             };
             tooltip.AddPrice(GetBuyoutCost, Scene.currency);
-            tooltip.AddPrice(() => Company.GetValue(Scene), Scene.currency, $"<!cl:company_value:{Localization.GetCompany("company_value")}>", text: 1);
-            tooltip.AddPrice(() => Company.Loan, Scene.currency, Localization.GetGeneral("loan"), text: 1);
+            tooltip.AddPrice(() => Company.GetValue(Scene), Scene.currency, $"<!cl:company_value:{Localization.GetCompany("company_value")}>", indent: 1);
+            tooltip.AddPrice(() => Company.Loan, Scene.currency, Localization.GetGeneral("loan"), indent: 1);
 
             tooltip.AddToControlAuto(parent);
         }

@@ -6,6 +6,7 @@ using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
+using JALVOTRO.UI.Utility;
 
 namespace IXVIRO.UI.Floating
 {
@@ -95,33 +96,33 @@ namespace IXVIRO.UI.Floating
 
 			// Two rows: row 0 is one button high for the buff name, row 1 holds the description.
 			// The faint flag icon spans both rows as a background.
-			Grid header = new Grid(ContentRectangle.Zero, 1, 2, SizeType.Local);
-			header.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid header = new Grid(ContentRectangle.Zero, 1, 2, SizeType.Weight);
+			header.horizontal_alignment = HorizontalAlignment.Stretch;
 			header.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content);
-			header.SetRow(0, SizeType.Ratio, MainData.Size_button);
+			header.SetRow(0, SizeType.Pixels, MainData.Size_button);
 
 			Image img_icon = new Image(Scene.Engine.Data.GetSprite("icon_" + Country.ISO3166_1 + "_x2"));
-			img_icon.horizontal_alignment = HorizontalAlignment.Stretched;
-			img_icon.vertical_alignment = VerticalAlignment.Stretched;
+			img_icon.horizontal_alignment = HorizontalAlignment.Stretch;
+			img_icon.vertical_alignment = VerticalAlignment.Stretch;
 			img_icon.Zoom_local = 2F;
 			img_icon.Opacity = 0.05F;
 			header.Transfer(img_icon, 0, 0, 1, 2);
 
 			Image separator = new Image(MainData.Panel_load_separator);
 			separator.vertical_alignment = VerticalAlignment.Bottom;
-			separator.horizontal_alignment = HorizontalAlignment.Stretched;
+			separator.horizontal_alignment = HorizontalAlignment.Stretch;
 			separator.Opacity = 0.5F;
 			header.Transfer(separator, 0, 1, 1, 1);
 
 			Label buff = LabelPresets.GetBold(Country.Buff.Translated_name, Scene.Engine);
-			buff.horizontal_alignment = HorizontalAlignment.Centre;
+			buff.horizontal_alignment = HorizontalAlignment.Center;
 			header.Transfer(buff, 0, 0, 1, 1);
 			string text = Country.Buff.GetDescription();
 
 			ControlCollection col2 = new ControlCollection(ContentRectangle.Stretched);
 			header.Transfer(col2, 0, 1, 1, 1);
 			LongText label = LabelPresets.GetText(text, Scene.Engine, 500);
-			label.horizontal_alignment = HorizontalAlignment.Centre;
+			label.horizontal_alignment = HorizontalAlignment.Center;
 			label.Opacity *= 0.9F;
 			col2.Transfer(label);
 			FontExtraDraw.AddLinks(label, col2, Scene.Engine);
@@ -137,8 +138,8 @@ namespace IXVIRO.UI.Floating
 			// Three buttons high plus two gaps for the four stat rows, so with a button size of 40
 			// and a gap of 5, size is 130.
 			int size = MainData.Size_button * 3 + MainData.Margin_content_items * 2;
-			Grid info = new Grid(new ContentRectangle(0, 0, 0, size, 1), 1, 4, SizeType.Local);
-			info.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid info = new Grid(new ContentRectangle(0, 0, 0, size, 1), 1, 4, SizeType.Weight);
+			info.horizontal_alignment = HorizontalAlignment.Stretch;
 			info.Margin_local = new FloatSpace(MainData.Margin_content, 0);
 			AddControl(info, "info");
 
@@ -163,9 +164,9 @@ namespace IXVIRO.UI.Floating
 			// change.
 			last_visible = Country.GetVisibleCities();
 			cities = new ControlCollection(ContentRectangle.Zero);
-			cities.horizontal_alignment = HorizontalAlignment.Stretched;
+			cities.horizontal_alignment = HorizontalAlignment.Stretch;
 			IControl scroll = ScrollPreset.GetVertical(new ContentRectangle(0, 0, 0, 300, 1), cities, ContentPreset.GetScrollSettings(), null);
-			scroll.horizontal_alignment = HorizontalAlignment.Stretched;
+			scroll.horizontal_alignment = HorizontalAlignment.Stretch;
 			scroll.Margin_local = new FloatSpace(MainData.Margin_content_items);
 
 			int size = 0;
@@ -215,7 +216,7 @@ namespace IXVIRO.UI.Floating
 			// height.
 			if (city.Destinations == null || city.Level <= 0) return;
 			Button button = ButtonPresets.GetBlack(new ContentRectangle(0, y, 0, MainData.Size_button, 1), Scene.Engine, out ControlCollection col);
-			button.horizontal_alignment = HorizontalAlignment.Stretched;
+			button.horizontal_alignment = HorizontalAlignment.Stretch;
 			button.Margin_local = new FloatSpace(0, MainData.Margin_content_items, MainData.Margin_content, MainData.Margin_content_items);
 			// Rows are stacked by hand: y is the running offset and ends up as the total list
 			// height.

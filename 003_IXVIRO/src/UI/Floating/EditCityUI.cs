@@ -94,8 +94,8 @@ namespace IXVIRO.UI.Floating
 		// X and Y location.
 		void AddEdit(string name, string def_name, decimal value_default, int id)
 		{
-			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button, 1), 2, 1, SizeType.Local);
-			grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button, 1), 2, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			AddControl(grid, name);
 
 			Label label = LabelPresets.GetBold(name, Scene.Engine, LabelPresets.Color_main * 0.7F);
@@ -131,8 +131,8 @@ namespace IXVIRO.UI.Floating
 		}
 		void AddEdit(string name, string def_name, bool value_default)
 		{
-			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button, 1), 2, 1, SizeType.Local);
-			grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button, 1), 2, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			AddControl(grid, name);
 
 			Label label = LabelPresets.GetBold(name, Scene.Engine, LabelPresets.Color_main * 0.7F);

@@ -1,14 +1,12 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using IXVIRO.Data;
-using IXVIRO.Data.Controls;
 using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Commands;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI.Explorer;
 using IXVIRO.UI.Stats;
-using IXVIRO.UI.Utility;
 using JALVOTRO;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
@@ -16,6 +14,7 @@ using JALVOTRO.UI.Utility;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
 using System;
+using KeyState = JALVOTRO.Utility.KeyState;
 
 namespace IXVIRO.UI.Floating
 {
@@ -82,7 +81,7 @@ namespace IXVIRO.UI.Floating
 				return;
             }
 
-			if (Scene.Engine.Keys.GetKey(Keys.A, KeyState.Clicked) && Scene.Engine.Keys.Ctrl && Hub.Vehicles.Count > 0 && Hub.Company == Scene.Session.Player)
+			if (Scene.Engine.Keys.GetKey(Keys.A, KeyState.Pressed) && Scene.Engine.Keys.Ctrl && Hub.Vehicles.Count > 0 && Hub.Company == Scene.Session.Player)
 				ToggleSelection();
 
 			// The buildings row is rebuilt whenever a slot's building or level changes, or the
@@ -233,11 +232,11 @@ namespace IXVIRO.UI.Floating
 			grid.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
 			AddControl(grid, "info");
 
-			grid.SetColumn(0, SizeType.Fixed, height);
-			grid.SetColumn(1, SizeType.Fixed, MainData.Margin_content_items);
-			grid.SetRow(1, SizeType.Fixed, MainData.Margin_content_items);
-			grid.SetRow(3, SizeType.Fixed, MainData.Margin_content_items);
-			grid.SetRow(5, SizeType.Fixed, MainData.Size_button * 2);
+			grid.SetColumn(0, SizeType.Pixels, height);
+			grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+			grid.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
+			grid.SetRow(3, SizeType.Pixels, MainData.Margin_content_items);
+			grid.SetRow(5, SizeType.Pixels, MainData.Size_button * 2);
 
 			var company = Scene.Session.Companies[Hub.Company];
 
@@ -273,10 +272,10 @@ namespace IXVIRO.UI.Floating
 			if (Hub.Company == Scene.Session.Player)
 			{
 				Grid control = new Grid(ContentRectangle.Stretched, 5, 1, SizeType.Weight);
-				control.SetColumn(1, SizeType.Fixed, MainData.Margin_content_items);
-				control.SetColumn(2, SizeType.Fixed, MainData.Size_button);
-				control.SetColumn(3, SizeType.Fixed, MainData.Margin_content_items);
-				control.SetColumn(4, SizeType.Fixed, MainData.Size_button);
+				control.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+				control.SetColumn(2, SizeType.Pixels, MainData.Size_button);
+				control.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+				control.SetColumn(4, SizeType.Pixels, MainData.Size_button);
 				grid.Transfer(control, 2, 2, 1, 1);
 
 				var _upgrade = ButtonPresets.TextGreenOrCheat(ContentRectangle.Stretched, "<!cicon_upgrade> " + Localization.GetGeneral("upgrade"), Scene);
@@ -314,7 +313,7 @@ namespace IXVIRO.UI.Floating
 			grid.Transfer(label_level, 0, 4, 1, 1);
 
 			// The chart plots 12 monthly points of summed vehicle balance, supplied by GetValue.
-			var chart = ChartLine.GetSingle(new GraphSettings(GetValue, 12, min_x: -1, min_y: -1, decimals: 2, resolution: 2)
+			var chart = ChartLine.GetSingle(new GraphSettings(GetValue, 12, max: -1, min: -1, line_thickness: 2, gradient: 2)
 			{
 				update_tooltip = UpdateGraphTooltip,
 			}, true, Scene.Session.Companies[Hub.Company].GetGridColor());
@@ -357,11 +356,11 @@ namespace IXVIRO.UI.Floating
 
 			tooltip.Header.Text = StrConversions.GetBalance(settings.get(id), Scene.currency);
 
-			tooltip.AddStatsLine(Localization.GetGeneral("time_date"), _date.ToString(), id_name: "date");
+			tooltip.AddStatsLine(Localization.GetGeneral("time_date"), _date.ToString(), tag: "date");
 
 			tooltip.AddSeparator("sep");
-			tooltip.AddStatsLine(Localization.GetGeneral("efficiency"), () => StrConversions.Percent(Hub.GetEfficiency(_date) / 100f), id_name: "eff");
-			tooltip.AddStatsLine(Localization.GetGeneral("passengers"), () => StrConversions.CleanNumber(Hub.GetThroughput(_date)), id_name: "pax");
+			tooltip.AddStatsLine(Localization.GetGeneral("efficiency"), () => StrConversions.Percent(Hub.GetEfficiency(_date) / 100f), tag: "eff");
+			tooltip.AddStatsLine(Localization.GetGeneral("passengers"), () => StrConversions.CleanNumber(Hub.GetThroughput(_date)), tag: "pax");
 		}
 
 		/// <summary>
@@ -401,7 +400,7 @@ namespace IXVIRO.UI.Floating
 					// The no-money dialog only shows for the price failure. Trust failures just
 					// play the error sound.
 					if (Hub.GetBuyoutPrice(Scene) > Scene.Session.GetPlayer().Wealth)
-						ConfirmUI.Get(Localization.GetInfrastructure("no_money"), null, null, () => { }, Scene.Engine, wealth: Hub.GetBuyoutPrice(Scene));
+						ConfirmUI.Get(Localization.GetInfrastructure("no_money"), null, null, () => { }, Scene.Engine, price: Hub.GetBuyoutPrice(Scene));
 
 					MainData.Sound_error.Play();
 					return;
@@ -434,7 +433,7 @@ namespace IXVIRO.UI.Floating
 
 		void SellAHub ()
         {
-			ConfirmUI.Get(Localization.GetCity("demolish_building").Replace("{name}", Localization.GetCompany("hub")), Localization.GetCity("demolish_hub"), () => { }, SellThisHub, Scene.Engine, red_negative: Localization.GetCity("demolish"));
+			ConfirmUI.Get(Localization.GetCity("demolish_building").Replace("{name}", Localization.GetCompany("hub")), Localization.GetCity("demolish_hub"), () => { }, SellThisHub, Scene.Engine, agree: Localization.GetCity("demolish"));
 		}
 
 		void SellThisHub()
@@ -491,7 +490,7 @@ namespace IXVIRO.UI.Floating
 			if (price > Scene.Session.GetPlayer().Wealth && !Scene.Session.GetPlayer().Cheats)
             {
 				MainData.Sound_error.Play();
-				ConfirmUI.Get(Localization.GetInfrastructure("no_money"), null, null, () => { }, Scene.Engine, wealth: price);
+				ConfirmUI.Get(Localization.GetInfrastructure("no_money"), null, null, () => { }, Scene.Engine, price: price);
 				return;
             }
 
@@ -542,20 +541,20 @@ namespace IXVIRO.UI.Floating
         {
 			tooltip.AddSeparator("01");
 			tooltip.AddDescription(Localization.GetInfo("upgrade_hub"), "02");
-			tooltip.AddChange(Localization.GetCompany("storage_change"), StrConversions.CleanNumber(Hub.Max_vehicles), StrConversions.CleanNumber(Hub.Max_vehicles + MainData.Defaults.Hub_max_vehicles), id_name: "03");
-			tooltip.AddPriceChange(Hub.GetExpenses(), Hub.GetNextLevelExpenses(), Scene.currency, Localization.GetCompany("expenses_change"), id_name: "04");
+			tooltip.AddChange(Localization.GetCompany("storage_change"), StrConversions.CleanNumber(Hub.Max_vehicles), StrConversions.CleanNumber(Hub.Max_vehicles + MainData.Defaults.Hub_max_vehicles), tag: "03");
+			tooltip.AddPriceChange(Hub.GetExpenses(), Hub.GetNextLevelExpenses(), Scene.currency, Localization.GetCompany("expenses_change"), tag: "04");
 
 			tooltip.AddTooltipSeparator("05");
 			tooltip.RemoveTooltip("06");
 			tooltip.RemoveTooltip("07");
 			tooltip.RemoveTooltip("08");
-			tooltip.AddPrice(() => Hub.GetNextLevelPrice(Scene.Session), Scene.currency, id_name: "06");
+			tooltip.AddPrice(() => Hub.GetNextLevelPrice(Scene.Session), Scene.currency, tag: "06");
 
 			if (Scene.Session.Inflation != 0)
-				tooltip.AddPricePercentage(() => Scene.Session.Inflation / 1000f, Localization.GetGeneral("inflation"), id_name: "07");
+				tooltip.AddPricePercentage(() => Scene.Session.Inflation / 1000f, Localization.GetGeneral("inflation"), tag: "07");
 
 			if (Scene.Session.Subsidies != 0)
-				tooltip.AddPricePercentage(() => -Scene.Session.Subsidies / 100f, Localization.GetGeneral("discount"), id_name: "08");
+				tooltip.AddPricePercentage(() => -Scene.Session.Subsidies / 100f, Localization.GetGeneral("discount"), tag: "08");
 
 			tooltip.UpdateContent();
 
@@ -610,7 +609,7 @@ namespace IXVIRO.UI.Floating
 			// The grid alternates columns: even ones are weighted spacers and odd ones hold slots,
 			// so slot id = j / 2.
 			Grid icons = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button * 3), Hub.Buildings.Length * 2 + 1, 1, SizeType.Weight);
-			icons.horizontal_alignment = HorizontalAlignment.Stretched;
+			icons.horizontal_alignment = HorizontalAlignment.Stretch;
 			icons.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
 			AddControl(icons, "infrastructure");
 
@@ -618,7 +617,7 @@ namespace IXVIRO.UI.Floating
 			{
 				int _id = j / 2;
 				buildings[_id] = Hub.Buildings[_id];
-				icons.SetColumn(j, SizeType.Fixed, MainData.Size_button * 3);
+				icons.SetColumn(j, SizeType.Pixels, MainData.Size_button * 3);
 
 				if (Hub.Buildings[_id] == null)
 				{
@@ -692,10 +691,10 @@ namespace IXVIRO.UI.Floating
 				else
 				{
 					Grid _grid = new Grid(ContentRectangle.Stretched, 5, 2, SizeType.Weight);
-					_grid.SetColumn(1, SizeType.Fixed, 0);
-					_grid.SetColumn(2, SizeType.Fixed, 0);
-					_grid.SetColumn(3, SizeType.Percent, 1);
-					_grid.SetRow(1, SizeType.Fixed, MainData.Size_button);
+					_grid.SetColumn(1, SizeType.Pixels, 0);
+					_grid.SetColumn(2, SizeType.Pixels, 0);
+					_grid.SetColumn(3, SizeType.Weight, 1);
+					_grid.SetRow(1, SizeType.Pixels, MainData.Size_button);
 					_panel.TransferContent(_grid);
 
 					var building = Hub.Buildings[_id].Entity.GetIcon(Hub.Buildings[_id].Level, Scene.Engine);
@@ -724,7 +723,7 @@ namespace IXVIRO.UI.Floating
 						ConfirmUI.Get(Localization.GetCity("demolish_building").Replace("{name}", Hub.Buildings[_id].Entity.Translated_name), Localization.GetCity("demolish_building_info"), () => { }, () => {
 							Scene.Session.Commands.Add(new CommandHubBuilding(Hub.Company, Hub.City, (byte)_id, null));
 							MainData.Sound_sell.Play();
-						}, Scene.Engine, red_negative: Localization.GetCity("demolish"));
+						}, Scene.Engine, agree: Localization.GetCity("demolish"));
 					};
 
 					if (Hub.Buildings[_id].Entity.Levels > 1)
@@ -732,7 +731,7 @@ namespace IXVIRO.UI.Floating
 						Button _upgrade = ButtonPresets.IconGreen(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_upgrade, Scene.Engine).Control;
 						// Columns 1 and 2 only get width when an upgrade button exists. Otherwise
 						// they stay at 0 and the trash button sits alone.
-						_grid.SetColumn(1, SizeType.Percent, 1);
+						_grid.SetColumn(1, SizeType.Weight, 1);
 						_grid.SetColumn(2, SizeType.Weight, 1);
 						_upgrade.Margin_local = new FloatSpace(MainData.Margin_content_items / 2, 0);
 						_grid.Transfer(_upgrade, 1, 1, 1, 1);
@@ -835,7 +834,7 @@ namespace IXVIRO.UI.Floating
 
 							if (cost > _company.Wealth)
 							{
-								ConfirmUI.Get(Localization.GetInfrastructure("no_money"), null, null, () => { }, Scene.Engine, wealth: cost);
+								ConfirmUI.Get(Localization.GetInfrastructure("no_money"), null, null, () => { }, Scene.Engine, price: cost);
 								MainData.Sound_error.Play();
 								return;
 							}
@@ -876,7 +875,7 @@ namespace IXVIRO.UI.Floating
         {
 			IControl control = ButtonPresets.GetSettingsItem(ContentRectangle.Zero, Scene.Engine, out ControlCollection content);
 			Grid grid = new Grid(ContentRectangle.Stretched, 2, 2, SizeType.Weight);
-			grid.SetColumn(0, SizeType.Fixed, MainData.Size_button * 2);
+			grid.SetColumn(0, SizeType.Pixels, MainData.Size_button * 2);
 			content.Transfer(grid);
 
 			var icon = new Image(entity.GetIcon(entity.Levels, Scene.Engine));
@@ -954,7 +953,7 @@ namespace IXVIRO.UI.Floating
 			if (cost > _company.Wealth)
 			{
 				MainData.Sound_error.Play();
-				ConfirmUI.Get(Localization.GetInfrastructure("no_money"), null, null, () => { }, Scene.Engine, wealth: cost);
+				ConfirmUI.Get(Localization.GetInfrastructure("no_money"), null, null, () => { }, Scene.Engine, price: cost);
 				return;
 			}
 
@@ -972,7 +971,7 @@ namespace IXVIRO.UI.Floating
 			if (Hub.Manager == null)
             {
 				Button _button = ButtonPresets.TextGreen(new ContentRectangle(0, 0, 0, MainData.Size_button), Localization.GetCompany("hire_manager"), Scene.Engine).Control;
-				_button.horizontal_alignment = HorizontalAlignment.Stretched;
+				_button.horizontal_alignment = HorizontalAlignment.Stretch;
 				_button.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
 				AddControl(_button, "manager");
 
@@ -994,9 +993,9 @@ namespace IXVIRO.UI.Floating
 
 			for (int i = 0; i < rows; i+=2)
             {
-				grid.SetRow(i, SizeType.Fixed, MainData.Size_button);
+				grid.SetRow(i, SizeType.Pixels, MainData.Size_button);
 				if (i + 1 < rows)
-					grid.SetRow(i + 1, SizeType.Fixed, MainData.Margin_content_items);
+					grid.SetRow(i + 1, SizeType.Pixels, MainData.Margin_content_items);
 			}
 
 			int row = 0;
@@ -1019,7 +1018,7 @@ namespace IXVIRO.UI.Floating
 
 			Button _options = ButtonPresets.IconBlack(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_down, Scene.Engine).Control;
 			_options.horizontal_alignment = HorizontalAlignment.Right;
-			_options.vertical_alignment = VerticalAlignment.Stretched;
+			_options.vertical_alignment = VerticalAlignment.Stretch;
 			control.Transfer(_options);
 
 			_options.OnButtonPress += () => ButtonPresets.OpenDropdown(_options, GetMangerSettings, Scene.Engine);
@@ -1054,8 +1053,8 @@ namespace IXVIRO.UI.Floating
 			grid.Transfer(control, 0, row, 1, 1);
 			row = row + 2;
 
-			control.SetColumn(1, SizeType.Fixed, MainData.Margin_content_items);
-			control.SetColumn(2, SizeType.Fixed, MainData.Size_button);
+			control.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+			control.SetColumn(2, SizeType.Pixels, MainData.Size_button);
 
 			var _goal = ButtonPresets.GetBlack(ContentRectangle.Stretched, Scene.Engine, out ControlCollection content);
 			control.Transfer(_goal, 0, 0, 1, 1);
@@ -1095,14 +1094,14 @@ namespace IXVIRO.UI.Floating
 
 			if (columns > 1)
             {
-				control.SetColumn(1, SizeType.Fixed, MainData.Margin_content_items);
-				control.SetColumn(2, SizeType.Fixed, MainData.Size_button);
+				control.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+				control.SetColumn(2, SizeType.Pixels, MainData.Size_button);
 			}
 
 			if (columns > 3)
 			{
-				control.SetColumn(3, SizeType.Fixed, MainData.Margin_content_items);
-				control.SetColumn(4, SizeType.Fixed, MainData.Size_button);
+				control.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+				control.SetColumn(4, SizeType.Pixels, MainData.Size_button);
 			}
 
 			var _brands = ButtonPresets.GetGeneral(ContentRectangle.Stretched, Scene.Engine, out ControlCollection content);
@@ -1283,10 +1282,10 @@ namespace IXVIRO.UI.Floating
 			grid.Transfer(control, 0, row, 1, 1);
 			row = row + 2;
 
-			control.SetColumn(1, SizeType.Fixed, MainData.Margin_content_items);
-			control.SetColumn(2, SizeType.Fixed, MainData.Size_button);
-			control.SetColumn(3, SizeType.Fixed, MainData.Margin_content_items);
-			control.SetColumn(4, SizeType.Fixed, MainData.Size_button);
+			control.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+			control.SetColumn(2, SizeType.Pixels, MainData.Size_button);
+			control.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+			control.SetColumn(4, SizeType.Pixels, MainData.Size_button);
 
 			Label _funds = LabelPresets.GetDefault(Localization.GetGeneral("bank_balance"), Scene.Engine);
 			_funds.Margin_local = new FloatSpace(MainData.Margin_content);
@@ -1492,13 +1491,13 @@ namespace IXVIRO.UI.Floating
 			var _grid = new Grid(new ContentRectangle(0, 0, 0, height), 1, 5, SizeType.Weight);
 			_grid.Margin_local = new FloatSpace(MainData.Margin_content_items, MainData.Margin_content + MainData.Margin_content_items, MainData.Margin_content_items, MainData.Margin_content_items);
 			AddControl(_grid, "vehicles");
-			_grid.SetRow(0, SizeType.Fixed, MainData.Size_button);
-			_grid.SetRow(1, SizeType.Fixed, MainData.Margin_content_items);
-			_grid.SetRow(2, SizeType.Fixed, MainData.Size_button);
-			_grid.SetRow(3, SizeType.Fixed, MainData.Margin_content_items);
+			_grid.SetRow(0, SizeType.Pixels, MainData.Size_button);
+			_grid.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
+			_grid.SetRow(2, SizeType.Pixels, MainData.Size_button);
+			_grid.SetRow(3, SizeType.Pixels, MainData.Margin_content_items);
 
 			vehicles = new ControlCollection(ContentRectangle.Zero);
-			vehicles.horizontal_alignment = HorizontalAlignment.Stretched;
+			vehicles.horizontal_alignment = HorizontalAlignment.Stretch;
 
 			IControl scroll = ScrollPreset.GetVertical(ContentRectangle.Stretched, vehicles, ContentPreset.GetScrollSettings());
 			_grid.Transfer(scroll, 0, 4, 1, 1);
@@ -1517,7 +1516,7 @@ namespace IXVIRO.UI.Floating
 			_grid.Transfer(_count, 0, 0, 1, 1);
 
 			_fill = new Panel(ContentRectangle.Zero, MainData.Panel_fill_box);
-			_fill.vertical_alignment = VerticalAlignment.Stretched;
+			_fill.vertical_alignment = VerticalAlignment.Stretch;
 			_fill.use_multi_texture = true;
 			_fill.Opacity = 0;
 			_grid.Transfer(_fill, 0, 0, 1, 1);
@@ -1559,8 +1558,8 @@ namespace IXVIRO.UI.Floating
 			// Non-owners get zero-height rows for the action bar, and only the list is built.
 			if (Hub.Company != Scene.Session.Player)
             {
-				_grid.SetRow(2, SizeType.Fixed, 0);
-				_grid.SetRow(3, SizeType.Fixed, 0);
+				_grid.SetRow(2, SizeType.Pixels, 0);
+				_grid.SetRow(3, SizeType.Pixels, 0);
 				return;
             }
 
@@ -1568,14 +1567,14 @@ namespace IXVIRO.UI.Floating
 			control.Margin_local = new FloatSpace(0f, 0, MainData.Margin_content, 0);
 			_grid.Transfer(control, 0, 2, 1, 1);
 
-			control.SetColumn(0, SizeType.Fixed, MainData.Size_button);
-			control.SetColumn(1, SizeType.Fixed, MainData.Margin_content_items);
-			control.SetColumn(3, SizeType.Fixed, MainData.Margin_content_items);
-			control.SetColumn(4, SizeType.Fixed, MainData.Size_button);
-			control.SetColumn(5, SizeType.Fixed, MainData.Margin_content_items);
-			control.SetColumn(6, SizeType.Fixed, MainData.Size_button);
-			control.SetColumn(7, SizeType.Fixed, MainData.Margin_content_items);
-			control.SetColumn(8, SizeType.Fixed, MainData.Size_button);
+			control.SetColumn(0, SizeType.Pixels, MainData.Size_button);
+			control.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+			control.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+			control.SetColumn(4, SizeType.Pixels, MainData.Size_button);
+			control.SetColumn(5, SizeType.Pixels, MainData.Margin_content_items);
+			control.SetColumn(6, SizeType.Pixels, MainData.Size_button);
+			control.SetColumn(7, SizeType.Pixels, MainData.Margin_content_items);
+			control.SetColumn(8, SizeType.Pixels, MainData.Size_button);
 
 			var _select = ButtonPresets.IconBlack(ContentRectangle.Stretched, MainData.Icon_toggle, Scene.Engine).Control;
 			control.Transfer(_select, 0, 0, 1, 1);
@@ -1696,7 +1695,7 @@ namespace IXVIRO.UI.Floating
 			// command is queued before the new-route command.
 			if (upgrade_cost > scene.Session.GetPlayer().Wealth && !_company.Cheats)
 			{
-				ConfirmUI.Get(Localization.GetInfrastructure("no_money"), null, null, () => { }, scene.Engine, wealth: upgrade_cost);
+				ConfirmUI.Get(Localization.GetInfrastructure("no_money"), null, null, () => { }, scene.Engine, price: upgrade_cost);
 				MainData.Sound_error.Play();
 				return;
 			}
@@ -1802,7 +1801,7 @@ namespace IXVIRO.UI.Floating
 			}
 
 			Grid _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 5, 1, SizeType.Weight);
-			_grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			_grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			_grid.Margin_local = new FloatSpace(0, MainData.Margin_content_items, MainData.Margin_content, MainData.Margin_content_items);
 			_grid.Opacity = 0;
 			vehicles.Transfer(_grid);
@@ -1815,17 +1814,17 @@ namespace IXVIRO.UI.Floating
 			// For non-owners, the select and locate columns are collapsed to zero width.
 			if (Hub.Company != Scene.Session.Player)
             {
-				_grid.SetColumn(0, SizeType.Fixed, 0);
-				_grid.SetColumn(1, SizeType.Fixed, 0);
-				_grid.SetColumn(3, SizeType.Fixed, 0);
-				_grid.SetColumn(4, SizeType.Fixed, 0);
+				_grid.SetColumn(0, SizeType.Pixels, 0);
+				_grid.SetColumn(1, SizeType.Pixels, 0);
+				_grid.SetColumn(3, SizeType.Pixels, 0);
+				_grid.SetColumn(4, SizeType.Pixels, 0);
             }
 			else
             {
-				_grid.SetColumn(0, SizeType.Fixed, MainData.Size_button);
-				_grid.SetColumn(1, SizeType.Fixed, MainData.Margin_content_items);
-				_grid.SetColumn(3, SizeType.Fixed, MainData.Margin_content_items);
-				_grid.SetColumn(4, SizeType.Fixed, MainData.Size_button);
+				_grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
+				_grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+				_grid.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+				_grid.SetColumn(4, SizeType.Pixels, MainData.Size_button);
             }
 
 			var _list = ButtonPresets.GetBlack(ContentRectangle.Stretched, Scene.Engine, out ControlCollection _content);

@@ -110,7 +110,7 @@ namespace IXVIRO.UI.Floating
         {
             // Nine columns: 0 is the title, 2, 4, 6 and 8 hold buttons, and the odd columns are
             // fixed spacers between them.
-            Grid g = new(new ContentRectangle(0, height, 0, MainData.Size_button, 1), 9, 1, SizeType.Relative);
+            Grid g = new(new ContentRectangle(0, height, 0, MainData.Size_button, 1), 9, 1, SizeType.Weight);
             g.Margin_local = new FloatSpace(MainData.Margin_content_items, MainData.Margin_content_items, MainData.Margin_content_items, 0);
             g.mouse_pass = false;
 			
@@ -119,14 +119,14 @@ namespace IXVIRO.UI.Floating
             g.OnMousePress += () => StartRelocation();
             g.OnMouseHold += () => Relocate();
 
-            g.SetColumn(1, SizeType.Absolute, MainData.Margin_content_items);
-            g.SetColumn(2, SizeType.Absolute, MainData.Size_button);
-            g.SetColumn(3, SizeType.Absolute, MainData.Margin_content_items);
-            g.SetColumn(4, SizeType.Absolute, MainData.Size_button);
-            g.SetColumn(5, SizeType.Absolute, MainData.Margin_content_items);
-            g.SetColumn(6, SizeType.Absolute, MainData.Size_button);
-            g.SetColumn(7, SizeType.Absolute, MainData.Margin_content_items);
-            g.SetColumn(8, SizeType.Absolute, MainData.Size_button);
+            g.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+            g.SetColumn(2, SizeType.Pixels, MainData.Size_button);
+            g.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+            g.SetColumn(4, SizeType.Pixels, MainData.Size_button);
+            g.SetColumn(5, SizeType.Pixels, MainData.Margin_content_items);
+            g.SetColumn(6, SizeType.Pixels, MainData.Size_button);
+            g.SetColumn(7, SizeType.Pixels, MainData.Margin_content_items);
+            g.SetColumn(8, SizeType.Pixels, MainData.Size_button);
 
             LongText label = LabelPresets.GetText(name(), Scene.Engine, 400);
             label.Margin_local = new FloatSpace(MainData.Margin_content);
@@ -189,7 +189,7 @@ namespace IXVIRO.UI.Floating
                         // The label is refreshed from name() so the header shows the new name
                         // right after set_name.
                         label.Text = name();
-                    }, Scene.Engine, enter_text: GetGeneral("rename"));
+                    }, Scene.Engine, agree: GetGeneral("rename"));
                 };
             }
 
@@ -227,7 +227,7 @@ namespace IXVIRO.UI.Floating
         }
         protected void GetLocateTooltip(IControl control)
         {
-            string text_h = Hotkeys.GetHotkey(GameKeys.Focus);
+            string text_h = IXVIRO.Data.Hotkeys.GetHotkey(GameKeys.Focus);
             var tooltip = TooltipPreset.Get("<!cicon_locate> " + text_h + " " + GetGeneral("locate"), Scene.Engine);
             tooltip.AddToControlAbove(control);
         }
@@ -354,7 +354,7 @@ namespace IXVIRO.UI.Floating
             // the other starts a right-button drag.
             main_panel.OnMouseActionPress += () =>
             {
-				if (Hotkeys.UIClosePressed())
+				if (IXVIRO.Data.Hotkeys.UIClosePressed())
 					Scene.Selection.RemoveUI(Main_control);
 			};
 			main_panel.OnMouseActionPress += () =>
@@ -434,9 +434,9 @@ namespace IXVIRO.UI.Floating
         /// </summary>
         public static Label AddLabelLocate(ControlCollection parent, string name, GameEngine engine, IUser user, ref float y)
         {
-            Grid grid = new(new(0, y, 0, MainData.Size_button, 1), 2, 1, SizeType.Relative);
+            Grid grid = new(new(0, y, 0, MainData.Size_button, 1), 2, 1, SizeType.Weight);
             grid.horizontal_alignment = HorizontalAlignment.Stretch;
-            grid.SetColumn(1, SizeType.Absolute, MainData.Size_button);
+            grid.SetColumn(1, SizeType.Pixels, MainData.Size_button);
             parent.Transfer(grid);
             y += grid.Size_local.Y;
 

@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework.Input;
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld;
-using JALVOTRO.Assets;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using PriraVio.DefReader;
@@ -88,7 +87,7 @@ namespace IXVIRO.UI.Floating
 		}
 		private void UpdateRegionDrawStart()
 		{
-            if (Scene.MouseOnUI() || Scene.Engine.Mouse.left != JALVOTRO.Utility.KeyState.Down)
+            if (Scene.MouseOnUI() || Scene.Engine.Mouse.left != JALVOTRO.Utility.KeyState.Pressed)
 				return;
 			DVector pos = CreateNewRoadAction.GetMousePosition(Scene);
 			// A click starts a region of zero size at the cursor; the hold stage then grows it.
@@ -124,7 +123,7 @@ namespace IXVIRO.UI.Floating
 
 			// The region is saved only after the left button is released; until then only the
 			// definition values are updated.
-			if (Scene.Engine.Mouse.left != JALVOTRO.Utility.KeyState.None)
+			if (Scene.Engine.Mouse.left != JALVOTRO.Utility.KeyState.Up)
 				return;
 			UpdateStats();
 			Save();
@@ -132,7 +131,7 @@ namespace IXVIRO.UI.Floating
 		}
 		private void UpdateEditCountries()
 		{
-            if (Scene.MouseOnUI() || Scene.Engine.Mouse.left != JALVOTRO.Utility.KeyState.Down)
+            if (Scene.MouseOnUI() || Scene.Engine.Mouse.left != JALVOTRO.Utility.KeyState.Pressed)
 				return;
 			byte flag = Scene.Cursor_country;
 			// byte.MaxValue means the cursor is not over any country.

@@ -5,7 +5,6 @@ using IXVIRO.GameWorld.Commands;
 using IXVIRO.GameWorld.Users;
 using IXVIRO.UI.Explorer;
 using IXVIRO.UI.Stats;
-using IXVIRO.UI.Utility;
 using JALVOTRO;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
@@ -13,6 +12,8 @@ using JALVOTRO.Utility;
 using PriraVio.Utility;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using JALVOTRO.UI.Utility;
+using KeyState = JALVOTRO.Utility.KeyState;
 
 namespace IXVIRO.UI.Floating
 {
@@ -91,7 +92,7 @@ namespace IXVIRO.UI.Floating
 
                 // Ctrl+A toggles the selection only for the owning player and only when the line
                 // has vehicles.
-                if(Scene.Engine.Keys.GetKey(Keys.A, KeyState.Click) && Scene.Engine.Keys.Ctrl && Line.Vehicles > 0 && Company == Scene.Session.GetPlayer())
+                if(Scene.Engine.Keys.GetKey(Keys.A, KeyState.Pressed) && Scene.Engine.Keys.Ctrl && Line.Vehicles > 0 && Company == Scene.Session.GetPlayer())
                 {
                     ToggleSelection();
                 }
@@ -245,12 +246,12 @@ namespace IXVIRO.UI.Floating
                 // Three button heights plus two gaps: row 0 holds the labels, and the chart spans
                 // rows 1 to 4.
                 int size = MainData.Size_button * 3 + MainData.Margin_content_items * 2;
-                Grid _grid_performance = new Grid(new ContentRectangle(0f, 0f, 0f, size, 1f), 1, 5, SizeType.Absolute);
+                Grid _grid_performance = new Grid(new ContentRectangle(0f, 0f, 0f, size, 1f), 1, 5, SizeType.Weight);
                 _grid_performance.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
                 AddControl(_grid_performance, "perf");
 
-                _grid_performance.SetRow(1, SizeType.Auto, MainData.Margin_content_items);
-                _grid_performance.SetRow(3, SizeType.Auto, MainData.Margin_content_items);
+                _grid_performance.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
+                _grid_performance.SetRow(3, SizeType.Pixels, MainData.Margin_content_items);
 
                 Panel _panel_graph = new Panel(ContentRectangle.Stretched, MainData.Panel_company_back_bottom);
                 _panel_graph.Margin_local = new FloatSpace(-MainData.Margin_content + MainData.Margin_content_items + 2, 0f);
@@ -352,7 +353,7 @@ namespace IXVIRO.UI.Floating
             private CityUser[] route;
             private void GetRoute()
             {
-                route = Line.Instructions.Cities;
+                this.route = Line.Instructions.Cities;
                 // Each visited stop gets one button row. A non-cyclic route passes its inner stops
                 // twice but its two end stops once, so it needs n + (n - 2) rows. For example, 4
                 // stops give 4 + 2 = 6 rows.
@@ -429,8 +430,8 @@ namespace IXVIRO.UI.Floating
                     else Scene.tracking = _city;
                 };
 
-                Grid _grid = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Absolute);
-                _grid.SetColumn(0, SizeType.Auto, MainData.Size_button);
+                Grid _grid = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Weight);
+                _grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
                 _back.Transfer(_grid);
 
                 // The number shown is the stop's position in the stop list, not the row number, so
@@ -447,13 +448,13 @@ namespace IXVIRO.UI.Floating
             {
                 items = new VehicleItem[0];
                 int size = MainData.Size_button * 6 + MainData.Margin_content_items * 4;
-                Grid _grid = new Grid(new ContentRectangle(0f, 0f, 0f, size, 1f), 1, 3, SizeType.Absolute);
+                Grid _grid = new Grid(new ContentRectangle(0f, 0f, 0f, size, 1f), 1, 3, SizeType.Weight);
                 _grid.Margin_local = new FloatSpace(MainData.Margin_content_items, MainData.Margin_content_items, MainData.Margin_content_items, MainData.Margin_content_items);
                 _grid.Opacity = 0f;
 
                 AddControl(_grid, "vehicles");
 
-                _grid.SetRow(1, SizeType.Auto, MainData.Margin_content_items);
+                _grid.SetRow(1, SizeType.Pixels, MainData.Margin_content_items);
 
                 _grid.SetAnimation(AnimationPresets.Opacity(1f, 0.3f));
                 _grid.SetCloseAnimation(AnimationPresets.Opacity(0f, 0.3f));
@@ -467,26 +468,26 @@ namespace IXVIRO.UI.Floating
                 // zero height.
                 if (Company != Scene.Session.GetPlayer())
                 {
-                    _grid.SetRow(0, SizeType.Auto, 0f);
+                    _grid.SetRow(0, SizeType.Pixels, 0f);
                     return;
                 }
 
-                _grid.SetRow(0, SizeType.Auto, MainData.Size_button);
+                _grid.SetRow(0, SizeType.Pixels, MainData.Size_button);
                 // Nine columns: buttons sit in columns 0, 2, 4, 6 and 8, and the odd columns are
                 // spacers. Column 2 has no fixed width, so the buy button takes the remaining
                 // space.
-                Grid _grid_buttons_top = new Grid(ContentRectangle.Stretched, 9, 1, SizeType.Absolute);
+                Grid _grid_buttons_top = new Grid(ContentRectangle.Stretched, 9, 1, SizeType.Weight);
                 _grid_buttons_top.Margin_local = new FloatSpace(0f, 0f, MainData.Margin_content, 0f);
                 _grid.Transfer(_grid_buttons_top, 0, 0, 1, 1);
 
-                _grid_buttons_top.SetColumn(0, SizeType.Auto, MainData.Size_button);
-                _grid_buttons_top.SetColumn(1, SizeType.Auto, MainData.Margin_content_items);
-                _grid_buttons_top.SetColumn(3, SizeType.Auto, MainData.Margin_content_items);
-                _grid_buttons_top.SetColumn(4, SizeType.Auto, MainData.Size_button);
-                _grid_buttons_top.SetColumn(5, SizeType.Auto, MainData.Margin_content_items);
-                _grid_buttons_top.SetColumn(6, SizeType.Auto, MainData.Size_button);
-                _grid_buttons_top.SetColumn(7, SizeType.Auto, MainData.Margin_content_items);
-                _grid_buttons_top.SetColumn(8, SizeType.Auto, MainData.Size_button);
+                _grid_buttons_top.SetColumn(0, SizeType.Pixels, MainData.Size_button);
+                _grid_buttons_top.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+                _grid_buttons_top.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+                _grid_buttons_top.SetColumn(4, SizeType.Pixels, MainData.Size_button);
+                _grid_buttons_top.SetColumn(5, SizeType.Pixels, MainData.Margin_content_items);
+                _grid_buttons_top.SetColumn(6, SizeType.Pixels, MainData.Size_button);
+                _grid_buttons_top.SetColumn(7, SizeType.Pixels, MainData.Margin_content_items);
+                _grid_buttons_top.SetColumn(8, SizeType.Pixels, MainData.Size_button);
                 Button _select = ButtonPresets.IconBlack(ContentRectangle.Stretched, MainData.Icon_toggle, Scene.Engine).Control;
                 _grid_buttons_top.Transfer(_select, 0, 0, 1, 1);
                 _select.OnMouseStillTime += () => GetToggleSelectionTooltip(_select);
@@ -854,7 +855,7 @@ namespace IXVIRO.UI.Floating
                     }
                 }
 
-                Grid _grid = new Grid(new ContentRectangle(0f, 0f, 0f, MainData.Size_button, 1f), 3, 1, SizeType.Absolute);
+                Grid _grid = new Grid(new ContentRectangle(0f, 0f, 0f, MainData.Size_button, 1f), 3, 1, SizeType.Weight);
                 _grid.horizontal_alignment = HorizontalAlignment.Center;
                 _grid.Margin_local = new FloatSpace(0f, MainData.Margin_content_items, MainData.Margin_content, MainData.Margin_content_items);
                 _grid.Opacity = 0f;
@@ -866,17 +867,17 @@ namespace IXVIRO.UI.Floating
                 _selection.Color = LabelPresets.Color_main;
                 _grid.Transfer(_selection, 0, 0, _grid.Columns_count, _grid.Rows_count);
 
-                _grid.SetColumn(1, SizeType.Auto, MainData.Margin_content_items);
+                _grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
 
                 if (Company != Scene.Session.GetPlayer())
                 {
-                    _grid.SetColumn(0, SizeType.Auto, 0f);
-                    _grid.SetColumn(1, SizeType.Auto, 0f);
+                    _grid.SetColumn(0, SizeType.Pixels, 0f);
+                    _grid.SetColumn(1, SizeType.Pixels, 0f);
                 }
                 else
                 {
-                    _grid.SetColumn(0, SizeType.Auto, MainData.Size_button);
-                    _grid.SetColumn(1, SizeType.Auto, MainData.Margin_content_items);
+                    _grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
+                    _grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
                 }
 
                 Button _button = ButtonPresets.GetBlack(ContentRectangle.Stretched, Scene.Engine, out ControlCollection back);

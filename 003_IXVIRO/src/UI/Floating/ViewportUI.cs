@@ -70,7 +70,7 @@ public class ViewportUI : IFloatUI, IDisposable
     }
     private void GetControls()
     {
-        Grid grid = new(new(0,0,0,MainData.Size_button,1),1,1, SizeType.relative_x);
+        Grid grid = new(new(0,0,0,MainData.Size_button,1),1,1, SizeType.Weight);
         AddControl(grid, "controls");
 
         var button = ButtonPresets.TextBlack(

@@ -292,10 +292,10 @@ public class WealthUI : IFloatUI
         grid.Margin_local = new(MainData.Margin_content_items, MainData.Margin_content, MainData.Margin_content_items, MainData.Margin_content_items);
         AddControl(grid, "date");
 
-        grid.SetColumn(0, SizeType.Manual, MainData.Size_button);
-        grid.SetColumn(1, SizeType.Manual, MainData.Margin_content_items);
-        grid.SetColumn(3, SizeType.Manual, MainData.Margin_content_items);
-        grid.SetColumn(4, SizeType.Manual, MainData.Size_button);
+        grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
+        grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+        grid.SetColumn(3, SizeType.Pixels, MainData.Margin_content_items);
+        grid.SetColumn(4, SizeType.Pixels, MainData.Size_button);
 
         var previous = ButtonPresets.IconBlack(ContentRectangle.Stretched, MainData.Icon_left, Scene.Engine).Control;
         grid.Transfer(previous, 0);
@@ -332,8 +332,8 @@ public class WealthUI : IFloatUI
         grid.Margin_local = new(MainData.Margin_content, MainData.Margin_content_items, MainData.Margin_content, 0);
         AddControl(grid, "bottom");
 
-        grid.SetRow(0, SizeType.Manual, MainData.Size_button * 1.5f);
-        grid.SetRow(1, SizeType.Manual, MainData.Size_button * 1f);
+        grid.SetRow(0, SizeType.Pixels, MainData.Size_button * 1.5f);
+        grid.SetRow(1, SizeType.Pixels, MainData.Size_button * 1f);
 
         var images = new Image(ContentRectangle.Stretched, MainData.Panel_button_black);
         images.Color = Microsoft.Xna.Framework.Color.Black;
@@ -416,15 +416,15 @@ public class WealthUI : IFloatUI
         // removed with an animation below.
         items.Clear();
 
-        items.Add(new(Localization.GetCompany("income_road_vehicles"), () => Company.Income_road_vehicles.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("income_trains"), () => Company.Income_trains.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("income_planes"), () => Company.Income_planes.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("income_ships"), () => Company.Income_ships.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("vehicles_sold"), () => Company.Vehicles_sold.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("income_hubs"), () => Company.Income_hubs.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("company_shares"), () => Company.Shares_sold.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("dividends"), () => Company.Dividends_got.Get(offset), Scene));
-        items.Add(new(Localization.GetTasks("grants"), () => Company.Grants.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("income_road_vehicles"), () => Company.Income_road_vehicles.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("income_trains"), () => Company.Income_trains.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("income_planes"), () => Company.Income_planes.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("income_ships"), () => Company.Income_ships.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("vehicles_sold"), () => Company.Vehicles_sold.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("income_hubs"), () => Company.Income_hubs.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("company_shares"), () => Company.Shares_sold.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("dividends"), () => Company.Dividends_got.Get(offset), Scene));
+        items.Add(new Item(Localization.GetTasks("grants"), () => Company.Grants.Get(offset), Scene));
         // The last added row is grants. It stops passing the mouse through so it can show its own
         // tooltip on hover.
         var grants = items.Last.Control as ControlCollection;
@@ -441,21 +441,21 @@ public class WealthUI : IFloatUI
         categories[1].Enabled = false;
         items.Clear();
 
-        items.Add(new(Localization.GetCompany("expense_road_vehicles"), () => Company.Expense_road_vehicles.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_road_vehicles_servicing"), () => Company.Expense_road_vehicles_servicing.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_trains"), () => Company.Expense_trains.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_trains_servicing"), () => Company.Expense_trains_servicing.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_planes"), () => Company.Expense_planes.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_planes_servicing"), () => Company.Expense_planes_servicing.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_ships"), () => Company.Expense_ships.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_ships_servicing"), () => Company.Expense_ships_servicing.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_hubs"), () => Company.Expense_hubs.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_infrastructure"), () => Company.Expense_infrastructure.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("vehicles_bought"), () => Company.Vehicles_bought.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_loan"), () => Company.Expense_loan.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("company_shares"), () => Company.Shares_bought.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("dividends"), () => Company.Dividends_payed.Get(offset), Scene));
-        items.Add(new(Localization.GetCompany("expense_pollution"), () => Company.Expense_pollution_tax.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_road_vehicles"), () => Company.Expense_road_vehicles.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_road_vehicles_servicing"), () => Company.Expense_road_vehicles_servicing.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_trains"), () => Company.Expense_trains.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_trains_servicing"), () => Company.Expense_trains_servicing.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_planes"), () => Company.Expense_planes.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_planes_servicing"), () => Company.Expense_planes_servicing.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_ships"), () => Company.Expense_ships.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_ships_servicing"), () => Company.Expense_ships_servicing.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_hubs"), () => Company.Expense_hubs.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_infrastructure"), () => Company.Expense_infrastructure.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("vehicles_bought"), () => Company.Vehicles_bought.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_loan"), () => Company.Expense_loan.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("company_shares"), () => Company.Shares_bought.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("dividends"), () => Company.Dividends_payed.Get(offset), Scene));
+        items.Add(new Item(Localization.GetCompany("expense_pollution"), () => Company.Expense_pollution_tax.Get(offset), Scene));
         // The last added row is pollution tax. It stops passing the mouse through so it can show
         // its own tooltip on hover.
         var pollution = items.Last.Control as ControlCollection;

@@ -115,8 +115,8 @@ namespace IXVIRO.UI.MainMenu
 			image.Zoom_local = 10;
 			main_control.Transfer(image);
 			image = new Image(new ContentRectangle(0, 0, Width + MainData.Margin_content * 2, 0, 1), MainData.Panel_load_back);
-			image.horizontal_alignment = HorizontalAlignment.Middle;
-			image.vertical_alignment = VerticalAlignment.Container;
+			image.horizontal_alignment = HorizontalAlignment.Center;
+			image.vertical_alignment = VerticalAlignment.Stretch;
 			main_control.Transfer(image);
 
 			// Closing marks the newest entry as seen. The settings are saved only when the marker
@@ -132,7 +132,7 @@ namespace IXVIRO.UI.MainMenu
 		void GetBackButton()
 		{
 			Button button = ButtonPresets.GetSettings(new ContentRectangle(0, 0, Width / 2, MainData.Size_button * 2f), engine, out ControlCollection collection);
-			button.horizontal_alignment = HorizontalAlignment.Middle;
+			button.horizontal_alignment = HorizontalAlignment.Center;
 			button.vertical_alignment = VerticalAlignment.Bottom;
 			button.Margin_local = new FloatSpace(MainData.Size_button);
 			ISpriteUI key = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey(21)));
@@ -145,13 +145,13 @@ namespace IXVIRO.UI.MainMenu
 		void AddHeader(string name, int y, float zoom = 0.7f)
 		{
 			ControlContainer cont = new ControlContainer(new ContentRectangle(0, y, Width, MainData.Size_button * 2f));
-			cont.horizontal_alignment = HorizontalAlignment.Middle;
+			cont.horizontal_alignment = HorizontalAlignment.Center;
 			cont.Opacity = 0;
 			main_control.Transfer(cont);
 
 			y += (int)cont.Size_local_total.Y;
 			Label text = LabelPresets.GetMainMenu(name, engine);
-			text.horizontal_alignment = HorizontalAlignment.Middle;
+			text.horizontal_alignment = HorizontalAlignment.Center;
 			text.Zoom_local = zoom;
 			cont.TransferContent(text);
 
@@ -166,13 +166,13 @@ namespace IXVIRO.UI.MainMenu
 				// collection, which keeps the scroll position under the "changes" history key.
 				main_collection = new ControlCollection(ContentRectangle.Zero);
 				main_collection.Margin_local = new FloatSpace(MainData.Size_button, 0);
-				main_collection.horizontal_alignment = HorizontalAlignment.Fill;
+				main_collection.horizontal_alignment = HorizontalAlignment.Stretch;
 				main_collection.Optimized = true;
 				ScrollSettings settings = ContentPreset.GetScrollSettings();
 				settings.history = "changes";
 				IControl control = ScrollPreset.GetVertical(new ContentRectangle(0, 0, Width - MainData.Size_button, 0, 1), main_collection, settings);
-				control.horizontal_alignment = HorizontalAlignment.Middle;
-				control.vertical_alignment = VerticalAlignment.Container;
+				control.horizontal_alignment = HorizontalAlignment.Center;
+				control.vertical_alignment = VerticalAlignment.Stretch;
 				control.Margin_local = new FloatSpace(0, MainData.Size_button * 3);
 				main_control.Transfer(control);
 			}
@@ -218,7 +218,7 @@ namespace IXVIRO.UI.MainMenu
 			UIHistory.Add(history, expanded);
 
 			Button button = GetButton(new ContentRectangle(0, y, MainData.Size_button, MainData.Size_button), out ControlCollection collection);
-			button.horizontal_alignment = HorizontalAlignment.Fill;
+			button.horizontal_alignment = HorizontalAlignment.Stretch;
 			button.Margin_local = new FloatSpace(x, 0, 0, 0);
 			main_collection.Transfer(button);
 
@@ -236,15 +236,15 @@ namespace IXVIRO.UI.MainMenu
 			collection.Transfer(text);
 
 			Image image = new Image(MainData.Panel_load_separator);
-			image.horizontal_alignment = HorizontalAlignment.Fill;
-			image.vertical_alignment = VerticalAlignment.Middle;
+			image.horizontal_alignment = HorizontalAlignment.Stretch;
+			image.vertical_alignment = VerticalAlignment.Center;
 			image.Margin_local = new FloatSpace((MainData.Size_button * 2), 0, (MainData.Size_button * 2), 0);
 			image.Opacity = 0.5f;
 			image.Location_local = new Vector2(0, 1);
 			collection.Transfer(image);
 
 			image = new Image(expanded ? MainData.Icon_down : MainData.Icon_right);
-			image.vertical_alignment = VerticalAlignment.Middle;
+			image.vertical_alignment = VerticalAlignment.Center;
 			collection.Transfer(image);
 			image.Location_local = new Vector2(MainData.Size_button / 2 - image.Size_local.X / 2, 0);
 			// A collapsed version consumes the unseen count of all its entries at once, and a
@@ -276,12 +276,12 @@ namespace IXVIRO.UI.MainMenu
 		void GetCopyButtons(DefValueArray item, ref int y)
 		{
 			Button but_steam = ButtonPresets.TextCheat(new ContentRectangle(0, y, MainData.Size_button, MainData.Size_button), "Copy Steam", engine).Control;
-			but_steam.horizontal_alignment = HorizontalAlignment.Fill;
+			but_steam.horizontal_alignment = HorizontalAlignment.Stretch;
 			but_steam.Margin_local = new FloatSpace(0, 0, 0, 0);
 			main_collection.Transfer(but_steam);
 			y += (int)but_steam.Size_local_total.Y;
 			Button but_discord = ButtonPresets.TextCheat(new ContentRectangle(0, y, MainData.Size_button, MainData.Size_button), "Copy Discord", engine).Control;
-			but_discord.horizontal_alignment = HorizontalAlignment.Fill;
+			but_discord.horizontal_alignment = HorizontalAlignment.Stretch;
 			but_discord.Margin_local = new FloatSpace(0, 0, 0, 0);
 			main_collection.Transfer(but_discord);
 			y += (int)but_discord.Size_local_total.Y;
@@ -341,13 +341,13 @@ namespace IXVIRO.UI.MainMenu
 				return;
 
 			ControlCollection header = new ControlCollection(new ContentRectangle(0, y, 0, MainData.Size_button));
-			header.horizontal_alignment = HorizontalAlignment.Fill;
+			header.horizontal_alignment = HorizontalAlignment.Stretch;
 			main_collection.Transfer(header);
 
 			y += (int)header.Size_local_total.Y;
 
 			Label text = LabelPresets.GetDefault(StrConversions.Date(date[0], date[1], date[2]), engine, LabelPresets.Color_stats);
-			text.horizontal_alignment = HorizontalAlignment.Middle;
+			text.horizontal_alignment = HorizontalAlignment.Center;
 			header.Transfer(text);
 		}
 		void AddChangesHeader(DefValueArray item, ref int y, string history, int x = 0)
@@ -370,7 +370,7 @@ namespace IXVIRO.UI.MainMenu
 			history += item.Name;
 
 			Button button = ButtonPresets.GetBlue(new ContentRectangle(0, y, MainData.Size_button, MainData.Size_button), engine, out ControlCollection collection);
-			button.horizontal_alignment = HorizontalAlignment.Fill;
+			button.horizontal_alignment = HorizontalAlignment.Stretch;
 			button.Margin_local = new FloatSpace(x, 0, 0, 0);
 			main_collection.Transfer(button);
 			y += (int)button.Size_local_total.Y;
@@ -401,7 +401,7 @@ namespace IXVIRO.UI.MainMenu
 		void AddLine(string name, ref int y, int x, bool bold)
 		{
 			ControlCollection line = new ControlCollection(new ContentRectangle(0, y, 0, MainData.Size_button));
-			line.horizontal_alignment = HorizontalAlignment.Fill;
+			line.horizontal_alignment = HorizontalAlignment.Stretch;
 			line.Margin_local = new FloatSpace(x, 0, 0, 0);
 			main_collection.Transfer(line);
 
@@ -435,7 +435,7 @@ namespace IXVIRO.UI.MainMenu
 		void AddSpace(ref int y)
 		{
 			ControlCollection line = new ControlCollection(new ContentRectangle(0, y, 0, MainData.Size_button));
-			line.horizontal_alignment = HorizontalAlignment.Fill;
+			line.horizontal_alignment = HorizontalAlignment.Stretch;
 			main_collection.Transfer(line);
 
 			y += (int)line.Size_local_total.Y;

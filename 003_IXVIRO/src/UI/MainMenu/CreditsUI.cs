@@ -58,14 +58,14 @@ public class CreditsUI
         image.Zoom_local=10f;
         main_control.Transfer(image);
         // The back panel is Width plus a content margin on each side, centered at the top.
-        image=new(new(X_size:Width+MainData.Margin_content*2),MainData.Panel_load_back);
+        image=new(new(0,0,Width+MainData.Margin_content*2,0),MainData.Panel_load_back);
         image.horizontal_alignment=HorizontalAlignment.Center;
         image.vertical_alignment=VerticalAlignment.Top;
         main_control.Transfer(image);
     }
     void GetBackButton()
     {
-        Button button=ButtonPresets.GetSettings(new(X_size:Width/2,Y_size:MainData.Size_button*2),engine,out ControlCollection collection);
+        Button button=ButtonPresets.GetSettings(new(0,0,Width/2,MainData.Size_button*2),engine,out ControlCollection collection);
         button.horizontal_alignment=HorizontalAlignment.Center;
         button.vertical_alignment=VerticalAlignment.Bottom;
         button.Margin_local=new(MainData.Size_button);
@@ -83,12 +83,12 @@ public class CreditsUI
         {
             main_collection=new(ContentRectangle.Zero);
             main_collection.Margin_local=new(MainData.Size_button,0);
-            main_collection.horizontal_alignment=HorizontalAlignment.Full;
+            main_collection.horizontal_alignment=HorizontalAlignment.Stretch;
             ScrollSettings settings=ContentPreset.GetScrollSettings();
             settings.history="stats";
             // The scroll is one Size_button narrower than the panel. The list's horizontal margin
             // of Size_button keeps the text inside it.
-            IControl scroll=ScrollPreset.GetVertical(new(X_size:Width-MainData.Size_button),main_collection,settings);
+            IControl scroll=ScrollPreset.GetVertical(new(0,0,Width-MainData.Size_button,0),main_collection,settings);
             scroll.horizontal_alignment=HorizontalAlignment.Center;
             scroll.vertical_alignment=VerticalAlignment.Top;
             // The bottom margin keeps the list clear of the back button. That button is
@@ -146,7 +146,7 @@ public class CreditsUI
     }
     void AddHeader(string name,float size,ref int y)
     {
-        ControlCollection collection=new(new(Y:y,X_size:0,Y_size:MainData.Size_button));
+        ControlCollection collection=new(new(0,y,0,MainData.Size_button));
         collection.horizontal_alignment=HorizontalAlignment.Center;
         main_collection.Transfer(collection);
         // Every row advances y by its total size, margins included, so rows stack top-down without
@@ -159,7 +159,7 @@ public class CreditsUI
     }
     void AddLink(string name,ref int y)
     {
-        Button button=ButtonPresets.Get(new(Y:y,X_size:0,Y_size:MainData.Size_button),engine,out ControlCollection collection,soundOn:MainData.Sound_button_02_hover,soundOff:MainData.Sound_button_02_press);
+        Button button=ButtonPresets.Get(new(0,y,0,MainData.Size_button),engine,out ControlCollection collection,null,click_sound:MainData.Sound_button_02_press,hover_sound:MainData.Sound_button_02_hover);
         button.horizontal_alignment=HorizontalAlignment.Center;
         main_collection.Transfer(button);
         y+=(int)button.Size_local_total.Y;
@@ -185,7 +185,7 @@ public class CreditsUI
     }
     void AddName(string name,ref int y)
     {
-        ControlCollection collection=new(new(Y:y,X_size:0,Y_size:MainData.Size_button));
+        ControlCollection collection=new(new(0,y,0,MainData.Size_button));
         collection.horizontal_alignment=HorizontalAlignment.Center;
         main_collection.Transfer(collection);
         y+=(int)collection.Size_local_total.Y;

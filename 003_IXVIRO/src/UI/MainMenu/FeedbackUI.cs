@@ -1,3 +1,13 @@
+using IXVIRO.Data;
+using IXVIRO.GameWorld;
+using JALVOTRO.Engine;
+using JALVOTRO.UI;
+using JALVOTRO.UI.Control;
+using JALVOTRO.UI.Utility;
+using JALVOTRO.Utility;
+using PriraVio.Utility;
+using Microsoft.Xna.Framework;
+using Keys = Microsoft.Xna.Framework.Input.Keys;
 namespace IXVIRO.UI.MainMenu;
 
 public class FeedbackUI
@@ -249,17 +259,17 @@ public class FeedbackUI
 		main_control.Transfer(shadow);
 
 		Image back = new Image(new ContentRectangle(0, 0, Width + MainData.Margin_content * 2, 0, 1), MainData.Panel_load_back);
-		back.horizontal_alignment = HorizontalAlignment.middle;
-		back.vertical_alignment = VerticalAlignment.center;
+		back.horizontal_alignment = HorizontalAlignment.Center;
+		back.vertical_alignment = VerticalAlignment.Center;
 		main_control.Transfer(back);
 	}
 	private void GetBackButton()
 	{
 		Button button = ButtonPresets.GetSettings(new ContentRectangle(0, 0, Width / 2, MainData.Size_button * 2), engine, out var collection);
-		button.horizontal_alignment = HorizontalAlignment.middle;
-		button.vertical_alignment = VerticalAlignment.down;
+		button.horizontal_alignment = HorizontalAlignment.Center;
+		button.vertical_alignment = VerticalAlignment.Bottom;
 		button.Margin_local = new FloatSpace(MainData.Size_button);
-		var icon = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey(GamepadKey.left)));
+		var icon = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey((int)GameKeys.Back)));
 		SettingsUI.SetUpBottomButton(collection, "go_back", icon, engine);
 		main_control.Transfer(button);
 
@@ -272,13 +282,13 @@ public class FeedbackUI
 	private void AddHeader(string name, ref int y, float zoom = 0.7f)
 	{
 		ControlContainer content = new ControlContainer(new ContentRectangle(0, y, Width, MainData.Size_button * 2));
-		content.horizontal_alignment = HorizontalAlignment.middle;
+		content.horizontal_alignment = HorizontalAlignment.Center;
 		content.Opacity = 0;
 		main_control.Transfer(content);
 		y += (int)content.Size_local_total.Y;
 
 		Label heading = LabelPresets.GetMainMenu(name, engine);
-		heading.horizontal_alignment = HorizontalAlignment.middle;
+		heading.horizontal_alignment = HorizontalAlignment.Center;
 		heading.Zoom_local = zoom;
 		content.TransferContent(heading);
 
@@ -288,7 +298,7 @@ public class FeedbackUI
 	private void AddSeparator(ref int y)
 	{
 		Image separator = new Image(MainData.Panel_load_separator);
-		separator.horizontal_alignment = HorizontalAlignment.middle;
+		separator.horizontal_alignment = HorizontalAlignment.Center;
 		separator.Location_local = new Vector2(0, y);
 		separator.Size_local = new Vector2(Width, separator.Size_local.Y);
 		separator.Opacity = 0;
@@ -301,12 +311,12 @@ public class FeedbackUI
 	private void AddDescription(string text, ref int y)
 	{
 		ControlContainer container = new ControlContainer(new ContentRectangle(0, y, Width, MainData.Size_button * 2));
-		container.horizontal_alignment = HorizontalAlignment.middle;
+		container.horizontal_alignment = HorizontalAlignment.Center;
 		container.Opacity = 0;
 		main_control.Transfer(container);
 
 		LongText description = LabelPresets.GetText(text, engine, Width - MainData.Margin_content * 2);
-		description.horizontal_alignment = HorizontalAlignment.middle;
+		description.horizontal_alignment = HorizontalAlignment.Center;
 		container.TransferContent(description);
 
 		container.SetAnimation(AnimationPresets.Opacity(1, 0.5f, Keyframe.EaseOutCubic));
@@ -318,7 +328,7 @@ public class FeedbackUI
 	private void AddDropdownButton(string name, Func<DropdownSettings> get, ref int y)
 	{
 		ControlCollection collection = new ControlCollection(new ContentRectangle(0, y, Width, MainData.Size_button));
-		collection.horizontal_alignment = HorizontalAlignment.middle;
+		collection.horizontal_alignment = HorizontalAlignment.Center;
 		collection.Margin_local = new FloatSpace(0, MainData.Size_button, 0, MainData.Margin_content);
 		main_control.Transfer(collection);
 		collection.SetAnimation(AnimationPresets.Opacity(1, 0.5f, Keyframe.EaseOutCubic));
@@ -424,14 +434,14 @@ public class FeedbackUI
 		float height = engine.UI.controls.Size_local.Y / Main.Settings.ui_zoom - 930;
 
 		Panel panel = new Panel(new ContentRectangle(0, y, Width - MainData.Margin_content * 2, height), MainData.Panel_settings_back);
-		panel.horizontal_alignment = HorizontalAlignment.middle;
+		panel.horizontal_alignment = HorizontalAlignment.Center;
 		panel.use_multi_texture = true;
 		main_control.Transfer(panel);
 
 		ControlCollection _collection = new ControlCollection(ContentRectangle.Stretched);
 		panel.TransferContent(_collection);
 		LongText _bold = LabelPresets.GetText(temp, engine, Width - MainData.Margin_content * 4);
-		_bold.vertical_alignment = VerticalAlignment.up;
+		_bold.vertical_alignment = VerticalAlignment.Top;
 		_bold.Margin_local = new FloatSpace(MainData.Margin_content);
 		_bold.Font = MainData.Font_bold.Get(engine);
 		_bold.Opacity = 0.5f;
@@ -439,8 +449,8 @@ public class FeedbackUI
 
 		// Restores the draft remembered from an earlier visit; OnTextChange keeps it up to date.
 		text_block = TextBlockPresets.Get(UIHistory.Get("feedback", ""), engine, false);
-		text_block.horizontal_alignment = HorizontalAlignment.left;
-		text_block.vertical_alignment = VerticalAlignment.up;
+		text_block.horizontal_alignment = HorizontalAlignment.Left;
+		text_block.vertical_alignment = VerticalAlignment.Top;
 		// The character limit bounds the message body sent to the server.
 		text_block.character_limit = 3000;
 		text_block.multi_line = Width - MainData.Margin_content * 4;
@@ -494,12 +504,12 @@ public class FeedbackUI
 
 			//Scroll to cursor
 			if (!text_block.Selected ||
-				(!engine.Keys.GetKey(Keys.Down, KeyState.Repeat) &&
-				!engine.Keys.GetKey(Keys.Up, KeyState.Repeat) &&
-				!engine.Keys.GetKey(Keys.Right, KeyState.Repeat) &&
-				!engine.Keys.GetKey(Keys.Left, KeyState.Repeat) &&
-				!engine.Keys.GetKey(Keys.Home, KeyState.Repeat) &&
-				!engine.Keys.GetKey(Keys.End, KeyState.Repeat)))
+				(!engine.Keys.GetKey(Keys.Down, KeyState.Holding) &&
+				!engine.Keys.GetKey(Keys.Up, KeyState.Holding) &&
+				!engine.Keys.GetKey(Keys.Right, KeyState.Holding) &&
+				!engine.Keys.GetKey(Keys.Left, KeyState.Holding) &&
+				!engine.Keys.GetKey(Keys.Home, KeyState.Holding) &&
+				!engine.Keys.GetKey(Keys.End, KeyState.Holding)))
 			{
 				return;
 			}
@@ -531,7 +541,7 @@ public class FeedbackUI
 	{
 		y += (MainData.Size_button / 2);
 		Button _start = ButtonPresets.TextGreen(new ContentRectangle(0, y, Width / 2, MainData.Size_button * 2), Localization.GetMainMenu("submit"), engine).Control;
-		_start.horizontal_alignment = HorizontalAlignment.middle;
+		_start.horizontal_alignment = HorizontalAlignment.Center;
 		_start.Margin_local = new FloatSpace(MainData.Size_button / 2);
 		_start.Opacity = 0;
 		main_control.Transfer(_start);

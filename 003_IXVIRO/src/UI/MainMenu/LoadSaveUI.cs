@@ -4,8 +4,6 @@ using Microsoft.Xna.Framework.Input;
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld;
-using IXVIRO.UI.Map;
-using IXVIRO.UI.PlayerMenu;
 using JALVOTRO;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
@@ -17,6 +15,7 @@ using PriraVio.Utility;
 using System;
 using System.Diagnostics;
 using System.IO;
+using KeyState = JALVOTRO.Utility.KeyState;
 
 namespace IXVIRO.UI.MainMenu;
 
@@ -335,13 +334,13 @@ public class LoadSaveUI
 		main_control.Transfer(panel);
 		panel.SetAnimation(AnimationPresets.Location(new Vector2(0f, 0f), 0.1f, null));
 		panel.SetCloseAnimation(AnimationPresets.Location(panel.Location_local, 0.1f, null));
-		Grid grid = new Grid(ContentRectangle.Stretched, 1, 5, SizeType.Portion);
+		Grid grid = new Grid(ContentRectangle.Stretched, 1, 5, SizeType.Weight);
 		grid.Margin_local = new FloatSpace(MainData.Size_button, MainData.Margin_content, MainData.Size_button, MainData.Margin_content * 2);
 		panel.TransferContent(grid);
-		grid.SetRow(0, SizeType.Absolute, MainData.Size_button * 2);
-		grid.SetRow(1, SizeType.Absolute, MainData.Margin_content);
-		grid.SetRow(3, SizeType.Absolute, MainData.Margin_content);
-		grid.SetRow(4, SizeType.Absolute, 500f);
+		grid.SetRow(0, SizeType.Pixels, MainData.Size_button * 2);
+		grid.SetRow(1, SizeType.Pixels, MainData.Margin_content);
+		grid.SetRow(3, SizeType.Pixels, MainData.Margin_content);
+		grid.SetRow(4, SizeType.Pixels, 500f);
 		Label label = LabelPresets.GetMainMenu(Localization.GetMainMenu(load ? "load_game" : "save_game"), engine);
 		label.horizontal_alignment = HorizontalAlignment.Center;
 		label.Zoom_local = 0.7f;
@@ -368,7 +367,7 @@ public class LoadSaveUI
 	private IControl GetBottomButtons()
 	{
 		int height = SettingsUI.Height_bottom_buttons;
-		Grid result = new Grid(new ContentRectangle(0f, 0f, 0f, height, 1f), 3, 1, SizeType.Portion)
+		Grid result = new Grid(new ContentRectangle(0f, 0f, 0f, height, 1f), 3, 1, SizeType.Weight)
 		{
 			horizontal_alignment = HorizontalAlignment.Stretch,
 			vertical_alignment = VerticalAlignment.Bottom
@@ -391,7 +390,7 @@ public class LoadSaveUI
 		Button _apply = ButtonPresets.GetSettings(ContentRectangle.Stretched, engine, out ControlCollection apply_content, null);
 		_apply.Margin_local = new FloatSpace(MainData.Margin_content_items / 2f, MainData.Margin_content, MainData.Margin_content_items, MainData.Margin_content);
 		icon = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey(20)));
-		SettingsUI.SetUpBottomButton(apply_content, load ? "load" : "override", icon, engine, null, is_primary: true);
+		SettingsUI.SetUpBottomButton(apply_content, load ? "load" : "override", icon, engine, null, main_menu: true);
 		if (load)
 		{
 			_apply.OnButtonPress += LoadSelected;
@@ -414,16 +413,16 @@ public class LoadSaveUI
 
 	private IControl GetContent()
 	{
-		Grid grid = new Grid(ContentRectangle.Stretched, 1, 3, SizeType.Portion);
+		Grid grid = new Grid(ContentRectangle.Stretched, 1, 3, SizeType.Weight);
 		grid.Margin_local = new FloatSpace(0f, MainData.Margin_content);
-		grid.SetRow(0, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(1, SizeType.Absolute, MainData.Margin_content);
-		Grid grid2 = new Grid(ContentRectangle.Stretched, 7, 1, SizeType.Portion);
+		grid.SetRow(0, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(1, SizeType.Pixels, MainData.Margin_content);
+		Grid grid2 = new Grid(ContentRectangle.Stretched, 7, 1, SizeType.Weight);
 		grid.Transfer(grid2, 0, 0, 1, 1);
 		grid2.SetColumn(1, SizeType.Auto, 1f);
-		grid2.SetColumn(2, SizeType.Absolute, MainData.Margin_content_items);
+		grid2.SetColumn(2, SizeType.Pixels, MainData.Margin_content_items);
 		grid2.SetColumn(3, SizeType.Auto, 1f);
-		grid2.SetColumn(4, SizeType.Absolute, MainData.Margin_content_items);
+		grid2.SetColumn(4, SizeType.Pixels, MainData.Margin_content_items);
 		grid2.SetColumn(5, SizeType.Auto, 1f);
 		Label label = LabelPresets.GetDefault(Localization.GetStats("sort"), engine);
 		label.horizontal_alignment = HorizontalAlignment.Right;
@@ -485,7 +484,7 @@ public class LoadSaveUI
 		dropdown_elements.Add(new SimpleDropdownItem(2, Localization.GetGeneral("time_played")));
 		return new DropdownSettings(GetSort, dropdown_elements, SetSort)
 		{
-			type = DropdownSettings.Type.See_Through,
+			type = 1,
 			find_selection_on_close = true
 		};
 	}
@@ -663,7 +662,7 @@ public class LoadSaveUI
 		SortItems();
 		// The list height changed, so the scroll host two levels up must re-measure; this relies
 		// on items already sitting inside the scroll control built in GetContent.
-		items.Parent!.Parent!.OnSizeChange();
+		items.Parent!.Parent!.OnSizeChange.Invoke();
 		// Rebuilding invalidates any selection, so it is cleared to keep the action buttons
 		// disabled until a new save is picked.
 		Unselect();
@@ -720,7 +719,7 @@ public class LoadSaveUI
 
 	private void GetNewButtons(ref float y)
 	{
-		Grid grid = new Grid(new ContentRectangle(0f, y, 0f, MainData.Size_button, 1f), 3, 1, SizeType.Portion);
+		Grid grid = new Grid(new ContentRectangle(0f, y, 0f, MainData.Size_button, 1f), 3, 1, SizeType.Weight);
 		grid.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content, MainData.Margin_content, MainData.Margin_content);
 		grid.horizontal_alignment = HorizontalAlignment.Stretch;
 		items.Transfer(grid);
@@ -728,8 +727,8 @@ public class LoadSaveUI
 		grid.Opacity = 0f;
 		grid.SetAnimation(AnimationPresets.Opacity(1f, 0.2f, null));
 		grid.SetCloseAnimation(AnimationPresets.Opacity(0f, 0.2f, null));
-		grid.SetColumn(1, SizeType.Absolute, MainData.Margin_content_items);
-		grid.SetColumn(2, SizeType.Absolute, MainData.Size_button);
+		grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content_items);
+		grid.SetColumn(2, SizeType.Pixels, MainData.Size_button);
 		Button _file = ButtonPresets.TextSettingsItem(ContentRectangle.Stretched, Localization.GetMainMenu("create_new"), engine).Control;
 		_file.OnButtonPress += SaveNew;
 		n_new = _file;
@@ -780,8 +779,8 @@ public class LoadSaveUI
 		};
 		_button.Links = new NavigationLinks();
 		n_back = _button;
-		Grid grid = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Portion);
-		grid.SetColumn(0, SizeType.Absolute, MainData.Size_button);
+		Grid grid = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Weight);
+		grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
 		control_collection.Transfer(grid);
 		Image image = new Image(MainData.Icon_left);
 		image.horizontal_alignment = HorizontalAlignment.Center;
@@ -847,9 +846,9 @@ public class LoadSaveUI
 				NavigateTo(_directory);
 			};
 		}
-		Grid grid = new Grid(ContentRectangle.Stretched, 3, 1, SizeType.Portion);
-		grid.SetColumn(0, SizeType.Absolute, MainData.Size_button);
-		grid.SetColumn(2, SizeType.Absolute, MainData.Size_button);
+		Grid grid = new Grid(ContentRectangle.Stretched, 3, 1, SizeType.Weight);
+		grid.SetColumn(0, SizeType.Pixels, MainData.Size_button);
+		grid.SetColumn(2, SizeType.Pixels, MainData.Size_button);
 		control_collection.Transfer(grid);
 		Image image = new Image(MainData.Icon_folder);
 		image.horizontal_alignment = HorizontalAlignment.Center;
@@ -959,7 +958,7 @@ public class LoadSaveUI
 			GameTexture texture2 = new GameTexture(new DrawTexture(texture));
 			panel = new GamePanel(panel as GamePanel, texture2);
 		}
-		Button _button = ButtonPresets.Get(new ContentRectangle(0f, y, 0f, MainData.Size_button * 2, 1f), engine, out ControlCollection collection, MainData.Panel_button_settings_item, panel, has_panel_hover: false, MainData.Sound_button_04_press, MainData.Sound_button_04_hover);
+		Button _button = ButtonPresets.Get(new ContentRectangle(0f, y, 0f, MainData.Size_button * 2, 1f), engine, out ControlCollection collection, MainData.Panel_button_settings_item, panel, mouse_pass: false, MainData.Sound_button_04_press, MainData.Sound_button_04_hover);
 		_button.multi_texture_offset = new Vector2(0f, y);
 		_button.Links = new NavigationLinks();
 		// The highlight compares paths on every draw, so it follows selection changes without
@@ -1004,7 +1003,7 @@ public class LoadSaveUI
 		_button.SetCloseAnimation(AnimationPresets.Opacity(0f, 0.2f, null));
 		y += _button.Size_local_total.Y;
 		items_saves.Add(new Tuple<IControl, string, SaveFileInfo>(_button, text, saveFileInfo));
-		Grid grid = new Grid(ContentRectangle.Stretched, 1, 2, SizeType.Portion);
+		Grid grid = new Grid(ContentRectangle.Stretched, 1, 2, SizeType.Weight);
 		grid.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content_items);
 		collection.Transfer(grid);
 		Label label = LabelPresets.GetBold(text, engine);
@@ -1042,9 +1041,9 @@ public class LoadSaveUI
 
 	private IControl GetInfo()
 	{
-		Grid grid = new Grid(ContentRectangle.Stretched, 1, 2, SizeType.Portion);
+		Grid grid = new Grid(ContentRectangle.Stretched, 1, 2, SizeType.Weight);
 		grid.Margin_local = new FloatSpace(0f, MainData.Margin_content);
-		grid.SetRow(0, SizeType.Absolute, MainData.Size_button * 5);
+		grid.SetRow(0, SizeType.Pixels, MainData.Size_button * 5);
 		info_grid = grid;
 		return grid;
 	}
@@ -1055,18 +1054,18 @@ public class LoadSaveUI
 	/// </summary>
 	private void UpdateInfo(SaveFileInfo info)
 	{
-		Grid grid = new Grid(ContentRectangle.Stretched, 2, 9, SizeType.Portion);
+		Grid grid = new Grid(ContentRectangle.Stretched, 2, 9, SizeType.Weight);
 		info_grid.ClearWithAnimation();
 		info_grid.Transfer(grid, 0, 0, 1, 1);
-		grid.SetColumn(0, SizeType.Absolute, MainData.Size_button * 4);
-		grid.SetRow(0, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(1, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(2, SizeType.Absolute, MainData.Margin_content);
-		grid.SetRow(3, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(4, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(5, SizeType.Absolute, MainData.Margin_content);
-		grid.SetRow(6, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(7, SizeType.Absolute, MainData.Size_button);
+		grid.SetColumn(0, SizeType.Pixels, MainData.Size_button * 4);
+		grid.SetRow(0, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(1, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(2, SizeType.Pixels, MainData.Margin_content);
+		grid.SetRow(3, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(4, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(5, SizeType.Pixels, MainData.Margin_content);
+		grid.SetRow(6, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(7, SizeType.Pixels, MainData.Size_button);
 		Image image = new Image(MainData.Logos_back[info.Logo]);
 		image.horizontal_alignment = HorizontalAlignment.Center;
 		image.Color = info.Color_secondary;
@@ -1080,15 +1079,15 @@ public class LoadSaveUI
 		grid.Transfer(GetLabel(info.Company_name), 1, 1, 1, 1);
 		grid.Transfer(GetLine(Localization.GetGeneral("bank_balance")), 1, 3, 1, 1);
 		grid.Transfer(GetLabel(StrConversions.GetBalance(info.Wealth, ent)), 1, 4, 1, 1);
-		grid = new Grid(ContentRectangle.Stretched, 1, 7, SizeType.Portion);
+		grid = new Grid(ContentRectangle.Stretched, 1, 7, SizeType.Weight);
 		info_grid.Transfer(grid, 0, 1, 1, 1);
-		grid.SetRow(0, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(1, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(2, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(3, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(4, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(5, SizeType.Absolute, MainData.Size_button);
-		grid.SetRow(6, SizeType.Absolute, MainData.Size_button);
+		grid.SetRow(0, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(1, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(2, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(3, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(4, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(5, SizeType.Pixels, MainData.Size_button);
+		grid.SetRow(6, SizeType.Pixels, MainData.Size_button);
 		// The header total is the sum of the four vehicle counts listed below it.
 		grid.Transfer(GetLine(Localization.GetInfrastructure("vehicles"), info.Road_vehicles + info.Trains + info.Planes + info.Ships), 0, 0, 1, 1);
 		grid.Transfer(GetStat(Localization.GetInfrastructure("road_vehicles"), info.Road_vehicles), 0, 1, 1, 1);

@@ -115,7 +115,7 @@ public static class MainMenuBack {
 			// these keys themselves.
 			if (last_control is null)
 			{
-				if (Hotkeys.BackPressed() || engine.Keys.Game_pad.GetButton(Buttons.Start, JALVOTRO.Utility.KeyState.Press))
+				if (Hotkeys.BackPressed() || engine.Keys.Game_pad.GetButton(Buttons.Start, JALVOTRO.Utility.KeyState.Pressed))
 				{
 					Close();
 					return;

@@ -2,10 +2,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using IXVIRO.Data;
 using IXVIRO.GameWorld;
-using IXVIRO.UI.AfterMath;
 using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
-using IXVIRO.UI.Settings;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.Utility;
@@ -13,6 +11,7 @@ using PriraVio.Utility;
 using System;
 using System.Diagnostics;
 using System.IO;
+using KeyState = JALVOTRO.Utility.KeyState;
 
 namespace IXVIRO.UI.MainMenu
 {
@@ -51,7 +50,7 @@ namespace IXVIRO.UI.MainMenu
             {
                 // in_game is true for any scene that is not in regular mode. It decides which
                 // buttons exist and whether Back or Start closes the menu.
-                in_game = scene.Settings.Game_mode != Game_mode.regular;
+                in_game = scene.Settings.Game_mode != GameMode.None;
             }
 
             GetMainControl();
@@ -136,7 +135,7 @@ namespace IXVIRO.UI.MainMenu
             }
             // The quicksave key loads "QuickSave.save" behind a fade and closes the menu. This
             // works both in game and from the title menu.
-            if (engine.Keys.GetKey(Setting.Quicksave, KeyState.Pressed))
+            if (engine.Keys.GetKey((int)GameKeys.Quick_load, KeyState.Pressed))
             {
                 LoadFade.Open(engine, () =>
                 {
@@ -220,12 +219,12 @@ namespace IXVIRO.UI.MainMenu
             animation = AnimationPresets.Opacity(1, 0.2f);
             // The target is divided by the label zoom, so that after the 1.5 zoom the label lands
             // at about (620, logo Y + 80) in unzoomed units, beside the logo.
-            animation.Add(AnimationPresets.Location(new(620, image.Location_local.Y + 80) / label.Zoom_local, 0.2f));
+            animation.Add(AnimationPresets.Location(new Vector2(620, image.Location_local.Y + 80) / label.Zoom_local, 0.2f));
             label.SetAnimation(animation);
 
 
             animation = AnimationPresets.Opacity(0, 0.2f);
-            animation.Add(AnimationPresets.Location(new(0, image.Location_local.Y) / label.Zoom_local, 0.2f));
+            animation.Add(AnimationPresets.Location(new Vector2(0, image.Location_local.Y) / label.Zoom_local, 0.2f));
             label.SetCloseAnimation(animation);
         }
 
@@ -389,9 +388,9 @@ namespace IXVIRO.UI.MainMenu
             //panel
             Button button = ButtonPresets.Get(new ContentRectangle(position.X, position.Y, 0, MainData.Size_button * 1.6f, 1f), engine,
                                               out ControlCollection collection,
-                                               null, MainData.Panel_gradient, sound_press: MainData.Sound_button_04_press, sound_hover: MainData.Sound_button_04_hover);
+                                               null, MainData.Panel_gradient, click_sound: MainData.Sound_button_04_press, hover_sound: MainData.Sound_button_04_hover);
 
-            button.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.horizontal_alignment = HorizontalAlignment.Stretch;
             // The button is first attached to main_control and then moved by the caller into
             // buttons_collection with Transfer.
             main_control.Transfer(button);
@@ -418,7 +417,7 @@ namespace IXVIRO.UI.MainMenu
             }
 
             //icon
-            string key = engine.Keys.GetGamepadKey(Key.Settings);
+            string key = engine.Keys.GetGamepadKey((int)GameKeys.Accept);
 
             Image _icon = new Image(engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(key)));
             _icon.vertical_alignment = VerticalAlignment.Center;
@@ -431,7 +430,7 @@ namespace IXVIRO.UI.MainMenu
 
             // The gamepad hint icon appears on hover only when the current control type is
             // gamepad. Otherwise it fades back to fully transparent.
-            button.OnMouseEnter += () => _icon.SetAnimation(AnimationPresets.Opacity(engine.Keys.control_type == ControlType.gamepad ? 1 : 0, 0.2f));
+            button.OnMouseEnter += () => _icon.SetAnimation(AnimationPresets.Opacity(engine.Keys.control_type == ControlType.Gamepad ? 1 : 0, 0.2f));
             button.OnMouseLeave += () => _icon.SetAnimation(AnimationPresets.Opacity(0, 0.2f));
 
             // A button without an action stays visible but is disabled, so it cannot be pressed.
@@ -454,7 +453,7 @@ namespace IXVIRO.UI.MainMenu
         private void GetLinks(ControlCollection collection)
         {
             //container
-            Grid container = new Grid(new(0, 0, 800 - MainData.Size_button * 4, 200, 1), 6, 2, SizeType.Percent);
+            Grid container = new Grid(new(0, 0, 800 - MainData.Size_button * 4, 200, 1), 6, 2, SizeType.Weight);
             container.horizontal_alignment = HorizontalAlignment.Right;
             container.vertical_alignment = VerticalAlignment.Bottom;
             container.Margin_local = new FloatSpace(MainData.Size_button * 3, MainData.Size_button);
@@ -467,7 +466,7 @@ namespace IXVIRO.UI.MainMenu
 
             // Row 1 holds the social icons at a fixed 100 height. Row 0 holds the "socials"
             // caption across all six columns.
-            container.SetRow(1, SizeType.Static, 100);
+            container.SetRow(1, SizeType.Pixels, 100);
 
             //animations
             Animation animation = AnimationPresets.Opacity(1, 0.2f);
@@ -606,7 +605,7 @@ namespace IXVIRO.UI.MainMenu
             const float Width = 800;
 
             ControlCollection container = new ControlCollection(new(0, y, 0, 0, 1f));
-            container.horizontal_alignment = HorizontalAlignment.Stretched;
+            container.horizontal_alignment = HorizontalAlignment.Stretch;
             collection.Transfer(container);
 
             // The wrap width is divided by the 0.7 zoom so that the zoomed text fits the 800 wide
@@ -634,7 +633,7 @@ namespace IXVIRO.UI.MainMenu
         private void GetDate(string name, ControlCollection collection, ref float y)
         {
             ControlCollection container = new ControlCollection(new(0, y + MainData.Margin_content, 0, MainData.Size_button, 1f));
-            container.horizontal_alignment = HorizontalAlignment.Stretched;
+            container.horizontal_alignment = HorizontalAlignment.Stretch;
             collection.Transfer(container);
 
             y += container.Size_local_total.Y + MainData.Size_button;
@@ -654,7 +653,7 @@ namespace IXVIRO.UI.MainMenu
         private void GetHeader(string name, ControlCollection collection, ref float y)
         {
             ControlCollection container = new ControlCollection(new(0, y, 0, MainData.Size_button, 1f));
-            container.horizontal_alignment = HorizontalAlignment.Stretched;
+            container.horizontal_alignment = HorizontalAlignment.Stretch;
             collection.Transfer(container);
 
             y += container.Size_local_total.Y + MainData.Size_button;
@@ -673,7 +672,7 @@ namespace IXVIRO.UI.MainMenu
         private void GetFeature(string name, ControlCollection collection, ref float y)
         {
             ControlCollection container = new ControlCollection(new(0, y, 0, MainData.Size_button, 1f));
-            container.horizontal_alignment = HorizontalAlignment.Stretched;
+            container.horizontal_alignment = HorizontalAlignment.Stretch;
             collection.Transfer(container);
 
             // Features are packed more tightly than headers: only twice the content margin is
@@ -696,7 +695,7 @@ namespace IXVIRO.UI.MainMenu
         {
             Button button = ButtonPresets.GetGreen(new(0, y, 0, MainData.Size_button * 3, 1f), engine, out ControlCollection panel_collection);
 
-            button.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Margin_local = new FloatSpace(MainData.Size_button * 2, MainData.Size_button);
             button.OnButtonPress += () => OpenLink(Link_blog);
             collection.Transfer(button);
@@ -721,7 +720,7 @@ namespace IXVIRO.UI.MainMenu
         {
             var button = ButtonPresets.TextGreenPulse(new(0, y, 0, MainData.Size_button * 3, 1f), Localization.GetMainMenu("vote_now"), engine);
 
-            button.Control.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.Control.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Control.Margin_local = new FloatSpace(MainData.Size_button * 2, MainData.Size_button);
             button.Control.OnButtonPress += OpenVoteLink;
             collection.Transfer(button.Control);
@@ -748,7 +747,7 @@ namespace IXVIRO.UI.MainMenu
         {
             //container
             Button button = ButtonPresets.GetGreen(new(0, y, 0, MainData.Size_button * 3, 1f), engine, out ControlCollection panel_collection);
-            button.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Margin_local = new FloatSpace(MainData.Size_button * 2, MainData.Size_button);
             button.OnButtonPress += OpenSteamLink;
             collection.Transfer(button);
@@ -757,7 +756,7 @@ namespace IXVIRO.UI.MainMenu
             LongText text = LabelPresets.GetText(Localization.GetMainMenu("buy_now"), engine, 500);
 
             text.horizontal_alignment = HorizontalAlignment.Center;
-            text.custom = LongText.Custom.center_multiline;
+            text.custom = LongText.Custom.Center_alignment;
             text.Font = (IFont)MainData.Font_main_menu.Get(engine);
             text.Zoom_local = 0.85f;
             text.snaps_to_pixel = false;
@@ -1006,7 +1005,7 @@ namespace IXVIRO.UI.MainMenu
         private void GetStats()
         {
             //container
-            Grid grid = new(ContentRectangle.Zero, 3, 1, SizeType.Percent);
+            Grid grid = new(ContentRectangle.Zero, 3, 1, SizeType.Weight);
 
             grid.vertical_alignment = VerticalAlignment.Bottom;
             grid.Zoom_local = 1.35f;
@@ -1078,10 +1077,10 @@ namespace IXVIRO.UI.MainMenu
 
             grid.Size_local = new Vector2(changelog_width + Statistics_width + credits_width, MainData.Size_button + MainData.Margin_content * 2);
 
-            grid.SetColumn(0, SizeType.Static, changelog_width);
+            grid.SetColumn(0, SizeType.Pixels, changelog_width);
             // Only columns 0 and 1 get fixed widths. Column 2 keeps its percent sizing inside the
             // total grid width set above.
-            grid.SetColumn(1, SizeType.Static, Statistics_width);
+            grid.SetColumn(1, SizeType.Pixels, Statistics_width);
         }
     }
 }

@@ -3,12 +3,10 @@ using Steamworks;
 using IXVIRO.Data;
 using IXVIRO.GameWorld;
 using IXVIRO.UI.Modding;
-using IXVIRO.UI.Utility;
 using JALVOTRO.Engine;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
 using JALVOTRO.UI.Utility;
-using JALVOTRO.UI.Window;
 using JALVOTRO.Utility;
 using PriraVio.DefReader;
 using PriraVio.Utility;
@@ -213,8 +211,8 @@ namespace IXVIRO.UI.MainMenu
             // The shade starts invisible and offset, then slides and fades in. The close animation
             // reverses this to the starting margin.
             Image overlay = new Image(MainData.Panel_settings_shadow);
-            overlay.horizontal_alignment = HorizontalAlignment.Stretched;
-            overlay.vertical_alignment = VerticalAlignment.Stretched;
+            overlay.horizontal_alignment = HorizontalAlignment.Stretch;
+            overlay.vertical_alignment = VerticalAlignment.Stretch;
             overlay.Zoom_local = 15;
             overlay.Opacity = 0;
             overlay.Margin_local = new FloatSpace(0, 300) / overlay.Zoom_local;
@@ -228,9 +226,9 @@ namespace IXVIRO.UI.MainMenu
             overlay.SetCloseAnimation(anim);
 
             //back
-            main_grid = new Grid(new ContentRectangle(0, 0, 1600, 0, 1), 2, 3, SizeType.MAX);
-            main_grid.horizontal_alignment = HorizontalAlignment.Middle;
-            main_grid.vertical_alignment = VerticalAlignment.Stretched;
+            main_grid = new Grid(new ContentRectangle(0, 0, 1600, 0, 1), 2, 3, SizeType.Weight);
+            main_grid.horizontal_alignment = HorizontalAlignment.Center;
+            main_grid.vertical_alignment = VerticalAlignment.Stretch;
             main_grid.Margin_local = new FloatSpace(0, 150);
             main_grid.Opacity = 0;
             main_control.Transfer(main_grid);
@@ -239,15 +237,15 @@ namespace IXVIRO.UI.MainMenu
 
             // The first column is one card wide for the side list. The top row holds the title and
             // search bar, and the bottom row holds the back button.
-            main_grid.SetColumn(0, SizeType.FIXED, Mod_size);
-            main_grid.SetRow(0, SizeType.FIXED, MainData.Size_button * 2);
-            main_grid.SetRow(2, SizeType.FIXED, SettingsUI.Height_bottom_buttons);
+            main_grid.SetColumn(0, SizeType.Pixels, Mod_size);
+            main_grid.SetRow(0, SizeType.Pixels, MainData.Size_button * 2);
+            main_grid.SetRow(2, SizeType.Pixels, SettingsUI.Height_bottom_buttons);
 
             //search bar
             AddSearchBar();
 
             Label title = LabelPresets.GetMainMenu(Localization.GetSteam("mods"), engine);
-            title.horizontal_alignment = HorizontalAlignment.Middle;
+            title.horizontal_alignment = HorizontalAlignment.Center;
             title.Zoom_local = 0.7f;
             main_grid.Transfer(title, 1, 0);
             // The title shows the mod name while editing, and the generic heading otherwise.
@@ -277,13 +275,13 @@ namespace IXVIRO.UI.MainMenu
 
             //content
             collection_buttons = new ControlCollection(ContentRectangle.Zero);
-            collection_buttons.horizontal_alignment = HorizontalAlignment.Stretched;
+            collection_buttons.horizontal_alignment = HorizontalAlignment.Stretch;
             ScrollSettings scroll = ContentPreset.GetScrollSettings();
             IControl scroll_buttons = ScrollPreset.GetVertical(ContentRectangle.Stretched, collection_buttons,scroll);
             main_grid.Transfer(scroll_buttons, 0, 0, 1, 2);
 
             collection_content = new ControlCollection(ContentRectangle.Zero);
-            collection_content.horizontal_alignment = HorizontalAlignment.Stretched;
+            collection_content.horizontal_alignment = HorizontalAlignment.Stretch;
             scroll = ContentPreset.GetScrollSettings();
             // The mod list scrolls three times faster than the side list, since its rows are a
             // full card tall.
@@ -296,7 +294,7 @@ namespace IXVIRO.UI.MainMenu
             ControlCollection back_content;
             back = ButtonPresets.GetSettings(ContentRectangle.Stretched, engine, out back_content);
             back.Margin_local = new FloatSpace(MainData.Margin_content_items, MainData.Margin_content, MainData.Margin_content_items, MainData.Margin_content);
-            ISpriteUI icon_b = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey(Keys.buttonB)));
+            ISpriteUI icon_b = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey((int)GameKeys.Back)));
             SettingsUI.SetUpBottomButton(back_content, "go_back", icon_b, engine, labels);
             back.OnButtonPress += () => { GoBack(); };
             main_grid.Transfer(back, 0, 2);
@@ -690,7 +688,7 @@ namespace IXVIRO.UI.MainMenu
             if (!valid)//add if no entry
             {
                 ButtonItem item = ButtonPresets.TextSettingsItem(new ContentRectangle(0, 0, 0, MainData.Size_button), translated, engine);
-                item.Control.horizontal_alignment = HorizontalAlignment.Stretched;
+                item.Control.horizontal_alignment = HorizontalAlignment.Stretch;
                 item.Control.Margin_local = new FloatSpace(MainData.Margin_content_items);
                 item.Control.Opacity = 0;
                 collection_buttons.Transfer(item.Control);
@@ -729,7 +727,7 @@ namespace IXVIRO.UI.MainMenu
                     item_content.Mouse_visible = true;
                     Button trash = ButtonPresets.IconClose(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_trash, engine).Control;
                     trash.horizontal_alignment = HorizontalAlignment.Right;
-                    trash.vertical_alignment = VerticalAlignment.Middle;
+                    trash.vertical_alignment = VerticalAlignment.Center;
                     item_content.Transfer(trash);
                     trash.OnButtonPress += () =>
                     {
@@ -766,7 +764,7 @@ namespace IXVIRO.UI.MainMenu
             }
 
             ButtonItem button = ButtonPresets.IconGreen(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_add, engine);
-            button.Control.horizontal_alignment = HorizontalAlignment.Middle;
+            button.Control.horizontal_alignment = HorizontalAlignment.Center;
             button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items);
             button.Control.Opacity = 0;
             collection_buttons.Transfer(button.Control);
@@ -893,7 +891,7 @@ namespace IXVIRO.UI.MainMenu
             }
 
             ButtonItem button = ButtonPresets.TextGreen(new ContentRectangle(0, 0, 0, MainData.Size_button), Localization.GetMainMenu("language"), engine);
-            button.Control.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.Control.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items);
             button.Control.Opacity = 0;
             collection_buttons.Transfer(button.Control);
@@ -1168,7 +1166,7 @@ namespace IXVIRO.UI.MainMenu
             }
 
             ButtonItem button = ButtonPresets.TextBlue(new ContentRectangle(0, 0, 0, MainData.Size_button), Localization.GetGeneral("help"), engine);
-            button.Control.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.Control.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items);
             button.Control.Opacity = 0;
             collection_buttons.Transfer(button.Control);
@@ -1198,7 +1196,7 @@ namespace IXVIRO.UI.MainMenu
             }
 
             ButtonItem button = ButtonPresets.TextBlue(new ContentRectangle(0, 0, 0, MainData.Size_button), Localization.GetIO("show_in_explorer"), engine);
-            button.Control.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.Control.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items);
             button.Control.Opacity = 0;
             collection_buttons.Transfer(button.Control);
@@ -1238,7 +1236,7 @@ namespace IXVIRO.UI.MainMenu
             }
 
             ButtonItem button = ButtonPresets.TextClose(new ContentRectangle(0, 0, 0, MainData.Size_button), Localization.GetMods("delete_mod"), engine);
-            button.Control.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.Control.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items);
             button.Control.Opacity = 0;
             collection_buttons.Transfer(button.Control);
@@ -1303,7 +1301,7 @@ namespace IXVIRO.UI.MainMenu
             }
 
             ButtonItem button = ButtonPresets.TextGreen(new ContentRectangle(0, 0, 0, MainData.Size_button), Localization.GetMods("create_a_mod"), engine);
-            button.Control.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.Control.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items);
             button.Control.Opacity = 0;
             collection_buttons.Transfer(button.Control);
@@ -1361,7 +1359,7 @@ namespace IXVIRO.UI.MainMenu
             }
 
             ButtonItem button = ButtonPresets.TextBlue(new ContentRectangle(0, 0, 0, MainData.Size_button), Localization.GetGeneral("reload"), engine);
-            button.Control.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.Control.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items);
             button.Control.Opacity = 0;
             collection_buttons.Transfer(button.Control);
@@ -1414,7 +1412,7 @@ namespace IXVIRO.UI.MainMenu
 
             ButtonItem button = ButtonPresets.TextClose(new ContentRectangle(0, 0, 0, MainData.Size_button), 
                 Localization.GetMods(ModsManager.safe_mode ? "exit_safe_mode" : "enter_safe_mode"), engine);
-            button.Control.horizontal_alignment = HorizontalAlignment.Stretched;
+            button.Control.horizontal_alignment = HorizontalAlignment.Stretch;
             button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items);
             button.Control.Opacity = 0;
             collection_buttons.Transfer(button.Control);
@@ -1475,7 +1473,7 @@ namespace IXVIRO.UI.MainMenu
 
             search_control = TypeBarUI.GetSearch(out search, engine);
             search_control.horizontal_alignment = HorizontalAlignment.Left;
-            search_control.vertical_alignment = VerticalAlignment.Stretched;
+            search_control.vertical_alignment = VerticalAlignment.Stretch;
             search_control.Size_local = new Vector2(Mod_size, 0);
             search_control.Margin_local = new FloatSpace(MainData.Margin_content);
             main_grid.Transfer(search_control, 1, 0);
@@ -1633,7 +1631,7 @@ namespace IXVIRO.UI.MainMenu
         {
             ModHeader mod = selection as ModHeader;
             ControlCollection outer = new ControlCollection(ContentRectangle.Zero);
-            outer.horizontal_alignment = HorizontalAlignment.Stretched;
+            outer.horizontal_alignment = HorizontalAlignment.Stretch;
             outer.Opacity = 0;
             collection_content.Transfer(outer);
             items.Add(new NamedButton("selected mod", outer));
@@ -1643,7 +1641,7 @@ namespace IXVIRO.UI.MainMenu
             float y = 0;
 
             Image image = new Image(mod.GetHeader(engine));
-            image.horizontal_alignment = HorizontalAlignment.Middle;
+            image.horizontal_alignment = HorizontalAlignment.Center;
             image.Margin_local = new FloatSpace(MainData.Margin_content);
             image.ZoomFit(columns * Mod_size, 600);
             outer.Transfer(image);
@@ -1654,14 +1652,14 @@ namespace IXVIRO.UI.MainMenu
             AddSeparator(outer, ref y);
 
             Label text = LabelPresets.GetBold(mod.GetName(false), engine);
-            text.horizontal_alignment = HorizontalAlignment.Middle;
+            text.horizontal_alignment = HorizontalAlignment.Center;
             text.vertical_alignment = VerticalAlignment.Top;
             text.Location_local = new Vector2(0, y);
             text.Margin_local = new FloatSpace(MainData.Margin_content);
             outer.Transfer(text);
             y += text.Size_local_total.Y;
             text = LabelPresets.GetDefault(mod.Creator_name, engine);
-            text.horizontal_alignment = HorizontalAlignment.Middle;
+            text.horizontal_alignment = HorizontalAlignment.Center;
             text.vertical_alignment = VerticalAlignment.Top;
             text.Location_local = new Vector2(0, y);
             text.Margin_local = new FloatSpace(MainData.Margin_content);
@@ -1687,7 +1685,7 @@ namespace IXVIRO.UI.MainMenu
         private void AddModButtons(ModHeader header, ControlCollection parent, ref float y)
         {
             Grid buttons = new Grid(new ContentRectangle(0, y, 0, 0), 1, 1);
-            buttons.horizontal_alignment = HorizontalAlignment.Middle;
+            buttons.horizontal_alignment = HorizontalAlignment.Center;
             parent.Transfer(buttons);
             int x = 0;
 
@@ -1695,7 +1693,7 @@ namespace IXVIRO.UI.MainMenu
             if (ModsManager.Enabled(header.Path))
             {
                 ButtonItem button = ButtonPresets.TextClose(ContentRectangle.Zero, Localization.GetMods("disable_mod"), engine);
-                button.Control.vertical_alignment = VerticalAlignment.Stretched;
+                button.Control.vertical_alignment = VerticalAlignment.Stretch;
                 button.Control.Size_local = new Vector2(button.Label.GetSizeText.X + MainData.Margin_content * 2);
                 button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items, 0);
                 buttons.Transfer(button.Control, 0, 0);
@@ -1709,7 +1707,7 @@ namespace IXVIRO.UI.MainMenu
             else
             {
                 ButtonItem button = ButtonPresets.TextGreen(ContentRectangle.Zero, Localization.GetMods("enable_mod"), engine);
-                button.Control.vertical_alignment = VerticalAlignment.Stretched;
+                button.Control.vertical_alignment = VerticalAlignment.Stretch;
                 button.Control.Size_local = new Vector2(button.Label.GetSizeText.X + MainData.Margin_content * 2);
                 button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items, 0);
                 buttons.Transfer(button.Control, 0, 0);
@@ -1728,12 +1726,12 @@ namespace IXVIRO.UI.MainMenu
                 if (!SteamManager.Steam_deck)
                 {
                     ButtonItem button = ButtonPresets.TextGreen(ContentRectangle.Zero, Localization.GetMods("edit_mod"), engine);
-                    button.Control.vertical_alignment = VerticalAlignment.Stretched;
+                    button.Control.vertical_alignment = VerticalAlignment.Stretch;
                     button.Control.Size_local = new Vector2(button.Label.GetSizeText.X + MainData.Margin_content * 2);
                     button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items, 0);
                     // The grid starts with one column for enable or disable. A column is added per
                     // extra button, and the Steam button always goes in the last one.
-                    buttons.AddColumn(SizeType.MIN);
+                    buttons.AddColumn(SizeType.Auto);
                     buttons.Transfer(button.Control, 1, 0);
                     x += (int)button.Control.Size_local_total.X;
 
@@ -1747,11 +1745,11 @@ namespace IXVIRO.UI.MainMenu
             if (header.UploadedToSteam())
             {
                 ButtonItem button = ButtonPresets.IconGreen(ContentRectangle.Zero, MainData.Icon_social_steam, engine);
-                button.Control.vertical_alignment = VerticalAlignment.Stretched;
+                button.Control.vertical_alignment = VerticalAlignment.Stretch;
                 button.Control.Size_local = new Vector2(MainData.Size_button);
                 button.Control.Margin_local = new FloatSpace(MainData.Margin_content_items, 0);
                 button.Icon.Zoom_local = 0.25f;
-                buttons.AddColumn(SizeType.MIN);
+                buttons.AddColumn(SizeType.Auto);
                 buttons.Transfer(button.Control, buttons.Columns_count - 1, 0);
                 x += (int)button.Control.Size_local_total.X;
 
@@ -1806,7 +1804,7 @@ namespace IXVIRO.UI.MainMenu
             // Text wraps one column narrower than the grid. With 4 columns, the width is 3 × 400
             // minus two content margins.
             LongText desc = LabelPresets.GetText(text, engine, (columns - 1) * Mod_size - MainData.Margin_content * 2);
-            desc.horizontal_alignment = HorizontalAlignment.Middle;
+            desc.horizontal_alignment = HorizontalAlignment.Center;
             desc.vertical_alignment = VerticalAlignment.Top;
             desc.Margin_local = new FloatSpace(MainData.Margin_content);
             desc.Location_local = new Vector2(0, y);
@@ -1824,7 +1822,7 @@ namespace IXVIRO.UI.MainMenu
                 return;
             }
             Image img = new Image(image);
-            img.horizontal_alignment = HorizontalAlignment.Middle;
+            img.horizontal_alignment = HorizontalAlignment.Center;
             img.Margin_local = new FloatSpace(MainData.Margin_content);
             img.ZoomFit(columns * Mod_size, 600);
             img.Location = new Vector2(0, y);
@@ -1836,9 +1834,9 @@ namespace IXVIRO.UI.MainMenu
         {
             // Three columns: the label on the right, an arrow in a narrow middle column, and the
             // value on the left.
-            Grid g = new Grid(new ContentRectangle(0, y, 0, MainData.Size_button), 3, 1, SizeType.MAX);
-            g.horizontal_alignment = HorizontalAlignment.Stretched;
-            g.SetColumn(1, SizeType.MIN, 1);
+            Grid g = new Grid(new ContentRectangle(0, y, 0, MainData.Size_button), 3, 1, SizeType.Weight);
+            g.horizontal_alignment = HorizontalAlignment.Stretch;
+            g.SetColumn(1, SizeType.Auto, 1);
             parent.Transfer(g);
             Label label;
             Image image;
@@ -1851,8 +1849,8 @@ namespace IXVIRO.UI.MainMenu
             g.Transfer(label, 0, 0);
 
             image = new Image(MainData.Icon_right);
-            image.horizontal_alignment = HorizontalAlignment.Middle;
-            image.vertical_alignment = VerticalAlignment.Middle;
+            image.horizontal_alignment = HorizontalAlignment.Center;
+            image.vertical_alignment = VerticalAlignment.Center;
             g.Transfer(image, 1, 0);
 
             label = LabelPresets.GetBold(right, engine, LabelPresets.Color_stats);
@@ -1867,7 +1865,7 @@ namespace IXVIRO.UI.MainMenu
         private void AddSeparator(ControlCollection parent, ref float y)
         {
             Image sep = new Image(MainData.Panel_load_separator);
-            sep.horizontal_alignment = HorizontalAlignment.Stretched;
+            sep.horizontal_alignment = HorizontalAlignment.Stretch;
             sep.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content * 2);
             sep.Location_local = new Vector2(0, y);
             parent.Transfer(sep);
@@ -1988,28 +1986,28 @@ namespace IXVIRO.UI.MainMenu
                 };
             }
 
-            Grid grid = new Grid(ContentRectangle.Stretched, 1, 3, SizeType.MAX);
-            grid.SetRow(0, SizeType.FIXED, MainData.Size_button);
-            grid.SetRow(2, SizeType.FIXED, MainData.Size_button);
+            Grid grid = new Grid(ContentRectangle.Stretched, 1, 3, SizeType.Weight);
+            grid.SetRow(0, SizeType.Pixels, MainData.Size_button);
+            grid.SetRow(2, SizeType.Pixels, MainData.Size_button);
             content.Transfer(grid);
 
             Panel panel = new Panel(ContentRectangle.Zero, MainData.Panel_button_black);
-            panel.horizontal_alignment = HorizontalAlignment.Middle;
-            panel.vertical_alignment = VerticalAlignment.Stretched;
+            panel.horizontal_alignment = HorizontalAlignment.Center;
+            panel.vertical_alignment = VerticalAlignment.Stretch;
             panel.use_multi_texture = true;
             grid.Transfer(panel, 0, 0);
             Label label = LabelPresets.GetBold(data.GetString("name", ""), engine);
-            label.horizontal_alignment = HorizontalAlignment.Middle;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             grid.Transfer(label, 0, 0);
             panel.Size_local = new Vector2(label.GetSizeText.X + MainData.Margin_content * 2);
 
             panel = new Panel(ContentRectangle.Zero, MainData.Panel_button_black);
-            panel.horizontal_alignment = HorizontalAlignment.Middle;
-            panel.vertical_alignment = VerticalAlignment.Stretched;
+            panel.horizontal_alignment = HorizontalAlignment.Center;
+            panel.vertical_alignment = VerticalAlignment.Stretch;
             panel.use_multi_texture = true;
             grid.Transfer(panel, 0, 2);
             label = LabelPresets.GetDefault(data.GetString("creator_name", ""), engine);
-            label.horizontal_alignment = HorizontalAlignment.Middle;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             grid.Transfer(label, 0, 2);
             panel.Size_local = new Vector2(label.GetSizeText.X + MainData.Margin_content * 2);
 
@@ -2017,7 +2015,7 @@ namespace IXVIRO.UI.MainMenu
             {
                 ButtonItem _enabled = ButtonPresets.IconClose(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_close, engine);
                 _enabled.Control.horizontal_alignment = HorizontalAlignment.Right;
-                _enabled.Control.vertical_alignment = VerticalAlignment.Middle;
+                _enabled.Control.vertical_alignment = VerticalAlignment.Center;
                 grid.Transfer(_enabled.Control, 0, 2);
                 _enabled.Control.OnMouseStillTime += () =>
                 {
@@ -2041,7 +2039,7 @@ namespace IXVIRO.UI.MainMenu
             {
                 ButtonItem _enabled = ButtonPresets.IconGreen(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_add, engine);
                 _enabled.Control.horizontal_alignment = HorizontalAlignment.Right;
-                _enabled.Control.vertical_alignment = VerticalAlignment.Middle;
+                _enabled.Control.vertical_alignment = VerticalAlignment.Center;
                 grid.Transfer(_enabled.Control, 0, 2);
                 _enabled.Control.OnMouseStillTime += () =>
                 {
@@ -2057,8 +2055,8 @@ namespace IXVIRO.UI.MainMenu
                     if (ModsManager.Subscribe(_id))
                     {
                         IControl spinner = LoadingIcon.GetControl();
-                        spinner.horizontal_alignment = HorizontalAlignment.Middle;
-                        spinner.vertical_alignment = VerticalAlignment.Middle;
+                        spinner.horizontal_alignment = HorizontalAlignment.Center;
+                        spinner.vertical_alignment = VerticalAlignment.Center;
                         content.Transfer(spinner);
                         button.Enabled = false;
                         loading.Add(_id.ToString());
@@ -2068,8 +2066,8 @@ namespace IXVIRO.UI.MainMenu
                 if (loading.Contains(_id.ToString()))
                 {
                     IControl spinner = LoadingIcon.GetControl();
-                    spinner.horizontal_alignment = HorizontalAlignment.Middle;
-                    spinner.vertical_alignment = VerticalAlignment.Middle;
+                    spinner.horizontal_alignment = HorizontalAlignment.Center;
+                    spinner.vertical_alignment = VerticalAlignment.Center;
                     content.Transfer(spinner);
                     button.Enabled = false;
                 }
@@ -2108,28 +2106,28 @@ namespace IXVIRO.UI.MainMenu
             preview.Margin_local = new FloatSpace(MainData.Margin_content_items);
             content.Transfer(preview);
 
-            Grid grid = new Grid(ContentRectangle.Stretched, 1, 3, SizeType.MAX);
-            grid.SetRow(0, SizeType.FIXED, MainData.Size_button);
-            grid.SetRow(2, SizeType.FIXED, MainData.Size_button);
+            Grid grid = new Grid(ContentRectangle.Stretched, 1, 3, SizeType.Weight);
+            grid.SetRow(0, SizeType.Pixels, MainData.Size_button);
+            grid.SetRow(2, SizeType.Pixels, MainData.Size_button);
             content.Transfer(grid);
 
             Panel panel = new Panel(ContentRectangle.Zero, MainData.Panel_button_black);
-            panel.horizontal_alignment = HorizontalAlignment.Middle;
-            panel.vertical_alignment = VerticalAlignment.Stretched;
+            panel.horizontal_alignment = HorizontalAlignment.Center;
+            panel.vertical_alignment = VerticalAlignment.Stretch;
             panel.use_multi_texture = true;
             grid.Transfer(panel, 0, 0);
             Label label = LabelPresets.GetBold(header.GetName(false), engine);
-            label.horizontal_alignment = HorizontalAlignment.Middle;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             grid.Transfer(label, 0, 0);
             panel.Size_local = new Vector2(label.GetSizeText.X + MainData.Margin_content * 2);
 
             panel = new Panel(ContentRectangle.Zero, MainData.Panel_button_black);
-            panel.horizontal_alignment = HorizontalAlignment.Middle;
-            panel.vertical_alignment = VerticalAlignment.Stretched;
+            panel.horizontal_alignment = HorizontalAlignment.Center;
+            panel.vertical_alignment = VerticalAlignment.Stretch;
             panel.use_multi_texture = true;
             grid.Transfer(panel, 0, 2);
             label = LabelPresets.GetDefault(header.Creator_name, engine);
-            label.horizontal_alignment = HorizontalAlignment.Middle;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             grid.Transfer(label, 0, 2);
             panel.Size_local = new Vector2(label.GetSizeText.X + MainData.Margin_content * 2);
 
@@ -2137,7 +2135,7 @@ namespace IXVIRO.UI.MainMenu
             {
                 ButtonItem _enabled = ButtonPresets.IconClose(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_close, engine);
                 _enabled.Control.horizontal_alignment = HorizontalAlignment.Right;
-                _enabled.Control.vertical_alignment = VerticalAlignment.Middle;
+                _enabled.Control.vertical_alignment = VerticalAlignment.Center;
                 grid.Transfer(_enabled.Control, 0, 2);
                 _enabled.Control.OnMouseStillTime += () =>
                 {
@@ -2155,7 +2153,7 @@ namespace IXVIRO.UI.MainMenu
             {
                 ButtonItem _enabled = ButtonPresets.IconGreen(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_add, engine);
                 _enabled.Control.horizontal_alignment = HorizontalAlignment.Right;
-                _enabled.Control.vertical_alignment = VerticalAlignment.Middle;
+                _enabled.Control.vertical_alignment = VerticalAlignment.Center;
                 grid.Transfer(_enabled.Control, 0, 2);
                 _enabled.Control.OnMouseStillTime += () =>
                 {
@@ -2175,7 +2173,7 @@ namespace IXVIRO.UI.MainMenu
                 if (!SteamManager.Steam_deck)
                 {
                     Button _edit = ButtonPresets.IconGreen(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_select, engine).Control;
-                    _edit.vertical_alignment = VerticalAlignment.Middle;
+                    _edit.vertical_alignment = VerticalAlignment.Center;
                     grid.Transfer(_edit, 0, 2);
                     _edit.OnMouseStillTime += () =>
                     {

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
 using IXVIRO.GameWorld;
-using IXVIRO.GameWorld.Loaders;
 using IXVIRO.UI.MainMenu;
 using JALVOTRO;
 using JALVOTRO.Engine;
@@ -190,10 +189,10 @@ namespace IXVIRO.UI.MainMenu
 			main_control.Transfer(content);
 
 			var _back = ButtonPresets.GetSettings(new ContentRectangle(0, 0, Width / 2, MainData.Size_button * 2), engine,out var _c, null, null);
-			_back.horizontal_alignment = HorizontalAlignment.Middle;
+			_back.horizontal_alignment = HorizontalAlignment.Center;
 			_back.vertical_alignment = VerticalAlignment.Bottom;
 			_back.Margin_local = new FloatSpace(MainData.Size_button);
-			var hotkey = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey(ControlKeys.Back)));
+			var hotkey = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey((int)GameKeys.Back)));
 			SettingsUI.SetUpBottomButton(_c, "go_back", hotkey, engine);
 			main_control.Transfer(_back);
 			_back.OnButtonPress += GoBack;
@@ -303,13 +302,13 @@ namespace IXVIRO.UI.MainMenu
 
 		void GetGameModes(ref int y)
 		{
-			var grid = new Grid(new ContentRectangle(0, y, 1500 + MainData.Size_button * 2, 700), 5, 1, SizeType.Proportional);
-			grid.horizontal_alignment = HorizontalAlignment.Middle;
+			var grid = new Grid(new ContentRectangle(0, y, 1500 + MainData.Size_button * 2, 700), 5, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Center;
 			grid.Margin_local = new FloatSpace(MainData.Size_button);
 			content.Transfer(grid);
 			y += (int)grid.Size_local_total.Y;
-			grid.SetColumn(1, SizeType.Absolute, MainData.Size_button);
-			grid.SetColumn(3, SizeType.Absolute, MainData.Size_button);
+			grid.SetColumn(1, SizeType.Pixels, MainData.Size_button);
+			grid.SetColumn(3, SizeType.Pixels, MainData.Size_button);
 
 			// Larger art is used when the UI zoom is above 1.25.
 			var classic = GetGameModeButton(Main.Settings.ui_zoom > 1.25f ? MainData.Gamemode_classic_x15 : MainData.Gamemode_classic, Localization.GetMainMenu("gamemode_classic"), Localization.GetInfo("gamemode_classic"),false);
@@ -347,31 +346,31 @@ namespace IXVIRO.UI.MainMenu
 			}
 
 			var title = new Panel(new ContentRectangle(0, 0, 0, MainData.Size_button * 2, 1), MainData.Panel_empty);
-			title.horizontal_alignment = HorizontalAlignment.Stretched;
+			title.horizontal_alignment = HorizontalAlignment.Stretch;
 			title.Color = Color.Black * 0.5f;
 			control.Transfer(title);
 
 			var label = LabelPresets.GetMainMenu(name, engine);
-			label.horizontal_alignment = HorizontalAlignment.Middle;
+			label.horizontal_alignment = HorizontalAlignment.Center;
 			label.Zoom_local = 0.7f;
 			title.TransferContent(label);
 
 			title = new Panel(new ContentRectangle(0, 0, 0, MainData.Size_button * 4, 1), MainData.Panel_empty);
-			title.horizontal_alignment = HorizontalAlignment.Stretched;
+			title.horizontal_alignment = HorizontalAlignment.Stretch;
 			title.vertical_alignment = VerticalAlignment.Bottom;
 			title.Color = Color.Black * 0.5f;
 			control.Transfer(title);
 
 			var _text = LabelPresets.GetText(info, engine, 500);
-			_text.horizontal_alignment = HorizontalAlignment.Stretched;
-			_text.vertical_alignment = VerticalAlignment.Middle;
+			_text.horizontal_alignment = HorizontalAlignment.Stretch;
+			_text.vertical_alignment = VerticalAlignment.Center;
 			_text.Margin_local = new FloatSpace(MainData.Margin_content, 0);
-			_text.custom = LongText.Custom.NoProcess;
+			_text.custom = LongText.Custom.None;
 			title.TransferContent(_text);
 
-			var hotkey = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey(ControlKeys.Hit)));
+			var hotkey = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey((int)GameKeys.Accept)));
 			var _hotkey = new Image(hotkey);
-			_hotkey.horizontal_alignment = HorizontalAlignment.Middle;
+			_hotkey.horizontal_alignment = HorizontalAlignment.Center;
 			_hotkey.vertical_alignment = VerticalAlignment.Bottom;
 			_hotkey.Opacity = 0f;
 			_hotkey.Location_local = new(0, MainData.Margin_content_items + _hotkey.Size_local.Y);
@@ -384,7 +383,7 @@ namespace IXVIRO.UI.MainMenu
 				// The hotkey hint shows only for mouse control while this card is hovered; it
 				// fades only from fully shown or fully hidden, so a fade in progress is never
 				// restarted.
-				bool visible = engine.Keys.control_type == ControlType.Mouse && _button.Ui.Mouse.Control == _button;
+				bool visible = engine.Keys.control_type == ControlType.Keyboard && _button.Ui.Mouse.Control == _button;
 				if (visible && _hotkey.Opacity == 0f)
 					_hotkey.SetAnimation(AnimationPresets.Opacity(1f, 0.2f));
 				else if (!visible && _hotkey.Opacity == 1f)
@@ -397,13 +396,13 @@ namespace IXVIRO.UI.MainMenu
 		void AddHeader(string name, ref int y, float zoom = 0.7f)
 		{
 			var header = new ControlContainer(new ContentRectangle(0, y, Width, MainData.Size_button * 2));
-			header.horizontal_alignment = HorizontalAlignment.Middle;
+			header.horizontal_alignment = HorizontalAlignment.Center;
 			header.Opacity = 0f;
 			content.Transfer(header);
 			y += (int)header.Size_local_total.Y;
 
 			var title = LabelPresets.GetMainMenu(name, engine);
-			title.horizontal_alignment = HorizontalAlignment.Middle;
+			title.horizontal_alignment = HorizontalAlignment.Center;
 			title.Zoom_local = zoom;
 			header.TransferContent(title);
 
@@ -414,7 +413,7 @@ namespace IXVIRO.UI.MainMenu
 		void AddSeparator(ref int y)
 		{
 			var sep = new Image(MainData.Panel_load_separator);
-			sep.horizontal_alignment = HorizontalAlignment.Middle;
+			sep.horizontal_alignment = HorizontalAlignment.Center;
 			sep.Location_local = new(0,y);
 			sep.Size_local = new(Width, sep.Size_local.Y);
 			sep.Opacity = 0f;
@@ -427,7 +426,7 @@ namespace IXVIRO.UI.MainMenu
 		void AddStartButton(ref int y)
 		{
 			var start = ButtonPresets.TextGreen(new ContentRectangle(0, y, Width / 2, MainData.Size_button * 2), Localization.GetMainMenu("start_game"), engine).Control;
-			start.horizontal_alignment = HorizontalAlignment.Middle;
+			start.horizontal_alignment = HorizontalAlignment.Center;
 			start.Margin_local = new FloatSpace(MainData.Size_button);
 			start.Opacity = 0f;
 			content.Transfer(start);
@@ -444,7 +443,7 @@ namespace IXVIRO.UI.MainMenu
 			AddHeader(Localization.GetCompany("your_company"), ref y, 0.6f);
 
 			var header = new Panel(new(0,y,Width,0), MainData.Panel_settings_back);
-			header.horizontal_alignment = HorizontalAlignment.Middle;
+			header.horizontal_alignment = HorizontalAlignment.Center;
 			header.use_multi_texture = true;
 			header.Opacity = 0f;
 			header.Margin_local = new(0, 0, 0, MainData.Size_button);
@@ -452,11 +451,11 @@ namespace IXVIRO.UI.MainMenu
 			header.SetAnimation(AnimationPresets.Opacity(1f, 0.5f, Keyframe.EaseOutCubic));
 			header.SetCloseAnimation(AnimationPresets.Opacity(0f, 0.2f));
 
-			var grid = new Grid(ContentRectangle.Stretched, 3, 5, SizeType.Proportional);
-			grid.SetRow(0, SizeType.Absolute, MainData.Size_button);
-			grid.SetRow(1, SizeType.Absolute, MainData.Size_button);
-			grid.SetRow(2, SizeType.Absolute, MainData.Margin_content);
-			grid.SetRow(3, SizeType.Absolute, MainData.Size_button);
+			var grid = new Grid(ContentRectangle.Stretched, 3, 5, SizeType.Weight);
+			grid.SetRow(0, SizeType.Pixels, MainData.Size_button);
+			grid.SetRow(1, SizeType.Pixels, MainData.Size_button);
+			grid.SetRow(2, SizeType.Pixels, MainData.Margin_content);
+			grid.SetRow(3, SizeType.Pixels, MainData.Size_button);
 			grid.Margin_local = new(MainData.Margin_content);
 			header.TransferContent(grid);
 
@@ -488,8 +487,8 @@ namespace IXVIRO.UI.MainMenu
 			_button.global_multi_texture_offset = true;
 
 			var image = new Image(MainData.Icon_color);
-			image.horizontal_alignment = HorizontalAlignment.Middle;
-			image.vertical_alignment = VerticalAlignment.Middle;
+			image.horizontal_alignment = HorizontalAlignment.Center;
+			image.vertical_alignment = VerticalAlignment.Center;
 			image.Color = main ? color_main : color_secondary;
 			control.Transfer(image);
 
@@ -539,14 +538,14 @@ namespace IXVIRO.UI.MainMenu
 			nav.Add(_button);
 
 			var _back = new Image(MainData.Logos_back[company_logo]);
-			_back.horizontal_alignment = HorizontalAlignment.Middle;
-			_back.vertical_alignment = VerticalAlignment.Middle;
+			_back.horizontal_alignment = HorizontalAlignment.Center;
+			_back.vertical_alignment = VerticalAlignment.Center;
 			_back.Color = color_secondary;
 			control.Transfer(_back);
 
 			var _front = new Image(MainData.Logos_front[company_logo]);
-			_front.horizontal_alignment = HorizontalAlignment.Middle;
-			_front.vertical_alignment = VerticalAlignment.Middle;
+			_front.horizontal_alignment = HorizontalAlignment.Center;
+			_front.vertical_alignment = VerticalAlignment.Center;
 			_front.Color = color_main;
 			control.Transfer(_front);
 
@@ -613,8 +612,8 @@ namespace IXVIRO.UI.MainMenu
 			_back.Mouse_visible = true;
 
 			var _left = new Image(MainData.Icon_right);
-			_left.horizontal_alignment = HorizontalAlignment.Middle;
-			_left.vertical_alignment = VerticalAlignment.Middle;
+			_left.horizontal_alignment = HorizontalAlignment.Center;
+			_left.vertical_alignment = VerticalAlignment.Center;
 			// The arrows sit just outside the label text, and the update handler moves them again
 			// when the name's width changes.
 			_left.Location_local = new Vector2(-_button.Label.Size_local.X / 2 - _left.Size_local.X, 0);
@@ -627,8 +626,8 @@ namespace IXVIRO.UI.MainMenu
 			_renamable.loop = true;
 
 			var _right = new Image(MainData.Icon_left);
-			_right.horizontal_alignment = HorizontalAlignment.Middle;
-			_right.vertical_alignment = VerticalAlignment.Middle;
+			_right.horizontal_alignment = HorizontalAlignment.Center;
+			_right.vertical_alignment = VerticalAlignment.Center;
 			_right.Location_local = new Vector2(_button.Label.Size_local.X / 2 + _right.Size_local.X, 0);
 			_back.Transfer(_right);
 
@@ -643,7 +642,7 @@ namespace IXVIRO.UI.MainMenu
 
 			var _random = ButtonPresets.IconGreen(new ContentRectangle(0, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_random, engine).Control;
 			_random.horizontal_alignment = HorizontalAlignment.Right;
-			_random.vertical_alignment = VerticalAlignment.Middle;
+			_random.vertical_alignment = VerticalAlignment.Center;
 			_back.Transfer(_random);
 
 			_random.OnMouseStillTime += () => GetRandomTooltip(_random);
@@ -695,7 +694,7 @@ namespace IXVIRO.UI.MainMenu
 		IControl GetSettingsHeader(string name)
 		{
 			IControl text = LabelPresets.GetBold(name, engine);
-			text.horizontal_alignment = HorizontalAlignment.Middle;
+			text.horizontal_alignment = HorizontalAlignment.Center;
 			text.Opacity = 0.5f;
 			return text;
 		}
@@ -709,7 +708,7 @@ namespace IXVIRO.UI.MainMenu
 			// scrolls.
 			int height = (int)(engine.UI.controls.Size_local.Y / Main.Settings.ui_zoom - 960);
 			var header = new Panel(new(0, y, Width, height), MainData.Panel_settings_back);
-			header.horizontal_alignment = HorizontalAlignment.Middle;
+			header.horizontal_alignment = HorizontalAlignment.Center;
 			header.use_multi_texture = true;
 			header.Opacity = 0f;
 			header.Margin_local = new(0, 0, 0, MainData.Size_button);
@@ -718,7 +717,7 @@ namespace IXVIRO.UI.MainMenu
 			header.SetCloseAnimation(AnimationPresets.Opacity(0f, 0.2f));
 
 			var control = new ControlCollection(new ContentRectangle(0, 0, 0, MainData.Size_button * 10));
-			control.horizontal_alignment = HorizontalAlignment.Stretched;
+			control.horizontal_alignment = HorizontalAlignment.Stretch;
 
 			var scroll = ContentPreset.GetScrollSettings();
 			var scroller = ScrollPreset.GetVertical(ContentRectangle.Stretched, control, scroll);
@@ -753,7 +752,7 @@ namespace IXVIRO.UI.MainMenu
 			// This uses the same height rule as the Discover settings panel.
 			int height = (int)(engine.UI.controls.Size_local.Y / Main.Settings.ui_zoom - 960);
 			var header = new Panel(new(0, y, Width, height), MainData.Panel_settings_back);
-			header.horizontal_alignment = HorizontalAlignment.Middle;
+			header.horizontal_alignment = HorizontalAlignment.Center;
 			header.use_multi_texture = true;
 			header.Opacity = 0f;
 			header.Margin_local = new(0, 0, 0, MainData.Size_button);
@@ -762,7 +761,7 @@ namespace IXVIRO.UI.MainMenu
 			header.SetCloseAnimation(AnimationPresets.Opacity(0f, 0.2f));
 
 			var control = new ControlCollection(new ContentRectangle(0, 0, 0, MainData.Size_button * 10));
-			control.horizontal_alignment = HorizontalAlignment.Stretched;
+			control.horizontal_alignment = HorizontalAlignment.Stretch;
 
 			var scroll = ContentPreset.GetScrollSettings();
 			var scroller = ScrollPreset.GetVertical(ContentRectangle.Stretched, control, scroll);
@@ -793,16 +792,16 @@ namespace IXVIRO.UI.MainMenu
 
 		Grid GetItem(string name, ControlCollection parent,ref int y, string tooltip)
 		{
-			Grid grid = new Grid(new ContentRectangle(0, y, 0, MainData.Size_button), 3, 1, SizeType.Proportional);
-			grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid grid = new Grid(new ContentRectangle(0, y, 0, MainData.Size_button), 3, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			grid.Margin_local = new(0, MainData.Margin_content_items);
 			grid.Opacity = 0f;
 			grid.Zoom_local = 0.5f;
 			parent.Transfer(grid);
 			y += (int)grid.Size_local_total.Y;
 
-			grid.SetColumn(1, SizeType.Absolute, 300);
-			grid.SetColumn(2, SizeType.Absolute, MainData.Margin_content * 2);
+			grid.SetColumn(1, SizeType.Pixels, 300);
+			grid.SetColumn(2, SizeType.Pixels, MainData.Margin_content * 2);
 
 			var animation = AnimationPresets.Opacity(1f, 0.2f);
 			animation.Add(AnimationPresets.Zoom(1f, 0.2f));
@@ -859,10 +858,10 @@ namespace IXVIRO.UI.MainMenu
 		{
 			var items = new GrowArray<SimpleDropdownItem>(8);
 			for (int i = 0; i < names.Length; i++)
-				items.Add(new(i, names[i]));
+				items.Add(new SimpleDropdownItem(i, names[i]));
 			// The id is cast to byte, so more than 256 names would wrap around.
 			var _settings = new DropdownSettings(() => get(), items, delegate (SimpleDropdownItem item) { set((byte)item.Id); });
-			_settings.type = DropdownSettings.Type.Selection;
+			_settings.type = 1;
 
 			GetItem(name, () => _settings, scroll, parent, ref y, tooltip);
 		}
@@ -871,9 +870,9 @@ namespace IXVIRO.UI.MainMenu
 		{
 			var items = new GrowArray<SimpleDropdownItem>(8);
 			for (int i = 0; i < names.Length; i++)
-				items.Add(new(i, names[i]));
+				items.Add(new SimpleDropdownItem(i, names[i]));
 			var _settings = new DropdownSettings(() => get(), items, delegate (SimpleDropdownItem item) { set((byte)item.Id); });
-			_settings.type = DropdownSettings.Type.Selection;
+			_settings.type = 1;
 
 			GetItem(name, () => _settings, scroll, parent, ref y, tooltip);
 		}
@@ -1089,16 +1088,16 @@ namespace IXVIRO.UI.MainMenu
 			GrowArray<SimpleDropdownItem> items = new GrowArray<SimpleDropdownItem>(8);
 			for(int i = 0; i < countries.Length; i++)
 				if(countries[i].count >= 3)
-					items.Add(new(i + 1, countries[i].Item + " <!cicon_city>" + countries[i].count.CleanNumber()));
+					items.Add(new SimpleDropdownItem(i + 1, countries[i].Item + " <!cicon_city>" + countries[i].count.CleanNumber()));
 			// Dropdown ids are the country index plus one, because id 0 is kept for the
 			// random-start entry added below.
 			var settings = new DropdownSettings(() => custom.country, items, delegate (SimpleDropdownItem item) { custom.country = (byte)item.Id; });
 			settings.search = true;
-			settings.type = DropdownSettings.Type.Selection;
+			settings.type = 1;
 			// The list is sorted before the random entry is inserted, so that entry always stays
 			// first.
 			settings.Sort();
-			items.Add(new(0, Localization.GetCompany("random_start")), 0);
+			items.Add(new SimpleDropdownItem(0, Localization.GetCompany("random_start")), 0);
 			return settings;
 		}
 
@@ -1155,7 +1154,7 @@ namespace IXVIRO.UI.MainMenu
 		{
 			var item = GetItem(Localization.GetInfrastructure("vehicle_types"), parent, ref y, Localization.GetInfo("set_vehicle_types"));
 
-			var icons = new Grid(ContentRectangle.Stretched, 4, 1, SizeType.Proportional);
+			var icons = new Grid(ContentRectangle.Stretched, 4, 1, SizeType.Weight);
 			item.Transfer(icons, 1, 0);
 
 			var road = GetButton(Localization.GetInfrastructure("vehicle_types"), Localization.GetInfo("set_vehicle_types"), MainData.Icon_road_vehicle, 1, item, scroll);

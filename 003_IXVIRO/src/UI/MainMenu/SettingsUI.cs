@@ -11,6 +11,7 @@ using JALVOTRO.UI.Utility;
 using JALVOTRO.Utility;
 using PriraVio.Utility;
 using System;
+using KeyState = JALVOTRO.Utility.KeyState;
 
 namespace IXVIRO.UI.MainMenu
 {
@@ -505,8 +506,8 @@ namespace IXVIRO.UI.MainMenu
         private void GetBack()
         {
             Image back = new Image(MainData.Panel_settings_shadow);
-            back.horizontal_alignment = HorizontalAlignment.UI;
-            back.vertical_alignment = VerticalAlignment.CENTRE;
+            back.horizontal_alignment = HorizontalAlignment.Stretch;
+            back.vertical_alignment = VerticalAlignment.Center;
             back.Zoom_local = 15.000f;
             back.Opacity = 0;
             // Height 1300 in unzoomed units, because Zoom_local is 15. It opens toward 1000 and
@@ -522,16 +523,16 @@ namespace IXVIRO.UI.MainMenu
             back.SetCloseAnimation(animation);
 
             Grid grid = new Grid(new ContentRectangle(0, 0, 1350, 1000, 1), 1, 3);
-            grid.horizontal_alignment = HorizontalAlignment.CENTRE;
-            grid.vertical_alignment = VerticalAlignment.CENTRE;
+            grid.horizontal_alignment = HorizontalAlignment.Center;
+            grid.vertical_alignment = VerticalAlignment.Center;
             main_control.Transfer(grid);
 
-            grid.SetRow(0, SizeType.ABSOLUTE, MainData.Size_button * 2);
-            grid.SetRow(2, SizeType.ABSOLUTE, MainData.Size_button);
+            grid.SetRow(0, SizeType.Pixels, MainData.Size_button * 2);
+            grid.SetRow(2, SizeType.Pixels, MainData.Size_button);
 
             Label header = LabelPresets.GetMainMenu(
                 "<!cicon_cogwheel_x2> " + Localization.GetMainMenu("settings"), engine);
-            header.horizontal_alignment = HorizontalAlignment.CENTRE;
+            header.horizontal_alignment = HorizontalAlignment.Center;
             header.Zoom_local = 0.7f;
             grid.Transfer(header, 0, 0, 1, 1);
             // Kept so Apply and SetLangauge can relabel it. The icon tag must match the one used
@@ -546,12 +547,12 @@ namespace IXVIRO.UI.MainMenu
             panel.SetCloseAnimation(AnimationPresets.Opacity(0, 0.2f));
 
             grid = new Grid(ContentRectangle.Stretched, 1, 3);
-            grid.SetRow(0, SizeType.ABSOLUTE, Height_bottom_buttons);
-            grid.SetRow(2, SizeType.ABSOLUTE, Height_bottom_buttons);
+            grid.SetRow(0, SizeType.Pixels, Height_bottom_buttons);
+            grid.SetRow(2, SizeType.Pixels, Height_bottom_buttons);
             panel.TransferContent(grid);
 
             items = new ControlCollection(ContentRectangle.Zero);
-            items.horizontal_alignment = HorizontalAlignment.UI;
+            items.horizontal_alignment = HorizontalAlignment.Stretch;
 
             settings = ContentPreset.GetScrollSettings();
             IControl scroll = ScrollPreset.GetVertical(ContentRectangle.Stretched, items, settings);
@@ -579,7 +580,7 @@ namespace IXVIRO.UI.MainMenu
             };
 
             Image icon_left = new Image(MainData.Icon_left);
-            icon_left.vertical_alignment = VerticalAlignment.CENTRE;
+            icon_left.vertical_alignment = VerticalAlignment.Center;
             icon_left.Location_local = new Vector2(-icon_left.Size_local.X - MainData.Size_button * 1.5f, 0);
             icon_left.Opacity = 0;
             // Right edge of the left arrow. The shoulder icon uses Zoom 0.7, so dividing by 0.7
@@ -589,15 +590,15 @@ namespace IXVIRO.UI.MainMenu
             categories.Transfer(icon_left, 0, 0, 1, 1);
 
             icon_left = new Image(MainData.Icon_sd_l1);
-            icon_left.vertical_alignment = VerticalAlignment.CENTRE;
+            icon_left.vertical_alignment = VerticalAlignment.Center;
             icon_left.Location_local = new Vector2(x_dist / 0.7f, 0);
             icon_left.Opacity = 0;
             icon_left.Zoom_local = 0.7f;
             categories.Transfer(icon_left, 0, 0, 1, 1);
 
             Image icon_right = new Image(MainData.Icon_right);
-            icon_right.horizontal_alignment = HorizontalAlignment.RIGHT;
-            icon_right.vertical_alignment = VerticalAlignment.CENTRE;
+            icon_right.horizontal_alignment = HorizontalAlignment.Right;
+            icon_right.vertical_alignment = VerticalAlignment.Center;
             icon_right.Location_local = new Vector2(icon_right.Size_local.X + MainData.Size_button * 1.5f, 0);
             icon_right.Opacity = 0;
             x_dist = icon_right.Location_local.X - icon_right.Size_local.X - 0;
@@ -605,8 +606,8 @@ namespace IXVIRO.UI.MainMenu
             categories.Transfer(icon_right, 3, 0, 1, 1);
 
             icon_right = new Image(MainData.Icon_sd_r1);
-            icon_right.horizontal_alignment = HorizontalAlignment.RIGHT;
-            icon_right.vertical_alignment = VerticalAlignment.CENTRE;
+            icon_right.horizontal_alignment = HorizontalAlignment.Right;
+            icon_right.vertical_alignment = VerticalAlignment.Center;
             icon_right.Location_local = new Vector2(x_dist / 0.7f, 0);
             icon_right.Opacity = 0;
             icon_right.Zoom_local = 0.7f;
@@ -658,7 +659,7 @@ namespace IXVIRO.UI.MainMenu
             };
 
             Label label = LabelPresets.GetBold(Localization.GetGeneral(text), engine);
-            label.horizontal_alignment = HorizontalAlignment.CENTRE;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             cc.Transfer(label);
             labels.Add(Tuple.Create(label, text));
 
@@ -670,7 +671,7 @@ namespace IXVIRO.UI.MainMenu
             grid.Transfer(selected, category, 0, 1, 1);
 
             label = LabelPresets.GetBold(Localization.GetGeneral(text), engine);
-            label.horizontal_alignment = HorizontalAlignment.CENTRE;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             label.Opacity = 0.75f;
             selected.TransferContent(label);
             labels.Add(Tuple.Create(label, text));
@@ -686,7 +687,7 @@ namespace IXVIRO.UI.MainMenu
             };
 
             Image icon = new Image(MainData.Icon_play);
-            icon.vertical_alignment = VerticalAlignment.CENTRE;
+            icon.vertical_alignment = VerticalAlignment.Center;
             icon.Opacity = 0;
             cc.Transfer(icon);
             icon.OnUpdate += () =>
@@ -995,13 +996,13 @@ namespace IXVIRO.UI.MainMenu
         internal static void SetUpBottomButton(ControlCollection content, string text, ISpriteUI icon, GameEngine engine, GrowArray<Tuple<Label, string>> labels = null, bool main_menu = false, bool small_icon = true)
         {
             Label label = LabelPresets.GetBold(main_menu ? Localization.GetMainMenu(text) : Localization.GetGeneral(text), engine);
-            label.horizontal_alignment = HorizontalAlignment.CENTRE;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             content.Transfer(label);
             labels?.Add(Tuple.Create(label, text));
 
             Image image = new Image(icon);
-            image.horizontal_alignment = HorizontalAlignment.CENTRE;
-            image.vertical_alignment = VerticalAlignment.CENTRE;
+            image.horizontal_alignment = HorizontalAlignment.Center;
+            image.vertical_alignment = VerticalAlignment.Center;
             if (small_icon)
             {
                 image.Zoom_local = 0.7f;
@@ -1034,13 +1035,13 @@ namespace IXVIRO.UI.MainMenu
         {
             Grid grid = new Grid(new ContentRectangle(0, y, 0, MainData.Size_button, 1), 3, 1)
             {
-                horizontal_alignment = HorizontalAlignment.UI,
+                horizontal_alignment = HorizontalAlignment.Stretch,
                 Margin_local = new FloatSpace(0, MainData.Margin_content_items),
                 Opacity = 0,
                 Zoom_local = 0.5f
             };
-            grid.SetColumn(1, SizeType.ABSOLUTE, 400);
-            grid.SetColumn(2, SizeType.ABSOLUTE, MainData.Margin_content * 2);
+            grid.SetColumn(1, SizeType.Pixels, 400);
+            grid.SetColumn(2, SizeType.Pixels, MainData.Margin_content * 2);
             Animation animation = AnimationPresets.Opacity(1, 0.2f);
             animation.Add(AnimationPresets.Zoom(1, 0.2f));
             grid.SetAnimation(animation);
@@ -1057,8 +1058,8 @@ namespace IXVIRO.UI.MainMenu
             grid.Transfer(label, 0, 0, 1, 1);
 
             Image icon = new Image(MainData.Icon_play);
-            icon.horizontal_alignment = HorizontalAlignment.RIGHT;
-            icon.vertical_alignment = VerticalAlignment.CENTRE;
+            icon.horizontal_alignment = HorizontalAlignment.Right;
+            icon.vertical_alignment = VerticalAlignment.Center;
             icon.Opacity = 0;
             grid.Transfer(icon, 0, 0, 1, 1);
 
@@ -1199,7 +1200,7 @@ namespace IXVIRO.UI.MainMenu
             };
 
             Label label = LabelPresets.GetBold(GetKeyString(new_keys[id]), engine);
-            label.horizontal_alignment = HorizontalAlignment.CENTRE;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             label.can_focus = true;
             cc.Transfer(label);
 
@@ -1281,7 +1282,7 @@ namespace IXVIRO.UI.MainMenu
                             SelectCategory(current_category, true);
                         }, 
                         engine,
-                        deny: Localization.GetMainMenu("override"));
+                        agree: Localization.GetMainMenu("override"));
                 }
                 else
                 {
@@ -1926,7 +1927,7 @@ namespace IXVIRO.UI.MainMenu
                     () =>
                     {
                         Main.Achievements.Reset();
-                    }, engine, deny: Localization.GetMainMenu("reset"));
+                    }, engine, agree: Localization.GetMainMenu("reset"));
             }
         }
 

@@ -1,29 +1,18 @@
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
-using static IXVIRO.Data.Entities.PoliticalEntity;
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
-using IXVIRO.Game;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Users;
-using IXVIRO.UI.Control.Ext;
-using IXVIRO.UI.Utility;
 using JALVOTRO;
 using JALVOTRO.Engine;
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
-using JALVOTRO.UI.Settings;
 using JALVOTRO.UI.Utility;
 using JALVOTRO.Utility;
-using STVisual.Input;
 using PriraVio.Threading;
 using PriraVio.Utility;
-using STVisual.Data;
-using IXVIRO.UI.Special;
-using JALVOTRO.Graphics;
-using IXVIRO.UI.Game;
 using static IXVIRO.Data.Entities.VehicleBaseEntity;
-using IXVIRO.Data.Controls;
 
 namespace IXVIRO.UI.MainMenu
 {
@@ -121,7 +110,7 @@ namespace IXVIRO.UI.MainMenu
             // The background panel is the content width plus a margin on each side, centred and
             // stretched vertically. Its height of 0 is ignored because the alignment is Stretch.
             Image back = new Image(new ContentRectangle(0, 0, Width + MainData.Margin_content * 2, 0, 1), MainData.Panel_load_back);
-            back.horizontal_alignment = HorizontalAlignment.Middle;
+            back.horizontal_alignment = HorizontalAlignment.Center;
             back.vertical_alignment = VerticalAlignment.Stretch;
             main_control.Transfer(back);
         }
@@ -131,10 +120,10 @@ namespace IXVIRO.UI.MainMenu
             // Width / 2 with integer division, e.g. a Width of 1000 gives a 500-wide button. The
             // height is two button rows.
             Button back = ButtonPresets.GetSettings(new ContentRectangle(0, 0, Width / 2, MainData.Size_button * 2), engine, out ControlCollection collection, null, null);
-            back.horizontal_alignment = HorizontalAlignment.Middle;
+            back.horizontal_alignment = HorizontalAlignment.Center;
             back.vertical_alignment = VerticalAlignment.Bottom;
             back.Margin_local = new FloatSpace(MainData.Size_button);
-            ISpriteUI sprite = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey(GamePadKey.B)));
+            ISpriteUI sprite = engine.Data.GetSprite(Hotkeys.GetSteamDeckIcon(engine.Keys.GetGamepadKey((int)GameKeys.Back)));
             SettingsUI.SetUpBottomButton(collection, "go_back", sprite, engine, null);
             main_control.Transfer(back);
             back.OnButtonPress += () =>
@@ -146,7 +135,7 @@ namespace IXVIRO.UI.MainMenu
         private void AddHeader(string name, int y, float zoom = 0.7f)
         {
             ControlContainer header = new ControlContainer(new ContentRectangle(0, y, Width, MainData.Size_button * 2, 1));
-            header.horizontal_alignment = HorizontalAlignment.Middle;
+            header.horizontal_alignment = HorizontalAlignment.Center;
             header.Opacity = 0;
 
             main_control.Transfer(header);
@@ -155,7 +144,7 @@ namespace IXVIRO.UI.MainMenu
             y += (int)header.Size_local_total.Y;
 
             Label label = LabelPresets.GetMainMenu(name, engine);
-            label.horizontal_alignment = HorizontalAlignment.Middle;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             label.Zoom_local = zoom;
             header.TransferContent(label);
 
@@ -189,8 +178,8 @@ namespace IXVIRO.UI.MainMenu
                     loading = 1;
 
                     loading_control = LoadingIcon.GetControl();
-                    loading_control.horizontal_alignment = HorizontalAlignment.Middle;
-                    loading_control.vertical_alignment = VerticalAlignment.Middle;
+                    loading_control.horizontal_alignment = HorizontalAlignment.Center;
+                    loading_control.vertical_alignment = VerticalAlignment.Center;
                     main_control.Transfer(loading_control);
                 }
                 else
@@ -234,7 +223,7 @@ namespace IXVIRO.UI.MainMenu
                 scroll_settings.history = "stats";
 
                 IControl content = ScrollPreset.GetVertical(new ContentRectangle(0, 0, Width - MainData.Size_button, 0, 1), main_collection, scroll_settings);
-                content.horizontal_alignment = HorizontalAlignment.Middle;
+                content.horizontal_alignment = HorizontalAlignment.Center;
                 content.vertical_alignment = VerticalAlignment.Stretch;
                 content.Margin_local = new FloatSpace(0, MainData.Size_button * 3);
                 main_control.Transfer(content);
@@ -297,7 +286,7 @@ namespace IXVIRO.UI.MainMenu
         private void GetResetButton(Action action, ref int y)
         {
             Button delete = ButtonPresets.TextClose(new ContentRectangle(0, y, Width / 2, MainData.Size_button), Localization.GetMainMenu("reset"), engine).Control;
-            delete.horizontal_alignment = HorizontalAlignment.Middle;
+            delete.horizontal_alignment = HorizontalAlignment.Center;
             delete.Margin_local = new FloatSpace(MainData.Margin_content);
             y += (int)delete.Size_local_total.Y;
             main_collection.Transfer(delete);
@@ -313,7 +302,7 @@ namespace IXVIRO.UI.MainMenu
         private void GetGlobalSwitch(ref int y)
         {
             Button button = ButtonPresets.TextGreenPulse(new ContentRectangle(0, y, Width / 2, MainData.Size_button), Localization.GetHotkeys("Toggle_Stats"), engine).Control;
-            button.horizontal_alignment = HorizontalAlignment.Middle;
+            button.horizontal_alignment = HorizontalAlignment.Center;
             button.Margin_local = new FloatSpace(MainData.Margin_content);
             y += (int)button.Size_local_total.Y;
             main_collection.Transfer(button);
@@ -358,7 +347,7 @@ namespace IXVIRO.UI.MainMenu
             // GetAndCount("hub_") sums all counters whose name has this prefix. The favourite is
             // the prefixed counter with the highest value, with the prefix removed to get the
             // city's English name.
-            AddLine(Localization.GetCompany("hubs_built"), StrConversions.CleanNumber(stats.GetAndCount("hub_")), ref y);
+            AddLine(Localization.GetCompany("hubs_built"), StrConversions.CleanNumber(stats.GetAndCount("hub_", false)), ref y);
             // City names are stored in English. City() maps them to the current language and falls
             // back to the stored text when no city matches.
             AddLine(Localization.GetCompany("favorite_hub"), City(stats.GetMaxName("hub_").Replace("hub_", "")), ref y);
@@ -378,7 +367,7 @@ namespace IXVIRO.UI.MainMenu
             AddLine(Localization.GetCompany("tasks_failed"), StrConversions.CleanNumber(stats.GetCounter("ftasks")), ref y);
 
             y += MainData.Size_button;
-            AddLine(Localization.GetCompany("stat_vehicles_bought"), StrConversions.CleanNumber(stats.GetAndCount("veh_")), ref y);
+            AddLine(Localization.GetCompany("stat_vehicles_bought"), StrConversions.CleanNumber(stats.GetAndCount("veh_", false)), ref y);
             AddLine(Localization.GetCompany("max_vehicles"), StrConversions.CleanNumber(Main.Statistics.GetCounter("vehicles_max")), ref y);
             AddLine(Localization.GetCompany("max_road_vehicles"), StrConversions.CleanNumber(Main.Statistics.GetCounter("road_v_max")), ref y);
             AddLine(Localization.GetCompany("max_trains"), StrConversions.CleanNumber(Main.Statistics.GetCounter("trains_max")), ref y);
@@ -459,7 +448,7 @@ namespace IXVIRO.UI.MainMenu
             y += (int)line.Size_local_total.Y;
 
             Label label = LabelPresets.GetBold(text, engine);
-            label.horizontal_alignment = HorizontalAlignment.Middle;
+            label.horizontal_alignment = HorizontalAlignment.Center;
             line.Transfer(label);
         }
 
@@ -488,7 +477,7 @@ namespace IXVIRO.UI.MainMenu
 
             Image separator = new Image(MainData.Panel_load_separator);
             separator.horizontal_alignment = HorizontalAlignment.Left;
-            separator.vertical_alignment = VerticalAlignment.Middle;
+            separator.vertical_alignment = VerticalAlignment.Center;
             // Margins come from measured text widths, so long labels or values shorten the
             // separator. If the texts together are wider than the row, the margins exceed the
             // width.
@@ -551,14 +540,14 @@ namespace IXVIRO.UI.MainMenu
                 };
 
                 Panel icon = new Panel(new VehicleSprite(_entity.Graphics.Entity.Icon));
-                icon.horizontal_alignment = HorizontalAlignment.Middle;
+                icon.horizontal_alignment = HorizontalAlignment.Center;
                 icon.Mouse_visible = false;
                 icon.Custom_draw = true;
                 icon.ZoomFit(size - MainData.Size_button);
                 collection.Transfer(icon);
 
                 Label label = LabelPresets.GetBold(StrConversions.GetTimes(items[i].count), engine, LabelPresets.Color_stats);
-                label.horizontal_alignment = HorizontalAlignment.Middle;
+                label.horizontal_alignment = HorizontalAlignment.Center;
                 label.vertical_alignment = VerticalAlignment.Bottom;
                 label.Margin_local = new FloatSpace(MainData.Size_button);
                 collection.Transfer(label);
@@ -630,8 +619,8 @@ namespace IXVIRO.UI.MainMenu
             y += (int)grid.Size_local_total.Y;
 
             // Column 0 is square: its width equals the grid height of two button rows.
-            grid.SetColumn(0, SizeType.Fixed, grid.Size_local.Y);
-            grid.SetColumn(1, SizeType.Fixed, MainData.Margin_content * 2);
+            grid.SetColumn(0, SizeType.Pixels, grid.Size_local.Y);
+            grid.SetColumn(1, SizeType.Pixels, MainData.Margin_content * 2);
 
             Label title = LabelPresets.GetBold(ach.Translated_name, engine);
             title.Margin_local = new FloatSpace(MainData.Margin_content);
@@ -641,7 +630,7 @@ namespace IXVIRO.UI.MainMenu
             // tooltip reuses description.Text, so it stays masked there too. The wrap width is
             // Width minus a fixed 220.
             LongText description = LabelPresets.GetText(ach.Hidden && !ach.Unlocked ? "???" : ach.Description, engine, Width - 220);
-            description.vertical_alignment = VerticalAlignment.Above;
+            description.vertical_alignment = VerticalAlignment.Top;
             description.Margin_local = new FloatSpace(MainData.Margin_content);
             grid.Transfer(description, 2, 1);
             grid.mouse_pass = false;
@@ -664,7 +653,7 @@ namespace IXVIRO.UI.MainMenu
 
                     Grid unlock = new Grid(new ContentRectangle(0, 0, 400, 100, 1), 2, 1);
 
-                    unlock.SetColumn(0, SizeType.Fixed, 100);
+                    unlock.SetColumn(0, SizeType.Pixels, 100);
                     tooltip.AddContent(unlock);
                     unlock.mouse_pass = false;
 
@@ -674,7 +663,7 @@ namespace IXVIRO.UI.MainMenu
                     };
 
                     Panel icon = new Panel(new VehicleSprite(ach.entity.Graphics.Entity.Icon));
-                    icon.horizontal_alignment = HorizontalAlignment.Middle;
+                    icon.horizontal_alignment = HorizontalAlignment.Center;
                     icon.Mouse_visible = false;
                     icon.Custom_draw = true;
                     icon.ZoomFit(100);
@@ -698,8 +687,8 @@ namespace IXVIRO.UI.MainMenu
             };
 
             Image image = new Image(GameEngine.Last.Data.GetSprite(ach.Name));
-            image.horizontal_alignment = HorizontalAlignment.Middle;
-            image.vertical_alignment = VerticalAlignment.Middle;
+            image.horizontal_alignment = HorizontalAlignment.Center;
+            image.vertical_alignment = VerticalAlignment.Center;
             image.Zoom_local = 0.25f;
             grid.Transfer(image, 0, 0, 1, 2);
 
@@ -725,7 +714,7 @@ namespace IXVIRO.UI.MainMenu
         private IControl GetBar(float percent)
         {
             ContentRectangle rect = new ContentRectangle(0, 2, 0, MainData.Margin_content_items, 1);
-            SpriteUI sp = MainData.Panel_fill_box_back;
+            ISpriteUI sp = MainData.Panel_fill_box_back;
             Panel panel = new Panel(rect, sp);
             panel.horizontal_alignment = HorizontalAlignment.Left;
             panel.vertical_alignment = VerticalAlignment.Bottom;
@@ -755,8 +744,8 @@ namespace IXVIRO.UI.MainMenu
             }
 
             // The two percent columns always add up to 1. The fill images sit only in column 0.
-            grid.SetColumn(0, SizeType.Percent, percent);
-            grid.SetColumn(1, SizeType.Percent, 1 - percent);
+            grid.SetColumn(0, SizeType.Weight, percent);
+            grid.SetColumn(1, SizeType.Weight, 1 - percent);
 
             Image back = new Image(ContentRectangle.Stretched, MainData.Panel_trust_back);
             back.Color = LabelPresets.Color_positive * 0.5f;

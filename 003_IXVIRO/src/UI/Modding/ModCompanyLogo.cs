@@ -1,11 +1,9 @@
 using Steamworks;
 using IXVIRO.Data;
-using IXVIRO.UI.GameUI;
 using IXVIRO.UI.MainMenu;
 using JALVOTRO;
 using JALVOTRO.Drawing;
 using JALVOTRO.UI.Control;
-using STVisual;
 using PriraVio.DefReader;
 using System;
 using System.Linq;
@@ -114,7 +112,7 @@ namespace IXVIRO.UI.Modding
         {
             Image _image = new Image(GetImage(definition.Children[id].Name));
             _image.horizontal_alignment = HorizontalAlignment.Center;
-            _image.vertical_alignment = VerticalAlignment.Middle;
+            _image.vertical_alignment = VerticalAlignment.Center;
             _image.ZoomFit(height);
             // The image refreshes its sprite on every update so the row follows changes to the
             // name. The bounds check keeps a stale row from reading past the list after an entry

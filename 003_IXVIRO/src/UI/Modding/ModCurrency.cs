@@ -1,7 +1,5 @@
 using IXVIRO.Data;
-using IXVIRO.UI.GameUI;
 using IXVIRO.UI.MainMenu;
-using STVisual;
 using PriraVio.DefReader;
 using System;
 using System.Linq;

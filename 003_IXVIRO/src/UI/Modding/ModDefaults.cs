@@ -1,7 +1,5 @@
 using IXVIRO.Data;
-using IXVIRO.UI.GameUI;
 using JALVOTRO;
-using STVisual;
 using PriraVio.DefReader;
 using Color = Microsoft.Xna.Framework.Color;
 

@@ -2,11 +2,8 @@ using System;
 using System.IO;
 using Microsoft.Xna.Framework;
 using JALVOTRO.Engine;
-using JALVOTRO.Net;
 using JALVOTRO.UI.Control;
-using STT.Data;
 using PriraVio.DefReader;
-using PriraVio.DefReader.Utility;
 using PriraVio.Utility;
 
 namespace IXVIRO.UI.Modding
@@ -52,7 +49,7 @@ namespace IXVIRO.UI.Modding
         private void GetAddButton()
         {
             Button add = ButtonPresets.IconGreen(new ContentRectangle(0, 0, Data.MainData.Size_button * 2, Data.MainData.Size_button, 1f), Data.MainData.Icon_add, Engine).Control;
-            add.horizontal_alignment = HorizontalAlignment.center;
+            add.horizontal_alignment = HorizontalAlignment.Center;
             add.OnButtonPress += delegate { ButtonPresets.OpenDropdown(add, GetAddSettings, Engine); };
 
             AddControl(add);
@@ -87,7 +84,7 @@ namespace IXVIRO.UI.Modding
             if (!Header.Defines.Contains("world_edit")) items.Add(new SimpleDropdownItem(16, Data.Localization.GetMods("edit_world"), GetItemTooltip));
 
             DropdownSettings op = new DropdownSettings("", items, OnItemSelected);
-            op.type = DropdownType.droplist;
+            op.type = 0;
             // The list is sorted for display, so the numeric ids, not positions, decide what
             // OnItemSelected creates.
             op.Sort();
@@ -487,14 +484,14 @@ namespace IXVIRO.UI.Modding
         {
             // Six columns: 1 to 4 hold up, down, rename and delete at button size, and columns 0
             // and 5 share the rest of the row so the buttons sit to the right.
-            Grid grid = new Grid(new ContentRectangle(0, 0, 0, Data.MainData.Size_button, 1f), 6, 1, SizeType.distribute);
-            grid.horizontal_alignment = HorizontalAlignment.right;
+            Grid grid = new Grid(new ContentRectangle(0, 0, 0, Data.MainData.Size_button, 1f), 6, 1, SizeType.Weight);
+            grid.horizontal_alignment = HorizontalAlignment.Right;
             grid.Margin_local = new FloatSpace(0, Data.MainData.Margin_content, 0, 0);
 
-            grid.SetColumn(1, SizeType.offset);
-            grid.SetColumn(2, SizeType.offset);
-            grid.SetColumn(3, SizeType.offset);
-            grid.SetColumn(4, SizeType.offset);
+            grid.SetColumn(1, SizeType.Auto);
+            grid.SetColumn(2, SizeType.Auto);
+            grid.SetColumn(3, SizeType.Auto);
+            grid.SetColumn(4, SizeType.Auto);
 
             Button button_up = ButtonPresets.IconBlack(new ContentRectangle(0, 0, Data.MainData.Size_button, Data.MainData.Size_button, 1f), Data.MainData.Icon_up, Engine).Control;
             button_up.Margin_local = new FloatSpace(Data.MainData.Margin_content, 0);

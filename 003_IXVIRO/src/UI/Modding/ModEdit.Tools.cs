@@ -29,7 +29,7 @@ namespace IXVIRO.UI.Modding
         public void AddButton(string name, Action action)
         {
             var _button = ButtonPresets.TextGreen(new ContentRectangle(0, 0, 400, MainData.Size_button), name, Edit.Engine).Control;
-            _button.horizontal_alignment = HorizontalAlignment.CENTER;
+            _button.horizontal_alignment = HorizontalAlignment.Center;
             _button.OnButtonPress += action;
             Edit.AddControl(_button);
         }
@@ -42,7 +42,7 @@ namespace IXVIRO.UI.Modding
         /// </summary>
         public void AddDropdown(string name, string tooltip, DropdownSettings settings, string original, Func<string, string> format, int width = 200)
         {
-            settings.type = JALVOTRO.UI.Window.WindowDropdown.Type.BLACK;
+            settings.type = 0;
             // Lists of ten or more items get a search box; shorter lists, such as the two-item
             // on/off list, stay plain.
             if(settings.Items.Count >= 10)
@@ -50,8 +50,8 @@ namespace IXVIRO.UI.Modding
                 settings.search = true;
             }
 
-            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.SPLIT_HALF);
-            _grid.horizontal_alignment = HorizontalAlignment.CENTER;
+            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+            _grid.horizontal_alignment = HorizontalAlignment.Center;
             _grid.mouse_pass = false;
             _grid.OnMouseStillTime += () =>
             {
@@ -67,20 +67,20 @@ namespace IXVIRO.UI.Modding
             };
 
             var _label = LabelPresets.GetDefault(name, Edit.Engine, LabelPresets.Color_main * 0.7f);
-            _label.horizontal_alignment = HorizontalAlignment.RIGHT;
+            _label.horizontal_alignment = HorizontalAlignment.Right;
             _label.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_label, 0, 0);
 
             // The settings object is handed over through a lambda, so the dropdown opens with the
             // same instance whose selector and callback were built by the caller.
             var _button = ButtonPresets.DropdownBlack(new(0, 0, width, 0), () => { return settings; }, Edit.Engine);
-            _button.horizontal_alignment = HorizontalAlignment.LEFT;
-            _button.vertical_alignment = VerticalAlignment.CENTER;
+            _button.horizontal_alignment = HorizontalAlignment.Left;
+            _button.vertical_alignment = VerticalAlignment.Center;
             _button.Margin_local = new(MainData.Margin_content, 0, 200, 0);
             _grid.Transfer(_button, 1, 0);
 
             var _button_clear = ButtonPresets.IconClose(new(_button.Size_local.X + MainData.Margin_content, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_close, Edit.Engine).Control;
-            _button_clear.vertical_alignment = VerticalAlignment.TOP;
+            _button_clear.vertical_alignment = VerticalAlignment.Top;
             _button_clear.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_button_clear, 1, 0);
 
@@ -270,7 +270,7 @@ namespace IXVIRO.UI.Modding
             _data.SavePng(path);
             // Registers the new file as a sprite so it can be drawn at once. reload_ui then tells
             // the mods menu to rebuild with it.
-            new JALVOTRO.Engine.GameSprite(path, path, "main_atlas", engine: Edit.Engine);
+            new JALVOTRO.Engine.GameSprite(path, path, "main_atlas", Microsoft.Xna.Framework.Vector2.Zero, Edit.Engine);
 
             Definition.GetOrAddValue(name).value = path.Replace(Edit.Header.Path, "");
             MainMenu.ModsUI.reload_ui = true;
@@ -287,8 +287,8 @@ namespace IXVIRO.UI.Modding
             // before it is saved.
             var _current = Definition.GetString(name, original);
 
-            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.SPLIT_HALF);
-            _grid.horizontal_alignment = HorizontalAlignment.CENTER;
+            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+            _grid.horizontal_alignment = HorizontalAlignment.Center;
             _grid.mouse_pass = false;
             _grid.OnMouseStillTime += () =>
             {
@@ -301,19 +301,19 @@ namespace IXVIRO.UI.Modding
             };
 
             var _label = LabelPresets.GetDefault(name, Edit.Engine, LabelPresets.Color_main * 0.7f);
-            _label.horizontal_alignment = HorizontalAlignment.RIGHT;
+            _label.horizontal_alignment = HorizontalAlignment.Right;
             _label.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_label, 0, 0);
 
             var _text = TextBlockPresets.Get(_current, Edit.Engine, true);
-            _text.horizontal_alignment = HorizontalAlignment.LEFT;
-            _text.vertical_alignment = VerticalAlignment.CENTER;
+            _text.horizontal_alignment = HorizontalAlignment.Left;
+            _text.vertical_alignment = VerticalAlignment.Center;
             _text.Margin_local = new(MainData.Margin_content, 0, 200, 0);
             _text.character_limit = 100;
             _grid.Transfer(_text, 1, 0);
 
             var _button_clear = ButtonPresets.IconClose(new(_text.GetSizeText.X + MainData.Margin_content, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_close, Edit.Engine).Control;
-            _button_clear.vertical_alignment = VerticalAlignment.TOP;
+            _button_clear.vertical_alignment = VerticalAlignment.Top;
             _button_clear.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_button_clear, 1, 0);
 
@@ -379,8 +379,8 @@ namespace IXVIRO.UI.Modding
         {
             var _current = Definition.GetString(name, original.GetHex());
 
-            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.SPLIT_HALF);
-            _grid.horizontal_alignment = HorizontalAlignment.CENTER;
+            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+            _grid.horizontal_alignment = HorizontalAlignment.Center;
             _grid.mouse_pass = false;
             _grid.OnMouseStillTime += () =>
             {
@@ -401,13 +401,13 @@ namespace IXVIRO.UI.Modding
             };
 
             var _label = LabelPresets.GetDefault(name, Edit.Engine, LabelPresets.Color_main * 0.7f);
-            _label.horizontal_alignment = HorizontalAlignment.RIGHT;
+            _label.horizontal_alignment = HorizontalAlignment.Right;
             _label.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_label, 0, 0);
 
             var _text = TextBlockPresets.Get(_current, Edit.Engine, true);
-            _text.horizontal_alignment = HorizontalAlignment.LEFT;
-            _text.vertical_alignment = VerticalAlignment.CENTER;
+            _text.horizontal_alignment = HorizontalAlignment.Left;
+            _text.vertical_alignment = VerticalAlignment.Center;
             _text.Margin_local = new(MainData.Margin_content, 0, 200, 0);
             // Twenty characters is the limit for hex colour text, compared with one hundred for
             // the other text rows.
@@ -415,7 +415,7 @@ namespace IXVIRO.UI.Modding
             _grid.Transfer(_text, 1, 0);
 
             var _button_clear = ButtonPresets.IconClose(new(_text.GetSizeText.X + MainData.Margin_content, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_close, Edit.Engine).Control;
-            _button_clear.vertical_alignment = VerticalAlignment.TOP;
+            _button_clear.vertical_alignment = VerticalAlignment.Top;
             _button_clear.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_button_clear, 1, 0);
 
@@ -436,7 +436,7 @@ namespace IXVIRO.UI.Modding
             };
 
             var _preview = new Image(MainData.Icon_ship_a);
-            _preview.vertical_alignment = VerticalAlignment.TOP;
+            _preview.vertical_alignment = VerticalAlignment.Top;
             _preview.Color = JALVOTRO.Utility.DefValueArrayUtility.GetColor(Definition, name, original);
             _grid.Transfer(_preview, 1, 0);
 
@@ -480,8 +480,8 @@ namespace IXVIRO.UI.Modding
         {
             var _current = Definition.GetString(name, original.ToString());
 
-            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.SPLIT_HALF);
-            _grid.horizontal_alignment = HorizontalAlignment.CENTER;
+            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+            _grid.horizontal_alignment = HorizontalAlignment.Center;
             _grid.mouse_pass = false;
             _grid.OnMouseStillTime += () =>
             {
@@ -504,19 +504,19 @@ namespace IXVIRO.UI.Modding
             };
 
             var _label = LabelPresets.GetDefault(name, Edit.Engine, LabelPresets.Color_main * 0.7f);
-            _label.horizontal_alignment = HorizontalAlignment.RIGHT;
+            _label.horizontal_alignment = HorizontalAlignment.Right;
             _label.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_label, 0, 0);
 
             var _text = TextBlockPresets.Get(_current, Edit.Engine, true);
-            _text.horizontal_alignment = HorizontalAlignment.LEFT;
-            _text.vertical_alignment = VerticalAlignment.CENTER;
+            _text.horizontal_alignment = HorizontalAlignment.Left;
+            _text.vertical_alignment = VerticalAlignment.Center;
             _text.Margin_local = new(MainData.Margin_content, 0, 200, 0);
             _text.character_limit = 100;
             _grid.Transfer(_text, 1, 0);
 
             var _button_clear = ButtonPresets.IconClose(new(_text.GetSizeText.X + MainData.Margin_content, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_close, Edit.Engine).Control;
-            _button_clear.vertical_alignment = VerticalAlignment.TOP;
+            _button_clear.vertical_alignment = VerticalAlignment.Top;
             _button_clear.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_button_clear, 1, 0);
 
@@ -575,8 +575,8 @@ namespace IXVIRO.UI.Modding
         /// </summary>
         public void AddWealth(string name, string tooltip, long min, long max, long original, bool add_cents = true)
         {
-            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.SPLIT_HALF);
-            _grid.horizontal_alignment = HorizontalAlignment.CENTER;
+            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+            _grid.horizontal_alignment = HorizontalAlignment.Center;
             _grid.mouse_pass = false;
             if (add_cents)
             {
@@ -624,19 +624,19 @@ namespace IXVIRO.UI.Modding
             };
 
             var _label = LabelPresets.GetDefault(name, Edit.Engine, LabelPresets.Color_main * 0.7f);
-            _label.horizontal_alignment = HorizontalAlignment.RIGHT;
+            _label.horizontal_alignment = HorizontalAlignment.Right;
             _label.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_label, 0, 0);
 
             var _text = TextBlockPresets.Get(_current, Edit.Engine, true);
-            _text.horizontal_alignment = HorizontalAlignment.LEFT;
-            _text.vertical_alignment = VerticalAlignment.CENTER;
+            _text.horizontal_alignment = HorizontalAlignment.Left;
+            _text.vertical_alignment = VerticalAlignment.Center;
             _text.Margin_local = new(MainData.Margin_content, 0, 200, 0);
             _text.character_limit = 100;
             _grid.Transfer(_text, 1, 0);
 
             var _button_clear = ButtonPresets.IconClose(new(_text.GetSizeText.X + MainData.Margin_content, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_close, Edit.Engine).Control;
-            _button_clear.vertical_alignment = VerticalAlignment.TOP;
+            _button_clear.vertical_alignment = VerticalAlignment.Top;
             _button_clear.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_button_clear, 1, 0);
 
@@ -697,8 +697,8 @@ namespace IXVIRO.UI.Modding
         {
             var _current = Definition.GetString(name, original.ToString());
 
-            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.SPLIT_HALF);
-            _grid.horizontal_alignment = HorizontalAlignment.CENTER;
+            var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+            _grid.horizontal_alignment = HorizontalAlignment.Center;
             _grid.mouse_pass = false;
             _grid.OnMouseStillTime += () =>
             {
@@ -739,19 +739,19 @@ namespace IXVIRO.UI.Modding
             };
 
             var _label = LabelPresets.GetDefault(name, Edit.Engine, LabelPresets.Color_main * 0.7f);
-            _label.horizontal_alignment = HorizontalAlignment.RIGHT;
+            _label.horizontal_alignment = HorizontalAlignment.Right;
             _label.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_label, 0, 0);
 
             var _text = TextBlockPresets.Get(_current, Edit.Engine, true);
-            _text.horizontal_alignment = HorizontalAlignment.LEFT;
-            _text.vertical_alignment = VerticalAlignment.CENTER;
+            _text.horizontal_alignment = HorizontalAlignment.Left;
+            _text.vertical_alignment = VerticalAlignment.Center;
             _text.Margin_local = new(MainData.Margin_content, 0, 200, 0);
             _text.character_limit = 100;
             _grid.Transfer(_text, 1, 0);
 
             var _button_clear = ButtonPresets.IconClose(new(_text.GetSizeText.X + MainData.Margin_content, 0, MainData.Size_button, MainData.Size_button), MainData.Icon_close, Edit.Engine).Control;
-            _button_clear.vertical_alignment = VerticalAlignment.TOP;
+            _button_clear.vertical_alignment = VerticalAlignment.Top;
             _button_clear.Margin_local = new(MainData.Margin_content);
             _grid.Transfer(_button_clear, 1, 0);
 

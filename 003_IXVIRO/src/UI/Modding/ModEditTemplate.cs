@@ -110,7 +110,7 @@ namespace IXVIRO.UI.Modding
 		{
 			y += MainData.Size_button / 2;
 			ControlCollection collection = new ControlCollection(new ContentRectangle(0, y, 0, 0));
-			collection.horizontal_alignment = HorizontalAlignment.Stretched;
+			collection.horizontal_alignment = HorizontalAlignment.Stretch;
 			collection.Margin_local = new FloatSpace(MainData.Margin_content * outlines.Count, 0, MainData.Margin_content * outlines.Count + MainData.Margin_content, 0);
 
 			Label label = LabelPresets.GetBold(name, Engine, color);
@@ -165,7 +165,7 @@ namespace IXVIRO.UI.Modding
 			label.horizontal_alignment = HorizontalAlignment.Center;
 
 			ControlCollection collection = new ControlCollection(new ContentRectangle(0, 0, 0, MainData.Size_button));
-			collection.horizontal_alignment = HorizontalAlignment.Stretched;
+			collection.horizontal_alignment = HorizontalAlignment.Stretch;
 			collection.Transfer(label);
 
 			AddControl(collection);
@@ -178,7 +178,7 @@ namespace IXVIRO.UI.Modding
 			ltext.horizontal_alignment = HorizontalAlignment.Center;
 
 			ControlCollection collection = new ControlCollection(new ContentRectangle(0, 0, 0, ltext.GetSizeText.Y));
-			collection.horizontal_alignment = HorizontalAlignment.Stretched;
+			collection.horizontal_alignment = HorizontalAlignment.Stretch;
 			collection.Transfer(ltext);
 
 			AddControl(collection);
@@ -198,7 +198,7 @@ namespace IXVIRO.UI.Modding
 			_text_block.Font = MainData.Font_default.Get(Engine);
 
 			int _width = (int)(parent.Size.X / parent.Zoom) - MainData.Margin_content * outlines.Count * 2;
-			int _height = (int)Math.Max(MainData.Size_button, _text_block.Font.MeasureLimitedString(get.Invoke(), _width, singleline: true).Y);
+			int _height = (int)Math.Max(MainData.Size_button, _text_block.Font.MeasureLimitedString(get.Invoke(), _width, not_trimmed: true).Y);
 
 			_text_block.Size_local = new Vector2(_width, _height);
 			_text_block.Text = get.Invoke();
@@ -214,7 +214,7 @@ namespace IXVIRO.UI.Modding
 
 			_text_block.OnTextChange += () =>
 			{
-				_height = (int)Math.Max(MainData.Size_button, _text_block.Font.MeasureLimitedString(_text_block.Text, _width, singleline: true).Y);
+				_height = (int)Math.Max(MainData.Size_button, _text_block.Font.MeasureLimitedString(_text_block.Text, _width, not_trimmed: true).Y);
 				_text_block.Size_local = new Vector2(_width, _height);
 				_collection.Size_local = new Vector2(_width, _height);
 				// Must run after the collection height changes so the controls below move; the
@@ -239,8 +239,8 @@ namespace IXVIRO.UI.Modding
 		/// </summary>
 		public void AddVersion(string name, Func<Version> get, Action<Version> set)
 		{
-			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Auto);
-			grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			grid.Margin_local = new FloatSpace(MainData.Margin_content * outlines.Count, 0);
 
 			Label label = LabelPresets.GetDefault(name, Engine, LabelPresets.Color_main * 0.7f);
@@ -248,7 +248,7 @@ namespace IXVIRO.UI.Modding
 			label.Margin_local = new FloatSpace(MainData.Margin_content);
 			grid.Transfer(label, 0, 0, 1, 1);
 
-			Grid number_grid = new Grid(new ContentRectangle(0, 0, 400, MainData.Size_button), 3, 1, SizeType.Auto);
+			Grid number_grid = new Grid(new ContentRectangle(0, 0, 400, MainData.Size_button), 3, 1, SizeType.Weight);
 			grid.Transfer(number_grid, 1, 0, 1, 1);
 
 			Version version = get.Invoke();
@@ -259,20 +259,20 @@ namespace IXVIRO.UI.Modding
 			// Ranges are 0 to 15, 0 to 4095 and 0 to 65535 for major, minor and patch. The uint to
 			// int casts stay in range because of these limits.
 			NumberBlock number_block_1 = TextBlockPresets.GetNumber(0, 15, () => (int)_int_major, (int _value) => _int_major = (uint)_value, Engine);
-			number_block_1.horizontal_alignment = HorizontalAlignment.Stretched;
-			number_block_1.vertical_alignment = VerticalAlignment.Stretched;
+			number_block_1.horizontal_alignment = HorizontalAlignment.Stretch;
+			number_block_1.vertical_alignment = VerticalAlignment.Stretch;
 			number_block_1.Margin_local = default;
 			number_grid.Transfer(number_block_1, 0, 0, 1, 1);
 
 			NumberBlock number_block_2 = TextBlockPresets.GetNumber(0, 4095, () => (int)_int_minor, (int _value) => _int_minor = (uint)_value, Engine);
-			number_block_2.horizontal_alignment = HorizontalAlignment.Stretched;
-			number_block_2.vertical_alignment = VerticalAlignment.Stretched;
+			number_block_2.horizontal_alignment = HorizontalAlignment.Stretch;
+			number_block_2.vertical_alignment = VerticalAlignment.Stretch;
 			number_block_2.Margin_local = default;
 			number_grid.Transfer(number_block_2, 1, 0, 1, 1);
 
 			NumberBlock number_block_3 = TextBlockPresets.GetNumber(0, 65535, () => (int)_int_patch, (int _value) => _int_patch = (uint)_value, Engine);
-			number_block_3.horizontal_alignment = HorizontalAlignment.Stretched;
-			number_block_3.vertical_alignment = VerticalAlignment.Stretched;
+			number_block_3.horizontal_alignment = HorizontalAlignment.Stretch;
+			number_block_3.vertical_alignment = VerticalAlignment.Stretch;
 			number_block_3.Margin_local = default;
 			number_grid.Transfer(number_block_3, 2, 0, 1, 1);
 
@@ -286,8 +286,8 @@ namespace IXVIRO.UI.Modding
 		}
 		public void AddDecimalEdit(string name, Func<decimal> get, Action<decimal> set)
 		{
-			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Auto);
-			grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			grid.Margin_local = new FloatSpace(MainData.Margin_content * outlines.Count, 0);
 
 			Label label = LabelPresets.GetDefault(name, Engine, LabelPresets.Color_main * 0.7f);
@@ -299,7 +299,7 @@ namespace IXVIRO.UI.Modding
 			// accepted.
 			NumberBlock number_block = TextBlockPresets.GetNumber(decimal.MinValue, decimal.MaxValue, get, set, Engine, 3);
 			number_block.horizontal_alignment = HorizontalAlignment.Left;
-			number_block.vertical_alignment = VerticalAlignment.Stretched;
+			number_block.vertical_alignment = VerticalAlignment.Stretch;
 			number_block.Size_local = new Vector2(400, MainData.Size_button);
 			number_block.Margin_local = default;
 			grid.Transfer(number_block, 1, 0, 1, 1);
@@ -308,8 +308,8 @@ namespace IXVIRO.UI.Modding
 		}
 		public void AddLongEdit(string name, Func<long> get, Action<long> set)
 		{
-			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Auto);
-			grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			grid.Margin_local = new FloatSpace(MainData.Margin_content * outlines.Count, 0);
 
 			Label label = LabelPresets.GetDefault(name, Engine, LabelPresets.Color_main * 0.7f);
@@ -319,7 +319,7 @@ namespace IXVIRO.UI.Modding
 
 			NumberBlock number_block = TextBlockPresets.GetNumber(long.MinValue, long.MaxValue, get, set, Engine);
 			number_block.horizontal_alignment = HorizontalAlignment.Left;
-			number_block.vertical_alignment = VerticalAlignment.Stretched;
+			number_block.vertical_alignment = VerticalAlignment.Stretch;
 			number_block.Size_local = new Vector2(400, MainData.Size_button);
 			number_block.Margin_local = default;
 			grid.Transfer(number_block, 1, 0, 1, 1);
@@ -328,8 +328,8 @@ namespace IXVIRO.UI.Modding
 		}
 		public void AddStringEdit(string name, Func<string> get, Action<string> set)
 		{
-			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Auto);
-			grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			grid.Margin_local = new FloatSpace(MainData.Margin_content * outlines.Count, 0);
 
 			Label label = LabelPresets.GetDefault(name, Engine, LabelPresets.Color_main * 0.7f);
@@ -339,7 +339,7 @@ namespace IXVIRO.UI.Modding
 
 			TextBlock _text = TextBlockPresets.Get(get.Invoke(), Engine);
 			_text.horizontal_alignment = HorizontalAlignment.Left;
-			_text.vertical_alignment = VerticalAlignment.Stretched;
+			_text.vertical_alignment = VerticalAlignment.Stretch;
 			_text.Size_local = new Vector2(400, MainData.Size_button);
 			_text.Margin_local = default;
 			grid.Transfer(_text, 1, 0, 1, 1);
@@ -349,8 +349,8 @@ namespace IXVIRO.UI.Modding
 		}
 		public void AddPath(string name, string filter, Func<string> get, Action<string, GameEngine> set)
 		{
-			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Auto);
-			grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			grid.Margin_local = new FloatSpace(MainData.Margin_content * outlines.Count, 0);
 
 			Label label = LabelPresets.GetDefault(name, Engine, LabelPresets.Color_main * 0.7f);
@@ -375,8 +375,8 @@ namespace IXVIRO.UI.Modding
 		}
 		public void AddDropdown(string name, Func<DropdownSettings> settings)
 		{
-			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Auto);
-			grid.horizontal_alignment = HorizontalAlignment.Stretched;
+			Grid grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
+			grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			grid.Margin_local = new FloatSpace(MainData.Margin_content * outlines.Count, 0);
 
 			Label label = LabelPresets.GetDefault(name, Engine, LabelPresets.Color_main * 0.7f);
@@ -409,7 +409,7 @@ namespace IXVIRO.UI.Modding
 		public void AddDescriptionImage(Func<string> get, Action<string> set)
 		{
 			ControlCollection collection = new(ContentRectangle.Zero);
-			collection.horizontal_alignment = HorizontalAlignment.Stretched;
+			collection.horizontal_alignment = HorizontalAlignment.Stretch;
 
 			Image _image = new(Header.TryGetImage(get.Invoke(), Engine) ?? MainData.Icon_close);
 			_image.horizontal_alignment = HorizontalAlignment.Center;
@@ -457,7 +457,7 @@ namespace IXVIRO.UI.Modding
 				{
 					// The item id is the running count, so ids are unique across the whole
 					// recursive walk.
-					items.Add(new(items.Count, path + Path.GetFileName(files[i])));
+					items.Add(new SimpleDropdownItem(items.Count, path + Path.GetFileName(files[i])));
 				}
 			}
 			var folders = Directory.GetDirectories(Header.Path + path);
@@ -481,7 +481,7 @@ namespace IXVIRO.UI.Modding
 
 		public void AddImage(Func<GameEngine, ISpriteUI> get, Action<string, GameEngine> set, string name, string preferred = null, int height = 400)
 		{
-			Grid grid = new Grid(new ContentRectangle(0, 0, 800, height), 2, 1, SizeType.Auto);
+			Grid grid = new Grid(new ContentRectangle(0, 0, 800, height), 2, 1, SizeType.Weight);
 			grid.horizontal_alignment = HorizontalAlignment.Center;
 			grid.Margin_local = new FloatSpace(MainData.Margin_content * outlines.Count, 0);
 
@@ -531,7 +531,7 @@ namespace IXVIRO.UI.Modding
 		public void AddSeparator(Color? color = null)
 		{
 			Image image = new Image(MainData.Panel_load_separator);
-			image.horizontal_alignment = HorizontalAlignment.Stretched;
+			image.horizontal_alignment = HorizontalAlignment.Stretch;
 			image.Margin_local = new FloatSpace(MainData.Margin_content, MainData.Margin_content * 2);
 			image.Color = color ?? Color.White;
 			AddControl(image);

@@ -113,7 +113,7 @@ namespace IXVIRO.UI.Modding
         /// </summary>
         private void GetButtons()
         {
-            Grid _grid = new Grid(ContentRectangle.Zero, 1, 1, SizeType.Weak) { horizontal_alignment = HorizontalAlignment.Center };
+            Grid _grid = new Grid(ContentRectangle.Zero, 1, 1, SizeType.Auto) { horizontal_alignment = HorizontalAlignment.Center };
             int width = 0;
             //RENAME
             var _button_rename = ButtonPresets.TextGreen(ContentRectangle.Zero, Localization.GetMods("rename_mod"),Engine);
@@ -122,7 +122,7 @@ namespace IXVIRO.UI.Modding
             // a 10px margin gives 100px.
             _button_rename.Control.Size_local = new Vector2(_button_rename.Label.GetSizeText.X + MainData.Margin_content * 2);
             _button_rename.Control.Margin_local = new FloatSpace(MainData.Margin_content_items, 0);
-            _grid.AddColumn(SizeType.Weak,1);
+            _grid.AddColumn(SizeType.Auto,1);
             _grid.Transfer(_button_rename.Control, _grid.Columns_count - 1, 0, 1, 1);
             width += (int)_button_rename.Control.Size_local_total.X;
             _button_rename.Control.OnButtonPress += Rename;
@@ -132,7 +132,7 @@ namespace IXVIRO.UI.Modding
             _button_update.Control.vertical_alignment = VerticalAlignment.Center;
             _button_update.Control.Size_local = new Vector2(_button_update.Label.GetSizeText.X + MainData.Margin_content * 2);
             _button_update.Control.Margin_local = new FloatSpace(MainData.Margin_content_items, 0);
-            _grid.AddColumn(SizeType.Weak, 1);
+            _grid.AddColumn(SizeType.Auto, 1);
             _grid.Transfer(_button_update.Control, _grid.Columns_count - 1, 0, 1, 1);
             width += (int)_button_update.Control.Size_local_total.X;
             _button_update.Control.OnButtonPress += UpdateSteam;
@@ -146,7 +146,7 @@ namespace IXVIRO.UI.Modding
                 // Shrinks the Steam icon to a quarter so it fits inside a square button of
                 // Size_button.
                 _button_show.Icon.Zoom_local = 0.25f;
-                _grid.AddColumn(SizeType.Weak, 1);
+                _grid.AddColumn(SizeType.Auto, 1);
                 _grid.Transfer(_button_show.Control, _grid.Columns_count - 1, 0, 1, 1);
                 width += (int)_button_show.Control.Size_local_total.X;
                 _button_show.Control.OnButtonPress += () => SteamFriends.ActivateGameOverlayToWebPage("https://steamcommunity.com/sharedfiles/filedetails/?id=" + Header.GetSteamID());
@@ -170,7 +170,7 @@ namespace IXVIRO.UI.Modding
         {
             // Offers the current name without its extension-like suffix (GetName(false)) and
             // validates input with ModsUI.NameValid; cancel does nothing.
-            ConfirmUI.Get(Localization.GetMods("rename_mod"), Header.GetName(false), ModsUI.NameValid, () => { }, Rename, Engine, info: Localization.GetInfo("mod_name"));
+            ConfirmUI.Get(Localization.GetMods("rename_mod"), Header.GetName(false), ModsUI.NameValid, () => { }, Rename, Engine, description: Localization.GetInfo("mod_name"));
         }
         private void Rename(string name)
         {
@@ -290,10 +290,10 @@ namespace IXVIRO.UI.Modding
         /// </summary>
         private void AddVariableControl(string name)
         {
-            Grid _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button, 1), 4, 1, SizeType.Strong) { horizontal_alignment = HorizontalAlignment.Right_outside };
+            Grid _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button, 1), 4, 1, SizeType.Weight) { horizontal_alignment = HorizontalAlignment.Stretch };
             _grid.Margin_local = new FloatSpace(0, MainData.Margin_content, 0, 0);
-            _grid.SetColumn(1, SizeType.Weak);
-            _grid.SetColumn(2, SizeType.Weak);
+            _grid.SetColumn(1, SizeType.Auto);
+            _grid.SetColumn(2, SizeType.Auto);
             //RENAME
             var _button_rename = ButtonPresets.IconGreen(new ContentRectangle(0f,0,MainData.Size_button,MainData.Size_button,1),MainData.Icon_select, Engine).Control;
             _button_rename.Margin_local = new FloatSpace(MainData.Margin_content, 0);
@@ -333,9 +333,9 @@ namespace IXVIRO.UI.Modding
         }
         private void AddVariableButtons()
         {
-            Grid _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button, 1), 4, 1, SizeType.Strong) { horizontal_alignment = HorizontalAlignment.Right_outside };
-            _grid.SetColumn(1, SizeType.Weak);
-            _grid.SetColumn(2, SizeType.Weak);
+            Grid _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button, 1), 4, 1, SizeType.Weight) { horizontal_alignment = HorizontalAlignment.Stretch };
+            _grid.SetColumn(1, SizeType.Auto);
+            _grid.SetColumn(2, SizeType.Auto);
             //INTEGER
             var _button_integer = ButtonPresets.TextGreen(new ContentRectangle(0f, 0, MainData.Size_button, MainData.Size_button, 1), "I", Engine);
             _button_integer.Control.Margin_local = new FloatSpace(MainData.Margin_content, 0);
@@ -420,9 +420,9 @@ namespace IXVIRO.UI.Modding
         }
         private void AddDescriptionButtons()
         {
-            Grid _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button, 1), 4, 1, SizeType.Strong) { horizontal_alignment = HorizontalAlignment.Right_outside };
-            _grid.SetColumn(1, SizeType.Weak);
-            _grid.SetColumn(2, SizeType.Weak);
+            Grid _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button, 1), 4, 1, SizeType.Weight) { horizontal_alignment = HorizontalAlignment.Stretch };
+            _grid.SetColumn(1, SizeType.Auto);
+            _grid.SetColumn(2, SizeType.Auto);
             //TEXT
             var _button_text = ButtonPresets.TextGreen(new ContentRectangle(0f, 0, MainData.Size_button, MainData.Size_button, 1), "A", Engine);
             _button_text.Control.Margin_local = new FloatSpace(MainData.Margin_content, 0);
@@ -461,11 +461,11 @@ namespace IXVIRO.UI.Modding
         /// </summary>
         private void AddDescriptionControl(int id)
         {
-            Grid _grid = new Grid(new ContentRectangle(0,0, 0, MainData.Size_button, 1), 5, 1, SizeType.Strong) { horizontal_alignment = HorizontalAlignment.Right_outside };
+            Grid _grid = new Grid(new ContentRectangle(0,0, 0, MainData.Size_button, 1), 5, 1, SizeType.Weight) { horizontal_alignment = HorizontalAlignment.Stretch };
             _grid.Margin_local = new FloatSpace(0, MainData.Margin_content, 0, 0);
-            _grid.SetColumn(1, SizeType.Weak);
-            _grid.SetColumn(2, SizeType.Weak);
-            _grid.SetColumn(3, SizeType.Weak);
+            _grid.SetColumn(1, SizeType.Auto);
+            _grid.SetColumn(2, SizeType.Auto);
+            _grid.SetColumn(3, SizeType.Auto);
             //UP
             var _button_up = ButtonPresets.IconBlack(new ContentRectangle(0f,0,MainData.Size_button,MainData.Size_button,1),MainData.Icon_up, Engine).Control;
             _button_up.Margin_local = new FloatSpace(MainData.Margin_content, 0);

@@ -1,5 +1,6 @@
 using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
+using IXVIRO.Data;
 
 namespace IXVIRO.UI.Modding
 {

@@ -53,7 +53,7 @@ public class ModModel: ModEditTools
     private DropdownSettings GetTextureSettings(string name, string existing)
     {
         GrowArray<SimpleDropdownItem> options = new(Edit.Engine.Data.Textures);
-        for(int i = 0; i < Edit.Engine.Data.Textures; i++) options.Add(new(i, ((INamedData)Edit.Engine.Data.GetTexture(i)).Name));
+        for(int i = 0; i < Edit.Engine.Data.Textures; i++) options.Add(new SimpleDropdownItem(i, ((INamedData)Edit.Engine.Data.GetTexture(i)).Name));
         return new(
             () => GetCurrentTexture(name, existing), options,
             (i) => OnTextureSelected(name, i)
@@ -83,7 +83,7 @@ public class ModModel: ModEditTools
     private DropdownSettings GetMeshSettings(string name, string existing)
     {
         GrowArray<SimpleDropdownItem> options = new(Edit.Engine.Data.Meshes);
-        for(int i = 0; i < Edit.Engine.Data.Meshes; i++) options.Add(new(i, Edit.Engine.Data.GetMesh(i).Name));
+        for(int i = 0; i < Edit.Engine.Data.Meshes; i++) options.Add(new SimpleDropdownItem(i, Edit.Engine.Data.GetMesh(i).Name));
         return new(
             () => GetCurrentMesh(name, existing), options,
             (i) => OnMeshSelected(name, i)

@@ -64,7 +64,7 @@ public abstract class ModVehicle: ModEditTools
     private DropdownSettings GetCompanySettings(VehicleBaseEntity existing)
     {
         GrowArray<SimpleDropdownItem> options = new(MainData.Vehicle_companies.Length);
-        for(int i = 0; i < MainData.Vehicle_companies.Length; i++) options.Add(new(i, MainData.Vehicle_companies[i].Name));
+        for(int i = 0; i < MainData.Vehicle_companies.Length; i++) options.Add(new SimpleDropdownItem(i, MainData.Vehicle_companies[i].Name));
         return new(
             () => GetCurrentCompany(existing), options,
             OnCompanySelected
@@ -98,7 +98,7 @@ public abstract class ModVehicle: ModEditTools
     private DropdownSettings GetGraphicsSettings(VehicleBaseEntity existing)
     {
         GrowArray<SimpleDropdownItem> options = new(MainData.Vehicle_graphics.Length);
-        for(int i = 0; i < MainData.Vehicle_graphics.Length; i++) options.Add(new(i, MainData.Vehicle_graphics[i].Name));
+        for(int i = 0; i < MainData.Vehicle_graphics.Length; i++) options.Add(new SimpleDropdownItem(i, MainData.Vehicle_graphics[i].Name));
         return new(
             () => GetCurrentGraphics(existing), options,
             OnGraphicsSelected

@@ -40,10 +40,10 @@ public class ModVehicleCompany: ModEditTools
     private DropdownSettings GetRegionSettings()
     {
         GrowArray<SimpleDropdownItem> options = new(4);
-        options.Add(new(0, "-190, 190"));
-        options.Add(new(1, "40, 190"));
-        options.Add(new(2, "-30, 50"));
-        options.Add(new(3, "-190, -25"));
+        options.Add(new SimpleDropdownItem(0, "-190, 190"));
+        options.Add(new SimpleDropdownItem(1, "40, 190"));
+        options.Add(new SimpleDropdownItem(2, "-30, 50"));
+        options.Add(new SimpleDropdownItem(3, "-190, -25"));
         return new(
             GetCurrentRegion, options,
             OnRegionSelected

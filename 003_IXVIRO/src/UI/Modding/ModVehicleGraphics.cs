@@ -74,7 +74,7 @@ public class ModVehicleGraphics: ModEditTools
     private DropdownSettings GetModelSettings()
     {
         GrowArray<SimpleDropdownItem> options = new(MainData.Models.Length);
-        for(int i = 0; i < MainData.Models.Length; i++) options.Add(new(i, MainData.Models[i].Name));
+        for(int i = 0; i < MainData.Models.Length; i++) options.Add(new SimpleDropdownItem(i, MainData.Models[i].Name));
         return new(
             GetCurrentModel, options,
             OnModelSelected
@@ -99,9 +99,9 @@ public class ModVehicleGraphics: ModEditTools
     private DropdownSettings GetShadowsSettings()
     {
         GrowArray<SimpleDropdownItem> options = new(3);
-        options.Add(new(0, "1"));
-        options.Add(new(1, "0.5"));
-        options.Add(new(2, "0"));
+        options.Add(new SimpleDropdownItem(0, "1"));
+        options.Add(new SimpleDropdownItem(1, "0.5"));
+        options.Add(new SimpleDropdownItem(2, "0"));
         return new(GetCurrentShadows, options, OnShadowsSelected);
     }
     private int GetCurrentShadows()
