@@ -310,9 +310,9 @@ public class Main : Game
 		engine.Data.GetAtlas("vehicle_atlas").OverrideInitialSize(Settings.GetVehiclesAtlasResolution(engine));
 	}
 	public static string GetDataPath()
-		=> Path.Combine(Directory.GetParent(Environment.ProcessPath).FullName, "Data") + Path.DirectorySeparatorChar;
+		=> Path.Combine(AppContext.BaseDirectory, "Data") + Path.DirectorySeparatorChar;
 	public static string GetModsPath()
-		=> Path.Combine(Directory.GetParent(Environment.ProcessPath).FullName, "Mods") + Path.DirectorySeparatorChar;
+		=> Path.Combine(AppContext.BaseDirectory, "Mods") + Path.DirectorySeparatorChar;
 	/// <summary>
 	/// Play time is rounded to whole seconds; for example, 59.6 s gives 60. The loop waits for the
 	/// connection to finish sending before it is disposed. Settings, statistics and hotkeys are

@@ -124,7 +124,7 @@ namespace IXVIRO.GameWorld
             // Companies
             speed_last = Speed = PlaySpeed.Play;
             GetCompanies();
-            if (scene.Settings.Game_mode != GameMode.Sandbox)
+            if (scene.Settings.Game_mode != GameMode.None)
             {
                 // With AI rivals, or during the unfinished time part of the tutorial, the game
                 // starts paused so nothing runs before the player acts.
