@@ -53,6 +53,19 @@ namespace JALVOTRO.UI.Control
         }
 
         /// <summary>
+        /// Each item is laid out in its own slot, its own length along the stack and the stack's
+        /// size across it, so its alignment acts only across the stack.
+        /// </summary>
+        internal override ContentRectangle GetItemReference(IControl item)
+        {
+            ContentRectangle slot = ContentRectangle.Zero;
+            slot.global.width = Vertical ? rectangle.global.width : item.Size.X;
+            slot.global.height = Vertical ? item.Size.Y : rectangle.global.height;
+            slot.global.zoom = rectangle.global.zoom;
+            return slot;
+        }
+
+        /// <summary>
         /// Items that changed size during the update move the others at once, and the stack is
         /// resized on its next layout.
         /// </summary>
