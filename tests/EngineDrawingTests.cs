@@ -154,7 +154,7 @@ static class GraphicsThread
         action(engine);
     });
 
-    static void Invoke(Action action)
+    public static void Invoke(Action action)
     {
         ExceptionDispatchInfo error = null;
         using var done = new ManualResetEventSlim();
