@@ -36,6 +36,7 @@ public class ConnectionTests
         Assert.True(Wait("ff v"));
         Assert.Contains("hi", received);
 
+        UserSettings settings = Main.Settings;
         typeof(Main).GetProperty(nameof(Main.Settings)).SetValue(null, new UserSettings { analytics = true });
         try
         {
@@ -53,7 +54,7 @@ public class ConnectionTests
         }
         finally
         {
-            typeof(Main).GetProperty(nameof(Main.Settings)).SetValue(null, null);
+            typeof(Main).GetProperty(nameof(Main.Settings)).SetValue(null, settings);
             client.Dispose();
         }
     }

@@ -143,6 +143,9 @@ static class GraphicsThread
 
     public static void Run(Action<Game> action) => Invoke(() => action(GetGame()));
 
+    /// <summary>On the graphics thread, for a test that makes the program's own game.</summary>
+    public static void RunOnThread(Action action) => Invoke(action);
+
     public static void RunEngine(Action<GameEngine> action) => Invoke(() =>
     {
         if (engine == null)

@@ -37,4 +37,25 @@ public class WindowsFormsStandInTests
         Assert.Equal(KeyState.Pressed, typing.GetKeyState('\b'));
         });
     }
+
+    [Fact]
+    public unsafe void TextTypedWithinOneFrame_ReachesTheTextBox_OneCharacterEachFrame()
+    {
+        GraphicsThread.Run(game => {
+        var typing = new KeyTyping(game);
+        var text = new SDL.SDL_Event();
+        text.text.type = SDL.SDL_TEXTINPUT;
+        text.text.windowID = SDL.SDL_GetWindowID(game.Window.Handle);
+        text.text.text[0] = (byte)'a';
+        text.text.text[1] = (byte)'l';
+        text.text.text[2] = (byte)'l';
+        SDL.SDL_PushEvent(ref text);
+
+        // TextBlock.Type reads the first pressed character after each Update.
+        foreach (char c in "all") {
+            typing.Update();
+            Assert.Equal(c, typing.GetKey(KeyState.Pressed, 30)?.Char);
+        }
+        });
+    }
 }

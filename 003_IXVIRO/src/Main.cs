@@ -493,9 +493,9 @@ public class Main : Game
 		MainData.UpdateFonts(engine);
 	}
 	public static string GetUserDataPath()
-		=> Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + $"{Path.DirectorySeparatorChar}Worldwide Rush{Path.DirectorySeparatorChar}{User}{Path.DirectorySeparatorChar}";
+		=> Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create) + $"{Path.DirectorySeparatorChar}Worldwide Rush{Path.DirectorySeparatorChar}{User}{Path.DirectorySeparatorChar}";
 	public static string GetAppDataPath()
-		=> Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + $"{Path.DirectorySeparatorChar}Worldwide Rush{Path.DirectorySeparatorChar}";
+		=> Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create) + $"{Path.DirectorySeparatorChar}Worldwide Rush{Path.DirectorySeparatorChar}";
 	public static string GetUserName()
 		=> SteamManager.GetPlayerName();
 	private void GetUser()

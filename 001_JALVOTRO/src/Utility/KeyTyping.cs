@@ -70,6 +70,10 @@ public class KeyTyping
     {
         for (int i = 0; i < keys.Count; i++) {
             keys[i].Invalidate();
+            // A text box takes one pressed character a frame, so characters typed within the same
+            // frame wait their turn behind the first one still pressed.
+            if (keys[i].State == KeyState.Pressed)
+                break;
         }
     }
 
@@ -93,9 +97,9 @@ public class KeyTyping
                 return;
 
             for (int i = 0; i < keys.Count; i++) {
-                if (keys[i].Char == chr) {
-                    // A repeated press refreshes the existing entry, so each character appears at
-                    // most once in the list.
+                if (keys[i].Char == chr && keys[i].State != KeyState.Pressed && i == keys.Count - 1) {
+                    // A repeated press refreshes the last entry once it has been read; otherwise the
+                    // repeat waits in its own entry, so characters keep the order they were typed in.
                     keys[i].Press(0f);
                     return;
                 }

@@ -1146,7 +1146,8 @@ namespace IXVIRO.GameWorld
         /// </summary>
         public void ReloadUI()
         {
-            if (Session == null)
+            // The main menu's background game has no companies: it has no start dialog or panels.
+            if (Session == null || Session.Companies.Count == 0)
             {
                 return;
             }

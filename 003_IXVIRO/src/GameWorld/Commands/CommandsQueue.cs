@@ -66,6 +66,7 @@ namespace IXVIRO.GameWorld.Commands
 			{
 				this.Command_step = (this.Command_step + 1) % 1000000;
 			}
+			this.History.Save(this.Frame, this.commands[0]);
 
 			this.commands[0].Clear();
 			this.Frame++;

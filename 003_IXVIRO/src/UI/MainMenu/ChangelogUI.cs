@@ -326,6 +326,7 @@ namespace IXVIRO.UI.MainMenu
 		void PopulateChanges(DefValueArray item, ref int y, string history, int x = 0)
 		{
 			AddDate(item.GetIntArray("date", new int[0]), ref y, history);
+			GetCopyButtons(item, ref y);
 			for (int i = 0; i < item.Children.Count; i++)
 			{
 				AddChangesHeader(item.Children[i], ref y, history, x);

@@ -90,7 +90,7 @@ public class CreditsUI
             // of Size_button keeps the text inside it.
             IControl scroll=ScrollPreset.GetVertical(new(0,0,Width-MainData.Size_button,0),main_collection,settings);
             scroll.horizontal_alignment=HorizontalAlignment.Center;
-            scroll.vertical_alignment=VerticalAlignment.Top;
+            scroll.vertical_alignment=VerticalAlignment.Stretch;
             // The bottom margin keeps the list clear of the back button. That button is
             // Size_button*2 tall with a Size_button margin, so three Size_button in total.
             scroll.Margin_local=new(0,MainData.Size_button*3);

@@ -760,7 +760,7 @@ namespace IXVIRO.UI.MainMenu
 
         /// <summary>
         /// Progress fraction for a locked achievement. The task-count achievements use the lifetime
-        /// counter and work in any mode. All others need a GameScene that is neither sandbox nor
+        /// counter and work in any mode. All others need a GameScene of a played mode, not sandbox or
         /// tutorial, and they read the current session. The targets must match the ones in
         /// AddProgress.
         /// </summary>
@@ -777,7 +777,7 @@ namespace IXVIRO.UI.MainMenu
             }
 
             GameScene scene = engine.Main_scene as GameScene;
-            if (scene == null || scene.Settings.Game_mode == GameMode.Sandbox || scene.Settings.Game_mode == GameMode.Tutorial)
+            if (scene == null || scene.Settings.Game_mode == GameMode.None || scene.Settings.Game_mode == GameMode.Sandbox || scene.Settings.Game_mode == GameMode.Tutorial)
             {
                 return null;
             }
@@ -865,7 +865,7 @@ namespace IXVIRO.UI.MainMenu
             }
 
             GameScene scene = engine.Main_scene as GameScene;
-            if (scene == null || scene.Settings.Game_mode == GameMode.Sandbox || scene.Settings.Game_mode == GameMode.Tutorial)
+            if (scene == null || scene.Settings.Game_mode == GameMode.None || scene.Settings.Game_mode == GameMode.Sandbox || scene.Settings.Game_mode == GameMode.Tutorial)
             {
                 return;
             }
