@@ -1,3 +1,4 @@
+using Xunit.Abstractions;
 using IXVIRO;
 using IXVIRO.Data;
 using IXVIRO.GameWorld;
@@ -12,6 +13,7 @@ namespace Tests;
 /// main menu, and a new game is a GameScene of NewGameSettings, as the new game menu starts it.
 /// The session then runs its own frames.
 /// </summary>
+[Collection("Program")]
 public class CompanyJobTests
 {
     [Fact]
@@ -81,6 +83,16 @@ public class CompanyJobTests
 /// The program's Main on the one graphics thread, loaded once to its main menu, with the user
 /// data folder in a temporary place.
 /// </summary>
+/// <summary>
+/// The tests that load the whole program (collection "Program") run first: the engine keeps its
+/// graphics device in statics, and the engine-only tests after them make their own.
+/// </summary>
+public class ProgramFirst : ITestCollectionOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+        collections.OrderBy(collection => collection.DisplayName == "Program" ? 0 : 1);
+}
+
 static class TestGame
 {
     static Main main;

@@ -4,6 +4,7 @@ using PriraVio.Utility;
 using PriraVio.XML;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("Tests.ProgramFirst", "Tests")]
 
 namespace Tests;
 

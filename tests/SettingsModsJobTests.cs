@@ -10,6 +10,7 @@ namespace Tests;
 /// Settings, the mod editor's output and the mod localization round trip, through the classes the
 /// menus call: UserSettings, ModHeader and ModsManager with Main's data reload, and LocEdit.
 /// </summary>
+[Collection("Program")]
 public class SettingsModsJobTests
 {
     [Fact]

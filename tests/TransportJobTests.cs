@@ -10,6 +10,7 @@ namespace Tests;
 /// Roads, routes and vehicles in a new game, through the commands the map tools add to the
 /// session's queue (TestGame makes the game as the new game menu does).
 /// </summary>
+[Collection("Program")]
 public class TransportJobTests
 {
     /// <summary>
