@@ -10,5 +10,5 @@ trap 'kill $server' EXIT
 if [ -n "$DISPLAY" ]; then
   003_IXVIRO/bin/Debug/net10.0/IXVIRO
 else
-  ALSOFT_DRIVERS=null xvfb-run -a -s "-screen 0 1280x720x24" 003_IXVIRO/bin/Debug/net10.0/IXVIRO
+  ALSOFT_DRIVERS=null xvfb-run -a -s "-screen 0 1920x1080x24" 003_IXVIRO/bin/Debug/net10.0/IXVIRO
 fi
