@@ -1,14 +1,18 @@
 using IXVIRO;
 using IXVIRO.Data;
 using IXVIRO.Data.Entities;
+using IXVIRO.GameWorld;
+using IXVIRO.GameWorld.Commands;
+using JALVOTRO.UI.Control;
 using NPOI.XSSF.UserModel;
 using PriraVio.DefReader;
 
 namespace Tests;
 
 /// <summary>
-/// Settings, the mod editor's output and the mod localization round trip, through the classes the
-/// menus call: UserSettings, ModHeader and ModsManager with Main's data reload, and LocEdit.
+/// Settings, the mod editor's output, safe mode after a failing mod, the mod localization round
+/// trip and achievements, through the classes the menus and Main call: UserSettings, ModHeader and
+/// ModsManager with Main's data reload, LocEdit and AchievementManager.
 /// </summary>
 [Collection("Program")]
 public class SettingsModsJobTests
@@ -82,6 +86,97 @@ public class SettingsModsJobTests
                 Directory.Delete(path, true);
             }
         });
+    }
+
+    [Fact]
+    public void ModFailingToLoad_PutsTheGameIntoSafeMode_WithItsPrompt()
+    {
+        TestGame.RunMain(main =>
+        {
+            string path = Main.GetModsPath() + "job_test_broken_" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
+            try
+            {
+                // A vehicle of a company that no data defines: loading the mod throws.
+                var header = new ModHeader(path, "Job test broken mod");
+                File.WriteAllText(path + "vehicles.define", "job_test_broken_bus {\n\ttype = road_vehicle;\n\tcompany = no_such_company;\n" +
+                    "\tgraphics = graphics_bus;\n\tpassenger = true;\n\ttier = 1;\n\tprice = 150000;\n\tcapacity = 33;\n\tspeed = 90;\n\tinventory = 4;\n}\n");
+                ModsManager.AddMod(header);
+                ModsManager.EnableMod(header.Path);
+                ModsManager.Save();
+                IXVIRO.UI.MainMenu.ModsUI.Reload();
+                main.RunOneFrame();
+                TestGame.RunUntilLoaded();
+                main.RunOneFrame();
+
+                // The data loads again without mods, the saved list keeps the mod, and the prompt shows.
+                Assert.True(ModsManager.safe_mode);
+                Assert.Empty(ModsManager.Mods);
+                Assert.True(ModsManager.Enabled(header.Path));
+                Assert.Null(main.engine.Data.GetLoadData("job_test_broken_bus"));
+                Assert.True(Shows(main.engine.UI.controls, Localization.GetMods("safe_mode")));
+            }
+            finally
+            {
+                ModsManager.safe_mode = false;
+                ModsManager.EnableMod(path, false);
+                ModsManager.Save();
+                Directory.Delete(path, true);
+            }
+        });
+    }
+
+    static bool Shows(IControl control, string text) => control switch
+    {
+        Label label => label.Text == text,
+        ControlContainer container => container.Content != null && Shows(container.Content, text),
+        ControlCollection collection => Enumerable.Range(0, collection.Count).Any(i => Shows(collection[i], text)),
+        _ => false
+    };
+
+    [Fact]
+    public void Achievement_UnlocksByItsRule_WhenTheGameRuns()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic }, scene =>
+        {
+            // "Novice" needs ten completed tasks, counted in the statistics as TasksUI does.
+            Achievement novice = Main.Achievements.Get("ach_novice");
+            novice.SetLocked();
+            int done = Main.Statistics.GetCounter("ntasks", 0);
+            scene.Session.Commands.Add(new CommandTime(scene.Session.Player, Session.PlaySpeed.Fastest));
+            try
+            {
+                foreach (int tasks in new[] { 9, 10 })
+                {
+                    Main.Statistics.ChangeCounter("ntasks", tasks - Main.Statistics.GetCounter("ntasks", 0));
+                    for (int i = 0; i < 100 && !novice.Unlocked; i++)
+                    {
+                        TestGame.Frames(scene, 1);
+                        Main.Achievements.Update();
+                    }
+                    Assert.Equal(tasks >= 10, novice.Unlocked);
+                }
+                Assert.True(Main.Achievements.prompts.Count > 0);
+            }
+            finally
+            {
+                Main.Statistics.ChangeCounter("ntasks", done - Main.Statistics.GetCounter("ntasks", 0));
+            }
+        });
+    }
+
+    [Fact]
+    public void Grid_AutoRowTallerThanTheGrid_KeepsItsItemInTheGrid()
+    {
+        // As ModHeaderEdit's row of Rename and Workshop buttons: a grid one button high whose
+        // button is as tall as it is wide, centred in its Auto row.
+        var grid = new Grid(new ContentRectangle(0, 0, 100, 40), 1, 1, SizeType.Auto);
+        var button = new ControlCollection(new ContentRectangle(0, 0, 100, 100)) { vertical_alignment = VerticalAlignment.Center };
+        grid.Transfer(button, 0, 0, 1, 1);
+
+        grid.UpdateSize();
+
+        var rectangle = button.GetRectangleGlobal().global;
+        Assert.Equal(20f, rectangle.y + rectangle.height / 2);
     }
 
     [Fact]

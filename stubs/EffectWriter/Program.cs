@@ -26,8 +26,8 @@ public static class Program
         string data = args[0], content = args[1], data_out = args.Length > 2 ? args[2] : null;
         Directory.CreateDirectory(content);
 
-        Write(content, "ShaderDefault", Xnb.Effect(false));
-        Write(content, "ShaderMultiply", Xnb.Effect(true));
+        Write(content, "ShaderDefault", Xnb.Effect(Pixel.Plain));
+        Write(content, "ShaderMultiply", Xnb.Effect(Pixel.Multiply));
 
         foreach (string file in Directory.GetFiles(data, "*.define", SearchOption.AllDirectories))
         {
@@ -37,14 +37,17 @@ public static class Program
                 switch (definition.GetString("type"))
                 {
                     case "shader" when path != "":
-                        Write(content, path, Xnb.Effect(false));
+                        // The world map's last step lays the game layer (roads, cities, vehicles) over the terrain;
+                        // shader_switch_yz, as its name says, lays the world's 2D sprites and names (x, y) on the ground (x, 0, y).
+                        Write(content, path, Xnb.Effect(definition.Name == "shader_landmass_final" ? Pixel.Composite : Pixel.Plain, definition.Name == "shader_switch_yz"));
                         break;
                     case "sound" when path != "":
                         Write(content, path, Xnb.Sound());
                         break;
                     case "music" when path != "":
                         Write(content, path, Xnb.Song(Path.GetFileName(path) + ".ogg"));
-                        File.Copy(Path.Combine(AppContext.BaseDirectory, "silent.ogg"), Path.Combine(content, path + ".ogg"), true);
+                        if (!File.Exists(Path.Combine(content, path + ".ogg"))) // a running game holds it open
+                            File.Copy(Path.Combine(AppContext.BaseDirectory, "silent.ogg"), Path.Combine(content, path + ".ogg"));
                         break;
                     case "vehicle_graphics" when data_out != null:
                         VehicleSprites(Path.Combine(data_out, definition.GetPathString("output", "Graphics/Vehicles/" + definition.Name + "/Generated/")));
@@ -84,7 +87,8 @@ public static class Program
     {
         string target = Path.Combine(content, asset.Replace('\\', '/') + ".xnb");
         Directory.CreateDirectory(Path.GetDirectoryName(target));
-        File.WriteAllBytes(target, bytes);
+        if (!File.Exists(target) || !File.ReadAllBytes(target).AsSpan().SequenceEqual(bytes)) // unchanged files stay, open or not
+            File.WriteAllBytes(target, bytes);
     }
 }
 
@@ -126,9 +130,9 @@ public static class Xnb
         return file.ToArray();
     }
 
-    public static byte[] Effect(bool multiply)
+    public static byte[] Effect(Pixel pixel, bool switch_yz = false)
     {
-        byte[] mgfx = Mgfx.Build(multiply);
+        byte[] mgfx = Mgfx.Build(pixel, switch_yz);
         return Container(new[] { Effect_reader }, w =>
         {
             w.Write(mgfx.Length);
@@ -165,6 +169,9 @@ public static class Xnb
         });
     }
 }
+
+/// <summary> What the pixel shader does: sample SpriteTexture, multiply it by SpriteTexture2, or lay GameTexture over it. </summary>
+public enum Pixel { Plain, Multiply, Composite }
 
 /// <summary>
 /// MonoGame's compiled effect (MGFX version 10, OpenGL profile 0): one vertex and one pixel
@@ -230,6 +237,7 @@ public static class Mgfx
         new("HDRICube", Class.Object, Type.TextureCube, 0, 0),
         new("HDRI", Class.Object, Type.Texture2D, 0, 0),
         new("BrdfTexture", Class.Object, Type.Texture2D, 0, 0),
+        new("GameTexture", Class.Object, Type.Texture2D, 0, 0),
     };
 
     const string Vertex_glsl =
@@ -273,7 +281,17 @@ public static class Mgfx
         "\tgl_FragColor = texture2D(ps_s0, vTexCoord0.xy) * texture2D(ps_s1, vTexCoord1.xy) * vFrontColor;\n" +
         "}\n";
 
-    public static byte[] Build(bool multiply)
+    const string Pixel_composite_glsl =
+        "uniform sampler2D ps_s0;\n" +
+        "uniform sampler2D ps_s1;\n" +
+        "varying vec4 vTexCoord0;\n" +
+        "void main()\n" +
+        "{\n" +
+        "\tvec4 game = texture2D(ps_s1, vTexCoord0.xy);\n" +
+        "\tgl_FragColor = texture2D(ps_s0, vTexCoord0.xy) * (1.0 - game.a) + game;\n" + // the quad has no vertex colour
+        "}\n";
+
+    public static byte[] Build(Pixel pixel, bool switch_yz = false)
     {
         var body = new MemoryStream();
         using (var w = new BinaryWriter(body, Encoding.UTF8, true))
@@ -288,13 +306,13 @@ public static class Mgfx
 
             // Shaders: 0 vertex, 1 pixel.
             w.Write(2);
-            WriteShader(w, true, Vertex_glsl, new (string, int)[0], new[]
+            WriteShader(w, true, switch_yz ? Vertex_glsl.Replace("dot(vs_v0,", "dot(vs_v0.xzyw,") : Vertex_glsl, new (string, int)[0], new[]
             {
                 ("vs_v0", Usage.Position, 0), ("vs_v1", Usage.Color, 0),
                 ("vs_v2", Usage.TextureCoordinate, 0), ("vs_v3", Usage.TextureCoordinate, 1),
             });
-            WriteShader(w, false, multiply ? Pixel_multiply_glsl : Pixel_glsl,
-                multiply ? new[] { ("ps_s0", 1), ("ps_s1", 2) } : new[] { ("ps_s0", 1) },
+            WriteShader(w, false, pixel switch { Pixel.Multiply => Pixel_multiply_glsl, Pixel.Composite => Pixel_composite_glsl, _ => Pixel_glsl },
+                pixel switch { Pixel.Multiply => new[] { ("ps_s0", 1), ("ps_s1", 2) }, Pixel.Composite => new[] { ("ps_s0", 1), ("ps_s1", parameters.Length - 1) }, _ => new[] { ("ps_s0", 1) } },
                 new (string, Usage, int)[0]);
 
             w.Write(parameters.Length);
@@ -303,7 +321,7 @@ public static class Mgfx
 
             // Techniques: the default one first (CurrentTechnique), then the ones the code picks by
             // name. Each has every pass the code names, all running the same shaders.
-            string[] techniques = { multiply ? "Multiply" : "Default", "HDRI", "Forward" };
+            string[] techniques = { pixel == Pixel.Multiply ? "Multiply" : "Default", "HDRI", "Forward" };
             w.Write(techniques.Length);
             foreach (string technique in techniques)
             {

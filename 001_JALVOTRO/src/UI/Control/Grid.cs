@@ -5,9 +5,10 @@ namespace JALVOTRO.UI.Control
 {
     /// <summary>
     /// Places its items in cells of columns and rows. Each column and row is sized by its
-    /// SizeType: Pixels takes its value (zoomed), Auto the largest item placed only in it, and
-    /// Weight shares what is left of the padded area in proportion to the values. Items are laid
-    /// out against their cell, so alignment and margins work inside the cell.
+    /// SizeType: Pixels takes its value (zoomed), Auto the largest item placed only in it (at most
+    /// the space left), and Weight shares what is left of the padded area in proportion to the
+    /// values. Items are laid out against their cell, so alignment and margins work inside the
+    /// cell.
     /// </summary>
     public class Grid : ControlCollection
     {
@@ -17,6 +18,7 @@ namespace JALVOTRO.UI.Control
             public float value;
             public float offset;
             public float size;
+            public float auto;
         }
 
         private readonly List<Line> columns = new List<Line>();
@@ -114,7 +116,7 @@ namespace JALVOTRO.UI.Control
         private bool AutoChanged(List<Line> lines, bool horizontal)
         {
             for (int i = 0; i < lines.Count; i++)
-                if (lines[i].type == SizeType.Auto && lines[i].size != GetAutoSize(i, horizontal, rectangle.global.zoom))
+                if (lines[i].type == SizeType.Auto && lines[i].auto != GetAutoSize(i, horizontal, rectangle.global.zoom))
                     return true;
             return false;
         }
@@ -155,7 +157,9 @@ namespace JALVOTRO.UI.Control
                         line.size = line.value * zoom;
                         break;
                     case SizeType.Auto:
-                        line.size = GetAutoSize(i, horizontal, zoom);
+                        // Content larger than the grid is given only the space left.
+                        line.auto = GetAutoSize(i, horizontal, zoom);
+                        line.size = MathHelper.Min(line.auto, MathHelper.Max(0, space - used));
                         break;
                     case SizeType.Weight:
                         line.size = 0;
