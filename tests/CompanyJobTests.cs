@@ -4,6 +4,11 @@ using IXVIRO.Data;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Commands;
 using IXVIRO.GameWorld.Tasks;
+using IXVIRO.GameWorld.Users;
+using IXVIRO.UI;
+using IXVIRO.UI.Explorer;
+using IXVIRO.UI.Floating;
+using JALVOTRO.UI.Control;
 using Microsoft.Xna.Framework;
 
 namespace Tests;
@@ -77,6 +82,191 @@ public class CompanyJobTests
             Assert.True(ai.Line_manager.Lines.Count > 0);
         });
     }
+
+    /// <summary>
+    /// The player buys every share of the rival one click at a time, as CompanyUI's share slices do.
+    /// </summary>
+    static void BuyAllShares(Session session, Company company, Company target)
+    {
+        for (ushort i = 0; i < target.Shares.Owners.Length; i++)
+        {
+            session.Commands.Add(new CommandBuyShares(company.ID, target.ID, true, i));
+            TestGame.Frames(session.Scene, 1);
+        }
+    }
+
+    [Fact]
+    public void Dividends_SetInTheManagePanel_ArePaidToTheShareholderEachMonth()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic, ai_count = 1 }, scene =>
+        {
+            Session session = scene.Session;
+            Company player = session.GetPlayer(), rival = session.Companies[1];
+            TestGame.Frames(scene, 1);
+            BuyAllShares(session, player, rival);
+            // The manage panel's dividend slider, in whole percent.
+            session.Commands.Add(new CommandDividends(rival.ID, rival.ID, 20));
+            session.Commands.Add(new CommandTime(session.Player, Session.PlaySpeed.Fastest));
+            TestGame.Frames(scene, 1);
+            Assert.Equal(0.2m, rival.Shares.GetDividends());
+
+            for (int month = session.Month, i = 0; session.Month == month && i < 5000; i++)
+                TestGame.Frames(scene, 1);
+            TestGame.Frames(scene, 1);
+
+            long paid = -rival.Dividends_payed.GetCurrentMonth();
+            Assert.True(paid > 0);
+            Assert.Equal((long)(paid / 10 * (1 - MainData.Defaults.Shares_tax)) * 10, player.Dividends_got.GetCurrentMonth());
+        });
+    }
+
+    [Fact]
+    public void Shares_BoughtAndSold_ThenTheOwnerMergesTheRivalIntoItself()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic, ai_count = 1 }, scene =>
+        {
+            TestGame.Start(scene);
+            Session session = scene.Session;
+            Company player = session.GetPlayer(), rival = session.Companies[1];
+            TestGame.Frames(scene, 1);
+            long price = rival.Shares.GetSharePrice(scene, true), wealth = player.Wealth;
+            session.Commands.Add(new CommandBuyShares(player.ID, rival.ID));
+            TestGame.Frames(scene, 1);
+            Assert.Equal(0.1f, rival.Shares.GetOwnedBy(player));
+            Assert.Equal(wealth - price, player.Wealth);
+
+            session.Commands.Add(new CommandBuyShares(player.ID, rival.ID, false));
+            TestGame.Frames(scene, 1);
+            Assert.Equal(0f, rival.Shares.GetOwnedBy(player));
+
+            BuyAllShares(session, player, rival);
+            Assert.True(rival.IsOwner(player, scene));
+            int hubs = rival.Hubs;
+            // The manage panel's merge, confirmed.
+            session.Commands.Add(new CommandBuyout(player.ID, rival.ID, false));
+            TestGame.Frames(scene, 1);
+
+            Assert.True(rival.Bankrupt);
+            Assert.Equal(player.ID, rival.Owner);
+            Assert.Equal(hubs, player.Hubs);
+        });
+    }
+
+    [Fact]
+    public void CompanySizeTask_RaisesSubsidiesThatWaneMonthly_AndTheSandboxGrantsMoney()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Sandbox }, scene =>
+        {
+            TestGame.Start(scene);
+            Session session = scene.Session;
+            Company player = session.GetPlayer();
+            int subsidies = session.Subsidies;
+            player.RegisterPassengers(CompanyTask.GetRequirement(1));
+            TestGame.Frames(scene, 2);
+            Assert.Equal(2, session.Tasks.Main_task.Level);
+            Assert.Equal(subsidies - 2 * MainData.Defaults.Subsidy_change, session.Subsidies);
+            Assert.True(session.Subsidies > subsidies);
+
+            session.Commands.Add(new CommandTime(session.Player, Session.PlaySpeed.Fastest));
+            for (int month = session.Month, i = 0; session.Month == month && i < 5000; i++)
+                TestGame.Frames(scene, 1);
+            Assert.Equal(subsidies - MainData.Defaults.Subsidy_change, session.Subsidies);
+
+            // The sandbox bar's options, first money entry.
+            var options = (DropdownSettings)TestGame.Call(new SandboxUI(scene), "GetOptions");
+            long wealth = player.Wealth, grants = player.Grants.GetCurrentMonth();
+            options.On_select(options.Items[1]);
+            TestGame.Frames(scene, 1);
+            Assert.Equal(100000000, player.Grants.GetCurrentMonth() - grants);
+            Assert.Equal(wealth + 100000000, player.Wealth);
+        });
+    }
+
+    static IEnumerable<IControl> Tree(IControl control)
+    {
+        yield return control;
+        var children = control is ControlCollection collection ? Enumerable.Range(0, collection.Count).Select(i => collection[i])
+            : control is ControlContainer container && container.Content != null ? new[] { container.Content } : [];
+        foreach (var child in children)
+            foreach (var item in Tree(child))
+                yield return item;
+    }
+
+    static string[] Texts(IFloatUI panel) =>
+        Tree(panel.Main_control).Select(c => c is Label l ? l.Text : (c as LongText)?.Text).Where(t => t != null).ToArray();
+
+    [Fact]
+    public void CompaniesExplorer_ShowsEachCompanysValueAndProfitInsideItsPanel()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic, ai_count = 2 }, scene =>
+        {
+            TestGame.Start(scene);
+            // The top bar's companies button.
+            TestGame.Call(scene.Info_ui, "OpenCompanies", scene.Info_ui.Main_control);
+            TestGame.Draw(3);
+            IControl panel = scene.UI.controls[scene.UI.controls.Count - 1];
+            var labels = Tree(panel).OfType<Label>().ToArray();
+            float right = panel.GetRectangleGlobal().global.x + panel.GetRectangleGlobal().global.width;
+
+            for (int i = 0; i < scene.Session.Companies.Count; i++)
+            {
+                Company company = scene.Session.Companies[i];
+                foreach (string text in new[] { company.GetValue(scene).GetBalance(scene.currency), company.GetCurrentMonthBalance().GetBalanceWithPlus(scene.currency) })
+                {
+                    Label label = labels.First(l => l.Text == text);
+                    var box = label.GetRectangleGlobal().global;
+                    Assert.InRange(box.x + box.width, 0, right);
+                }
+            }
+        });
+    }
+
+    [Fact]
+    public void InfoPanels_OpenFromTheirButtons_ShowTheirFigures_AndDrawTheirCharts()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic, ai_count = 1 }, scene =>
+        {
+            TestGame.Start(scene);
+            Session session = scene.Session;
+            Company player = session.GetPlayer();
+            CityUser city = scene.Cities[0].User;
+            session.Commands.Add(new CommandBuyHub(session.Player, city.City.City_id));
+            TestGame.Frames(scene, 2);
+            Hub hub = player.GetHub(0);
+            var route = new NewRouteSettings(MainData.Planes[0]);
+            route.Cities.Add(city);
+            route.Cities.Add(scene.Cities.ToArray().Select(c => c.User).First(c => c != city && GameScene.GetDistance(city.Location, c.Location) <= MainData.Planes[0].Range));
+            session.Commands.Add(new CommandNewRoute(session.Player, route, true));
+            TestGame.Frames(scene, 2);
+            Line line = player.Line_manager.Lines[0];
+
+            // Each panel opens in place of the last one, unless that one is pinned; each runs and
+            // draws its frames, charts included.
+            T Open<T>(Action open) where T : IFloatUI
+            {
+                open();
+                TestGame.Draw(3);
+                return Assert.IsType<T>(scene.Selection.Floaters.Last);
+            }
+            // The company task, the company's finances button, the city on the map, the
+            // countries, hubs and routes explorers' rows, and the plane on the map.
+            var company = Open<CompanyUI>(() => session.Tasks.Main_task.Select(session));
+            Assert.Contains(player.GetValue(scene).GetBalance(scene.currency), Texts(company));
+            var wealth = Open<WealthUI>(() => TestGame.Call(company, "OpenWealth"));
+            Assert.Contains(player.Wealth.GetBalance(scene.currency), Texts(wealth));
+            var city_ui = Open<CityUI>(() => city.Select(scene));
+            Assert.Contains("<!cicon_star> " + StrConversions.CleanNumber(city.Level), Texts(city_ui));
+            var country = Open<CountryUI>(() => TestGame.Call(scene.Info_ui, "OnCountrySelect", new ExplorerCountry(city.City.GetCountry(scene), scene)));
+            Assert.Contains(Texts(country), t => t.Contains(city.City.GetCountry(scene).Name.GetTranslation(Localization.Language)));
+            var hub_ui = Open<HubUI>(() => TestGame.Call(scene.Info_ui, "OnHubSelect", new ExplorerHubs(city, hub, scene)));
+            Assert.Same(hub, hub_ui.Hub);
+            var route_ui = Open<RouteUI>(() => TestGame.Call(scene.Info_ui, "OnRouteSelect", new ExplorerLine(line, scene)));
+            Assert.Same(line, route_ui.Line);
+            var plane = Enumerable.Range(0, session.Planes.Capacity).Select(i => session.Planes[i]).First(v => v != null);
+            var vehicle = Open<BaseVehicleUI>(() => plane.Select(scene));
+            Assert.Contains(plane.GetName(), Texts(vehicle));
+        });
+    }
 }
 
 /// <summary>
@@ -128,6 +318,35 @@ static class TestGame
         {
             scene.Session.Update();
         }
+    }
+
+    /// <summary>
+    /// As the new game menu starts a game, its menu closes; then the player presses Start on the
+    /// game's dialog after its first second, and the panels are built.
+    /// </summary>
+    public static void Start(GameScene scene)
+    {
+        IXVIRO.UI.MainMenu.MainMenuBack.Close();
+        typeof(GameScene).GetProperty("Time_played").SetValue(scene, 1m);
+        Call(scene, "GameStartPressed");
+    }
+
+    /// <summary>
+    /// Runs a private step of a scene or panel, as its button does.
+    /// </summary>
+    public static object Call(object target, string method, params object[] args) =>
+        target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target, args);
+
+    /// <summary>
+    /// Runs whole program frames: the scene, its panels and their drawing.
+    /// </summary>
+    public static void Draw(int count)
+    {
+        for (int i = 0; i < count; i++)
+            main.RunOneFrame();
+        // A worker's error fails the test with the worker's own stack.
+        if (error != null)
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(error);
     }
 
     static void Load()

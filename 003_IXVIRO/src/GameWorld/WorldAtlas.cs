@@ -109,10 +109,12 @@ namespace IXVIRO.GameWorld
 
         public static WorldAtlas Get(GameEngine engine)
         {
-            // Settings are unchanged, so the textures are reused and only the contents are reset.
+            // Settings are unchanged, so the textures are reused and only the contents are reset,
+            // under the lock that the atlas's update loop holds while it reads them.
             if (last != null && last.resolution == Resolution && last.atlas_size == Atlas_size)
             {
-                last.CleanUp();
+                lock (last)
+                    last.CleanUp();
                 return last;
             }
             DisposeLast();

@@ -92,7 +92,7 @@ namespace IXVIRO.GameWorld.Tasks
             tooltip.AddSeparator();
 
             tooltip.AddBoldLabel(Localization.GetTasks("reward"));
-            tooltip.AddStatsLine("<!cl:subsidies:" + Localization.GetGeneral("investment_subsidies") + ">", () => StrConversions.PercentChange(-MainData.Defaults.Subsidy_change / 50)).Color = LabelPresets.Color_positive;
+            tooltip.AddStatsLine("<!cl:subsidies:" + Localization.GetGeneral("investment_subsidies") + ">", () => StrConversions.PercentChange(-MainData.Defaults.Subsidy_change / 50f)).Color = LabelPresets.Color_positive;
 
             tooltip.AddSpace();
             tooltip.AddDescription(Localization.GetInfo("investment_subsidies"));

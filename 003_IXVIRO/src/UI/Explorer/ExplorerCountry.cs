@@ -195,7 +195,7 @@ namespace IXVIRO.UI.Explorer
                 scene.Engine, out temp, null,
                 MainData.Panel_button_hover, false, MainData.Sound_button_03_press, MainData.Sound_button_03_hover);
             main_button.Opacity = 0.0f;
-            main_button.horizontal_alignment = HorizontalAlignment.Center;
+            main_button.horizontal_alignment = HorizontalAlignment.Stretch;
             main_button.OnMouseStillTime += () => { GetTooltip(scene); };
 
             alt = new Image(ContentRectangle.Stretched, MainData.Panel_empty);

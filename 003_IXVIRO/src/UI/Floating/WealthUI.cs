@@ -74,7 +74,7 @@ public class WealthUI : IFloatUI
         private void GetControl(GameScene scene)
         {
             var control = new ControlCollection(ContentRectangle.Zero);
-            control.horizontal_alignment = HorizontalAlignment.Center;
+            control.horizontal_alignment = HorizontalAlignment.Stretch;
             control.Margin_local = new(0, MainData.Margin_content_items / 2f);
             // Rows start transparent. PopulateItems treats opacity 0 as a row not yet placed.
             control.Opacity = 0f;
@@ -401,7 +401,7 @@ public class WealthUI : IFloatUI
     private void GetItems()
     {
         items_collection = new ControlCollection(ContentRectangle.Zero);
-        items_collection.horizontal_alignment = HorizontalAlignment.Center;
+        items_collection.horizontal_alignment = HorizontalAlignment.Stretch;
         var scroll = ScrollPreset.GetVertical(new ContentRectangle(0, 0, 0, MainData.Size_button * 7, 1), items_collection, ContentPreset.GetScrollSettings());
         scroll.horizontal_alignment = HorizontalAlignment.Center;
         scroll.Margin_local = new(MainData.Margin_content_items, 0);
