@@ -47,6 +47,26 @@ public class UIControlTests
     }
 
     [Fact]
+    public void Grid_WithoutWidth_AlignedRight_IsAsWideAsItsAutoColumns()
+    {
+        // As ModDefineEdit's up, down and delete buttons, with weighted columns around them.
+        var row = new ControlCollection(new ContentRectangle(0, 0, 300, 40));
+        var grid = new Grid(new ContentRectangle(0, 0, 0, 40), 4, 1, SizeType.Weight) { horizontal_alignment = HorizontalAlignment.Right };
+        grid.SetColumn(1, SizeType.Auto);
+        grid.SetColumn(2, SizeType.Auto);
+        IControl up = new ControlCollection(new ContentRectangle(0, 0, 40, 40));
+        IControl down = new ControlCollection(new ContentRectangle(0, 0, 40, 40));
+        grid.Transfer(up, 1, 0);
+        grid.Transfer(down, 2, 0);
+        row.Transfer(grid);
+
+        row.UpdateSize();
+
+        Assert.Equal(new[] { 220f, 40f }, X_and_width(up));
+        Assert.Equal(new[] { 260f, 40f }, X_and_width(down));
+    }
+
+    [Fact]
     public void Button_FiresOnButtonPress_OnAPressAndReleaseOverIt()
     {
         Assert.Equal(1, PressAndRelease(enabled: true));

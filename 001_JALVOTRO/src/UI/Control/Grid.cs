@@ -8,7 +8,8 @@ namespace JALVOTRO.UI.Control
     /// SizeType: Pixels takes its value (zoomed), Auto the largest item placed only in it (at most
     /// the space left), and Weight shares what is left of the padded area in proportion to the
     /// values. Items are laid out against their cell, so alignment and margins work inside the
-    /// cell.
+    /// cell. Without a width of its own and not stretched, the grid is as wide as its Pixels and
+    /// Auto columns.
     /// </summary>
     public class Grid : ControlCollection
     {
@@ -87,7 +88,15 @@ namespace JALVOTRO.UI.Control
 
         protected override void DoUpdateSize(ContentRectangle? reference = null)
         {
+            // A grid given no width that is not stretched is as wide as its Pixels and Auto
+            // columns, so that it can be aligned by them (a row of buttons on the right).
+            bool fit = rectangle.local.width == 0 && horizontal_alignment != HorizontalAlignment.Stretch;
+            if (fit)
+                for (int i = 0; i < columns.Count; i++)
+                    rectangle.local.width += columns[i].type == SizeType.Pixels ? columns[i].value : columns[i].type == SizeType.Auto ? GetAutoSize(i, true, 1) : 0;
             base.DoUpdateSize(reference);
+            if (fit)
+                rectangle.local.width = 0;
             float zoom = rectangle.global.zoom;
             Measure(columns, true, rectangle.global.width - rectangle.global.padding.Width, rectangle.global.padding.left, zoom);
             Measure(rows, false, rectangle.global.height - rectangle.global.padding.Height, rectangle.global.padding.top, zoom);
