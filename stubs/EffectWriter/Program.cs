@@ -39,7 +39,8 @@ public static class Program
                     case "shader" when path != "":
                         // The world map's last step lays the game layer (roads, cities, vehicles) over the terrain;
                         // shader_switch_yz, as its name says, lays the world's 2D sprites and names (x, y) on the ground (x, 0, y).
-                        Write(content, path, Xnb.Effect(definition.Name == "shader_landmass_final" ? Pixel.Composite : Pixel.Plain, definition.Name == "shader_switch_yz"));
+                        // shader_roads' InstancedStraight pass draws each bought road or rail piece from its instance.
+                        Write(content, path, Xnb.Effect(definition.Name == "shader_landmass_final" ? Pixel.Composite : Pixel.Plain, definition.Name == "shader_switch_yz", definition.Name == "shader_roads"));
                         break;
                     case "sound" when path != "":
                         Write(content, path, Xnb.Sound());
@@ -130,9 +131,9 @@ public static class Xnb
         return file.ToArray();
     }
 
-    public static byte[] Effect(Pixel pixel, bool switch_yz = false)
+    public static byte[] Effect(Pixel pixel, bool switch_yz = false, bool roads = false)
     {
-        byte[] mgfx = Mgfx.Build(pixel, switch_yz);
+        byte[] mgfx = Mgfx.Build(pixel, switch_yz, roads);
         return Container(new[] { Effect_reader }, w =>
         {
             w.Write(mgfx.Length);
@@ -238,7 +239,41 @@ public static class Mgfx
         new("HDRI", Class.Object, Type.Texture2D, 0, 0),
         new("BrdfTexture", Class.Object, Type.Texture2D, 0, 0),
         new("GameTexture", Class.Object, Type.Texture2D, 0, 0),
+        new("instanced_color", Class.Vector, Type.Single, 1, 4),
     };
+
+    static int Index(string name) => Array.FindIndex(parameters, p => p.Name == name);
+
+    /// <summary>
+    /// A road or rail piece as RoadUser writes it: the quad's corner (Position0) and UV, then per
+    /// instance the piece's middle (Position1), its angle as 1 - (atan2 / pi + 0.5) in x
+    /// (TextureCoordinate1) and its half width and half length (TextureCoordinate2), in
+    /// instanced_color (vs_uniforms_vec4[4]).
+    /// </summary>
+    const string Vertex_road_glsl =
+        "uniform vec4 vs_uniforms_vec4[5];\n" +
+        "uniform vec4 posFixup;\n" +
+        "attribute vec4 vs_v0;\n" +
+        "attribute vec4 vs_v1;\n" +
+        "attribute vec4 vs_v2;\n" +
+        "attribute vec4 vs_v3;\n" +
+        "attribute vec4 vs_v4;\n" +
+        "varying vec4 vFrontColor;\n" +
+        "varying vec4 vTexCoord0;\n" +
+        "void main()\n" +
+        "{\n" +
+        "\tfloat angle = (0.5 - vs_v3.x) * 3.14159265;\n" +
+        "\tvec2 along = vec2(cos(angle), sin(angle));\n" +
+        "\tvec2 across = vec2(-along.y, along.x);\n" +
+        "\tvec2 p = vs_v2.xz + along * vs_v0.x * vs_v4.y + across * vs_v0.y * vs_v4.x;\n" +
+        "\tvec4 world = vec4(p.x, vs_v2.y, p.y, 1.0);\n" +
+        "\tgl_Position = vec4(dot(world, vs_uniforms_vec4[0]), dot(world, vs_uniforms_vec4[1]), dot(world, vs_uniforms_vec4[2]), dot(world, vs_uniforms_vec4[3]));\n" +
+        "\tvFrontColor = vs_uniforms_vec4[4];\n" +
+        "\tvTexCoord0 = vs_v1;\n" +
+        "\tgl_Position.y = gl_Position.y * posFixup.y;\n" +
+        "\tgl_Position.xy += posFixup.zw * gl_Position.ww;\n" +
+        "\tgl_Position.z = gl_Position.z * 2.0 - gl_Position.w;\n" +
+        "}\n";
 
     const string Vertex_glsl =
         "uniform vec4 vs_uniforms_vec4[4];\n" +
@@ -291,36 +326,54 @@ public static class Mgfx
         "\tgl_FragColor = texture2D(ps_s0, vTexCoord0.xy) * (1.0 - game.a) + game;\n" + // the quad has no vertex colour
         "}\n";
 
-    public static byte[] Build(Pixel pixel, bool switch_yz = false)
+    public static byte[] Build(Pixel pixel, bool switch_yz = false, bool roads = false)
     {
         var body = new MemoryStream();
         using (var w = new BinaryWriter(body, Encoding.UTF8, true))
         {
-            // Constant buffers: the vertex shader's, holding MatrixTransform.
-            w.Write(1);
+            // Constant buffers: the vertex shader's, holding MatrixTransform, and the road
+            // shader's, which adds instanced_color.
+            w.Write(roads ? 2 : 1);
             w.Write("vs_uniforms_vec4");
             w.Write((short)64);
             w.Write(1);
             w.Write(0); // parameter index
             w.Write((ushort)0); // offset
+            if (roads)
+            {
+                w.Write("vs_uniforms_vec4");
+                w.Write((short)80);
+                w.Write(2);
+                w.Write(0);
+                w.Write((ushort)0);
+                w.Write(Index("instanced_color"));
+                w.Write((ushort)64);
+            }
 
-            // Shaders: 0 vertex, 1 pixel.
-            w.Write(2);
+            // Shaders: 0 vertex, 1 pixel, 2 the road vertex shader.
+            w.Write(roads ? 3 : 2);
             WriteShader(w, true, switch_yz ? Vertex_glsl.Replace("dot(vs_v0,", "dot(vs_v0.xzyw,") : Vertex_glsl, new (string, int)[0], new[]
             {
                 ("vs_v0", Usage.Position, 0), ("vs_v1", Usage.Color, 0),
                 ("vs_v2", Usage.TextureCoordinate, 0), ("vs_v3", Usage.TextureCoordinate, 1),
             });
             WriteShader(w, false, pixel switch { Pixel.Multiply => Pixel_multiply_glsl, Pixel.Composite => Pixel_composite_glsl, _ => Pixel_glsl },
-                pixel switch { Pixel.Multiply => new[] { ("ps_s0", 1), ("ps_s1", 2) }, Pixel.Composite => new[] { ("ps_s0", 1), ("ps_s1", parameters.Length - 1) }, _ => new[] { ("ps_s0", 1) } },
+                pixel switch { Pixel.Multiply => new[] { ("ps_s0", 1), ("ps_s1", 2) }, Pixel.Composite => new[] { ("ps_s0", 1), ("ps_s1", Index("GameTexture")) }, _ => new[] { ("ps_s0", 1) } },
                 new (string, Usage, int)[0]);
+            if (roads)
+                WriteShader(w, true, Vertex_road_glsl, new (string, int)[0], new[]
+                {
+                    ("vs_v0", Usage.Position, 0), ("vs_v1", Usage.TextureCoordinate, 0), ("vs_v2", Usage.Position, 1),
+                    ("vs_v3", Usage.TextureCoordinate, 1), ("vs_v4", Usage.TextureCoordinate, 2),
+                }, 1);
 
             w.Write(parameters.Length);
             foreach (var p in parameters)
                 WriteParameter(w, p);
 
             // Techniques: the default one first (CurrentTechnique), then the ones the code picks by
-            // name. Each has every pass the code names, all running the same shaders.
+            // name. Each has every pass the code names, all running the same shaders but for
+            // shader_roads' InstancedStraight.
             string[] techniques = { pixel == Pixel.Multiply ? "Multiply" : "Default", "HDRI", "Forward" };
             w.Write(techniques.Length);
             foreach (string technique in techniques)
@@ -332,7 +385,7 @@ public static class Mgfx
                 {
                     w.Write(pass);
                     w.Write(0); // annotations
-                    w.Write(0); // vertex shader
+                    w.Write(roads && pass == "InstancedStraight" ? 2 : 0); // vertex shader
                     w.Write(1); // pixel shader
                     w.Write(false); w.Write(false); w.Write(false); // no blend, depth or rasterizer state
                 }
@@ -354,7 +407,7 @@ public static class Mgfx
         return file.ToArray();
     }
 
-    static void WriteShader(BinaryWriter w, bool vertex, string glsl, (string name, int parameter)[] samplers, (string name, Usage usage, int index)[] attributes)
+    static void WriteShader(BinaryWriter w, bool vertex, string glsl, (string name, int parameter)[] samplers, (string name, Usage usage, int index)[] attributes, byte constant_buffer = 0)
     {
         byte[] code = Encoding.ASCII.GetBytes(glsl);
         w.Write(vertex);
@@ -373,7 +426,7 @@ public static class Mgfx
         if (vertex)
         {
             w.Write((byte)1);
-            w.Write((byte)0); // constant buffer 0
+            w.Write(constant_buffer);
         }
         else
             w.Write((byte)0);
