@@ -49,6 +49,31 @@ public class NewGameSaveLoadTests
     }
 
     [Fact]
+    public void Time_PausedStandsStill_AndEachFasterSpeedRunsTheClockFaster()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic, ai_count = 0 }, scene =>
+        {
+            Session session = scene.Session;
+            long Clock() => (session.Year * 12L + session.Month) * 86400 + session.Second;
+            long Run(Session.PlaySpeed speed)
+            {
+                // As TimeUI's buttons and the speed keys change it: through a command.
+                session.Commands.Add(new CommandTime(session.Player, speed));
+                TestGame.Frames(scene, 1);
+                Assert.Equal(speed, session.Speed);
+                long start = Clock();
+                TestGame.Frames(scene, 20);
+                return Clock() - start;
+            }
+
+            Assert.Equal(0, Run(Session.PlaySpeed.Pause));
+            long play = Run(Session.PlaySpeed.Play), fast = Run(Session.PlaySpeed.Fast), fastest = Run(Session.PlaySpeed.Fastest);
+            Assert.InRange(play, 1, fast - 1);
+            Assert.True(fastest > fast, $"{play} {fast} {fastest}");
+        });
+    }
+
+    [Fact]
     public void SaveAndLoad_KeepsTheDateMoneyAndCompanies()
     {
         TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic, ai_count = 2, starting_loan = 2 }, scene =>
