@@ -180,6 +180,22 @@ public class SettingsModsJobTests
     }
 
     [Fact]
+    public void Changelog_CopyButton_PutsTheReleaseOnTheClipboard()
+    {
+        TestGame.RunMain(main =>
+        {
+            var changelog = new IXVIRO.UI.MainMenu.ChangelogUI(main.engine);
+            DefValueArray release = DefValueParser.Get(GameScene.GetValidDataPath(main.engine) + "changelog.txt", true).Children[0].Children[0];
+
+            TestGame.Call(changelog, "CopyDiscord", release);
+
+            string text = System.Windows.Forms.Clipboard.GetText(System.Windows.Forms.TextDataFormat.UnicodeText);
+            Assert.StartsWith("# " + release.Name + " is live!", text);
+            Assert.Contains("- " + release.Children[0].Children[0].Name, text);
+        });
+    }
+
+    [Fact]
     public void LocEdit_ExportThenImport_KeepsTheStrings_AndWritesOnlyTheEditedOne()
     {
         TestGame.RunMain(main =>
