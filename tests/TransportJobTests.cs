@@ -21,16 +21,21 @@ public class TransportJobTests
     /// </summary>
     static RoadRoute UnboughtRoad(GameScene scene)
     {
-        var users = scene.Cities.ToArray().Select(c => c.User).ToArray();
-        var pairs = users.SelectMany((a, i) => users.Skip(i + 1).Select(b => (a, b)))
-            .OrderBy(p => GameScene.GetDistance(p.a.Location, p.b.Location));
-        foreach (var (a, b) in pairs)
+        foreach (var (a, b) in NearestPairs(scene))
         {
             RoadRoute road = RoadPathSearch.GetRoute(a, b, false);
             if (road.Road != null && road.Road.Length > 1)
                 return road;
         }
         throw new Xunit.Sdk.XunitException("no two cities are joined by road");
+    }
+
+    /// <summary>Every two cities of the world, the nearest first.</summary>
+    static IEnumerable<(CityUser a, CityUser b)> NearestPairs(GameScene scene)
+    {
+        var users = scene.Cities.ToArray().Select(c => c.User).ToArray();
+        return users.SelectMany((a, i) => users.Skip(i + 1).Select(b => (a, b)))
+            .OrderBy(p => GameScene.GetDistance(p.a.Location, p.b.Location));
     }
 
     [Fact]
@@ -192,8 +197,7 @@ public class TransportJobTests
     static (CityUser, CityUser) Joined(GameScene scene, string kind)
     {
         Session session = scene.Session;
-        var users = scene.Cities.ToArray().Select(c => c.User).ToArray();
-        foreach (var (a, b) in users.SelectMany((a, i) => users.Skip(i + 1).Select(b => (a, b))).OrderBy(p => GameScene.GetDistance(p.a.Location, p.b.Location)))
+        foreach (var (a, b) in NearestPairs(scene))
         {
             if (kind == "ship")
             {

@@ -244,6 +244,13 @@ public static class Mgfx
 
     static int Index(string name) => Array.FindIndex(parameters, p => p.Name == name);
 
+    /// <summary> The end of each vertex shader: MonoGame's posFixup and OpenGL's depth range, as MojoShader writes them. </summary>
+    const string Position_fixup_glsl =
+        "\tgl_Position.y = gl_Position.y * posFixup.y;\n" +
+        "\tgl_Position.xy += posFixup.zw * gl_Position.ww;\n" +
+        "\tgl_Position.z = gl_Position.z * 2.0 - gl_Position.w;\n" +
+        "}\n";
+
     /// <summary>
     /// A road or rail piece as RoadUser writes it: the quad's corner (Position0) and UV, then per
     /// instance the piece's middle (Position1), its angle as 1 - (atan2 / pi + 0.5) in x
@@ -270,10 +277,7 @@ public static class Mgfx
         "\tgl_Position = vec4(dot(world, vs_uniforms_vec4[0]), dot(world, vs_uniforms_vec4[1]), dot(world, vs_uniforms_vec4[2]), dot(world, vs_uniforms_vec4[3]));\n" +
         "\tvFrontColor = vs_uniforms_vec4[4];\n" +
         "\tvTexCoord0 = vs_v1;\n" +
-        "\tgl_Position.y = gl_Position.y * posFixup.y;\n" +
-        "\tgl_Position.xy += posFixup.zw * gl_Position.ww;\n" +
-        "\tgl_Position.z = gl_Position.z * 2.0 - gl_Position.w;\n" +
-        "}\n";
+        Position_fixup_glsl;
 
     const string Vertex_glsl =
         "uniform vec4 vs_uniforms_vec4[4];\n" +
@@ -291,10 +295,7 @@ public static class Mgfx
         "\tvFrontColor = vs_v1;\n" +
         "\tvTexCoord0 = vs_v2;\n" +
         "\tvTexCoord1 = vs_v3;\n" +
-        "\tgl_Position.y = gl_Position.y * posFixup.y;\n" +
-        "\tgl_Position.xy += posFixup.zw * gl_Position.ww;\n" +
-        "\tgl_Position.z = gl_Position.z * 2.0 - gl_Position.w;\n" +
-        "}\n";
+        Position_fixup_glsl;
 
     const string Pixel_glsl =
         "uniform sampler2D ps_s0;\n" +
