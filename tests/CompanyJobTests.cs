@@ -8,8 +8,12 @@ using IXVIRO.GameWorld.Users;
 using IXVIRO.UI;
 using IXVIRO.UI.Explorer;
 using IXVIRO.UI.Floating;
+using JALVOTRO.UI;
 using JALVOTRO.UI.Control;
+using JALVOTRO.Utility;
 using Microsoft.Xna.Framework;
+using ButtonState = Microsoft.Xna.Framework.Input.ButtonState;
+using XnaMouseState = Microsoft.Xna.Framework.Input.MouseState;
 
 namespace Tests;
 
@@ -149,6 +153,44 @@ public class CompanyJobTests
             Assert.True(rival.Bankrupt);
             Assert.Equal(player.ID, rival.Owner);
             Assert.Equal(hubs, player.Hubs);
+        });
+    }
+
+    [Fact]
+    public void ShareSlice_ClickedWithTheMouse_IsSoldThenBoughtThroughTheDialog()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic, ai_count = 1 }, scene =>
+        {
+            TestGame.Start(scene);
+            Session session = scene.Session;
+            Company player = session.GetPlayer();
+            TestGame.Frames(scene, 1);
+            session.Tasks.Main_task.Select(session);
+            TestGame.Draw(3);
+            // The company starts with its first share: the mouse presses inside that slice, at
+            // its label, then on the dialog's button, to sell it and buy it back.
+            void ClickSliceThen(string agree)
+            {
+                var slice = Tree(scene.Selection.Floaters.Last.Main_control).OfType<Button>()
+                    .First(b => b.Graphics is RadialButtonGraphics radial && radial.from == 0f);
+                var label = Tree(slice).OfType<Label>().First().GetRectangleGlobal().CollisionRectangle;
+                TestGame.Click(scene.UI, new Vector2((label.x1 + label.x2) / 2, (label.y1 + label.y2) / 2));
+                TestGame.Draw(20);
+                var button = Tree(scene.Engine.UI.controls).OfType<Button>().Last(b => Tree(b).OfType<Label>().Any(l => l.Text == agree));
+                var box = button.GetRectangleGlobal().CollisionRectangle;
+                TestGame.Click(scene.Engine.UI, new Vector2((box.x1 + box.x2) / 2, (box.y1 + box.y2) / 2));
+                TestGame.Draw(20);
+            }
+            Assert.Equal(0.1f, player.Shares.GetOwnedBy(player));
+            long wealth = player.Wealth, sell_price = player.Shares.GetShareSellPrice(scene, true);
+            ClickSliceThen(Localization.GetCompany("sell_shares"));
+            Assert.Equal(0f, player.Shares.GetOwnedBy(player));
+            Assert.Equal(wealth + sell_price, player.Wealth);
+
+            long price = player.Shares.GetSharePrice(scene, true);
+            ClickSliceThen(Localization.GetCompany("buy_shares"));
+            Assert.Equal(0.1f, player.Shares.GetOwnedBy(player));
+            Assert.Equal(wealth + sell_price - price, player.Wealth);
         });
     }
 
@@ -336,6 +378,21 @@ static class TestGame
     /// </summary>
     public static object Call(object target, string method, params object[] args) =>
         target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target, args);
+
+    /// <summary>
+    /// A left click at one point, as InputMouse reads it from the OS over the frames of a press
+    /// and a release.
+    /// </summary>
+    public static void Click(UIHandler ui, Vector2 at)
+    {
+        InputMouse mouse = new InputMouse();
+        GameTime time = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60f));
+        foreach (bool down in new[] { false, true, true, false, false })
+        {
+            mouse.Update(new XnaMouseState((int)at.X, (int)at.Y, 0, down ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            ui.Update(mouse, time, true);
+        }
+    }
 
     /// <summary>
     /// Runs whole program frames: the scene, its panels and their drawing.

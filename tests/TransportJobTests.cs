@@ -188,6 +188,12 @@ public class TransportJobTests
             }
             // Set to expand, the manager buys a route of its own from the hub's funds.
             Assert.NotEmpty(hub.Vehicles.ToArray());
+            // What the manager's vehicles earn is hub income, the whole of the company's income.
+            var month = new DateOffset(session);
+            for (int i = 0; i < 100 && player.Income_hubs.Get(month) == 0; i++)
+                TestGame.Frames(scene, 50);
+            Assert.True(player.Income_hubs.Get(month) > 0);
+            Assert.Equal(player.Income_hubs.Get(month), player.GetIncome(month));
         });
     }
 

@@ -100,13 +100,7 @@ public class UIControlTests
         button.Enabled = enabled;
         ui.AddControl(button);
 
-        InputMouse mouse = new InputMouse();
-        GameTime time = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60f));
-        foreach (bool down in new[] { false, true, true, false, false })
-        {
-            mouse.Update(new XnaMouseState(10, 10, 0, down ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
-            ui.Update(mouse, time, true);
-        }
+        TestGame.Click(ui, new Vector2(10, 10));
         return presses;
     }
 }

@@ -442,7 +442,7 @@ namespace IXVIRO.GameWorld
         public long GetIncome(DateOffset offset)
         {
             return 0 + Income_road_vehicles.Get(offset) + Income_trains.Get(offset) + Income_planes.Get(offset) + Income_ships.Get(offset) +
-                Vehicles_sold.Get(offset) + 
+                Vehicles_sold.Get(offset) + Income_hubs.Get(offset) + 
                 Shares_sold.Get(offset) + Dividends_got.Get(offset);
         }
         public long GetIncomeLastMonth()

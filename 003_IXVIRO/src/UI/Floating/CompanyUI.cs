@@ -263,7 +263,7 @@ namespace IXVIRO.UI.Floating
                 RadialButtonGraphics graph = new RadialButtonGraphics((JALVOTRO.Engine.GamePanel)MainData.Panel_settings_white, 32, from, to);
                 RadialButtonGraphics graph_hover = new RadialButtonGraphics((JALVOTRO.Engine.GamePanel)MainData.Panel_settings_white, 32, from, to);
 
-                var button = ButtonPresets.GetRadial(new ContentRectangle(0, 0, shares_cc.Size_local.Y, 0, 1), graph, graph_hover, Scene.Engine, out var cc);
+                var button = ButtonPresets.GetRadial(new ContentRectangle(0, 0, shares_cc.Size_local.Y, shares_cc.Size_local.Y, 1), graph, graph_hover, Scene.Engine, out var cc);
                 button.horizontal_alignment = HorizontalAlignment.Right;
                 button.vertical_alignment = VerticalAlignment.Bottom;
 
@@ -359,7 +359,7 @@ namespace IXVIRO.UI.Floating
             {
                 RadialButtonGraphics graph_hover = new RadialButtonGraphics((JALVOTRO.Engine.GamePanel)MainData.Panel_settings_white, 32, 0, 1);
 
-                var button = ButtonPresets.GetRadial(new ContentRectangle(0, 0, shares_cc.Size_local.Y, 0, 1), null, graph_hover, Scene.Engine, out var cc);
+                var button = ButtonPresets.GetRadial(new ContentRectangle(0, 0, shares_cc.Size_local.Y, shares_cc.Size_local.Y, 1), null, graph_hover, Scene.Engine, out var cc);
                 button.horizontal_alignment = HorizontalAlignment.Right;
                 button.vertical_alignment = VerticalAlignment.Bottom;
 
