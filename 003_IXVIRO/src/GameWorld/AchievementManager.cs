@@ -339,7 +339,7 @@ public class AchievementManager
 
         ships_in_rotterdam = 0;
         // A missing city leaves the count at zero; a missing player hub there does the same.
-        City city = scene.GetCountry("NL")?.GetCity("Rotterdam");
+        City city = scene.GetCountry("NL").GetCity("Rotterdam");
         if (city != null)
         {
             Hub hub = city.User.GetHub(scene.Session.Player);
@@ -412,7 +412,7 @@ public class AchievementManager
     /// </summary>
     private bool CheckRailsConnection(Country country, double distance)
     {
-        if (country == null || country.Cities.Length < 15)
+        if (country.Cities.Length < 15)
             return false;
         for (int i = 0; i < country.Cities.Length; i++)
             if (country.Capitals > 0 && !HasTrains(country.Cities[i].User) && 
@@ -426,7 +426,7 @@ public class AchievementManager
     /// </summary>
     private bool CheckRailsConnection(Country country)
     {
-        if (country == null || country.Cities.Length < 15)
+        if (country.Cities.Length < 15)
             return false;
         for (int i = 0; i < country.Cities.Length; i++)
             if (!HasTrains(country.Cities[i].User))
