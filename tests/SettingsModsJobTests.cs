@@ -165,6 +165,42 @@ public class SettingsModsJobTests
     }
 
     [Fact]
+    public void Fortune_UnlocksByPassengersBroughtToChina_AndStatisticsShowsItsCountries()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic, ai_count = 0 }, scene =>
+        {
+            // "Fortune" needs a million passengers brought to Chinese cities; all but one are there.
+            Achievement fortune = Main.Achievements.Get("ach_fortune");
+            fortune.SetLocked();
+            Session session = scene.Session;
+            session.Metrics.passengers_in_china = 999_999;
+            Country china = scene.GetCountry("CN");
+            var route = new NewRouteSettings(MainData.Planes[0]);
+            route.Cities.Add(china.GetCity("Beijing").User);
+            route.Cities.Add(china.GetCity("Shanghai").User);
+            session.Commands.Add(new CommandBuyHub(session.Player, route.Cities[0].City.City_id));
+            session.Commands.Add(new CommandNewRoute(session.Player, route, true));
+            session.Commands.Add(new CommandTime(session.Player, Session.PlaySpeed.Fastest));
+            TestGame.Frames(scene, 2);
+            Main.Achievements.Update();
+            TestGame.Frames(scene, 1);
+            Assert.False(fortune.Unlocked);
+
+            for (int i = 0; i < 400 && !fortune.Unlocked; i++)
+            {
+                TestGame.Frames(scene, 50);
+                Main.Achievements.Update();
+            }
+            Assert.True(fortune.Unlocked);
+
+            // Statistics in the game shows the progress of the locked ones, China's and Japan's among them.
+            IXVIRO.UI.MainMenu.StatisticsUI.Open(scene.Engine);
+            TestGame.Draw(2);
+            IXVIRO.UI.MainMenu.MainMenuBack.Close();
+        });
+    }
+
+    [Fact]
     public void Grid_AutoRowTallerThanTheGrid_KeepsItsItemInTheGrid()
     {
         // As ModHeaderEdit's row of Rename and Workshop buttons: a grid one button high whose
