@@ -224,7 +224,7 @@ public class CompanyJobTests
         });
     }
 
-    static IEnumerable<IControl> Tree(IControl control)
+    internal static IEnumerable<IControl> Tree(IControl control)
     {
         yield return control;
         var children = control is ControlCollection collection ? Enumerable.Range(0, collection.Count).Select(i => collection[i])
@@ -391,6 +391,20 @@ static class TestGame
         {
             mouse.Update(new XnaMouseState((int)at.X, (int)at.Y, 0, down ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
             ui.Update(mouse, time, true);
+        }
+    }
+
+    /// <summary>
+    /// The mouse wheel turned down by some notches at one point, one notch a frame.
+    /// </summary>
+    public static void Wheel(UIHandler ui, Vector2 at, int notches)
+    {
+        InputMouse mouse = new InputMouse();
+        int value = Microsoft.Xna.Framework.Input.Mouse.GetState().ScrollWheelValue;
+        for (int i = 0; i < notches; i++)
+        {
+            mouse.Update(new XnaMouseState((int)at.X, (int)at.Y, value -= 120, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            ui.Update(mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60f)), true);
         }
     }
 

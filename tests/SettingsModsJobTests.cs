@@ -67,6 +67,28 @@ public class SettingsModsJobTests
                 writer.Write(file);
                 writer.Save(file.File);
 
+                // The mods screen's editor on that file: the mouse opens the company row's
+                // dropdown and picks another company, which the editor saves.
+                IXVIRO.UI.MainMenu.MainMenuBack.Open(main.engine);
+                var mods = new IXVIRO.UI.MainMenu.ModsUI(main.engine);
+                IXVIRO.UI.MainMenu.MainMenuBack.Show((IControl)typeof(IXVIRO.UI.MainMenu.ModsUI).GetField("main_control", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(mods));
+                TestGame.Call(mods, "EditMod", header);
+                TestGame.Call(mods, "SelectCategory", "vehicles.define");
+                void ClickOn(Func<IEnumerable<IControl>, IControl> which)
+                {
+                    TestGame.Draw(10);
+                    var control = which(CompanyJobTests.Tree(main.engine.UI.controls));
+                    var box = control.GetRectangleGlobal().CollisionRectangle;
+                    TestGame.Click(control.Ui, new Microsoft.Xna.Framework.Vector2((box.x1 + box.x2) / 2, (box.y1 + box.y2) / 2));
+                }
+                TestGame.Draw(10);
+                TestGame.Wheel(main.engine.UI, new Microsoft.Xna.Framework.Vector2(900, 400), 10);
+                ClickOn(tree => CompanyJobTests.Tree(tree.OfType<Grid>().Last(g => CompanyJobTests.Tree(g).OfType<Label>().Any(l => l.Text == "company"))).OfType<Button>().First());
+                ClickOn(tree => tree.OfType<Label>().Last(l => l.Text == "vehicle_company_railworks"));
+                TestGame.Draw(2);
+                Assert.Contains("company = vehicle_company_railworks;", File.ReadAllText(path + "vehicles.define"));
+                IXVIRO.UI.MainMenu.MainMenuBack.Close();
+
                 ModsManager.EnableMod(header.Path);
                 ModsManager.Save();
                 // As the mod screen's Reload: data reloads with the mods, then the menu's scene.
@@ -77,7 +99,7 @@ public class SettingsModsJobTests
                 Assert.False(ModsManager.safe_mode);
                 Assert.True(ModsManager.Loaded(header.Path));
                 var vehicle = Assert.IsType<RoadVehicleEntity>(main.engine.Data.GetLoadData("job_test_bus"));
-                Assert.Equal(33, vehicle.Capacity);
+                Assert.Equal((33, "vehicle_company_railworks"), (vehicle.Capacity, vehicle.Company.Name));
             }
             finally
             {

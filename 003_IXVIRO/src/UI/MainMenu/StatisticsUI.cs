@@ -217,7 +217,7 @@ namespace IXVIRO.UI.MainMenu
             {
                 main_collection = new ControlCollection(ContentRectangle.Zero);
                 main_collection.Margin_local = new FloatSpace(MainData.Size_button, 0);
-                main_collection.horizontal_alignment = HorizontalAlignment.Left;
+                main_collection.horizontal_alignment = HorizontalAlignment.Stretch;
 
                 ScrollSettings scroll_settings = ContentPreset.GetScrollSettings();
                 scroll_settings.history = "stats";
@@ -443,7 +443,7 @@ namespace IXVIRO.UI.MainMenu
         private void AddLine(string text, ref int y)
         {
             ControlCollection line = new ControlCollection(new ContentRectangle(0, y, 0, MainData.Size_button, 1));
-            line.horizontal_alignment = HorizontalAlignment.Left;
+            line.horizontal_alignment = HorizontalAlignment.Stretch;
             main_collection.Transfer(line);
             y += (int)line.Size_local_total.Y;
 
@@ -460,7 +460,7 @@ namespace IXVIRO.UI.MainMenu
         private void AddLine(string text, string value, ref int y)
         {
             ControlCollection line = new ControlCollection(new ContentRectangle(0, y, 0, MainData.Size_button, 1));
-            line.horizontal_alignment = HorizontalAlignment.Left;
+            line.horizontal_alignment = HorizontalAlignment.Stretch;
             main_collection.Transfer(line);
             y += (int)line.Size_local_total.Y;
 
@@ -476,7 +476,7 @@ namespace IXVIRO.UI.MainMenu
             float width_right = right.GetSizeText.X;
 
             Image separator = new Image(MainData.Panel_load_separator);
-            separator.horizontal_alignment = HorizontalAlignment.Left;
+            separator.horizontal_alignment = HorizontalAlignment.Stretch;
             separator.vertical_alignment = VerticalAlignment.Center;
             // Margins come from measured text widths, so long labels or values shorten the
             // separator. If the texts together are wider than the row, the margins exceed the
@@ -613,7 +613,7 @@ namespace IXVIRO.UI.MainMenu
         {
             y += MainData.Size_button;
             Grid grid = new Grid(new ContentRectangle(0, y, 0, MainData.Size_button * 2, 1), 3, 2);
-            grid.horizontal_alignment = HorizontalAlignment.Left;
+            grid.horizontal_alignment = HorizontalAlignment.Stretch;
             grid.Margin_local = new FloatSpace(0, MainData.Margin_content);
             main_collection.Transfer(grid);
             y += (int)grid.Size_local_total.Y;
@@ -716,7 +716,7 @@ namespace IXVIRO.UI.MainMenu
             ContentRectangle rect = new ContentRectangle(0, 2, 0, MainData.Margin_content_items, 1);
             ISpriteUI sp = MainData.Panel_fill_box_back;
             Panel panel = new Panel(rect, sp);
-            panel.horizontal_alignment = HorizontalAlignment.Left;
+            panel.horizontal_alignment = HorizontalAlignment.Stretch;
             panel.vertical_alignment = VerticalAlignment.Bottom;
             panel.Margin_local = new FloatSpace(MainData.Margin_content, 0, 0, 0);
             panel.use_multi_texture = true;

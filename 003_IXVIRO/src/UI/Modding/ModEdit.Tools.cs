@@ -51,7 +51,7 @@ namespace IXVIRO.UI.Modding
             }
 
             var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
-            _grid.horizontal_alignment = HorizontalAlignment.Center;
+            _grid.horizontal_alignment = HorizontalAlignment.Stretch;
             _grid.mouse_pass = false;
             _grid.OnMouseStillTime += () =>
             {
@@ -75,7 +75,7 @@ namespace IXVIRO.UI.Modding
             // same instance whose selector and callback were built by the caller.
             var _button = ButtonPresets.DropdownBlack(new(0, 0, width, 0), () => { return settings; }, Edit.Engine);
             _button.horizontal_alignment = HorizontalAlignment.Left;
-            _button.vertical_alignment = VerticalAlignment.Center;
+            _button.vertical_alignment = VerticalAlignment.Stretch;
             _button.Margin_local = new(MainData.Margin_content, 0, 200, 0);
             _grid.Transfer(_button, 1, 0);
 
@@ -288,7 +288,7 @@ namespace IXVIRO.UI.Modding
             var _current = Definition.GetString(name, original);
 
             var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
-            _grid.horizontal_alignment = HorizontalAlignment.Center;
+            _grid.horizontal_alignment = HorizontalAlignment.Stretch;
             _grid.mouse_pass = false;
             _grid.OnMouseStillTime += () =>
             {
@@ -380,7 +380,7 @@ namespace IXVIRO.UI.Modding
             var _current = Definition.GetString(name, original.GetHex());
 
             var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
-            _grid.horizontal_alignment = HorizontalAlignment.Center;
+            _grid.horizontal_alignment = HorizontalAlignment.Stretch;
             _grid.mouse_pass = false;
             _grid.OnMouseStillTime += () =>
             {
@@ -481,7 +481,7 @@ namespace IXVIRO.UI.Modding
             var _current = Definition.GetString(name, original.ToString());
 
             var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
-            _grid.horizontal_alignment = HorizontalAlignment.Center;
+            _grid.horizontal_alignment = HorizontalAlignment.Stretch;
             _grid.mouse_pass = false;
             _grid.OnMouseStillTime += () =>
             {
@@ -576,7 +576,7 @@ namespace IXVIRO.UI.Modding
         public void AddWealth(string name, string tooltip, long min, long max, long original, bool add_cents = true)
         {
             var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
-            _grid.horizontal_alignment = HorizontalAlignment.Center;
+            _grid.horizontal_alignment = HorizontalAlignment.Stretch;
             _grid.mouse_pass = false;
             if (add_cents)
             {
@@ -698,7 +698,7 @@ namespace IXVIRO.UI.Modding
             var _current = Definition.GetString(name, original.ToString());
 
             var _grid = new Grid(new ContentRectangle(0, 0, 0, MainData.Size_button), 2, 1, SizeType.Weight);
-            _grid.horizontal_alignment = HorizontalAlignment.Center;
+            _grid.horizontal_alignment = HorizontalAlignment.Stretch;
             _grid.mouse_pass = false;
             _grid.OnMouseStillTime += () =>
             {
