@@ -170,7 +170,7 @@ namespace IXVIRO.Data
             }
         }
 
-        private string GetSaveFile() => Main.GetUserDataPath() + "user.ini";
+        private string GetSaveFile() => Main.GetAppDataPath() + "user.ini";
 
         private int GetID()
         {
@@ -189,6 +189,8 @@ namespace IXVIRO.Data
             IniIO io = new();
             io.WriteKey("ID", ID);
             io.WriteKey("IT", IT);
+            // On a first start the answer can come before Main.Initialize creates the folder.
+            System.IO.Directory.CreateDirectory(Main.GetAppDataPath());
             io.Save(GetSaveFile(), false);
             SendFlag("v", Main.Version_game.ToString());
         }
