@@ -1,6 +1,7 @@
 // Stand-in for the game's analytics collection server: accepts IXVIRO.Data.Connection on this
 // machine, answers its "hi" handshake with an ID and logs every message that arrives.
 using System.Net;
+using System.Text;
 using PriraVio.IO;
 using PriraVio.Utility;
 
@@ -18,6 +19,12 @@ while (true)
 
 void Receive(TcpConnection connection, ReadingStream stream)
 {
+    // ErrorHandle's crash report is no string message but a MultiPartSavingStream with header "c".
+    if (stream.CompareLocalBytes(Encoding.Unicode.GetBytes("c")))
+    {
+        LogCrash(stream);
+        return;
+    }
     string type = stream;
     switch (type)
     {
@@ -46,10 +53,32 @@ void Receive(TcpConnection connection, ReadingStream stream)
         case "fed":
             byte category = stream;
             string text = stream, language = stream;
-            log.WriteLine($"feedback category={category} language={language} save={(bool)stream}: {text}");
+            bool save = stream;
+            log.WriteLine($"feedback category={category} language={language} save={(save ? (int)stream + " bytes" : "no")}: {text}");
             break;
         default:
             log.WriteLine($"data {type}");
             break;
     }
+}
+
+// Reads the parts as MultiPartReadingStream does: part count, offsets, names, then each part's
+// compressed flag; the "error" part holds both versions, fps, delta and the error text.
+void LogCrash(ReadingStream stream)
+{
+    stream.pos = 2;
+    long[] offsets = new long[(int)stream];
+    for (int i = 0; i < offsets.Length; i++)
+        offsets[i] = stream;
+    string[] names = new string[offsets.Length];
+    for (int i = 0; i < names.Length; i++)
+        names[i] = stream;
+    int error = Array.IndexOf(names, "error");
+    stream.pos = (int)offsets[error];
+    bool compressed = stream;
+    byte[] part = stream.GetSection((error == offsets.Length - 1 ? stream.Length : (int)offsets[error + 1]) - stream.pos).ToArray();
+    ReadingStream report = new ReadingStream(compressed ? Compressor.DecodeAsBytes(part) : part);
+    string game = report, data = report;
+    float fps = report, delta = report;
+    log.WriteLine($"crash parts={string.Join(",", names)} game={game} data={data} fps={fps} delta={delta}: {(string)report}");
 }
