@@ -395,20 +395,6 @@ static class TestGame
     }
 
     /// <summary>
-    /// The mouse wheel turned down by some notches at one point, one notch a frame.
-    /// </summary>
-    public static void Wheel(UIHandler ui, Vector2 at, int notches)
-    {
-        InputMouse mouse = new InputMouse();
-        int value = Microsoft.Xna.Framework.Input.Mouse.GetState().ScrollWheelValue;
-        for (int i = 0; i < notches; i++)
-        {
-            mouse.Update(new XnaMouseState((int)at.X, (int)at.Y, value -= 120, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
-            ui.Update(mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60f)), true);
-        }
-    }
-
-    /// <summary>
     /// Runs whole program frames: the scene, its panels and their drawing.
     /// </summary>
     public static void Draw(int count)

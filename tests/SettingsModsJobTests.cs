@@ -69,6 +69,9 @@ public class SettingsModsJobTests
 
                 // The mods screen's editor on that file: the mouse opens the company row's
                 // dropdown and picks another company, which the editor saves.
+                // A menu page left by an earlier test first leaves the screen.
+                IXVIRO.UI.MainMenu.MainMenuBack.Close();
+                TestGame.Draw(30);
                 IXVIRO.UI.MainMenu.MainMenuBack.Open(main.engine);
                 var mods = new IXVIRO.UI.MainMenu.ModsUI(main.engine);
                 IXVIRO.UI.MainMenu.MainMenuBack.Show((IControl)typeof(IXVIRO.UI.MainMenu.ModsUI).GetField("main_control", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(mods));
@@ -76,14 +79,18 @@ public class SettingsModsJobTests
                 TestGame.Call(mods, "SelectCategory", "vehicles.define");
                 void ClickOn(Func<IEnumerable<IControl>, IControl> which)
                 {
-                    TestGame.Draw(10);
+                    TestGame.Draw(2);
                     var control = which(CompanyJobTests.Tree(main.engine.UI.controls));
-                    var box = control.GetRectangleGlobal().CollisionRectangle;
-                    TestGame.Click(control.Ui, new Microsoft.Xna.Framework.Vector2((box.x1 + box.x2) / 2, (box.y1 + box.y2) / 2));
+                    var box = control.GetRectangleGlobal().global;
+                    TestGame.Click(control.Ui, new Microsoft.Xna.Framework.Vector2(box.x + box.width / 2, box.y + box.height / 2));
                 }
+                IControl Dropdown(IEnumerable<IControl> tree) =>
+                    CompanyJobTests.Tree(tree.OfType<Grid>().Last(g => CompanyJobTests.Tree(g).OfType<Label>().Any(l => l.Text == "company"))).OfType<Button>().First();
+                // The list scrolled until the row is in the middle of the screen.
                 TestGame.Draw(10);
-                TestGame.Wheel(main.engine.UI, new Microsoft.Xna.Framework.Vector2(900, 400), 10);
-                ClickOn(tree => CompanyJobTests.Tree(tree.OfType<Grid>().Last(g => CompanyJobTests.Tree(g).OfType<Label>().Any(l => l.Text == "company"))).OfType<Button>().First());
+                var content = (IControl)typeof(IXVIRO.UI.MainMenu.ModsUI).GetField("collection_content", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(mods);
+                content.Location_local -= new Microsoft.Xna.Framework.Vector2(0, (Dropdown(CompanyJobTests.Tree(main.engine.UI.controls)).GetRectangleGlobal().global.y - 300) / content.GetRectangleGlobal().global.zoom);
+                ClickOn(Dropdown);
                 ClickOn(tree => tree.OfType<Label>().Last(l => l.Text == "vehicle_company_railworks"));
                 TestGame.Draw(2);
                 Assert.Contains("company = vehicle_company_railworks;", File.ReadAllText(path + "vehicles.define"));
