@@ -173,12 +173,10 @@ public class CompanyJobTests
             {
                 var slice = Tree(scene.Selection.Floaters.Last.Main_control).OfType<Button>()
                     .First(b => b.Graphics is RadialButtonGraphics radial && radial.from == 0f);
-                var label = Tree(slice).OfType<Label>().First().GetRectangleGlobal().CollisionRectangle;
-                TestGame.Click(scene.UI, new Vector2((label.x1 + label.x2) / 2, (label.y1 + label.y2) / 2));
+                TestGame.Click(Tree(slice).OfType<Label>().First());
                 TestGame.Draw(20);
                 var button = Tree(scene.Engine.UI.controls).OfType<Button>().Last(b => Tree(b).OfType<Label>().Any(l => l.Text == agree));
-                var box = button.GetRectangleGlobal().CollisionRectangle;
-                TestGame.Click(scene.Engine.UI, new Vector2((box.x1 + box.x2) / 2, (box.y1 + box.y2) / 2));
+                TestGame.Click(button);
                 TestGame.Draw(20);
             }
             Assert.Equal(0.1f, player.Shares.GetOwnedBy(player));
@@ -392,6 +390,15 @@ static class TestGame
             mouse.Update(new XnaMouseState((int)at.X, (int)at.Y, 0, down ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
             ui.Update(mouse, time, true);
         }
+    }
+
+    /// <summary>
+    /// A left click at the middle of a control, in the interface that holds it.
+    /// </summary>
+    public static void Click(IControl control)
+    {
+        var box = control.GetRectangleGlobal().global;
+        Click(control.Ui, new Vector2(box.x + box.width / 2, box.y + box.height / 2));
     }
 
     /// <summary>

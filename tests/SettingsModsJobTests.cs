@@ -80,9 +80,7 @@ public class SettingsModsJobTests
                 void ClickOn(Func<IEnumerable<IControl>, IControl> which)
                 {
                     TestGame.Draw(2);
-                    var control = which(CompanyJobTests.Tree(main.engine.UI.controls));
-                    var box = control.GetRectangleGlobal().global;
-                    TestGame.Click(control.Ui, new Microsoft.Xna.Framework.Vector2(box.x + box.width / 2, box.y + box.height / 2));
+                    TestGame.Click(which(CompanyJobTests.Tree(main.engine.UI.controls)));
                 }
                 IControl Dropdown(IEnumerable<IControl> tree) =>
                     CompanyJobTests.Tree(tree.OfType<Grid>().Last(g => CompanyJobTests.Tree(g).OfType<Label>().Any(l => l.Text == "company"))).OfType<Button>().First();
