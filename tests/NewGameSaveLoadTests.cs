@@ -49,6 +49,19 @@ public class NewGameSaveLoadTests
     }
 
     [Fact]
+    public void RandomStart_BuysThePlayersFirstHub_InACountryOfMoreThanEightCities()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic, ai_count = 0, random_start = true }, scene =>
+        {
+            TestGame.Start(scene);
+            TestGame.Frames(scene, 2);
+            Company player = scene.Session.GetPlayer();
+            Assert.Equal(1, player.Hubs);
+            Assert.True(scene.Cities[player.GetHub(0).City].GetCountry(scene).Cities.Length > 8);
+        });
+    }
+
+    [Fact]
     public void Time_PausedStandsStill_AndEachFasterSpeedRunsTheClockFaster()
     {
         TestGame.Run(new NewGameCustom { game_mode = GameMode.Classic, ai_count = 0 }, scene =>
