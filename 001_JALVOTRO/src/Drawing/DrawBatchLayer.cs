@@ -147,7 +147,7 @@ namespace JALVOTRO.Drawing
                     {
                         // With no task held back, the last run is filled right here on the calling
                         // thread.
-                        Add(current_batch, settings, start, end, 0, thread_reference);
+                        Add(current_batch, settings, start, end, _thread_pos, thread_reference);
                     }
                     else
                     {
