@@ -1096,6 +1096,11 @@ namespace JALVOTRO.Drawing.FreeType {
             }
 
             if (rast == null) {
+                if (letter == char_default) {
+                    var empty = new SpriteFont.Glyph() { Character = letter };
+                    glyphs.Insert(empty);
+                    return empty;
+                }
                 // A missing glyph reuses the placeholder's atlas area under its own character, so
                 // later lookups hit the cache instead of searching the fonts again.
                 var glyth = GetGlypth(new GlyphRef(char_default));
@@ -1134,6 +1139,8 @@ namespace JALVOTRO.Drawing.FreeType {
             // which succeeds after IncreaseSize.
             if (tree == null) {
                 Lacks_space = true;
+                if (letter == char_default)
+                    return new SpriteFont.Glyph() { Character = letter };
                 return GetGlypth(new GlyphRef(char_default));
             }
 
@@ -1229,7 +1236,7 @@ namespace JALVOTRO.Drawing.FreeType {
             }
             /// <summary>Gets the stored glyph for the given character, or an empty glyph if none is stored.</summary>
             public SpriteFont.Glyph Get(GlyphRef find) {
-                // Only reads are locked here. Insert is reached only from LoadGlyph, inside
+                // Reads and inserts share this lock. Insert is reached only from LoadGlyph, inside
                 // GetGlypth's lock(this) or Preload.
                 lock (this.hash) {
                     if (this.hash.TryGetValue(find, out GlyphRef res)) {
@@ -1242,8 +1249,10 @@ namespace JALVOTRO.Drawing.FreeType {
             public void Insert(SpriteFont.Glyph glyph) {
                 // The index is taken before Add, so it equals the position the glyph is about to
                 // occupy.
-                this.hash.Add(new GlyphRef(glyph.Character, this.glyphs.Count));
-                this.glyphs.Add(glyph);
+                lock (this.hash) {
+                    this.hash.Add(new GlyphRef(glyph.Character, this.glyphs.Count));
+                    this.glyphs.Add(glyph);
+                }
             }
         }
         /// <summary>
