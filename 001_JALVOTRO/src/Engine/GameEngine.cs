@@ -339,9 +339,10 @@ namespace JALVOTRO.Engine
         {
             CreateScene(scene);
             // The newly created scene sits last, so removing index 0 until one remains leaves only
-            // it. Removed scenes are not disposed here.
+            // it. Removed scenes are disposed here.
             while (scenes.Count > 1)
             {
+                scenes[0].Dispose();
                 scenes.RemoveAt(0);
             }
 
