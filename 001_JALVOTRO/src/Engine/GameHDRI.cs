@@ -328,10 +328,10 @@ namespace JALVOTRO.Engine
 
         private Stream GetStream()
         {
-            // Data restored from a saved section is read from there by ID; otherwise from the
-            // cache file on disk.
+            // Data restored from a saved section is read from there by its stored file ID;
+            // otherwise from the cache file on disk.
             if (section != null)
-                return section.GetStream(ID);
+                return section.GetStream(section_id);
             return GameEngineData.GetStream(path);
         }
 
@@ -423,6 +423,7 @@ namespace JALVOTRO.Engine
                 Stream source = GetStream();
                 // Compressor.Load fills info with the extra values Save stored, here the size.
                 ReadingStream stream = Compressor.Load(source, info);
+                Size = info[0];
                 source.Dispose();
                 texture = new TextureCube(engine.Device, Size, true, SurfaceFormat.Vector4);
                 irradiance = new TextureCube(engine.Device, Size_irradiance, false, SurfaceFormat.Vector4);
