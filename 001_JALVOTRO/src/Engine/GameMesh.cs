@@ -154,11 +154,11 @@ namespace JALVOTRO.Engine {
 		}
 
 		/// <summary>
-		/// Only the four listed extensions map to ".emesh"; any other path is returned unchanged,
-		/// which makes the cache path equal the source path.
+		/// The four listed extensions map to ".emesh"; any other path has its extension changed
+		/// to ".emesh".
 		/// </summary>
 		private string GetCompressed() {
-			string comp_path = path;
+			string comp_path = System.IO.Path.ChangeExtension(path, ".emesh");
 			if (path.EndsWith(".obj"))
 				comp_path = path.Replace(".obj", ".emesh");
 			else if (path.EndsWith(".dae"))
@@ -330,8 +330,7 @@ namespace JALVOTRO.Engine {
                 Reload();
                 Dispose();
             }
-            string path = this.path.Replace(".obj", ".emesh");
-            path = path.Replace(".dae", ".emesh");
+            string path = GetCompressed();
             // The stored path is relative to the engine data path so the saved data does not
             // depend on the install folder.
             path = path.Replace(header.Engine.Data_path, "");
