@@ -140,7 +140,8 @@ namespace JALVOTRO.Engine
 				// this one. It is unloaded only after the swap.
 				GameSprite old = data.sprites[tile.ID] as GameSprite;
 				data.ReplaceSprite(this, tile);
-				old?.Unload();
+				if(old != null && old.Texture != Texture)
+					old.Unload();
 			}
 			else
 				lock(data.sprites)
@@ -408,7 +409,7 @@ namespace JALVOTRO.Engine
 			else
 			{
 				s += false;
-				s += Texture.Name;
+				s += Texture?.Name ?? "";
 			}
 			// A missing overlay is written as an empty name, so the field count stays fixed.
 			if(Overlay != null)
@@ -431,11 +432,11 @@ namespace JALVOTRO.Engine
 			else
 			{
 				// This read must happen to keep the stream aligned with the saved texture name,
-				// even though matching below uses path.
+				// and matching below uses that name.
 				string name = stream;
 				for(int i=0; i < header.Engine.Data.textures.Count; i++)
 				{
-					if(header.Engine.Data.textures[i].Name == path)
+					if(header.Engine.Data.textures[i].Name == name)
 					{
 						Texture = header.Engine.Data.textures[i];
 						break;
