@@ -113,8 +113,10 @@ namespace JALVOTRO.Engine {
 		public void AddOrReplace(GameEngineData data) {
 			GameMesh check = data.GetMesh(Name);
 			if (check != null) {
-				data.meshes.Remove(check);
-				data.meshes.Add(this);
+				lock (data.meshes) {
+					data.meshes.Remove(check);
+					data.meshes.Add(this);
+				}
 				check.Dispose();
 				return;
 			}

@@ -114,9 +114,12 @@ namespace JALVOTRO.Engine
 
             if (replace != null)
             {
-                // The swap runs outside the lock that guards the plain add below.
-                data.textures.Remove(replace);
-                data.textures.Add(this);
+                // The swap runs under the same lock that guards the plain add below.
+                lock (data.textures)
+                {
+                    data.textures.Remove(replace);
+                    data.textures.Add(this);
+                }
 
                 replace.Unload();
                 return;
