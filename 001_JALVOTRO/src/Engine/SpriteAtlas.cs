@@ -295,7 +295,7 @@ namespace JALVOTRO.Engine
             FlushTasks();
 
             int new_size = Width + Chunk_size;
-            if (resize && new_size <= Max_size)
+            if (resize && new_size <= Math.Min(Max_size, 16384))
             {
                 var task = Utility.GraphicsWrap.AddTask(() =>
                 {
@@ -485,7 +485,7 @@ namespace JALVOTRO.Engine
 
             for (int a = 0; a < items.Count; a++)
             {
-                if (items[a].Preload && !items[a].Loaded)
+                if (items[a] != null && items[a].Preload && !items[a].Loaded)
                     sort.Add(items[a]);
             }
 
