@@ -49,6 +49,8 @@ public class Assimp : IDisposable
 
         for(int i = 0; i < m.Bones.Count; i++)
         {
+            if(bones[i] == null)
+                continue;
             var bone = GetBone(m, bones[i].Name);
 
             if(bone != null && bone.HasVertexWeights)
@@ -113,15 +115,17 @@ public class Assimp : IDisposable
         if(channel == null)
             return null;
 
-        // The key count comes from the position keys only. Scaling and rotation keys are read at
-        // the same indices, so they need at least as many entries.
+        // The key count comes from the position keys. A channel with fewer scaling or rotation
+        // keys holds its last one.
         AnimationItems result = new(channel.PositionKeyCount);
 
         for(int i = 0; i < channel.PositionKeyCount; i++)
         {
             result.position[i] = new Vector3(channel.PositionKeys[i].Value.X, channel.PositionKeys[i].Value.Y, channel.PositionKeys[i].Value.Z);
-            result.scale[i] = new Vector3(channel.ScalingKeys[i].Value.X, channel.ScalingKeys[i].Value.Y, channel.ScalingKeys[i].Value.Z);
-            result.rotation[i] = new Quaternion(channel.RotationKeys[i].Value.X, channel.RotationKeys[i].Value.Y, channel.RotationKeys[i].Value.Z, channel.RotationKeys[i].Value.W);
+            var s = channel.ScalingKeys[Math.Min(i, channel.ScalingKeys.Count - 1)].Value;
+            var r = channel.RotationKeys[Math.Min(i, channel.RotationKeys.Count - 1)].Value;
+            result.scale[i] = new Vector3(s.X, s.Y, s.Z);
+            result.rotation[i] = new Quaternion(r.X, r.Y, r.Z, r.W);
         }
 
         return result;
@@ -142,8 +146,10 @@ public class Assimp : IDisposable
             // (x, z, −y).
             positions[i] = new Vector3(mesh.Vertices[i].X, mesh.Vertices[i].Z, -mesh.Vertices[i].Y);
             normals[i] = new Vector3(mesh.Normals[i].X, mesh.Normals[i].Z, -mesh.Normals[i].Y);
-            tangents[i] = new Vector3(mesh.Tangents[i].X, mesh.Tangents[i].Z, -mesh.Tangents[i].Y);
-            uvs[i] = new Vector2(a[i].X, a[i].Y);
+            if(mesh.Tangents.Count > 0)
+                tangents[i] = new Vector3(mesh.Tangents[i].X, mesh.Tangents[i].Z, -mesh.Tangents[i].Y);
+            if(a.Count > 0)
+                uvs[i] = new Vector2(a[i].X, a[i].Y);
         }
 
         var indices = mesh.GetIndices();
