@@ -133,8 +133,9 @@ public class Camera3D : ICamera
     /// </summary>
     public Vector3 ToWorld3D(Vector2 position)
     {
+        var start = ToWorld3D(new Vector3(position.X, position.Y, 0));
         var result = ToWorld3D(new Vector3(position.X, position.Y, 1));
-        result = (result - pos) / (pos.Y - result.Y) * pos.Y + pos;
+        result = (result - start) / (start.Y - result.Y) * start.Y + start;
         result.Y = 0;
 
         return result;
@@ -154,7 +155,14 @@ public class Camera3D : ICamera
         Vector4 result = Vector4.Transform(new Vector4(position.X , position.Y, 1, 1), matrix_to_world);
         var v3Result = new Vector3(result.X, result.Y, result.Z) / result.W;
 
-        v3Result = (v3Result - pos) / Vector3.Distance(pos, v3Result) * position.Z + pos;
+        Vector3 origin = pos;
+        if(ortho > 0)
+        {
+            Vector3 forward = Vector3.Normalize(target - pos);
+            origin = v3Result - forward * Vector3.Dot(v3Result - pos, forward);
+        }
+
+        v3Result = (v3Result - origin) / Vector3.Distance(origin, v3Result) * position.Z + origin;
 
         return v3Result;
     }
