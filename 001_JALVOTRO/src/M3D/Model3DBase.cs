@@ -93,22 +93,31 @@ public abstract class Model3DBase
 		GrowArray<Vector2> textcoords = new GrowArray<Vector2>(8);
 		GrowArray<uint> indices = new GrowArray<uint>(8);
 
+		int vertexOffset = 0;
+
 		for (int i = 0; i < model.Count; i++)
 		{
 			Model3DBase current = model.GetModel(i);
+			int baseVertex = vertexOffset;
+			vertexOffset += current.Vertices.Length;
 			vertices.Add(current.Vertices);
 			normals.Add(current.Normals);
 			tangents.Add(current.Tangents);
 			textcoords.Add(current.Textcoords);
 
-			// Only Model3DBig parts contribute indices, and they are appended unchanged, not
-			// offset by earlier vertex counts.
+			// Only Model3DBig parts contribute indices, offset by earlier vertex counts.
 			if (current is not Model3DBig big)
 			{
 				continue;
 			}
 
-			indices.Add(big.Indices);
+			uint[] shifted = new uint[big.Indices.Length];
+			for (int j = 0; j < shifted.Length; j++)
+			{
+				shifted[j] = big.Indices[j] + (uint)baseVertex;
+			}
+
+			indices.Add(shifted);
         }
 
 		return new Model3DBig(vertices.ToArray(), normals.ToArray(), tangents.ToArray(), textcoords.ToArray(), indices.ToArray());
@@ -202,13 +211,13 @@ public abstract class Model3DBase
 			// resolution 3 starts at vertex 3.
 			int y = vert_pos / (resolution - 1);
 
-			indices[i] = (ushort)(vert_pos + y);
-			indices[i+1] = (ushort)(vert_pos + y + 1 + resolution);
-			indices[i+2] = (ushort)(vert_pos + y + 1);
+			indices[i] = (uint)(vert_pos + y);
+			indices[i+1] = (uint)(vert_pos + y + 1 + resolution);
+			indices[i+2] = (uint)(vert_pos + y + 1);
 
-			indices[i+3] = (ushort)(vert_pos + y);
-			indices[i+4] = (ushort)(vert_pos + y + resolution);
-			indices[i+5] = (ushort)(vert_pos + y + 1 + resolution);
+			indices[i+3] = (uint)(vert_pos + y);
+			indices[i+4] = (uint)(vert_pos + y + resolution);
+			indices[i+5] = (uint)(vert_pos + y + 1 + resolution);
 		}
 
 		return new Model3DBig(vertices, normals, tangents, textcoords, indices);
