@@ -23,7 +23,7 @@ public class OBJIO
 
     private void Read(string path)
     {
-        // Lines are split on single spaces, so tabs or double spaces yield empty tokens.
+        // Lines are split on spaces and tabs, and empty tokens are dropped.
         string[] data = File.ReadAllLines(path);
         string key;
 
@@ -40,9 +40,9 @@ public class OBJIO
             }
 
             // split the current line up by spaces (literally what is between "" in this comment)
-            index = data[i].Split(' ');
+            index = data[i].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             // there is no data, so move on
-            if (index.Length == 1)
+            if (index.Length <= 1)
             {
                 continue;
             }
@@ -121,7 +121,8 @@ public class OBJIO
         {
             if (parts.Length == 1)
             {
-                v = vt = vn = GetInt(parts[0]) - 1;
+                v = vn = GetInt(parts[0]) - 1;
+                vt = -1;
             }
             else if (parts.Length == 2)
             {
@@ -166,7 +167,7 @@ public class OBJIO
             vertices.Add(this.vertices[faces[i].v]);
 
             // put normal data to the normals array
-            normals.Add(this.normals[faces[i].vn]);
+            normals.Add(this.normals.Count > 0 ? this.normals[faces[i].vn] : Vector3.Zero);
 
             // put texture coordinates to the texture's array (if given)
             textcoords.Add(faces[i].vt >= 0 ? this.textcoords[faces[i].vt] : Vector2.Zero);
