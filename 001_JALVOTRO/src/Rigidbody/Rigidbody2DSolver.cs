@@ -145,18 +145,19 @@ public class Rigidbody2DSolver
         float cor                           = 0.0f;
         Vector2 relative_velocity           = GetVelocity(a, collision.point_a, delta) - GetVelocity(b, collision.point_b, delta);
         // With restitution 0, contacts do not bounce. The second term pushes apart by penetration
-        // depth, scaled by 1/(delta*20).
-        Vector2 impulse_magnitude__nominator  = -(1 + cor) * relative_velocity * collision.normal;
-        impulse_magnitude__nominator       += (rigid_bodies[a].mass + rigid_bodies[b].mass) * collision.depth * collision.normal / delta / 20;
+        // depth, scaled by 1/(delta*20). The normal points from a to b and a takes the negated
+        // impulse, so a closing speed (positive dot) gives a positive impulse.
+        Vector2 impulse_magnitude__nominator  = new Vector2((1 + cor) * Vector2.Dot(relative_velocity, collision.normal));
+        impulse_magnitude__nominator       += new Vector2((rigid_bodies[a].mass + rigid_bodies[b].mass) * collision.depth / delta / 20);
         
         Vector2 impulse_magnitude__denominator = new Vector2(1 / (rigid_bodies[a].mass) + 1 / rigid_bodies[b].mass);
         Vector2 rotational_effect               = collision.point_a - rigid_bodies[a].position;
         Vector2 rotational_effect_2             = collision.point_b - rigid_bodies[b].position;
-        rotational_effect                       = rotational_effect * collision.normal * rotational_effect/ rigid_bodies[a].moment_of_inertia;
-        rotational_effect_2                     = rotational_effect_2 * collision.normal * rotational_effect_2 / rigid_bodies[b].moment_of_inertia;
-        impulse_magnitude__denominator          += (rotational_effect + rotational_effect_2) * collision.normal;
+        rotational_effect                       = new Vector2(Cross(rotational_effect, collision.normal) * Cross(rotational_effect, collision.normal) / rigid_bodies[a].moment_of_inertia);
+        rotational_effect_2                     = new Vector2(Cross(rotational_effect_2, collision.normal) * Cross(rotational_effect_2, collision.normal) / rigid_bodies[b].moment_of_inertia);
+        impulse_magnitude__denominator          += rotational_effect + rotational_effect_2;
             
-        Vector2 impulse_magnitude           = impulse_magnitude__nominator / impulse_magnitude__denominator;
+        Vector2 impulse_magnitude           = impulse_magnitude__nominator / impulse_magnitude__denominator * collision.normal;
 
         Vector2 m1 = GetM(a, collision.point_a);
         Vector2 m2 = GetM(b, collision.point_b);
@@ -164,6 +165,11 @@ public class Rigidbody2DSolver
             
         UpdateImpulse(a, collision.point_a, - impulse_magnitude);
         UpdateImpulse(b, collision.point_b, impulse_magnitude);
+    }
+
+    private static float Cross(Vector2 u, Vector2 v)
+    {
+        return u.X * v.Y - u.Y * v.X;
     }
 
     private void UpdateImpulse(int id, Vector2 position, Vector2 impulse)
@@ -179,7 +185,7 @@ public class Rigidbody2DSolver
         Vector2 linear_velocity     = rigid_bodies[id].velocity + rigid_bodies[id].impulse_linear / rigid_bodies[id].mass;
         float angular_velocity      = rigid_bodies[id].angular_velocity + rigid_bodies[id].impulse_angular / rigid_bodies[id].moment_of_inertia;
             
-        Vector2 total               = linear_velocity + (point - rigid_bodies[id].position + linear_velocity * delta) * angular_velocity;
+        Vector2 total               = linear_velocity + new Vector2(-(point.Y - rigid_bodies[id].position.Y + linear_velocity.Y * delta), point.X - rigid_bodies[id].position.X + linear_velocity.X * delta) * angular_velocity;
             
         return total;
     }
