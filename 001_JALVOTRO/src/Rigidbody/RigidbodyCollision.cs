@@ -27,7 +27,7 @@ public class RigidbodyCollision
         else if (a.Collision is RigidRectangle ca2)
         {
             // Circle-rectangle is solved with the circle first, then the points are swapped so
-            // that point_a belongs to a. The normal and depth are not flipped.
+            // that point_a belongs to a, and the normal is negated. The depth is not flipped.
             if (b.Collision is RigidCircle cb && Solve(b, cb, a, ca2))
                 return FlipPoints();
             if (b.Collision is RigidRectangle cb2) return Solve(a, ca2, b, cb2);
@@ -67,7 +67,7 @@ public class RigidbodyCollision
     {
         // Moves the circle centre into the rectangle's local frame so the clamp works on
         // axis-aligned extents.
-        Vector2 local_position      = RigidbodyUtility.GetRotated(a.position - b.position, b.angle);
+        Vector2 local_position      = RigidbodyUtility.GetRotated(a.position - b.position, -b.angle);
             
         Vector2 nearest_point       = local_position;
         if      (local_position.X < -cb.width_half)     nearest_point.X = -cb.width_half;
@@ -94,7 +94,7 @@ public class RigidbodyCollision
         }
         else
         {
-            local_position  = RigidbodyUtility.GetRotated(nearest_point, -b.angle);
+            local_position  = RigidbodyUtility.GetRotated(nearest_point, b.angle);
             normal          = Vector2.Normalize(-local_position);
             point_a       = a.position + normal * ca.radius;
             depth           = -(depth - ca.radius);
@@ -116,10 +116,10 @@ public class RigidbodyCollision
         Vector2 bl      = RigidbodyUtility.GetRotated(new Vector2(-cb.width_half, cb.height_half), b.angle);
         Vector2 br      = RigidbodyUtility.GetRotated(new Vector2(cb.width_half, cb.height_half), b.angle);
             
-        tl              = RigidbodyUtility.GetRotated(tl + normal, a.angle);
-        tr              = RigidbodyUtility.GetRotated(tr + normal, a.angle);
-        bl              = RigidbodyUtility.GetRotated(bl + normal, a.angle);
-        br              = RigidbodyUtility.GetRotated(br + normal, a.angle);
+        tl              = RigidbodyUtility.GetRotated(tl + normal, -a.angle);
+        tr              = RigidbodyUtility.GetRotated(tr + normal, -a.angle);
+        bl              = RigidbodyUtility.GetRotated(bl + normal, -a.angle);
+        br              = RigidbodyUtility.GetRotated(br + normal, -a.angle);
             
         if (!RigidbodyUtility.CollidesRect(RigidbodyUtility.GetBounds(ca), RigidbodyUtility.GetBounds(tl, tr, bl, br)))
             return false;
@@ -132,6 +132,7 @@ public class RigidbodyCollision
         Vector2 temp = point_a;
         point_a = point_b;
         point_b = temp;
+        normal = -normal;
         return true;
     }
 }
