@@ -145,7 +145,7 @@ namespace JALVOTRO.UI.Control
             {
                 // The cull rectangle is the parent's draw rectangle, found by removing this
                 // control's own location from the offset again.
-                DrawCulled(layer, this.opacity * opacity, offset, Parent.GetRectangle().GetDrawRectangle(offset - rectangle.global.Location));
+                DrawCulled(layer, opacity, offset, Parent.GetRectangle().GetDrawRectangle(offset - rectangle.global.Location));
             }
             else
             {
