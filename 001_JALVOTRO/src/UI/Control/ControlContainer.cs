@@ -189,8 +189,11 @@ namespace JALVOTRO.UI.Control
             if (control == content)
             {
                 content = null;
-                control.Parent = null;
-                control.Close();
+                if (control.Parent == this)
+                {
+                    control.Parent = null;
+                    control.Close();
+                }
                 OnContentUnset.Invoke();
             }
         }
