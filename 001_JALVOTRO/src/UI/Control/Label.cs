@@ -69,7 +69,7 @@ namespace JALVOTRO.UI.Control
 
             float x = font.MeasureString(text, max_zoom, markup, true).X;
             if (x > width)
-                Zoom_local = width / x;
+                Zoom_local = max_zoom * width / x;
             else
                 Zoom_local = max_zoom;
         }
