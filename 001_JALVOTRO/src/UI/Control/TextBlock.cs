@@ -660,7 +660,7 @@ public class TextBlock : Label {
 			}
 			word_width = font.MeasureLimitedString(text.AsSpan(split, i - split), multi_line, rectangle.global.zoom, true, markup).X;
 			if (text[i] == '\n') {
-				lines.Add(i);
+				lines.Add(i + 1);
 				pos_y += height;
 				width = 0;
 			} else if (width + word_width > multi_line * rectangle.global.zoom) {
@@ -763,6 +763,9 @@ public class TextBlock : Label {
 		int split = 0;
 		float word_width = 0;
 		for (int i = 0; i < text.Length; ++i) {
+			if (!FreeFontSystem.CanSplitAfter(text[i], false)) {
+				continue;
+			}
 			word_width = font.MeasureLimitedString(text.AsSpan(split, i - split), multi_line, rectangle.global.zoom, true, markup).X;
 
 			// Check if the new word will fit on the current line
@@ -1075,7 +1078,7 @@ public class TextBlock : Label {
 			}
 			float to = position.X + font.MeasureLimitedString(text.AsSpan(last, b_end - last), multi_line * 10, rectangle.global.zoom, true, markup).X;
 			var r = new VectorRectangle(from, position.Y, to, position.Y + scale);
-			selection!.Draw(layer, r, opacity, Zoom);
+			selection?.Draw(layer, r, opacity, Zoom);
 
 			if (b_start - last > 0) {
 				font.DrawLimitedString(layer, text.AsSpan(last, b_start - last), position, color, multi_line * 10, rectangle.global.zoom, markup: markup);
