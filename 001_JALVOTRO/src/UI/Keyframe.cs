@@ -33,7 +33,7 @@ namespace JALVOTRO.UI
             float pos = 0;
             steps.Add(pos);
             // Stops once the step drops to 0.01, which sets how many points the curve has.
-            while (step > 0.01f)
+            while (Math.Abs(step) > 0.01f)
             {
                 pos += step;
                 steps.Add(pos);
