@@ -224,6 +224,7 @@ namespace JALVOTRO.UI
                         if (Control is not null && (Control.button & Button) > 0)
                         {
                             Control.MousePress(this);
+                            control_pressed = true;
                         }
                     }
                     else
