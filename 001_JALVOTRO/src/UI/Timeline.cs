@@ -13,6 +13,7 @@ namespace JALVOTRO.UI
         private Keyframe[] keys;
         private int count;
         private float total_seconds;
+        private float start_offset;
         public Action<IControl, object, object, float> OnInterpolate;
         public Func<IControl, object> GetFirstKey;
 
@@ -67,15 +68,16 @@ namespace JALVOTRO.UI
                 keys[i].second += seconds;
             }
             total_seconds += seconds;
+            start_offset += seconds;
         }    
 
         /// <summary>
-        /// first_key is the value before the first keyframe; times at or before zero apply it, and
-        /// times past the end apply the last key.
+        /// first_key is the value before the first keyframe; times at or before the start offset
+        /// (zero unless Offset was called) apply it, and times past the end apply the last key.
         /// </summary>
         internal void Update(IControl control, float second, object first_key)
         {
-            if(second <= 0.0)
+            if(second <= start_offset)
             {
                 OnInterpolate(control, first_key, first_key, 0);
                 return;
@@ -94,9 +96,9 @@ namespace JALVOTRO.UI
                 {
                     if (i == 0)
                     {
-                        // The first segment starts at zero, so the fraction is time over the first
-                        // key's end.
-                        OnInterpolate(control, first_key, keys[i].obj, keys[i].Curve(second / keys[i].second));
+                        // The first segment starts at the start offset, so the fraction is time
+                        // since the offset over the first key's span from it.
+                        OnInterpolate(control, first_key, keys[i].obj, keys[i].Curve((second - start_offset) / (keys[i].second - start_offset)));
                     }
                     else
                     {
