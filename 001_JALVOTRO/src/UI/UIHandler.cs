@@ -323,7 +323,8 @@ namespace JALVOTRO.UI
             for (int i = 0; i < nested_controls.Count; i++)
             {
                 // The parent already has an entry: a non-tooltip replaces a tooltip, a second
-                // tooltip is discarded, and a popup is added as its own entry with no main parent.
+                // tooltip is discarded, and a popup is added as its own entry for that parent, or
+                // with close_other closes with the old one.
                 if (nested_controls[i].Main_parent == parent)
                 {
                     if (replace_if_first || (nested_controls[i].tooltip && !tooltip))
@@ -342,9 +343,16 @@ namespace JALVOTRO.UI
                         {
                             nested_controls[i].Close(this);
                         }
-                        // An entry built with a null main parent always fails Valid, so the next
-                        // pruning pass closes it.
-                        nested_controls.Add(new NestedControl(null, control));
+                        // Without close_other the new entry keeps the parent as its main parent,
+                        // with the same settings as any other root entry. With close_other it gets
+                        // no main parent and closes on the next prune, so opening again from the
+                        // same parent closes both.
+                        nested_controls.Add(new NestedControl(close_other ? null : parent, control, null, check_for_mouse_over));
+                        if (mouse_over_limit != null)
+                        {
+                            nested_controls.Last.mouse_over_limit = mouse_over_limit;
+                        }
+                        nested_controls.Last.tooltip = tooltip;
                         return;
                     }
                 }
