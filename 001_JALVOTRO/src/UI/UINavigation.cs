@@ -378,7 +378,7 @@ namespace JALVOTRO.UI
 
         public void Reset()
         {
-            state = 0;
+            state = 2;
             Delta = 0;
         }
     }
