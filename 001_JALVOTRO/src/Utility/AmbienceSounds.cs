@@ -166,8 +166,10 @@ namespace JALVOTRO.Utility
             items.CopyTo(new_items, 0);
             new_items[items.Length] = new AmbienceSoundItem(sound, true);
 
-            // priorities_sorted keeps its old length after this. The index for a new item only
-            // enters the sort when the sorted array covers it.
+            // priorities_sorted grows with items, so the index for a new item enters the next
+            // sort.
+            Array.Resize(ref priorities_sorted, new_items.Length);
+            priorities_sorted[items.Length] = items.Length;
             items = new_items;
 
             return true;
@@ -199,7 +201,6 @@ namespace JALVOTRO.Utility
         {
             // The volume is clamped to 0..1 and then multiplied by the sound's own volume and by
             // factor.
-            volume *= factor;
             for (int i = 0; i < items.Length; i++)
                 if (items[i].Sound == sound)
                 {
