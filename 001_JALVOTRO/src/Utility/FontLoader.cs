@@ -93,7 +93,7 @@ namespace JALVOTRO.Utility
             var padding_down = (byte)stream;
             var padding_left = (byte)stream;
             // This read decides the value of spacing, and the block end resets pos afterwards.
-            var horizonal_spacing = (float)stream;
+            var horizonal_spacing = (byte)stream;
             var vertical_spacing = (byte)stream;
             var border = (byte)stream;
 
