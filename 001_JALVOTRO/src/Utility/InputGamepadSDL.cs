@@ -22,6 +22,11 @@ namespace JALVOTRO.Utility {
 
 		private GamePadState[] states;
 
+		/// <summary>
+		/// SDL device index of the joystick currently being read by Update(IntPtr).
+		/// </summary>
+		private int device_index;
+
 		public string debug;
 
 		public int Devices {
@@ -56,13 +61,14 @@ namespace JALVOTRO.Utility {
 			int joysticks = SDL.SDL_NumJoysticks();
 
 			for (int i = 0; i < joysticks; i++) {
+				device_index = i;
 				Update(SDL.SDL_JoystickOpen(i));
 			}
 		}
 
 		private void Update(IntPtr id) {
-			int gamepad_id = SDL.SDL_JoystickInstanceID(id);
-			// The SDL instance ID is used as the slot index, so IDs below zero or past the last
+			int gamepad_id = device_index;
+			// The SDL device index is used as the slot index, so indices below zero or past the last
 			// slot are skipped, as are devices SDL does not treat as game controllers.
 			if (gamepad_id < 0 || gamepad_id >= states.Length || SDL.SDL_IsGameController(gamepad_id) == SDL.SDL_bool.SDL_FALSE) {
 				return;
