@@ -43,19 +43,19 @@ namespace JALVOTRO.Utility {
         }
 
         public void PressLeft() {
-            Update(new MouseState((int)mouse_screen.X, (int)mouse_screen.Y, scroll_wheel, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            Update(new MouseState((int)mouse_screen.X, (int)mouse_screen.Y, last_scroll_value, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
         }
 
         public void PressRight() {
-            Update(new MouseState((int)mouse_screen.X, (int)mouse_screen.Y, scroll_wheel, ButtonState.Released, ButtonState.Released, ButtonState.Pressed, ButtonState.Released, ButtonState.Released));
+            Update(new MouseState((int)mouse_screen.X, (int)mouse_screen.Y, last_scroll_value, ButtonState.Released, ButtonState.Released, ButtonState.Pressed, ButtonState.Released, ButtonState.Released));
         }
 
         public void Place(Vector2 position) {
-            Update(new MouseState((int)position.X, (int)position.Y, scroll_wheel, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            Update(new MouseState((int)position.X, (int)position.Y, last_scroll_value, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
         }
 
         public void Update() {
-            Update(new MouseState((int)mouse_screen.X, (int)mouse_screen.Y, scroll_wheel, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            Update(new MouseState((int)mouse_screen.X, (int)mouse_screen.Y, last_scroll_value, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
         }
 
         public void Update(MouseState state) {
