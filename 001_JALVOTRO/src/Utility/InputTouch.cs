@@ -119,6 +119,7 @@ public class InputTouch
     private void Idle()
     {
         InputKey.NextState(ref state, false);
+        Pressed_frames = 0;
 
         // Idle frames only start counting once the release has finished and the state has reached
         // Up.
