@@ -31,13 +31,14 @@ namespace JALVOTRO.Utility
         public static new ReadingStream GetSafe(string path)
         {
             ReadingStream stream;
+            var spinner = new System.Threading.SpinWait();
 
             while (true) {
                 try {
                     stream = System.IO.File.Exists(path) ? new ReadingStream(path) : null;
                     break;
                 }
-                catch { continue; }
+                catch (System.IO.IOException) { spinner.SpinOnce(); continue; }
             }
 
             return stream;

@@ -84,8 +84,9 @@ public class ReadingStream
     public static ReadingStream? GetSafe(string path)
     {
         ReadingStream? stream;
+        var spinner = new System.Threading.SpinWait();
 
-        // Retries until the file can be read, which spins while it stays locked; a missing file
+        // Retries while the file stays locked, waiting a little longer each time; a missing file
         // returns null.
         while (true)
         {
@@ -93,8 +94,9 @@ public class ReadingStream
             {
                 stream = !File.Exists(path) ? null : new(path);
             }
-            catch
+            catch (IOException)
             {
+                spinner.SpinOnce();
                 continue;
             }
 
