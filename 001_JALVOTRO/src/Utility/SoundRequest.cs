@@ -27,7 +27,7 @@ public class SoundRequest
 		Instance = instance;
 		Instance.Play();
 
-		Update( position, strength, screen_size, 1 );
+		Update( position, strength, screen_size, 0 );
 	}
 
 	public void Update( Vector2 position, float strength, Vector2 screen_size, float pitch )
