@@ -103,10 +103,12 @@ namespace PriraVio.DefReader
                 }
             }
             // The last character of the range is excluded, matching GetEndPos and GetExitPos,
-            // which return the position of the next '#'.
-            if (definition_start < end - 1)
+            // which return the position of the next '#'; a range ending at the end of the text
+            // keeps its last character.
+            int stop = end == text.Length ? end : end - 1;
+            if (definition_start < stop)
             {
-                result.Append(text.Slice(definition_start, end - 1 - definition_start));
+                result.Append(text.Slice(definition_start, stop - definition_start));
             }
         }
 
@@ -199,8 +201,8 @@ namespace PriraVio.DefReader
         }
 
         /// <summary>
-        /// Finds where the current branch ends: the next directive at depth 0, stepping over nested
-        /// #if ... #endif pairs.
+        /// Finds where the current branch ends: the next #elif, #else or #endif at depth 0, stepping
+        /// over nested #if ... #endif pairs.
         /// </summary>
         static int GetEndPos(ReadOnlySpan<char> text, int pos)
         {
@@ -221,7 +223,7 @@ namespace PriraVio.DefReader
                     {
                         depth++;
                     }
-                    else if (depth == 0)
+                    else if (depth == 0 && (NextReads(text, pos, Const_else) || NextReads(text, pos, Const_elif)))
                     {
                         return pos;
                     }
