@@ -178,6 +178,10 @@ namespace PriraVio.DefReader
                         break;
                 }
             }
+            if (!ReferenceEquals(current, parent))
+            {
+                reader.ThrowException("Curly bracket \"{\" is not closed.");
+            }
         }
 
         IMethod TryReadMethod(string text)
