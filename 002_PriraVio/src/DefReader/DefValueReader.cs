@@ -286,6 +286,7 @@ namespace PriraVio.DefReader
             for (int pos = start; pos <= end; pos++)
             {
                 char character = text[pos];
+                if (is_comment_line && character != '\n') continue;
                 switch (character)
                 {
                     case '\r':
@@ -293,11 +294,12 @@ namespace PriraVio.DefReader
 
                     //comments
                     case '/':
-                        // Both slashes of "//" are skipped, but is_comment_line is never checked,
-                        // so the comment text itself is still copied.
-                        if (pos < end && text[pos + 1] == '/')
+                        // Both slashes of "//" are skipped, and the rest of the line is left out
+                        // until the next newline; "://" of a web address is kept.
+                        if (pos < end && text[pos + 1] == '/' && (pos == start || text[pos - 1] != ':'))
                         {
                             is_comment_line = true;
+                            pos++;
                             continue;
                         }
                         break;
