@@ -169,8 +169,8 @@ public class IniIO
     public void WriteBlank()
     {
         EnsureCapacity();
-        // The blank slot holds whatever string was there before, or null in a new array.
-        count++;
+        // The blank slot holds an empty string.
+        lines[count++] = "";
     }
 
     public bool Contains(string name)
