@@ -55,7 +55,7 @@ public class SavingStream
         if (Count + bytes.Length > data.Length)
         {
             // Doubling keeps appends cheap; the loop covers writes bigger than the current size.
-            int new_size = data.Length * 2;
+            int new_size = Math.Max(data.Length * 2, 1);
             while (Count + bytes.Length > new_size)
                 new_size *= 2;
 
