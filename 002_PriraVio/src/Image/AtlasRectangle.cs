@@ -16,8 +16,8 @@ public struct AtlasRectangle
     /// <summary>
     /// Setting Width keeps Left fixed and moves Right.
     /// </summary>
-    public int Width { get => x2 - x; set => x2 = value - x; }
-    public int Height { get => y2 - y; set => y2 = value - y; }
+    public int Width { get => x2 - x; set => x2 = value + x; }
+    public int Height { get => y2 - y; set => y2 = value + y; }
 
     public AtlasRectangle(int x, int y, int width, int height)
     {
