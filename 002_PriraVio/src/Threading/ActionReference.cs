@@ -6,7 +6,16 @@ namespace PriraVio.Threading
 	public class ActionReference
 	{
 		Action action;
-		public bool In_progress { get => !Monitor.TryEnter(this); }
+		public bool In_progress
+		{
+			get
+			{
+				if (!Monitor.TryEnter(this))
+					return true;
+				Monitor.Exit(this);
+				return false;
+			}
+		}
 		public bool Finished { get => action == null; }
 
 		public ActionReference(Action action)
@@ -18,9 +27,15 @@ namespace PriraVio.Threading
 		{
 			if (Monitor.TryEnter(this))
 			{
-				action?.Invoke();
-				action = null;
-				Monitor.Exit(this);
+				try
+				{
+					action?.Invoke();
+				}
+				finally
+				{
+					action = null;
+					Monitor.Exit(this);
+				}
 			}
 		}
 		public void Complete(Action wait_action)
