@@ -101,9 +101,17 @@ namespace PriraVio.Threading
 			{
 				lock (alive_ids)
 					alive_ids.Add(Thread.CurrentThread.ManagedThreadId);
-				action.Invoke();
-				lock (alive_ids)
-					alive_ids.Remove(t => t == Thread.CurrentThread.ManagedThreadId);
+				try
+				{
+					action.Invoke();
+				}
+				finally
+				{
+					lock (alive_ids)
+						alive_ids.Remove(t => t == Thread.CurrentThread.ManagedThreadId);
+					alive.Increment(-1);
+				}
+				return;
 			}
 			alive.Increment(-1);
 		}

@@ -127,6 +127,8 @@ public class ThreadWorkers
         }
         catch (Exception e)
         {
+            lock (this)
+                Threads_in_progress--;
             Handle_error?.Invoke(e);
         }
     }
