@@ -91,7 +91,7 @@ namespace PriraVio.Utility
 		public int NextInt(int min, int max)
 		{
 			pos = hash[pos];
-			return (int)((max - min) * Get_float + min + 0.5f);
+			return (int)System.Math.Floor((max - min) * Get_float + min + 0.5f);
 		}
 	}
 }
