@@ -32,7 +32,7 @@ namespace PriraVio.Utility
 		{ return a.X * b.X + a.Y * b.Y; }
 
 		/// <summary>
-		/// A zero vector makes Sqrt divide by a zero guess and throw DivideByZeroException.
+		/// A zero vector has zero length, so dividing by it throws DivideByZeroException.
 		/// </summary>
 		public void Normalize()
 		{
@@ -67,6 +67,8 @@ namespace PriraVio.Utility
 		/// </summary>
 		public static decimal Sqrt(decimal x, decimal? guess = null)
 		{
+			if (x == 0)
+				return 0;
 			guess = guess ?? x/2;
 			var ans = x / guess.Value;
 			var next_guess = (guess.Value + ans) / 2;
