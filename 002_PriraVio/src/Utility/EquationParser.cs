@@ -32,6 +32,12 @@ namespace PriraVio.Utility
             /// though text remains.
             /// </summary>
             public bool force_finish = false;
+            /// <summary>
+            /// Set when the next operand is to be negated or marked as a divisor; PerformOperation
+            /// applies and clears them on the first operand it receives.
+            /// </summary>
+            public bool negate = false;
+            public bool divisor = false;
 
             public char this[int i]
             {
@@ -57,8 +63,7 @@ namespace PriraVio.Utility
             }
 
             /// <summary>
-            /// Reads a name up to whitespace or one of + - * /, so a name written directly before
-            /// '%' or ')' absorbs that character and will not match; an unknown name yields null.
+            /// Reads a name up to whitespace or one of + - * / % ); an unknown name yields null.
             /// </summary>
             public SmartNumber? GetVariable()
             {
@@ -73,7 +78,7 @@ namespace PriraVio.Utility
                     {
                         break;
                     }
-                    else if (Text[pos] == '+' || Text[pos] == '-' || Text[pos] == '*' || Text[pos] == '/')
+                    else if (Text[pos] == '+' || Text[pos] == '-' || Text[pos] == '*' || Text[pos] == '/' || Text[pos] == '%' || Text[pos] == ')')
                     {
                         break;
                     }
@@ -184,9 +189,9 @@ namespace PriraVio.Utility
             {
                 return PerformOperation(SmartNumber.Get(ReadNumber(state)), state);
             }
-            // A non-digit on the last character cannot start an operand, so it evaluates to the
+            // An operator or '(' on the last character has no operand, so it evaluates to the
             // default value.
-            if (state.pos + 1 >= state.Text.Length)
+            if (state.pos + 1 >= state.Text.Length && (c == '/' || c == '+' || c == '-' || c == '('))
             {
                 return SmartNumber.Get();
             }
@@ -200,6 +205,7 @@ namespace PriraVio.Utility
                 }
                 else
                 {
+                    state.divisor = true;
                     right2 = GetNext(state);
                 }
                 // Marks the operand as a divisor so a following '/' multiplies it instead, giving
@@ -224,6 +230,7 @@ namespace PriraVio.Utility
             else if (c == '-')
             {
                 state.pos++;
+                state.negate = !state.negate;
                 SmartNumber right;
                 if (char.IsDigit(state.NextChar()))
                 {
@@ -234,8 +241,7 @@ namespace PriraVio.Utility
                     right = GetNext(state);
                 }
                 // Subtraction is stored as adding a negated operand, which is why ReadOperation
-                // maps '-' to Add.
-                right.Multiply(-1L);
+                // maps '-' to Add; PerformOperation negates the first operand it receives.
                 return PerformOperation(right, state);
             }
             else if (c == '(')
@@ -258,6 +264,12 @@ namespace PriraVio.Utility
                 // copied back.
                 ParseState tmp = new ParseState(state.Text, state.Variables);
                 tmp.pos = state.pos;
+                // A cast applies only to the operand after it, so its parse stops at the next
+                // operator.
+                if (state.Text[state.pos - 1] == ')')
+                {
+                    tmp.operation = (Operation)byte.MaxValue;
+                }
                 SmartNumber number = GetNext(tmp);
                 if (float_bool)
                 {
@@ -283,6 +295,16 @@ namespace PriraVio.Utility
 
         private static SmartNumber PerformOperation(SmartNumber left, ParseState state)
         {
+            if (state.negate)
+            {
+                left.Multiply(-1L);
+                state.negate = false;
+            }
+            if (state.divisor)
+            {
+                left.div = true;
+                state.divisor = false;
+            }
             Operation operation = ReadOperation(state);
             // Saved because the recursive call below lowers the level for the right-hand operand,
             // and it is restored afterwards.
@@ -444,6 +466,13 @@ namespace PriraVio.Utility
                     {
                         state.Invalidate("Invalid e notation");
                         break;
+                    }
+                    // Fraction digits are scaled before the exponent is read, so the exponent
+                    // characters are not counted as digits.
+                    if (decimal_start != -1)
+                    {
+                        result /= Pow(10, state.pos - decimal_start - 1);
+                        decimal_start = -1;
                     }
                     state.pos++;
                     // The exponent is read recursively as a decimal; Pow only handles whole
