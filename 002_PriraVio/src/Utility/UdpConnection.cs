@@ -29,7 +29,7 @@ namespace PriraVio.Utility
 			public void GenerateFullData(ReadOnlySpan<byte> data)
 			{
 				Data = new byte[data.Length + 8];
-				BitConverter.GetBytes(data.Length).CopyTo(Data, 0);
+				BitConverter.GetBytes(data.Length + 4).CopyTo(Data, 0);
 				BitConverter.GetBytes(ID).CopyTo(Data, 4);
 				data.CopyTo(Data.AsSpan(8));
 			}
@@ -193,7 +193,12 @@ namespace PriraVio.Utility
 				return;
 			}
 
-			ReadingStream stream = new ReadingStream(data.ToArray());
+			Span<byte> ack = stackalloc byte[8];
+			BitConverter.TryWriteBytes(ack, 4);
+			data.GetSpan().Slice(0, 4).CopyTo(ack.Slice(4));
+			Socket.Send(ack);
+
+			ReadingStream stream = new ReadingStream(data.GetSpan().Slice(4).ToArray());
 			state = State.Idle;
 			on_data_get.Invoke(stream);
 			UpdateIdle();
