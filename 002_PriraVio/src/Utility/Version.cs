@@ -67,7 +67,7 @@ namespace PriraVio.Utility
 			if (Major >= version.Major)
 				return true;
 
-			else if (Minor >= version.Minor)
+			else if (Major == version.Major && Minor >= version.Minor)
 				return true;
 
 			return false;
