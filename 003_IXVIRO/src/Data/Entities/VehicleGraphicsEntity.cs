@@ -416,6 +416,8 @@ public class VehicleGraphicsEntity : ILoadData, IDisposable, IDataSave, INamedDa
 
         scene.override_pass = null;
         SetTint(scene.Models[0], Color.White);
+        if (Shadows < 1 && Shadows > 0)
+            scene.Models[0].children[scene.Models[0].children.Count - 1].albedo = Color.White * Shadows;
     }
 
     private void SetTint(JALVOTRO.Engine.InstanceModel model, Color color)
