@@ -35,9 +35,9 @@ namespace IXVIRO.Data
                 Handled = true;
             }
 
-            // Update runs before the null check below, so this line requires Main.Connection to be
-            // set.
-            Main.Connection.Update();
+            // Update runs before the null check below, so this line skips it when Main.Connection is
+            // not set.
+            Main.Connection?.Update();
             string error = string.Concat(e.Message, "\n", e);
 
             // The local log is written first, so something is kept even when the server cannot be
