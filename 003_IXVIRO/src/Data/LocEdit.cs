@@ -119,7 +119,7 @@ public static class LocEdit
 
 		// Row 0 is the header. Rows with no key cell are skipped, and so is a missing value cell,
 		// which leaves the stored value unchanged.
-		for (int i = 1; i < sheet.PhysicalNumberOfRows; i++)
+		for (int i = 1; i <= sheet.LastRowNum; i++)
 		{
 			IRow row = sheet.GetRow(i);
 
