@@ -115,8 +115,13 @@ public static class Localization
 				array[i] = defValueArray.GetWordCount();
 				continue;
 			}
-			DefValueArray definition = DefValueParser.Get(GetText(languages[i] + "_core"), "");
-			definition.AddOrReplaceInformation(DefValueParser.Get(GetText(languages[i]), ""));
+			DefValueArray definition = DefValueParser.Get(GetText(languages[i]), "");
+			if (Exists(languages[i] + "_core"))
+			{
+				DefValueArray core = DefValueParser.Get(GetText(languages[i] + "_core"), "");
+				core.AddOrReplaceInformation(definition);
+				definition = core;
+			}
 			array[i] = defValueArray.GetMissingWordCount(definition);
 		}
 		return array;
