@@ -136,6 +136,8 @@ public class SteamQueryResults
 				{
 
 					// A failed download shows the empty panel instead of an icon.
+					lock(downloading)
+						downloading.Remove(url);
 					icons[index]=MainData.Panel_empty;
 					return;
 				}
@@ -152,11 +154,24 @@ public class SteamQueryResults
 						Thread.Sleep(1000);
 					}
 				}
+				if(!File.Exists(local_file))
+					lock(downloading)
+						downloading.Remove(url);
 			}
 		// A task that found the URL already downloading waits here for the other task's file; if
-		// that never appears, this loops forever.
+		// that task fails, this shows the empty panel instead.
 		while(!File.Exists(local_file))
+		{
+			lock(downloading)
+			{
+				if(!downloading.Contains(url))
+				{
+					icons[index]=MainData.Panel_empty;
+					return;
+				}
+			}
 			Thread.Sleep(10);
+		}
 		icons[index]=new GameSprite(url,local_file,"main_atlas",Vector2.Zero,GameEngine.Last);
 	}
 }
