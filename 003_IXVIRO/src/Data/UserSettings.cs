@@ -254,7 +254,7 @@ namespace IXVIRO.Data
 		{
 			if (SteamManager.Steam_deck)
 				return false;
-			return true;
+			return value;
 		}
 
 		private void LoadAppData(GameEngine engine)
@@ -506,11 +506,11 @@ namespace IXVIRO.Data
 					vehicles_amount++;
 			}
 			if (vehicles_quality == 0)
-				return Math.Min((int)(Math.Sqrt(129600 * vehicles_amount * 2) / 512d) + 1, 32);
+				return Math.Min((int)(Math.Sqrt(129600d * vehicles_amount * 2) / 512d) + 1, 32);
 			else if (vehicles_quality == 1)
-				return Math.Min((int)(Math.Sqrt(1458000 * vehicles_amount * 2) / 512d) + 1, 32);
+				return Math.Min((int)(Math.Sqrt(1458000d * vehicles_amount * 2) / 512d) + 1, 32);
 			else
-				return Math.Min((int)(Math.Sqrt(2592000 * vehicles_amount * 2) / 512d) + 1, 32);
+				return Math.Min((int)(Math.Sqrt(2592000d * vehicles_amount * 2) / 512d) + 1, 32);
 		}
 
 		private void ValidateLanguage()
@@ -958,7 +958,7 @@ namespace IXVIRO.Data
 			}
 			VehicleBaseUser.scale = vehicles_scale = s.vehicles_scale;
 
-			GameEngine.Last.Sound_system.SetBackgroundVolume(Main.Settings.audio * music);
+			GameEngine.Last.Sound_system.SetBackgroundVolume(s.audio * s.music);
 
 			run_in_background = s.run_in_background;
 			analytics = s.analytics;
