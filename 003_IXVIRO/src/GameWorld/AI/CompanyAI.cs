@@ -465,7 +465,7 @@ namespace IXVIRO.GameWorld.AI
 
             // The same price expression as the starting value, so equality holds exactly when no
             // hub lowered the minimum.
-            return ul == MainData.Defaults.Hub_price * scene.Session.GetPriceAdjust() / 3;
+            return ul == (long)(MainData.Defaults.Hub_price * scene.Session.GetPriceAdjust() / 3);
         }
 
         /// <summary>
