@@ -60,8 +60,10 @@ namespace IXVIRO.GameWorld.AI
                 return false;
             // Reached only once the old vehicle is gone, so it is not sold twice.
             Current = null;
-            // A route needs one to ten cities; any other count drops the plan.
-            if (Settings.Cities.Count == 0 || Settings.Cities.Count > 10)
+            // A route needs one to ten cities, and at least two for road or rail; any other count
+            // drops the plan.
+            if (Settings.Cities.Count == 0 || Settings.Cities.Count > 10 ||
+                (Settings.Cities.Count < 2 && (Settings.GetVehicleEntity() is TrainEntity || Settings.GetVehicleEntity() is RoadVehicleEntity)))
                 return true;
             Price = 0;
             Hub hub = manager == null ? Settings.Cities[0].GetHub(company.ID) : manager.Hub;
