@@ -334,6 +334,8 @@ namespace IXVIRO.GameWorld.AI
                     }
                     price -= price2;
                 }
+                else if (entity is TrainEntity || entity is RoadVehicleEntity)
+                    continue;
                 else if (entity is ShipEntity && ((SeaPathSearch.GetRoute(cto, cuto, 0).Distance == 0) || distanceto >= Max_distance_road))
                     continue;
                 // Reached by any kind that passed its checks; one city is added per tick.
