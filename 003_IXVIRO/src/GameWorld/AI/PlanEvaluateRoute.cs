@@ -42,7 +42,8 @@ namespace IXVIRO.GameWorld.AI
 
         public void Update(Company company, VehicleBaseUser vehicle, GameScene scene)
         {
-            VehicleBaseUser[] vehicles = GetVehicles(company.Line_manager.GetLine(vehicle), true);
+            Line _line = company.Line_manager.GetLine(vehicle);
+            VehicleBaseUser[] vehicles = _line != null ? GetVehicles(_line, true) : null;
             if (vehicles != null)
                 EvaluateLine(company, vehicles, scene);
         }
@@ -348,6 +349,8 @@ namespace IXVIRO.GameWorld.AI
 							_best.evaluated_on = _best.stops;
 							if (evaluation.samples > 1) {
 								VehicleBaseUser _next = GetNextDowngrade(vehicles);
+								if (_next == _best)
+									_next = GetNextDowngrade(vehicles);
 								// Demand too low for one bigger vehicle may be enough if the next
 								// worst vehicle's load is merged in. That vehicle is sold first so
 								// its riders move to the upgrade.
@@ -457,9 +460,9 @@ namespace IXVIRO.GameWorld.AI
 
 			int range = GetRange(vehicles);
 			VehicleBaseEntity upgrade = GetUpgrade(company, best, manager, range);
-			// The larger model is used only when its minimum load is above the demand, so the
+			// The larger model is used only when the demand is above its minimum load, so the
 			// decision rests on the threshold shown.
-			if(upgrade != null && upgrade.Real_min_passengers > passengers) {
+			if(upgrade != null && passengers > upgrade.Real_min_passengers) {
 				_settings.SetVehicleEntity(upgrade);
 			}
 
