@@ -661,17 +661,17 @@ public class PlanSearchForAVehicle : IAIPlan
         if (road_price == 0)
         {
             has_road = true;
-            // Routes at or beyond the limit keep road_price at 0 here, which becomes -1 below, yet
-            // has_road stays true.
+            // Routes at or beyond the limit keep road_price at 0 here, which becomes -1 below, and
+            // has_road is cleared.
             if (GameScene.GetDistance(settings.Cities[0], settings.Cities.Last) < Max_distance_road)
             {
                 for (int i = 0; i < settings.Cities.Count - 1; i++)
                 {
-                    RoadRoute route = RoadPathSearch.GetRoute(settings.Cities[0], settings.Cities[1], false, Max_distance_road);
+                    RoadRoute route = RoadPathSearch.GetRoute(settings.Cities[i], settings.Cities[i + 1], false, Max_distance_road);
 
                     if (route.Distance > 0)
                     {
-                        road_price = route.GetPrice(MainData.Defaults.Road_price, true, scene.Session);
+                        road_price += route.GetPrice(MainData.Defaults.Road_price, true, scene.Session);
                         distance_road += route.Distance;
                     }
                     else
@@ -681,6 +681,10 @@ public class PlanSearchForAVehicle : IAIPlan
                         break;
                     }
                 }
+            }
+            else
+            {
+                has_road = false;
             }
 
             // A zero price is turned into -1 so the search is not repeated.
@@ -705,11 +709,11 @@ public class PlanSearchForAVehicle : IAIPlan
             {
                 for (int i = 0; i < settings.Cities.Count - 1; i++)
                 {
-                    RoadRoute route = RoadPathSearch.GetRails(settings.Cities[0], settings.Cities[1], false, Max_distance_rail);
+                    RoadRoute route = RoadPathSearch.GetRails(settings.Cities[i], settings.Cities[i + 1], false, Max_distance_rail);
 
                     if (route.Distance > 0)
                     {
-                        rails_price = route.GetPrice(MainData.Defaults.Rails_price, false, scene.Session);
+                        rails_price += route.GetPrice(MainData.Defaults.Rails_price, false, scene.Session);
                         distance_rails += route.Distance;
                     }
                     else
@@ -719,6 +723,10 @@ public class PlanSearchForAVehicle : IAIPlan
                         break;
                     }
                 }
+            }
+            else
+            {
+                has_rails = false;
             }
 
             if (rails_price == 0)
