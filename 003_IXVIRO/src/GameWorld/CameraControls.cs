@@ -325,6 +325,7 @@ namespace IXVIRO.GameWorld
                     rotation += (engine.Gamepad.Thumb_stick_right.current.X - 0.5f) * 3.14f * 2;
                 else if (engine.Gamepad.Thumb_stick_right.current.X < -0.5f)
                     rotation += (engine.Gamepad.Thumb_stick_right.current.X + 0.5f) * 3.14f * 2;
+                Data.Entities.VehicleGraphicsEntity.direction_offset = (int)(rotation / Math.PI * 180) + 270;
                 if (engine.Gamepad.Thumb_stick_right.current.Y != 0 && allow_zoom)
                     delta_zoom -= engine.Gamepad.Thumb_stick_right.current.Y * engine.Gamepad.Thumb_stick_right.current.Y * engine.Gamepad.Thumb_stick_right.current.Y * engine.Metrics.Delta * zoom * 0.004f;
             }
