@@ -293,15 +293,18 @@ namespace IXVIRO.GameWorld
         public T GetClosest<T>(DVector location) where T : class, IUser
         {
             var chunk = Get(location);
-            for (int i = 0; i < chunk.Users.Count; i++)
+            lock (chunk.Users)
             {
-                var user = chunk.Users[i] as T;
-                if (user == null)
-                    continue;
-                // With no radius, only a user at effectively the same position (under 0.00001) is
-                // returned. The first match wins.
-                if (DVector.DistanceSimple(user.Location, location) < 0.00001m)
-                    return user;
+                for (int i = 0; i < chunk.Users.Count; i++)
+                {
+                    var user = chunk.Users[i] as T;
+                    if (user == null)
+                        continue;
+                    // With no radius, only a user at effectively the same position (under 0.00001) is
+                    // returned. The first match wins.
+                    if (DVector.DistanceSimple(user.Location, location) < 0.00001m)
+                        return user;
+                }
             }
             return null;
         }
@@ -310,10 +313,10 @@ namespace IXVIRO.GameWorld
         /// </summary>
         public T GetClosest<T>(DVector location, decimal distance) where T : class, IUser
         {
-            // The scanned box is distance wide, half to each side. Hits are still filtered by the
+            // The scanned box reaches the full distance to each side. Hits are filtered by the
             // full distance, and the scan covers cells between the two clamped corner cells.
-            var chunk_start = Get(new DVector(location.X - distance / 2, location.Y - distance / 2));
-            var chunk_end = Get(new DVector(location.X + distance / 2, location.Y + distance / 2));
+            var chunk_start = Get(new DVector(location.X - distance, location.Y - distance));
+            var chunk_end = Get(new DVector(location.X + distance, location.Y + distance));
             T closest = null;
             decimal closest_distance = 0;
             for (int x = chunk_start.X; x <= chunk_end.X; x++)
@@ -365,8 +368,8 @@ namespace IXVIRO.GameWorld
         /// </summary>
         public T GetClosestStatic<T>(DVector location, decimal distance) where T : class, IStaticUser
         {
-            var chunk_start = Get(new DVector(location.X - distance / 2, location.Y - distance / 2));
-            var chunk_end = Get(new DVector(location.X + distance / 2, location.Y + distance / 2));
+            var chunk_start = Get(new DVector(location.X - distance, location.Y - distance));
+            var chunk_end = Get(new DVector(location.X + distance, location.Y + distance));
             T closest = null;
             decimal closest_distance = 0;
             for (int x = chunk_start.X; x <= chunk_end.X; x++)
@@ -399,8 +402,8 @@ namespace IXVIRO.GameWorld
         /// </summary>
         public RoadUser GetClosestBoughtRoad(DVector location, decimal distance)
         {
-            var chunk_start = Get(new DVector(location.X - distance / 2, location.Y - distance / 2));
-            var chunk_end = Get(new DVector(location.X + distance / 2, location.Y + distance / 2));
+            var chunk_start = Get(new DVector(location.X - distance, location.Y - distance));
+            var chunk_end = Get(new DVector(location.X + distance, location.Y + distance));
             RoadUser closest = null;
             decimal closest_distance = 0;
             for (int x = chunk_start.X; x <= chunk_end.X; x++)
@@ -474,8 +477,8 @@ namespace IXVIRO.GameWorld
         /// </summary>
         public RoadUser GetClosestRoad(DVector location, decimal distance)
         {
-            var chunk_start = Get(new DVector(location.X - distance / 2, location.Y - distance / 2));
-            var chunk_end = Get(new DVector(location.X + distance / 2, location.Y + distance / 2));
+            var chunk_start = Get(new DVector(location.X - distance, location.Y - distance));
+            var chunk_end = Get(new DVector(location.X + distance, location.Y + distance));
             RoadUser closest = null;
             decimal closest_distance = 0;
             for (int x = chunk_start.X; x <= chunk_end.X; x++)
@@ -527,8 +530,8 @@ namespace IXVIRO.GameWorld
         /// </summary>
         public RoadUser GetClosestRail(DVector location, decimal distance)
         {
-            var chunk_start = Get(new DVector(location.X - distance / 2, location.Y - distance / 2));
-            var chunk_end = Get(new DVector(location.X + distance / 2, location.Y + distance / 2));
+            var chunk_start = Get(new DVector(location.X - distance, location.Y - distance));
+            var chunk_end = Get(new DVector(location.X + distance, location.Y + distance));
             RoadUser closest = null;
             decimal closest_distance = 0;
             for (int x = chunk_start.X; x <= chunk_end.X; x++)
