@@ -76,6 +76,9 @@ namespace IXVIRO.GameWorld
             // lookup must see both positions in this order.
             scene.Chunks.RemoveUser(User);
             Location = location;
+            X = (int)(Location.X * 100);
+            Y = (int)(Location.Y * 100);
+            Height = GameScene.World_grid.GetHeight(Location);
             scene.Chunks.AddUser(User);
         }
 
@@ -107,6 +110,9 @@ namespace IXVIRO.GameWorld
             Country_id = country.Id;
             SetData((CityAdd)edit, country.Name.Original);
             Location = edit.Move;
+            X = (int)(Location.X * 100);
+            Y = (int)(Location.Y * 100);
+            Height = GameScene.World_grid.GetHeight(Location);
 
             // A new CityUser is made but the city is not added to scene.Cities again, because it
             // still holds its old slot.
@@ -146,8 +152,8 @@ namespace IXVIRO.GameWorld
             if (Location.X < longitude.X || Location.X > longitude.Y || Location.Y < latitude.X || Location.Y > latitude.Y)
             {
                 // A longitude range past 180 wraps. For example, with a range of 170..190, a city
-                // at -175 passes because -175 <= 190 - 360 = -170.
-                if (longitude.Y > 180 && Location.X <= longitude.Y - 360)
+                // at -175 within the latitude range passes because -175 <= 190 - 360 = -170.
+                if (longitude.Y > 180 && Location.X <= longitude.Y - 360 && Location.Y >= latitude.X && Location.Y <= latitude.Y)
                     return true;
 
                 return false;
