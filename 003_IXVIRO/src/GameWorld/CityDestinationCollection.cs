@@ -609,7 +609,7 @@ namespace IXVIRO.GameWorld
 			if(!city.User.Important && this.Items.Count > 0)
 			{
 				// From here on city is the search origin and primary_city the asking city; the new
-				// destination is still recorded under city.User.
+				// destination is recorded under primary_city.User.
 				city = this.Items[0].Destination;
 			}
 
@@ -679,7 +679,7 @@ namespace IXVIRO.GameWorld
 				}
 
 				density = Math.Max(density, primary_city.User.GetLowestDemandPrice(scene));
-				this.AddNewDestination(city.User, new CityDestination(best, density, 1));
+				this.AddNewDestination(primary_city.User, new CityDestination(best, density, 1));
 			}
 			else
 			{
