@@ -171,7 +171,7 @@ namespace IXVIRO.GameWorld.Commands
             {
                 // Link data is generated only after all points and links exist, so each point sees
                 // its final neighbours.
-                cache[i].GenerateData(scene.Links_road);
+                cache[i].GenerateData(Road ? scene.Links_road : scene.Links_rail);
             }
             //set islands
             for (int i = 0; i < cache.Count; i++)
