@@ -86,6 +86,8 @@ namespace IXVIRO.GameWorld.Commands
             // buy 
             for (int i = 0; i < Route.Road.Length; i++) 
             {
+                if (Route.Road[i].bought && Route.Road[i].owner == Company) continue;
+
                 Route.Road[i].bought = true;
                 Route.Road[i].owner = Company;
 
