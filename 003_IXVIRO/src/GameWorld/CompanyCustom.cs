@@ -41,9 +41,9 @@ public class CompanyCustom : ICompanyInfo {
 
 	public Country GetCountry(GameScene scene) {
 		if (scene.Session == null) { return null!; }
-		// No country is stored, so one is derived from the current frame plus a session seed,
-		// wrapped by the country count; the result changes from frame to frame.
-		return scene.Countries[(scene.Session.Frame + scene.Session.GetSeed("co",1024)) % scene.Countries.Length];
+		// No country is stored, so one is derived from a session seed,
+		// wrapped by the country count; the result stays the same throughout the session.
+		return scene.Countries[scene.Session.GetSeed("co",1024) % scene.Countries.Length];
 	}
 
 	public void GetData(SavingHeader header, SavingStream stream) {
