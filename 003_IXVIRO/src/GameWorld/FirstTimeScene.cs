@@ -291,7 +291,7 @@ namespace IXVIRO.GameWorld
             _back.OnButtonPress += delegate
             {
                 _back.Parent.Mouse_visible = false;
-                _back.Parent.CloseWithAnimation(true);
+                _back.Parent.Parent.Parent.CloseWithAnimation(true);
                 // Clears the unit choice before rebuilding the units screen, which then focuses
                 // imperial.
                 Main.Settings.metric = false;
