@@ -295,9 +295,8 @@ namespace IXVIRO.GameWorld
 
         public void ExitModdingScene()
         {
-            // This returns when the mode is Mod, which is the opposite of the guard in
-            // SetModdingScene. As written, the cleanup below runs only when the mode is not Mod.
-            if (Settings.Game_mode == GameMode.Mod)
+            // Has no effect outside Mod mode, matching the guard in SetModdingScene.
+            if (Settings.Game_mode != GameMode.Mod)
             {
                 return;
             }
