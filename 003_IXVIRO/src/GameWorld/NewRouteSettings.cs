@@ -346,6 +346,10 @@ namespace IXVIRO.GameWorld
 				IVehicleEntity entity = header.LoadEntity<IVehicleEntity>(stream);
 				SetVehicleEntity(entity);
 			}
+			else
+			{
+				vehicle = -1;
+			}
 			Cities = new GrowArray<CityUser>(8);
 			int num = stream;
 			for (int i = 0; i < num; i++)
