@@ -99,7 +99,7 @@ namespace IXVIRO.GameWorld
 			// Keeps cities 0 through current, then puts the destination right after them, so Next
 			// becomes the destination.
 			City[] array = new City[current + 2];
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i <= current; i++)
 			{
 				array[i] = path[i];
 			}
