@@ -156,8 +156,8 @@ namespace IXVIRO.GameWorld
 
 		private static RoadRoute Generate(RoadPathSearchData data, RoadUser a, RoadUser b)
 		{
-			// Step counts the users on every link passed, so the chain array fits the whole route.
-			RoadUser[] chain = new RoadUser[data.current.Step + 1];
+			// Step counts the users on every link before the last; adding the last link's users fits the whole route.
+			RoadUser[] chain = new RoadUser[data.current.Step + data.current.Link.Users];
 			decimal distance = 0;
 			int k = 0;
 			while (data.current != null)

@@ -114,7 +114,7 @@ public class SeaPathSearch
     private static SeaRoute Generate(SeaPathSearchNode node, SeaNodeUser a, SeaNodeUser b, int random)
     {
         // Preparing road store
-        SeaNodeUser[] road = new SeaNodeUser[node.Step + 1];
+        SeaNodeUser[] road = new SeaNodeUser[node.Step + node.Link.Users];
 
         decimal distance = default;
 
