@@ -40,7 +40,7 @@ namespace IXVIRO.GameWorld
             if (route.Cyclic)
             {
                 if (this.Last == 0)
-                    this.Last = route.Cities.Length - 1;
+                    this.Last = route.Cities.Length;
                 this.Last -= 1;
             }
             else if (this.Last >= this.Current)
