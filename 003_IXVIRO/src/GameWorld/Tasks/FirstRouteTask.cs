@@ -67,6 +67,8 @@ public class FirstRouteTask : ITask
         tooltip.AddSeparator();
         CityUser _from = scene.Cities[player.GetHub(0).City].User;
         CityUser _to = GetBestDestination(_from, scene);
+        if (_to == null)
+            return;
         string _info = Localization.GetTasks("management_connect");
         _info = _info.Replace("{x}", _from.GetNameWithIcon(scene));
         _info = _info.Replace("{y}", _to.GetNameWithIcon(scene));

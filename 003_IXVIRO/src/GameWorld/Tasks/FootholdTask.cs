@@ -70,6 +70,8 @@ public class FootholdTask : ITask
         if (player.Hubs == 0) return;
         CityUser _from = scene.Cities[player.GetHub(0).City].User;
         CityUser _to = FirstRouteTask.GetBestDestination(_from, scene);
+        if (_to == null)
+            return;
         string _info = Localization.GetTasks("management_connect");
         _info = _info.Replace("{x}", _from.GetNameWithIcon(scene));
         _info = _info.Replace("{y}", _to.GetNameWithIcon(scene));
