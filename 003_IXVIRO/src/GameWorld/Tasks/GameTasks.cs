@@ -733,14 +733,13 @@ namespace IXVIRO.GameWorld.Tasks
         void GetUpgradeTasks(GrowArray<VehicleBaseUser> vehicles, GrowArray<Potential> items, Company player, Session session, CHash16Bit random)
         {
             // Sorting by model ID makes equal models adjacent, so runs can be found by scanning. A
-            // run is closed only when the next ID differs, so the final run in the list is never
-            // evaluated.
+            // run is closed when the next ID differs or the list ends.
             vehicles.Sort((a, b) => a.Entity_base.ID < b.Entity_base.ID);
             int first = 1;
             int last = 0;
-            for (; first < vehicles.Count; first++)
+            for (; first <= vehicles.Count; first++)
             {
-                if (vehicles[first].Entity_base.ID != vehicles[last].Entity_base.ID)
+                if (first == vehicles.Count || vehicles[first].Entity_base.ID != vehicles[last].Entity_base.ID)
                 {
                     int count = first - last;
                     // Only models used by 3 or more vehicles are considered. The offer needs at
@@ -751,7 +750,7 @@ namespace IXVIRO.GameWorld.Tasks
                         VehicleBaseEntity upgrade = GetUpgrade(vehicles[last], player);
                         if (upgrade != null)
                         {
-                            long price = upgrade.GetPrice(session.Scene, player, vehicles[first].Route.Instructions.Cities[0]);
+                            long price = upgrade.GetPrice(session.Scene, player, vehicles[last].Route.Instructions.Cities[0]);
                             VehicleBaseUser[] upgradeVehicles = GetUpgradeVehicles(vehicles.ToArray(last, count), player, upgrade, session.Scene);
                             if (upgradeVehicles.Length > 1 && price * upgradeVehicles.Length < player.Wealth + System.Math.Max(player.GetLastMonthBalance() / 2, 0))
                             {
