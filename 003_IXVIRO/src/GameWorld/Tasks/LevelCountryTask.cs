@@ -16,6 +16,7 @@ namespace IXVIRO.GameWorld.Tasks
 		int level;
 		float progress;
 		int min;
+		bool minSet;
 		bool finished;
 
 		/// <summary>
@@ -90,11 +91,11 @@ namespace IXVIRO.GameWorld.Tasks
 					progress += country.Cities[i].User.GetFullfilment();
 				}
 			}
-			// min keeps the lowest whole count seen; zero also means not yet set, so a real low of
-			// 0 is overwritten on every update.
-			if ((int)progress < min || min == 0)
+			// min keeps the lowest whole count seen; the first update sets it.
+			if (!minSet || (int)progress < min)
 			{
 				min = (int)progress;
+				minSet = true;
 			}
 		}
 		public void NextMonth(Session session)
@@ -160,6 +161,7 @@ namespace IXVIRO.GameWorld.Tasks
 			country = scene.Countries[(byte)stream];
 			finished = (bool)stream;
 			min = (int)stream;
+			minSet = true;
 			level = (int)stream;
 		}
 	}
