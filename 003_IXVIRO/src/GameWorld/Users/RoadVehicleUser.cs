@@ -256,7 +256,7 @@ namespace IXVIRO.GameWorld.Users
 
         public override DVector GetLocation()
         {
-            if (!Can_move) return Location;
+            if (route == null || !Can_move) return Location;
             return route.GetLocation();
         }
 
