@@ -218,7 +218,7 @@ namespace IXVIRO.GameWorld.Users
             // A chain that closes on itself may yield fewer than two ends.
             if (ends.Count == 2)
                 Link.SetEnds(ends[0], ends[1]);
-            else Link.SetEnds(ends[0]);
+            else Link.SetEnds(ends.Count > 0 ? ends[0] : this);
         }
 
         private void ExpandLink(GrowArray<SeaNodeUser> ends)
