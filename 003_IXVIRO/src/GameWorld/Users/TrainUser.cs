@@ -323,8 +323,9 @@ namespace IXVIRO.GameWorld.Users
 
         public override DVector GetLocation()
         {
-            // A stalled train reports its stored location instead of a point on the route.
-            if (!Can_move)
+            // A train with no route, or a stalled one, reports its stored location instead of a
+            // point on the route.
+            if (route == null || !Can_move)
             {
                 return Location;
             }
