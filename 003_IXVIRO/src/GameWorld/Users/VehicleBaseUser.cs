@@ -260,7 +260,7 @@ namespace IXVIRO.GameWorld.Users
             }
             else if (view == 4)
             {
-                return Color.Lerp(Color.White, LabelPresets.Color_positive, (float)Efficiency.GetCurrentMonth());
+                return Color.Lerp(Color.White, LabelPresets.Color_positive, Efficiency.GetCurrentMonth() / 100f);
             }
 
             return Color.Gray;
