@@ -232,18 +232,17 @@ namespace IXVIRO.GameWorld
         {
             for (int i = 0; i < target_items.Length; i++)
             {
-                if (target_items[i].size == 16 && target_items[i].valid &&
+                if (i != id && target_items[i].size == 16 && target_items[i].valid &&
                     target_items[i].x <= target_items[id].x && target_items[i].y <= target_items[id].y &&
                     target_items[i].x + target_items[i].size > target_items[id].x && target_items[i].y + target_items[i].size > target_items[id].y)
                 {
                     RenderBackupLookup(id, i);
-
-                    LookupReference e = target_items[id];
-                    int width = Size / resolution;
-                    DiscardSize(e.x + e.y * width * 8, e.size);
                     break;
                 }
             }
+            LookupReference e = target_items[id];
+            int width = Size / resolution;
+            DiscardSize(e.x + e.y * width * 8, e.size);
         }
 
         public void Dispose()
@@ -403,7 +402,7 @@ namespace IXVIRO.GameWorld
                     target_items[j].usage = 0;
                     lock (tasks)
                         if (target != null)
-                            tasks.Add(GraphicsWrap.AddTask(() => RenderLookup(j), true));
+                            tasks.Add(GraphicsWrap.AddTask(() => { if (!ready_to_dispose) RenderLookup(j); }, true));
                     return;
                 }
             }
