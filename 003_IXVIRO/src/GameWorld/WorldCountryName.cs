@@ -12,6 +12,7 @@ namespace IXVIRO.GameWorld
         private string original;
         private Country country;
         public byte Country { get { return this.country.Id; } }
+        public bool Has_country => this.country != null;
 
         public WorldCountryName(ReadingStream stream, Version version, GameScene scene) : base(stream, version, scene)
         {
@@ -51,7 +52,7 @@ namespace IXVIRO.GameWorld
         {
             // ushort.MaxValue means no dominating company; any other value indexes
             // Session.Companies.
-            if (country.Dominated != ushort.MaxValue)
+            if (country != null && country.Dominated != ushort.MaxValue)
             {
                 // Tints are a quarter of full strength, so the label tint stays faint over the
                 // map.

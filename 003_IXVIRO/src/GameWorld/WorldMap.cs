@@ -619,7 +619,7 @@ namespace IXVIRO.GameWorld
                 {
                     for (int i = 0; i < scene.Country_names.Length; i++)
                     {
-                        if (scene.Country_names[i].Valid(bounds, offset, zoom))
+                        if (scene.Country_names[i].Has_country && scene.Country_names[i].Valid(bounds, offset, zoom))
                         {
                             //render competitors
                             Country country = scene.Countries[scene.Country_names[i].Country];
@@ -657,7 +657,7 @@ namespace IXVIRO.GameWorld
                 {
                     for (int i = 0; i < scene.Country_names.Length; i++)
                     {
-                        if (scene.Country_names[i].Valid(bounds, offset, zoom))
+                        if (scene.Country_names[i].Has_country && scene.Country_names[i].Valid(bounds, offset, zoom))
                         {
                             if (scene.Settings.Game_mode == GameMode.Discover)
                             {
