@@ -287,7 +287,7 @@ namespace IXVIRO.GameWorld
 
             var targets_orig = targets;
             // The override applies only for this call. The original targets are restored at the
-            // end, so every return between these two points leaves the override in place.
+            // end and before any early return.
             targets = targets_override ?? targets;
 
             if (Main.Settings.world_quality == 0) height = 0;
@@ -305,7 +305,11 @@ namespace IXVIRO.GameWorld
             }
 
             // There is nothing to draw into until UpdateSize has produced a target.
-            if (targets.Target == null) return;
+            if (targets.Target == null)
+            {
+                targets = targets_orig;
+                return;
+            }
 
             // The camera matrix has to be built for the current target size before the
             // screen-to-world conversions in CalculateChunks.
