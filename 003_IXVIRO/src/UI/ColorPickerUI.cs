@@ -46,7 +46,7 @@ namespace IXVIRO.UI
         /// rounding does not snap the sliders. A value below 0 means none is pending. The wheel
         /// resets all three to -1.
         /// </summary>
-        private float lhue = -1, lsat = -1, lval = 1;
+        private float lhue = -1, lsat = -1, lval = -1;
 
         private ColorPickerUI(Color color, Action<Color> on_color_change, GameEngine engine, bool good_colors = false)
         {
@@ -288,6 +288,8 @@ namespace IXVIRO.UI
             text_hex.OnTypedTextChange += () =>
             {
                 // Typing a hex code replaces the colour and fires the callback on every keystroke.
+                // A typed colour replaces any pending slider values.
+                lval = lhue = lsat = -1;
                 SetColor(ColorUtility.GetColorFromHex(text_hex.Text));
             };
 
