@@ -70,8 +70,8 @@ namespace IXVIRO.UI
 			GetDropdown(dropdown, engine);
 			// The lambdas capture the field input rather than its current value, so on_agree and
 			// valid both see the text as it is at the moment of acceptance.
-			GetButtons(on_cancel, () => on_agree(input), cancel, agree, engine, () => valid(input));
-			SetupEnd(on_cancel, () => on_agree(input), () => valid(input));
+			GetButtons(on_cancel, () => on_agree?.Invoke(input), cancel, agree, engine, valid == null ? null : (Func<bool>)(() => valid(input)));
+			SetupEnd(on_cancel, () => on_agree?.Invoke(input), valid == null ? null : (Func<bool>)(() => valid(input)));
 		}
 
 		public static void Get(string header, string? text, Action? on_cancel, Action? on_agree, GameEngine engine,
