@@ -351,10 +351,10 @@ namespace IXVIRO.UI
 
                 if (hub != null)
                 {
-                    // hub_city is overwritten by every later city that has a player hub, even
-                    // while Hub keeps the first full hub. When all hubs are full, the two can
-                    // point at different cities.
-                    hub_city = route.Cities[i];
+                    // hub_city follows the hub that Hub takes: the first hub with a free slot, or
+                    // the first full hub while no free one has been found.
+                    if (Hub == null || hub.Vehicles.Count < hub.Max_vehicles)
+                        hub_city = route.Cities[i];
 
                     if (hub.Vehicles.Count < hub.Max_vehicles)
                     {
@@ -661,8 +661,8 @@ namespace IXVIRO.UI
                 }
             }
 
-            // Example: a top price of 500000 with a price adjust of 120 gives 600000.
-            return (long)(max * scene.Session.GetPriceAdjust() / 100);
+            // Example: a top price of 500000 with a price adjust of 1.2 gives 600000.
+            return (long)(max * scene.Session.GetPriceAdjust());
         }
         private static int GetMaxCapacity(GameScene scene)
         {
