@@ -22,6 +22,7 @@ namespace IXVIRO.UI
         private TextBlock search_control;
 
         private string search;
+        private readonly HashSet<Button> wired = new();
 
         public DropdownUI(int width, DropdownSettings settings, GameEngine engine)
         {
@@ -301,13 +302,16 @@ namespace IXVIRO.UI
 
                 items_collection.Transfer(_button);
 
-                _button.OnButtonPress += () =>
+                if (wired.Add(_button))
                 {
-                    settings.On_select.Invoke(_item);
+                    _button.OnButtonPress += () =>
+                    {
+                        settings.On_select.Invoke(_item);
 
-                    if (!_item.extends)
-                        main_control.CloseWithAnimation();
-                };
+                        if (!_item.extends)
+                            main_control.CloseWithAnimation();
+                    };
+                }
 
                 _button.OnMouseEnter += () =>
                 {
