@@ -668,12 +668,14 @@ namespace IXVIRO.UI.Explorer
 
             // The height never shrinks below the current height. The minimum is 32 px per row plus
             // 124 for the header area, for example 10 rows gives 444.
-            int height = Math.Max((int)main_panel.Size_local.Y, items.Count * Default_item_height + 124);
+            int height = items.Count * Default_item_height + 124;
 
             if (options != null)
             {
                 height += MainData.Size_button + MainData.Margin_content_items;
             }
+
+            height = Math.Max((int)main_panel.Size_local.Y, height);
 
             // The cap is the screen height minus 500, but if the panel is already taller than
             // that, it keeps its current height.
