@@ -143,7 +143,7 @@ namespace IXVIRO.UI.Floating
                     // of both fulfilments. For example, 0.6 outgoing and 1.0 incoming gives 0.8.
                     if (arrows[i].To.Destinations.GetLevel(City.City) > 0)
                     {
-                        percent_other += arrows[i].From.Destinations.GetProgress(City);
+                        percent_other += arrows[i].To.Destinations.GetProgress(City);
                         percent_other /= 2;
                     }
                 }
@@ -2207,6 +2207,7 @@ namespace IXVIRO.UI.Floating
                 routes[i].strength = routes[i].strength / destination.Total() * 5;
                 if (routes[i].strength == 0)
                 {
+                    routes[i].Destroy(Scene, true);
                     routes.RemoveAt(i);
                 }
                 else if (routes[i].strength < 1)
