@@ -192,14 +192,14 @@ namespace IXVIRO.UI.Floating
             {
 				int id = Hub.Vehicles.Find(a => a == selected[i]);
 
-				// Vehicles no longer in the hub are dropped. If the last entry is dropped, the
-				// string can end with a trailing dot.
+				// Vehicles no longer in the hub are dropped. A dot is written only between kept
+				// entries.
 				if (id != -1)
                 {
-					history += id;
-
-					if (i < selected.Count - 1)
+					if (history != "")
 						history += ".";
+
+					history += id;
                 }
 			}
 
