@@ -606,9 +606,9 @@ namespace IXVIRO.UI.Floating
                     int index = Line.Routes.Find(a => a == selected[i].Route);
                     if (index != -1)
                     {
-                        result += index.ToString();
-                        if (i < selected.Count - 1)
+                        if (result.Length > 0)
                             result += ".";
+                        result += index.ToString();
                     }
                 }
                 UIHistory.Add(GetSelectedHisyory(), result);
@@ -690,9 +690,10 @@ namespace IXVIRO.UI.Floating
 
                     if (_hub != null)
                     {
-                        // hub_city follows the last hub seen before the search stops. It falls
+                        // hub_city follows the hub that is kept. It falls
                         // back to the first city only when no hub is found at all.
-                        hub_city = route.Cities[i];
+                        if (hub == null || _hub.Vehicles.Count < _hub.Max_vehicles)
+                            hub_city = route.Cities[i];
                         if (_hub.Vehicles.Count < _hub.Max_vehicles)
                         {
                             hub = _hub;
