@@ -825,11 +825,12 @@ namespace IXVIRO.UI
                 }
                 // Reached when the income is at or above every bracket's Gross: the loop ran off
                 // the end, so the top bracket is used. If the income is below the first Gross, the
-                // index ends at -1 and is not clamped here.
+                // index ends at -1 and the first bracket is used.
                 if (tax_bracket >= MainData.Defaults.Tax_brackets.Length)
                 {
                     tax_bracket = MainData.Defaults.Tax_brackets.Length - 1;
                 }
+                if (tax_bracket < 0) tax_bracket = 0;
                 // The stat lines are closures, but tax_bracket is fixed once the tooltip is built,
                 // so the bracket does not follow later income changes while the tooltip stays
                 // open.
