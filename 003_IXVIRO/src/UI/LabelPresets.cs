@@ -81,14 +81,15 @@ public static class LabelPresets {
 				// dividing by zero.
 				if (_container.Zoom > 0)
 					width = (int)((_container.Size.X - _container.Margin.Width) / _container.Zoom);
+				Vector2 _size_now = control is Label _label ? _label.GetSizeText : control.Size_local;
 				// A 10 unit tolerance keeps text that nearly fits from scrolling.
-				if (control.Size_local.X + control.Margin_local.Width <= width + 10) {
+				if (_size_now.X + control.Margin_local.Width <= width + 10) {
 					control.Location_local = new();
 					return;
 				}
 				// Example: content plus margin of 300 and width 200 give _move 100 and _time 5, so
 				// one cycle lasts 5 seconds. Any _move under 80 uses a 4 second cycle.
-				int _move = (int)(control.Size_local.X + control.Margin_local.Width - width + 0.5f);
+				int _move = (int)(_size_now.X + control.Margin_local.Width - width + 0.5f);
 				int _time = _move / 20;
 				if (_time <= 3)
 					_time = 4;
