@@ -849,7 +849,11 @@ namespace IXVIRO.UI.MainMenu
             // the menu opened, nothing happens.
             _file = Main.GetUserDataPath() + File.ReadAllText(_file);
 
-            LoadFade.Open(engine, () => WorldSaving.Load(engine.Main_scene as GameScene, _file));
+            LoadFade.Open(engine, () =>
+            {
+                WorldSaving.Load(engine.Main_scene as GameScene, _file);
+                MainMenuBack.Close();
+            });
         }
 
         /// <summary>
