@@ -614,7 +614,8 @@ namespace IXVIRO.UI.MainMenu
             }
             // If the removed item was the open one, or contained it, the view falls back to the
             // header editor. That way PopulateContent does not open a path that no longer exists.
-            if (path.EndsWith(selected_category))
+            string open_path = (selection as ModHeader)?.Path + selected_category;
+            if (open_path == path || (path.EndsWith(Path.DirectorySeparatorChar) && open_path.StartsWith(path)))
             {
                 selected_category = "header";
             }
@@ -823,10 +824,9 @@ namespace IXVIRO.UI.MainMenu
                         if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                         {
                             ModHeader mod = selection as ModHeader;
-                            // A selected folder (ending in the separator) receives the file
-                            // directly. When a file is selected, its folder is used. An existing
-                            // file with the same name is overwritten.
-                            string new_path = (selected_category.EndsWith(Path.DirectorySeparatorChar) ? mod.Path + selected_category : Path.GetDirectoryName(mod.Path + selected_category) + Path.DirectorySeparatorChar) + Path.GetFileName(openFileDialog.FileName);
+                            // The file goes into the folder whose add button was pressed. An
+                            // existing file with the same name is overwritten.
+                            string new_path = mod.Path + path + Path.GetFileName(openFileDialog.FileName);
                             File.Copy(openFileDialog.FileName, new_path, true);
                             PopulateButtons();
                         }
