@@ -178,10 +178,10 @@ namespace IXVIRO.UI.Modding
             }
 
             // Any other file is resized to 128×128 and saved next to the definition file as
-            // "<definition>_<front|back>_<index>.png". For example, logo "acme", back, index 2
-            // gives "acme_back_2.png". Choosing again for the same slot overwrites that file.
+            // "<definition>_<front|back>_<index>_<unique>.png". For example, logo "acme", back,
+            // index 2 gives "acme_back_2_<unique>.png". Each choice writes a new file.
             var temp = new TextureData(path).ResizePreciseDispose(128, 128);
-            path = $"{System.IO.Path.GetDirectoryName(Definition.File)}{System.IO.Path.DirectorySeparatorChar}{Definition.Name}_{definition.Name}_{id.ToString()}.png";
+            path = $"{System.IO.Path.GetDirectoryName(Definition.File)}{System.IO.Path.DirectorySeparatorChar}{Definition.Name}_{definition.Name}_{id.ToString()}_{Guid.NewGuid().ToString("N")}.png";
             temp.SavePng(path);
 
             // Registers the saved file as a sprite so the preview can show it without a restart.
