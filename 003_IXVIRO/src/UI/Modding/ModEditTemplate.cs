@@ -79,9 +79,9 @@ namespace IXVIRO.UI.Modding
 					// End is the index of the last control inside the outline, so after laying out
 					// that control the outline box is stretched to cover everything since its
 					// start, plus half a button of padding.
-					int index = finished_outlines.Find(c => c.End == i);
-					if (index >= 0)
+					for (int index = finished_outlines.Count - 1; index >= 0; index--)
 					{
+						if (finished_outlines[index].End != i) continue;
 						IControl control = finished_outlines[index].Control;
 						y += MainData.Size_button / 2;
 						// Height is measured from the outline's own top, which was placed earlier
