@@ -46,8 +46,8 @@ public class ModMesh: ModEditTools
         // Outside files are copied next to the definition file and named after the definition, so
         // the mod stays self-contained.
         string new_path =Path.GetDirectoryName(Definition.File) + Path.DirectorySeparatorChar + Definition.Name + ".obj";
-        // File.Copy throws if that target already exists.
-        File.Copy(path, new_path);
+        // An existing target is overwritten by File.Copy.
+        File.Copy(path, new_path, true);
         Definition.GetOrAddValue("path").value = new_path.Replace(Edit.Header.Path, "");
         // A new file was added to the mod, so the mods UI is flagged to rebuild.
         MainMenu.ModsUI.reload_ui = true;
