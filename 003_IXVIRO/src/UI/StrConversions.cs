@@ -67,9 +67,9 @@ namespace IXVIRO.UI
         /// </summary>
         public static string GetPricePerDistance(this long number, CurrencyEntity entity)
         {
-            // The amount is a whole number after Ceiling, so any decimals shown below come only
-            // from the imperial conversion.
-            decimal num = decimal.Ceiling(number * entity.Factor / 100);
+            // The amount keeps its fraction, so prices under one currency unit still show their
+            // decimals below.
+            decimal num = number * entity.Factor / 100;
 
             if (Main.Settings.metric)
             {
@@ -533,7 +533,7 @@ namespace IXVIRO.UI
                 return Localization.GetOrder("length_unit").Replace("{amount}", StrConversions.CleanNumber((int)(value*10)/10f)).Replace("{unit}", StrConversions.GetKmsec());
             }
 
-            return Localization.GetOrder("length_unit").Replace("{amount}", StrConversions.CleanNumber((int)(value * 10) / 10f)).Replace("{unit}", StrConversions.GetMph());
+            return Localization.GetOrder("length_unit").Replace("{amount}", StrConversions.CleanNumber((int)(value * 0.621371f * 3600f * 10) / 10f)).Replace("{unit}", StrConversions.GetMph());
         }
 
         /// <summary>
