@@ -1142,11 +1142,11 @@ namespace IXVIRO.UI
             for (int i = 0; i < parent.Children.Count; i++)
             {
                 CityAdd add = new CityAdd(parent.Children[i]);
-                // An entry that already matches a city in the scene stops the whole method,
-                // including the editing and validation steps.
+                // An entry that already matches a city in the scene is skipped, and the
+                // remaining entries are still processed.
                 if (add.Get(scene) != null)
                 {
-                    return;
+                    continue;
                 }
                 new City(add, scene);
                 change = true;
