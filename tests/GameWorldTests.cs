@@ -72,6 +72,14 @@ public class GameWorldTests
     }
 
     [Fact]
+    public void NewRouteSettings_WithoutAVehicle_LoadsWithoutOne()
+    {
+        SavingStream stream = new SavingStream(16);
+        new NewRouteSettings(-1).GetData(Header(1, 2, 0), stream);
+        Assert.Equal(-1, new NewRouteSettings(Header(1, 2, 0), new ReadingStream(stream.GetBytes()), null).vehicle);
+    }
+
+    [Fact]
     public void NewGameSettings_HighEconomy_AddsHalfAgainButStopsHalfwayToTheMaximum()
     {
         NewGameSettings settings = new NewGameSettings(new CompanyCustom[0], new NewGameCustom { economy = 2 }, "seed");

@@ -27,6 +27,10 @@ public class PriraVioTests
         Assert.Equal(9, again.GetChild("city").GetInt("size"));
         Assert.Equal(2, again.GetChild("city").GetChild("road").GetInt("lanes"));
         Assert.NotNull(again.GetChild("empty"));
+
+        // A '#' in a value, a "//" comment inside a value and a web address.
+        DefValueArray marked = DefValueParser.Get("note = #1;\na = 1 // one\n + 2;\nlink = https://x.org/a;\nb = 12", "marked.define");
+        Assert.Equal((12, 3, "https://x.org/a"), (marked.GetInt("b"), marked.GetInt("a"), marked.GetString("link")));
     }
 
     [Theory]
@@ -65,6 +69,10 @@ public class PriraVioTests
     [InlineData("10 - 4 - 1", 5)]
     [InlineData("9 % size", 1)]
     [InlineData("1 / 0", 0)]
+    [InlineData("8 / size / 2", 1)]
+    [InlineData("10 - (2 + 2) + 3", 9)]
+    [InlineData("(int)3.7 * 2", 6)]
+    [InlineData("1.5e2", 150)]
     public void EquationParser_EvaluatesWithPrecedenceAndVariables(string text, double expected)
     {
         Assert.Equal((decimal)expected, EquationParser.GetDecimal(text, new EquationVariable("size", 4L)));

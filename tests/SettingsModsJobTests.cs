@@ -116,6 +116,20 @@ public class SettingsModsJobTests
     }
 
     [Fact]
+    public void ModEditing_TheBackKeyLeavesTheModdingScene()
+    {
+        TestGame.Run(new NewGameCustom { game_mode = GameMode.Mod }, scene =>
+        {
+            for (int i = 0; i < 5 && scene.Settings.Game_mode == GameMode.Mod; i++)
+            {
+                TestGame.Call(scene, "CloseNextModUI");
+                TestGame.Draw(1);
+            }
+            Assert.Equal(GameMode.None, scene.Settings.Game_mode);
+        });
+    }
+
+    [Fact]
     public void ModFailingToLoad_PutsTheGameIntoSafeMode_WithItsPrompt()
     {
         TestGame.RunMain(main =>

@@ -58,6 +58,11 @@ public class TransportJobTests
             Assert.All(road.Road, r => Assert.True(r.bought));
             // The queue keeps each applied command in its history.
             Assert.False(session.Commands.History.Completed);
+            // Buying road the player already owns adds nothing to its infrastructure value.
+            long value = player.Value_infrastructure;
+            session.Commands.Add(new CommandBuyRoad(session.Player, road, true));
+            TestGame.Frames(scene, 2);
+            Assert.Equal(value, player.Value_infrastructure);
 
             session.Commands.Add(new CommandSellRoad(session.Player, road.Road));
             TestGame.Frames(scene, 2);
@@ -127,10 +132,13 @@ public class TransportJobTests
                 long price = (long)TestGame.Call(action, "GetPrice"), wealth = player.Wealth;
                 Assert.InRange(price, 1, wealth);
 
+                int road_links = scene.Links_road.Count;
                 TestGame.Call(action, "Create");
                 TestGame.Frames(scene, 2);
 
                 Assert.Equal(wealth - price, player.Wealth);
+                // Rails make their links in the rail table alone.
+                if (!road) Assert.Equal(road_links, scene.Links_road.Count);
                 RoadRoute built = road ? RoadPathSearch.GetRoute(a, b) : RoadPathSearch.GetRails(a, b);
                 Assert.NotNull(built.Road);
             }
