@@ -8,7 +8,7 @@ stubs/AnalyticsServer/bin/Debug/net10.0/AnalyticsServer 5480 analytics.log &
 server=$!
 trap 'kill $server' EXIT
 if [ -n "$DISPLAY" ]; then
-  003_IXVIRO/bin/Debug/net10.0/IXVIRO
+  IXVIRO/bin/Debug/net10.0/IXVIRO
 else
-  ALSOFT_DRIVERS=null xvfb-run -a -s "-screen 0 1920x1080x24" 003_IXVIRO/bin/Debug/net10.0/IXVIRO
+  ALSOFT_DRIVERS=null xvfb-run -a -s "-screen 0 1920x1080x24" IXVIRO/bin/Debug/net10.0/IXVIRO
 fi

@@ -27,7 +27,7 @@ public class UIRulesTests
         string local = Path.Combine(AppContext.BaseDirectory, "Data") + Path.DirectorySeparatorChar;
         if (Directory.Exists(local + "Localization"))
             return local;
-        return Path.Combine(Path.GetDirectoryName(source), "..", "003_IXVIRO", "Data") + Path.DirectorySeparatorChar;
+        return Path.Combine(Path.GetDirectoryName(source), "..", "IXVIRO", "Data") + Path.DirectorySeparatorChar;
     }
 
     [Fact]
