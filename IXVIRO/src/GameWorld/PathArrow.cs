@@ -224,57 +224,57 @@ namespace IXVIRO.GameWorld
 
 		private void CreateUsers(GameScene scene)
 		{
-			GrowArray<PathArrowLineUser> growArray = new GrowArray<PathArrowLineUser>(8);
-			float num = 0f;
+			GrowArray<PathArrowLineUser> new_lines = new GrowArray<PathArrowLineUser>(8);
+			float length = 0f;
 			if (From == null && To != null)
 			{
-				Coordinates coordinates = CreateNewRoadAction.GetMousePosition(scene).ToCoordinates();
-				Coordinates coordinates2 = To.Location.ToCoordinates();
-				float height = 0f;
-				float height2 = WorldMap.GetHeight(To.City.Height);
-				AddLine(growArray, num, coordinates, coordinates2, height, height2, scene);
+				Coordinates mouse = CreateNewRoadAction.GetMousePosition(scene).ToCoordinates();
+				Coordinates target = To.Location.ToCoordinates();
+				float mouse_height = 0f;
+				float target_height = WorldMap.GetHeight(To.City.Height);
+				AddLine(new_lines, length, mouse, target, mouse_height, target_height, scene);
 				// The length is accumulated as the sum of latitude and longitude differences in
 				// degrees; each line receives the total so far as its start offset.
-				num += (float)Math.Abs((double)coordinates.Latitude - (double)coordinates2.Latitude) + (float)Math.Abs(coordinates.Longitude - coordinates2.Longitude);
+				length += (float)Math.Abs(mouse.Latitude - target.Latitude) + (float)Math.Abs(mouse.Longitude - target.Longitude);
 			}
 			else if (From == null && To == null)
 			{
-				Coordinates coordinates3 = CreateNewRoadAction.GetMousePosition(scene).ToCoordinates();
-				Coordinates coordinates4 = User.Location.ToCoordinates();
-				float height3 = 0f;
-				float num2 = 0f;
+				Coordinates mouse = CreateNewRoadAction.GetMousePosition(scene).ToCoordinates();
+				Coordinates vehicle = User.Location.ToCoordinates();
+				float mouse_height = 0f;
+				float vehicle_height = 0f;
 				if (User is RoadVehicleUser)
 				{
-					num2 = ((RoadVehicleUser)User).GetHeight();
+					vehicle_height = ((RoadVehicleUser)User).GetHeight();
 				}
 				else if (User is TrainUser)
 				{
-					num2 = ((TrainUser)User).GetHeight();
+					vehicle_height = ((TrainUser)User).GetHeight();
 				}
 				else if (User is PlaneUser)
 				{
-					num2 = ((PlaneUser)User).GetHeight();
+					vehicle_height = ((PlaneUser)User).GetHeight();
 				}
 				else if (User is ShipUser)
 				{
-					num2 = ((ShipUser)User).GetHeight();
+					vehicle_height = ((ShipUser)User).GetHeight();
 				}
-				AddLine(growArray, num, coordinates3, coordinates4, height3, num2, scene);
-				num += (float)Math.Abs((double)coordinates3.Latitude - (double)coordinates4.Latitude) + (float)Math.Abs(coordinates3.Longitude - coordinates4.Longitude);
+				AddLine(new_lines, length, mouse, vehicle, mouse_height, vehicle_height, scene);
+				length += (float)Math.Abs(mouse.Latitude - vehicle.Latitude) + (float)Math.Abs(mouse.Longitude - vehicle.Longitude);
 			}
 			else
 			{
 				if ((Entity is RoadVehicleEntity || Entity is TrainEntity) && road != null && road.Distance > 0)
 				{
-					RoadUser[] road2 = road.Road;
-					for (int i = 0; i < road2.Length - 1; i++)
+					RoadUser[] road_nodes = road.Road;
+					for (int i = 0; i < road_nodes.Length - 1; i++)
 					{
-						Coordinates coordinates5 = road2[i].Location.ToCoordinates();
-						Coordinates coordinates6 = road2[i + 1].Location.ToCoordinates();
-						float height4 = WorldMap.GetHeight(road2[i].Height);
-						float height5 = WorldMap.GetHeight(road2[i + 1].Height);
-						AddLine(growArray, num, coordinates5, coordinates6, height4, height5, scene);
-						num += (float)Math.Abs((double)coordinates5.Latitude - (double)coordinates6.Latitude) + (float)Math.Abs(coordinates5.Longitude - coordinates6.Longitude);
+						Coordinates from = road_nodes[i].Location.ToCoordinates();
+						Coordinates to = road_nodes[i + 1].Location.ToCoordinates();
+						float height_from = WorldMap.GetHeight(road_nodes[i].Height);
+						float height_to = WorldMap.GetHeight(road_nodes[i + 1].Height);
+						AddLine(new_lines, length, from, to, height_from, height_to, scene);
+						length += (float)Math.Abs(from.Latitude - to.Latitude) + (float)Math.Abs(from.Longitude - to.Longitude);
 					}
 				}
 				else if (Entity is ShipEntity && sea != null && sea.Distance > 0)
@@ -283,44 +283,44 @@ namespace IXVIRO.GameWorld
 					sea.Reset();
 					for (int j = 0; j < nodes.Length - 1; j++)
 					{
-						Coordinates coordinates7 = sea.GetLocation().ToCoordinates();
+						Coordinates leg_from = sea.GetLocation().ToCoordinates();
 						sea.MoveCurrent();
-						Coordinates coordinates8 = sea.GetLocation().ToCoordinates();
-						double num3 = Math.Abs(coordinates8.Longitude - coordinates7.Longitude);
+						Coordinates leg_to = sea.GetLocation().ToCoordinates();
+						double leg_length = Math.Abs(leg_to.Longitude - leg_from.Longitude);
 						// Longitude is shifted by 360 degrees when that shortens the step, so legs
 						// that cross the date line do not draw across the whole map.
-						if (num3 > Math.Abs(coordinates8.Longitude + 360.0 - coordinates7.Longitude))
+						if (leg_length > Math.Abs(leg_to.Longitude + 360.0 - leg_from.Longitude))
 						{
-							coordinates8 = new Coordinates(coordinates8.Latitude, coordinates8.Longitude + 360.0);
+							leg_to = new Coordinates(leg_to.Latitude, leg_to.Longitude + 360.0);
 						}
-						else if (num3 > Math.Abs(coordinates8.Longitude - 360.0 - coordinates7.Longitude))
+						else if (leg_length > Math.Abs(leg_to.Longitude - 360.0 - leg_from.Longitude))
 						{
-							coordinates8 = new Coordinates(coordinates8.Latitude, coordinates8.Longitude - 360.0);
+							leg_to = new Coordinates(leg_to.Latitude, leg_to.Longitude - 360.0);
 						}
-						num3 = (float)Math.Abs((double)coordinates7.Latitude - (double)coordinates8.Latitude) + (float)Math.Abs(coordinates7.Longitude - coordinates8.Longitude);
-						float height6 = WorldMap.GetHeight(nodes[j].Height);
-						float height7 = WorldMap.GetHeight(nodes[j + 1].Height);
+						leg_length = (float)Math.Abs(leg_from.Latitude - leg_to.Latitude) + (float)Math.Abs(leg_from.Longitude - leg_to.Longitude);
+						float height_from = WorldMap.GetHeight(nodes[j].Height);
+						float height_to = WorldMap.GetHeight(nodes[j + 1].Height);
 						// Legs longer than 5 degrees are split into pieces of at most 5 degrees
 						// with interpolated heights, e.g. 12 degrees becomes 3 pieces.
-						if (num3 > 5.0)
+						if (leg_length > 5.0)
 						{
-							int num4 = (int)num3 / 5 + 1;
-							double num5 = coordinates8.Longitude - coordinates7.Longitude;
-							double num6 = coordinates8.Latitude - coordinates7.Latitude;
-							for (int k = 0; k < num4; k++)
+							int pieces = (int)leg_length / 5 + 1;
+							double delta_longitude = leg_to.Longitude - leg_from.Longitude;
+							double delta_latitude = leg_to.Latitude - leg_from.Latitude;
+							for (int k = 0; k < pieces; k++)
 							{
-								Coordinates from = new Coordinates(coordinates7.Latitude + num6 * (double)k / (double)num4, coordinates7.Longitude + num5 * (double)k / (double)num4);
-								Coordinates to = new Coordinates(coordinates7.Latitude + num6 * (double)(k + 1) / (double)num4, coordinates7.Longitude + num5 * (double)(k + 1) / (double)num4);
-								float height8 = height6 + (height7 - height6) * (float)k / (float)num4;
-								float height9 = height6 + (height7 - height6) * (float)(k + 1) / (float)num4;
-								AddLine(growArray, num, from, to, height8, height9, scene);
-								num += (float)Math.Abs(from.Latitude - to.Latitude) + (float)Math.Abs(from.Longitude - to.Longitude);
+								Coordinates from = new Coordinates(leg_from.Latitude + delta_latitude * (double)k / (double)pieces, leg_from.Longitude + delta_longitude * (double)k / (double)pieces);
+								Coordinates to = new Coordinates(leg_from.Latitude + delta_latitude * (double)(k + 1) / (double)pieces, leg_from.Longitude + delta_longitude * (double)(k + 1) / (double)pieces);
+								float piece_height_from = height_from + (height_to - height_from) * (float)k / (float)pieces;
+								float piece_height_to = height_from + (height_to - height_from) * (float)(k + 1) / (float)pieces;
+								AddLine(new_lines, length, from, to, piece_height_from, piece_height_to, scene);
+								length += (float)Math.Abs(from.Latitude - to.Latitude) + (float)Math.Abs(from.Longitude - to.Longitude);
 							}
 						}
 						else
 						{
-							AddLine(growArray, num, coordinates7, coordinates8, height6, height7, scene);
-							num += (float)Math.Abs((double)coordinates7.Latitude - (double)coordinates8.Latitude) + (float)Math.Abs(coordinates7.Longitude - coordinates8.Longitude);
+							AddLine(new_lines, length, leg_from, leg_to, height_from, height_to, scene);
+							length += (float)Math.Abs(leg_from.Latitude - leg_to.Latitude) + (float)Math.Abs(leg_from.Longitude - leg_to.Longitude);
 						}
 					}
 				}
@@ -328,34 +328,34 @@ namespace IXVIRO.GameWorld
 				{
 					for (int l = 0; l < sky.Locations.Length - 1; l++)
 					{
-						Coordinates from2 = sky.Locations[l];
-						Coordinates to2 = sky.Locations[l + 1];
-						float height10 = PlaneUser.GetHeight((float)l / (float)(sky.Locations.Length - 1), From.City, To.City, distance);
-						float height11 = PlaneUser.GetHeight((float)(l + 1) / (float)(sky.Locations.Length - 1), From.City, To.City, distance);
-						AddLine(growArray, num, from2, to2, height10, height11, scene);
-						num += (float)Math.Abs((double)from2.Latitude - (double)to2.Latitude) + (float)Math.Abs(from2.Longitude - to2.Longitude);
+						Coordinates from = sky.Locations[l];
+						Coordinates to = sky.Locations[l + 1];
+						float height_from = PlaneUser.GetHeight((float)l / (float)(sky.Locations.Length - 1), From.City, To.City, distance);
+						float height_to = PlaneUser.GetHeight((float)(l + 1) / (float)(sky.Locations.Length - 1), From.City, To.City, distance);
+						AddLine(new_lines, length, from, to, height_from, height_to, scene);
+						length += (float)Math.Abs(from.Latitude - to.Latitude) + (float)Math.Abs(from.Longitude - to.Longitude);
 					}
 				}
 				else
 				{
 					for (int m = 0; m < sky.Locations.Length - 1; m++)
 					{
-						Coordinates from3 = sky.Locations[m];
-						Coordinates to3 = sky.Locations[m + 1];
-						float height12 = PathArrow.GetHeight((float)m / (float)(sky.Locations.Length - 1), From.City, To.City, distance);
-						float height13 = PathArrow.GetHeight((float)(m + 1) / (float)(sky.Locations.Length - 1), From.City, To.City, distance);
-						AddLine(growArray, num, from3, to3, height12, height13, scene);
-						num += (float)Math.Abs((double)from3.Latitude - (double)to3.Latitude) + (float)Math.Abs(from3.Longitude - to3.Longitude);
+						Coordinates from = sky.Locations[m];
+						Coordinates to = sky.Locations[m + 1];
+						float height_from = PathArrow.GetHeight((float)m / (float)(sky.Locations.Length - 1), From.City, To.City, distance);
+						float height_to = PathArrow.GetHeight((float)(m + 1) / (float)(sky.Locations.Length - 1), From.City, To.City, distance);
+						AddLine(new_lines, length, from, to, height_from, height_to, scene);
+						length += (float)Math.Abs(from.Latitude - to.Latitude) + (float)Math.Abs(from.Longitude - to.Longitude);
 					}
 				}
 			}
 			// Old lines are destroyed only after the swap; AddLine has already nulled out any line
 			// it reused, so those are skipped here.
-			GrowArray<PathArrowLineUser> growArray2 = lines;
-			lines = growArray;
-			for (int n = 0; n < growArray2.Count; n++)
+			GrowArray<PathArrowLineUser> old_lines = lines;
+			lines = new_lines;
+			for (int n = 0; n < old_lines.Count; n++)
 			{
-				growArray2[n]?.Destroy(scene);
+				old_lines[n]?.Destroy(scene);
 			}
 		}
 
