@@ -75,62 +75,62 @@ namespace IXVIRO.GameWorld
 
 		public static CityPath Get(City current, City destination, PathSearchData data, int best_path, GameScene scene, int overcrowd_factor = 1, int limit = -1)
 		{
-			int num = ((limit <= 0) ? MainData.Defaults.Passenger_max_search_connections : limit);
+			int max_connections = ((limit <= 0) ? MainData.Defaults.Passenger_max_search_connections : limit);
 			// The cost limit is the straight-line cost times a max factor, lowered to best_path if
 			// that is smaller.
-			int num2 = PathSearchNode.GetDistanceCost(current, destination) * MainData.Defaults.Passenger_max_search_distance;
-			if (best_path < num2)
+			int cost_limit = PathSearchNode.GetDistanceCost(current, destination) * MainData.Defaults.Passenger_max_search_distance;
+			if (best_path < cost_limit)
 			{
-				num2 = best_path;
+				cost_limit = best_path;
 			}
 			// Destinations that are more connections away than allowed return an empty path
 			// without searching.
-			if (destination.User.Reach.GetReach(current) > num)
+			if (destination.User.Reach.GetReach(current) > max_connections)
 			{
 				return new CityPath(destination, null);
 			}
-			int num3 = MainData.Defaults.Max_path_search_steps;
-			PathSearchNode pathSearchNode = null;
+			int steps_left = MainData.Defaults.Max_path_search_steps;
+			PathSearchNode best = null;
 			// The closed list is capped at 512 because node IDs index it as ushort parents.
-			while (data.Open.Count > 0 && data.Closed.Count < 512 && num3 > 0)
+			while (data.Open.Count > 0 && data.Closed.Count < 512 && steps_left > 0)
 			{
-				PathSearchNode pathSearchNode2 = data.Open.PopLast();
-				pathSearchNode2.ID = (ushort)data.Closed.Count;
-				if (!data.Closed.Add(pathSearchNode2))
+				PathSearchNode node = data.Open.PopLast();
+				node.ID = (ushort)data.Closed.Count;
+				if (!data.Closed.Add(node))
 				{
 					continue;
 				}
-				num3--;
-				if (pathSearchNode2.City == destination.City_id)
+				steps_left--;
+				if (node.City == destination.City_id)
 				{
 					// After the first time the destination is reached, the remaining steps are
 					// capped at 1000, which limits how long the search keeps looking for a cheaper
 					// path.
-					if (num3 > 1000)
+					if (steps_left > 1000)
 					{
-						num3 = 1000;
+						steps_left = 1000;
 					}
-					if (pathSearchNode2.Real_total_cost <= num2 && (pathSearchNode == null || pathSearchNode2.Real_total_cost < pathSearchNode.Real_total_cost))
+					if (node.Real_total_cost <= cost_limit && (best == null || node.Real_total_cost < best.Real_total_cost))
 					{
-						pathSearchNode = pathSearchNode2;
+						best = node;
 					}
 				}
 				else
 				{
-					data.current = scene.Cities[(int)pathSearchNode2.City].User;
+					data.current = scene.Cities[(int)node.City].User;
 					// Nodes at the connection limit are not expanded, and neither are crowded
 					// cities whose Accepts_indirect times the factor is over 20.
-					if (pathSearchNode2.Step >= num || data.current.Accepts_indirect * overcrowd_factor > 20)
+					if (node.Step >= max_connections || data.current.Accepts_indirect * overcrowd_factor > 20)
 					{
 						continue;
 					}
 					for (int i = 0; i < data.current.Connections.Count; i++)
 					{
 						data.add = data.current.Connections[i].User;
-						if (data.add != current.User && (data.add.Routes.Count != 1 || !(data.add != destination.User)) && data.Reach.Valid(data.add.City, pathSearchNode2.Step + 1))
+						if (data.add != current.User && (data.add.Routes.Count != 1 || !(data.add != destination.User)) && data.Reach.Valid(data.add.City, node.Step + 1))
 						{
-							PathSearchNode item = pathSearchNode2.GetNext(data, destination, (data.add != destination.User) ? overcrowd_factor : 0, scene);
-							if (!data.Open.Contains(item) && !data.Closed.Contains(item) && item.Real_total_cost <= num2)
+							PathSearchNode item = node.GetNext(data, destination, (data.add != destination.User) ? overcrowd_factor : 0, scene);
+							if (!data.Open.Contains(item) && !data.Closed.Contains(item) && item.Real_total_cost <= cost_limit)
 							{
 								data.Open.Add(item);
 							}
@@ -138,9 +138,9 @@ namespace IXVIRO.GameWorld
 					}
 				}
 			}
-			if (pathSearchNode != null)
+			if (best != null)
 			{
-				return Get(current, pathSearchNode, data, scene);
+				return Get(current, best, data, scene);
 			}
 			PutBack(data);
 			return new CityPath(destination, null);
