@@ -106,20 +106,20 @@ namespace IXVIRO.GameWorld.Commands
 			{
 				for (int i = 0; i < Road.Length; i++)
 				{
-					int num = stream;
-					if (num >= 0)
+					int index = stream;
+					if (index >= 0)
 					{
-						Road[i] = scene.Roads[num];
+						Road[i] = scene.Roads[index];
 					}
 				}
 				return;
 			}
 			for (int j = 0; j < Road.Length; j++)
 			{
-				int num2 = stream;
-				if (num2 >= 0)
+				int index = stream;
+				if (index >= 0)
 				{
-					Road[j] = scene.Rails[num2];
+					Road[j] = scene.Rails[index];
 				}
 			}
 		}

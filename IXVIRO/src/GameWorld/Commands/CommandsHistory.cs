@@ -80,17 +80,17 @@ namespace IXVIRO.GameWorld.Commands
 		public void SetData(SavingHeader header, ReadingStream stream, GameScene scene)
 		{
 			items = new GrowArray<HistoryItem>(8);
-			int num = stream;
-			for (int i = 0; i < num; i++)
+			int count = stream;
+			for (int i = 0; i < count; i++)
 			{
-				long num2 = stream;
-				int num3 = stream;
-				ICommand[] array = new ICommand[num3];
-				for (int j = 0; j < num3; j++)
+				long frame = stream;
+				int command_count = stream;
+				ICommand[] commands = new ICommand[command_count];
+				for (int j = 0; j < command_count; j++)
 				{
-					array[j] = CommandsQueue.Load(header, stream, scene);
+					commands[j] = CommandsQueue.Load(header, stream, scene);
 				}
-				items.Add(new HistoryItem(num2, array));
+				items.Add(new HistoryItem(frame, commands));
 			}
 
 			if (header.Version_game < new PriraVio.Utility.Version(0, 1, 9))
@@ -98,11 +98,11 @@ namespace IXVIRO.GameWorld.Commands
 				return;
 			}
 
-			int num4 = stream;
-			if (num4 > 0)
+			int hash_count = stream;
+			if (hash_count > 0)
 			{
-				hash = new GrowArray<int>(num4);
-				for (int i = 0; i < num4; i++)
+				hash = new GrowArray<int>(hash_count);
+				for (int i = 0; i < hash_count; i++)
 				{
 					hash.Add(stream);
 				}

@@ -155,20 +155,20 @@ namespace IXVIRO.GameWorld.Commands
 		public void SetData(SavingHeader header, ReadingStream stream, GameScene scene)
 		{
 			this.Frame = stream;
-			int num = stream;
-			if (num != this.commands.Length)
+			int count = stream;
+			if (count != this.commands.Length)
 			{
-				this.commands = new GrowArray<ICommand>[num];
+				this.commands = new GrowArray<ICommand>[count];
 				for (int i = 0; i < this.commands.Length; i++)
 				{
 					this.commands[i] = new GrowArray<ICommand>(8);
 				}
 			}
-			for (int j = 0; j < num; j++)
+			for (int j = 0; j < count; j++)
 			{
-				int num2 = stream;
+				int command_count = stream;
 				this.commands[j].Clear();
-				for (int k = 0; k < num2; k++)
+				for (int k = 0; k < command_count; k++)
 				{
 					this.commands[j].Add(Load(header, stream, scene));
 				}
