@@ -249,16 +249,16 @@ namespace IXVIRO.GameWorld.Users
 			GameSprite upscale = MainData.Icon_ship_a.Upscale;
 			VectorRectangle rect = new VectorRectangle(0.05f);
 			Coordinates coordinates = new Coordinates((double)Location.Y, (double)Location.X + offset);
-			Coordinates coordinates2 = coordinates;
+			Coordinates own = coordinates;
 			rect.Offset((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
 			upscale.DrawHeight(layers.Debug(), rect, color, WorldMap.GetHeight(Height));
-			Vector2 vector = new Vector2(rect.x1 + rect.Width / 2f, rect.y1 + rect.Height / 2f);
-			decimal num = Location.X + Location.Y;
+			Vector2 center = new Vector2(rect.x1 + rect.Width / 2f, rect.y1 + rect.Height / 2f);
+			decimal key = Location.X + Location.Y;
 			// Each segment is drawn once, by the endpoint whose X + Y is greater or equal. The
 			// other endpoint skips it.
 			for (int i = 0; i < Connections.Length; i++)
 			{
-				if (num < Connections[i].Location.X + Connections[i].Location.Y)
+				if (key < Connections[i].Location.X + Connections[i].Location.Y)
 				{
 					continue;
 				}
@@ -266,22 +266,22 @@ namespace IXVIRO.GameWorld.Users
 				// When the neighbour lies across the ±180 longitude seam, it is shifted by 360
 				// degrees so the segment takes the short way. Example: this node at 179 and a
 				// neighbour at -179 gives a neighbour position of 181.
-				double num2 = Math.Abs((double)Connections[i].Location.X - coordinates2.Longitude);
-				if (num2 > Math.Abs((double)Connections[i].Location.X + 360.0 - coordinates2.Longitude))
+				double longitude_distance = Math.Abs((double)Connections[i].Location.X - own.Longitude);
+				if (longitude_distance > Math.Abs((double)Connections[i].Location.X + 360.0 - own.Longitude))
 				{
 					coordinates = new Coordinates((double)Connections[i].Location.Y, (double)Connections[i].Location.X + 360.0);
 				}
-				else if (num2 > Math.Abs((double)Connections[i].Location.X - 360.0 - coordinates2.Longitude))
+				else if (longitude_distance > Math.Abs((double)Connections[i].Location.X - 360.0 - own.Longitude))
 				{
 					coordinates = new Coordinates((double)Connections[i].Location.Y, (double)Connections[i].Location.X - 360.0);
 				}
-				Vector2 vector2 = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
-				Vector2 vector3 = new Vector2(vector.X - vector2.X, vector.Y - vector2.Y);
-				vector3.Normalize();
+				Vector2 neighbour_position = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+				Vector2 side = new Vector2(center.X - neighbour_position.X, center.Y - neighbour_position.Y);
+				side.Normalize();
 				// This is the perpendicular to the segment, scaled to a half-width of 0.015, so
 				// the quad has a fixed width whatever its length.
-				vector3 = new Vector2(0f - vector3.Y, vector3.X) * 0.015f;
-				MainData.Icon_road_vehicle_a.Upscale.Draw(layers.Debug(), new Vector3(vector.X - vector3.X, vector.Y - vector3.Y, WorldMap.GetHeight(Height)), new Vector3(vector.X + vector3.X, vector.Y + vector3.Y, WorldMap.GetHeight(Height)), new Vector3(vector2.X - vector3.X, vector2.Y - vector3.Y, WorldMap.GetHeight(Connections[i].User.Height)), new Vector3(vector2.X + vector3.X, vector2.Y + vector3.Y, WorldMap.GetHeight(Connections[i].User.Height)), color * 0.5f, 1f);
+				side = new Vector2(0f - side.Y, side.X) * 0.015f;
+				MainData.Icon_road_vehicle_a.Upscale.Draw(layers.Debug(), new Vector3(center.X - side.X, center.Y - side.Y, WorldMap.GetHeight(Height)), new Vector3(center.X + side.X, center.Y + side.Y, WorldMap.GetHeight(Height)), new Vector3(neighbour_position.X - side.X, neighbour_position.Y - side.Y, WorldMap.GetHeight(Connections[i].User.Height)), new Vector3(neighbour_position.X + side.X, neighbour_position.Y + side.Y, WorldMap.GetHeight(Connections[i].User.Height)), color * 0.5f, 1f);
 			}
 		}
 
@@ -306,8 +306,8 @@ namespace IXVIRO.GameWorld.Users
 			}
 			Color color = (Road ? layers.Color_roads : layers.Color_rails);
 			Coordinates coordinates = new Coordinates((float)Location.Y, (float)Location.X + offset);
-			Coordinates coordinates2 = coordinates;
-			Vector2 vector = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+			Coordinates own = coordinates;
+			Vector2 center = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
 			float height = WorldMap.GetHeight(Height);
 			bool rounds = true;
 			// In remove mode, nodes the player cannot remove lose their top layer, so only
@@ -316,7 +316,7 @@ namespace IXVIRO.GameWorld.Users
 			{
 				rounds = false;
 			}
-			DrawBottomRound(vector, height, color, rounds, layers);
+			DrawBottomRound(center, height, color, rounds, layers);
 			if (HighDetail(layers))
 			{
 				for (int i = 0; i < Connections.Length; i++)
@@ -326,49 +326,49 @@ namespace IXVIRO.GameWorld.Users
 						continue;
 					}
 					coordinates = new Coordinates((float)Connections[i].Middle_a.Y, (float)Connections[i].Middle_a.X + offset);
-					Vector2 vector2 = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
-					float num = (WorldMap.GetHeight(Connections[i].User.Height) - height) * 0.33f + height;
-					DrawBottomRound(vector2, num, color, rounds, layers);
+					Vector2 middle_position = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+					float middle_height = (WorldMap.GetHeight(Connections[i].User.Height) - height) * 0.33f + height;
+					DrawBottomRound(middle_position, middle_height, color, rounds, layers);
 				}
 			}
 			// Adding Link.Distance to the X + Y tie-break means only one of the two endpoints
 			// draws a shared segment. This holds even when the two nodes have the same X + Y. Both
 			// this node and the neighbour need a non-null Link here.
-			decimal num2 = Location.X + Location.Y + Link.Distance;
+			decimal key = Location.X + Location.Y + Link.Distance;
 			for (int j = 0; j < Connections.Length; j++)
 			{
-				if (!Connections[j].User.bought || num2 < Connections[j].Location.X + Connections[j].Location.Y + Connections[j].User.Link.Distance)
+				if (!Connections[j].User.bought || key < Connections[j].Location.X + Connections[j].Location.Y + Connections[j].User.Link.Distance)
 				{
 					continue;
 				}
 				// A segment touching any bridge node is drawn 1.2 times wider.
 				float size = (Bridge || Connections[j].User.Bridge) ? (Road_size * 1.2f) : Road_size;
 				coordinates = new Coordinates((double)Connections[j].Location.Y, (double)Connections[j].Location.X);
-				double num3 = Math.Abs((double)Connections[j].Location.X - coordinates2.Longitude);
-				if (num3 > Math.Abs((double)Connections[j].Location.X + 360.0 - coordinates2.Longitude))
+				double longitude_distance = Math.Abs((double)Connections[j].Location.X - own.Longitude);
+				if (longitude_distance > Math.Abs((double)Connections[j].Location.X + 360.0 - own.Longitude))
 				{
 					coordinates = new Coordinates((double)Connections[j].Location.Y, (double)Connections[j].Location.X + 360.0);
 				}
-				else if (num3 > Math.Abs((double)Connections[j].Location.X - 360.0 - coordinates2.Longitude))
+				else if (longitude_distance > Math.Abs((double)Connections[j].Location.X - 360.0 - own.Longitude))
 				{
 					coordinates = new Coordinates((double)Connections[j].Location.Y, (double)Connections[j].Location.X - 360.0);
 				}
-				Vector2 vector3 = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
-				float height2 = WorldMap.GetHeight(Connections[j].User.Height);
-				float num4 = uv + GetUVDistance(vector, vector3);
+				Vector2 neighbour_position = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+				float neighbour_height = WorldMap.GetHeight(Connections[j].User.Height);
+				float uv_end = uv + GetUVDistance(center, neighbour_position);
 				if (!HighDetail(layers))
 				{
-					DrawConnection(vector, height, vector3, height2, uv, num4, size, rounds, layers);
+					DrawConnection(center, height, neighbour_position, neighbour_height, uv, uv_end, size, rounds, layers);
 					continue;
 				}
-				Vector2 worldPosition = GameScene.GetWorldPosition(Connections[j].Middle_a, offset);
-				Vector2 worldPosition2 = GameScene.GetWorldPosition(Connections[j].Middle_b, offset);
+				Vector2 middle_a = GameScene.GetWorldPosition(Connections[j].Middle_a, offset);
+				Vector2 middle_b = GameScene.GetWorldPosition(Connections[j].Middle_b, offset);
 				// In high detail the segment is split at Middle_a and Middle_b. Height and uv are
 				// interpolated at 0.33 and 0.66 of the way along, so the three pieces join
 				// exactly.
-				DrawConnection(vector, height, worldPosition, (height2 - height) * 0.33f + height, uv, (num4 - uv) * 0.33f + uv, size, rounds, layers);
-				DrawConnection(worldPosition, (height2 - height) * 0.33f + height, worldPosition2, (height2 - height) * 0.66f + height, (num4 - uv) * 0.33f + uv, (num4 - uv) * 0.66f + uv, size, rounds, layers);
-				DrawConnection(worldPosition2, (height2 - height) * 0.66f + height, vector3, height2, (num4 - uv) * 0.66f + uv, num4, size, rounds, layers);
+				DrawConnection(center, height, middle_a, (neighbour_height - height) * 0.33f + height, uv, (uv_end - uv) * 0.33f + uv, size, rounds, layers);
+				DrawConnection(middle_a, (neighbour_height - height) * 0.33f + height, middle_b, (neighbour_height - height) * 0.66f + height, (uv_end - uv) * 0.33f + uv, (uv_end - uv) * 0.66f + uv, size, rounds, layers);
+				DrawConnection(middle_b, (neighbour_height - height) * 0.66f + height, neighbour_position, neighbour_height, (uv_end - uv) * 0.66f + uv, uv_end, size, rounds, layers);
 			}
 		}
 
