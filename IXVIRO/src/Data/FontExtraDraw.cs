@@ -77,15 +77,15 @@ namespace IXVIRO.Data
             DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> col = new();
             if (split[0] == "l" && split.Length == 3)
             {
-                Vector2 text2 = MainData.Font_default.GetSafe().MeasureString(split[2], scale, false, true);
+                Vector2 text_size = MainData.Font_default.GetSafe().MeasureString(split[2], scale, false, true);
                 // The position is the vertical centre line, so the text is raised by half its
                 // height.
-                position.Y -= text2.Y * 0.5f;
+                position.Y -= text_size.Y * 0.5f;
                 MainData.Font_default.GetSafe().DrawString(add, split[2], position, LabelPresets.Color_link * opacity, scale, false, true, height);
 
                 // The underline is a 2*scale tall bar just below the text.
-                position.Y += text2.Y + MainData.Margin_content * scale * 0.55f;
-                VectorRectangle rect = new VectorRectangle(position.X, position.Y - 2 * scale, position.X + text2.X, position.Y);
+                position.Y += text_size.Y + MainData.Margin_content * scale * 0.55f;
+                VectorRectangle rect = new VectorRectangle(position.X, position.Y - 2 * scale, position.X + text_size.X, position.Y);
                 MainData.Panel_empty.Draw(col, rect, LabelPresets.Color_link * opacity, scale);
                 col.Transfer(add);
             }
@@ -93,16 +93,16 @@ namespace IXVIRO.Data
             {
                 if (split.Length == 2 && split[1] != "")
                 {
-                    Vector2 text2 = MainData.Font_bold.GetSafe().MeasureString(split[1], scale, false, true);
-                    position.Y -= text2.Y * 0.5f;
+                    Vector2 text_size = MainData.Font_bold.GetSafe().MeasureString(split[1], scale, false, true);
+                    position.Y -= text_size.Y * 0.5f;
 
                     // Only the single-letter "k" draws the box; "kk" draws the bare text.
                     if (split[0].Length == 1)
                     {
                         VectorRectangle rect = new VectorRectangle(position.X + MainData.Margin_content_items * scale * 0.5f,
                             position.Y - MainData.Margin_content * scale * 0.75f,
-                            position.X + text2.X + MainData.Margin_content_items * scale * 3,
-                            position.Y + text2.Y + MainData.Margin_content * scale * 0.75f);
+                            position.X + text_size.X + MainData.Margin_content_items * scale * 3,
+                            position.Y + text_size.Y + MainData.Margin_content * scale * 0.75f);
                         MainData.Panel_hotkey.Draw(col, rect, Color.White * opacity, scale);
                         col.Transfer(add);
                     }

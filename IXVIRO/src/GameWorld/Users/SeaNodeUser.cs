@@ -138,11 +138,11 @@ namespace IXVIRO.GameWorld.Users
                     co = new Coordinates((double)Connections[i].Location.Y, (double)Connections[i].Location.X - 360);
                 }
 
-                Vector2 bb2 = new Vector2((float)co.GetPositionX(400.75, 63.78134344407706),
+                Vector2 neighbour_position = new Vector2((float)co.GetPositionX(400.75, 63.78134344407706),
                                                 (float)co.GetPositionYMercator(400.08, 63.674709632205484));
 
 
-                Vector2 diro = new Vector2(bb.x1 - bb2.X, bb.y1 - bb2.Y);
+                Vector2 diro = new Vector2(bb.x1 - neighbour_position.X, bb.y1 - neighbour_position.Y);
                 diro.Normalize();
                 // Turns the direction a quarter turn, giving the width axis for the strip drawn
                 // between the two nodes.
@@ -152,8 +152,8 @@ namespace IXVIRO.GameWorld.Users
                 MainData.Panel_empty.Draw(layers.Debug(),
                     new Vector3(bb.x1 - diro.X * Size * 0.91f, bb.y1 - diro.Y * Size * 0.91f, WorldMap.GetHeight(Height)),
                     new Vector3(bb.x1 + diro.X * Size * 0.91f, bb.y1 + diro.Y * Size * 0.91f, WorldMap.GetHeight(Height)),
-                    new Vector3(bb2.X - diro.X * s, bb2.Y - diro.Y * s, WorldMap.GetHeight(Connections[i].User.Height)),
-                    new Vector3(bb2.X + diro.X * s, bb2.Y + diro.Y * s, WorldMap.GetHeight(Connections[i].User.Height)),
+                    new Vector3(neighbour_position.X - diro.X * s, neighbour_position.Y - diro.Y * s, WorldMap.GetHeight(Connections[i].User.Height)),
+                    new Vector3(neighbour_position.X + diro.X * s, neighbour_position.Y + diro.Y * s, WorldMap.GetHeight(Connections[i].User.Height)),
                     c * 0.1f, 1f);
 
                 diro.Normalize();
@@ -161,8 +161,8 @@ namespace IXVIRO.GameWorld.Users
 
                 MainData.Icon_road_vehicle_a.Upscale.Draw(layers.Debug(), new Vector3(bb.x1 - diro.X, bb.y1 - diro.Y, WorldMap.GetHeight(Height)),
                                                                           new Vector3(bb.x1 + diro.X, bb.y1 + diro.Y, WorldMap.GetHeight(Height)),
-                                                                          new Vector3(bb2.X - diro.X, bb2.Y - diro.Y, WorldMap.GetHeight(Connections[i].User.Height)),
-                                                                          new Vector3(bb2.X + diro.X, bb2.Y + diro.Y, WorldMap.GetHeight(Connections[i].User.Height)),
+                                                                          new Vector3(neighbour_position.X - diro.X, neighbour_position.Y - diro.Y, WorldMap.GetHeight(Connections[i].User.Height)),
+                                                                          new Vector3(neighbour_position.X + diro.X, neighbour_position.Y + diro.Y, WorldMap.GetHeight(Connections[i].User.Height)),
                                                                           c * 0.5f, 1f);
             }
         }

@@ -1008,10 +1008,10 @@ public class LoadSaveUI
 		collection.Transfer(grid);
 		Label label = LabelPresets.GetBold(text, engine);
 		grid.Transfer(label, 0, 0, 1, 1);
-		string text2 = Localization.GetGeneral("time_played");
-		text2 = Localization.GetOrder("build_single").Replace("{build}", text2);
-		text2 = text2.Replace("{name}", StrConversions.GetTime((long)saveFileInfo.Time_played));
-		label = LabelPresets.GetDefault(text2, engine);
+		string time_played = Localization.GetGeneral("time_played");
+		time_played = Localization.GetOrder("build_single").Replace("{build}", time_played);
+		time_played = time_played.Replace("{name}", StrConversions.GetTime((long)saveFileInfo.Time_played));
+		label = LabelPresets.GetDefault(time_played, engine);
 		label.Opacity = 0.5f;
 		grid.Transfer(label, 0, 1, 1, 1);
 		// Dates are shown in local time; the clock is passed as seconds since midnight, e.g. 14:05
