@@ -5,9 +5,6 @@ using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
 using JALVOTRO.Utility;
 
-using dbs = PriraVio.IO.ReadingStream;
-using dbss = PriraVio.IO.SavingStream;
-
 namespace JALVOTRO.M3D;
 
 /// <summary>
@@ -56,7 +53,7 @@ public class Armature
             // armature just read.
             binds = new ArmatureBind[stream];
             for(int i = 0; i < binds.Length; i++)
-                binds[i] = new ArmatureBind(armature, mesh, (dbs)stream);
+                binds[i] = new ArmatureBind(armature, mesh, stream);
         }
 
         return armature;
@@ -144,7 +141,7 @@ public class ArmatureBind
         Mesh = mesh;
         Links = links;
     }
-    public ArmatureBind(Armature armature, GameMesh mesh, dbs stream)
+    public ArmatureBind(Armature armature, GameMesh mesh, PriraVio.IO.ReadingStream stream)
     {
         Armature = armature;
         Mesh = mesh;
@@ -179,7 +176,7 @@ public class ArmatureBind
             Links[i].Apply(items, positions, normals);
     }
 
-    public void GetData(dbss stream)
+    public void GetData(PriraVio.IO.SavingStream stream)
     {
         stream += Links.Length;
         for(int i = 0; i < Links.Length; i++)
@@ -189,7 +186,7 @@ public class ArmatureBind
     /// Each link resolves its bone by name through Armature, so Armature must be set before this
     /// runs.
     /// </summary>
-    private void SetData(dbs stream)
+    private void SetData(PriraVio.IO.ReadingStream stream)
     {
         Links = new ArmatureBoneLink[stream];
         for(int i = 0; i < Links.Length; i++)
@@ -388,7 +385,7 @@ public class ArmatureBoneLink
         Vertices = vertices;
         Amounts = amounts;
     }
-    public ArmatureBoneLink(Armature armature, dbs stream)
+    public ArmatureBoneLink(Armature armature, PriraVio.IO.ReadingStream stream)
     {
         SetData(armature, stream);
     }
