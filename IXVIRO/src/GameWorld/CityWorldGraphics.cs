@@ -57,7 +57,7 @@ namespace IXVIRO.GameWorld
             Coordinates coordinates = new Coordinates((float)city.Location.Y, (float)city.Location.X + offset);
             // The scale and offset constants must match the ones in the RemovedCityUser overload,
             // or removed crosses will not sit where their cities were.
-            Vector2 position = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 position = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
             float height = WorldMap.GetHeight(city.City.Height);
 
             bool hover = city.Hover(layers.Scene);
@@ -541,7 +541,7 @@ namespace IXVIRO.GameWorld
             // Draw city
             Coordinates coordinates = new Coordinates((float)city.Location.Y, (float)city.Location.X + offset);
             // Same projection as the live city, so the cross appears where the city stood.
-            Vector2 position = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 position = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
             float height = WorldMap.GetHeight(city.Height);
 
             bool hover = city.Hover(layers.Scene);

@@ -48,7 +48,7 @@ namespace IXVIRO.GameWorld
 
                 var v = new Coordinates(particles[id].position.Y, particles[id].position.X + offset);
 
-                var position = new Vector2((float)v.GetPositionX(400.75), (float)v.GetPositionYMercator(400.08));
+                var position = new Vector2((float)v.GetPositionX(), (float)v.GetPositionYMercator());
 
                 // Older points draw larger. The size runs from about 0.085 down to 0.05.
                 float icon_size = (1 - 1f / particles.Length * (i + time_multiplier)) * 0.035f + 0.05f;

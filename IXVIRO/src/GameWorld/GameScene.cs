@@ -866,8 +866,7 @@ namespace IXVIRO.GameWorld
             // DVector stores X as longitude and Y as latitude, so Coordinates takes Y first.
             // GetWorldPosition and GetScreenPosition use the same projection constants.
             Coordinates cor = new Coordinates((double)tracking.Location.Y, (double)tracking.Location.X);
-            Vector3 pos = new Vector3((float)cor.GetPositionX(400.75, 63.78134344407706), h, (float)cor.GetPositionYMercator(400.08,
-                63.674709632205484));
+            Vector3 pos = new Vector3((float)cor.GetPositionX(), h, (float)cor.GetPositionYMercator());
 
             Camera.SetPosition(pos, true);
         }
@@ -1095,8 +1094,7 @@ namespace IXVIRO.GameWorld
         public Vector2 GetScreenPosition(IUser user)
         {
             Coordinates cor = new Coordinates((double)user.Location.Y, (double)user.Location.X);
-            Vector2 world = new Vector2((float)cor.GetPositionX(400.75, 63.78134344407706), (float)cor.GetPositionYMercator(400.08,
-                63.674709632205484));
+            Vector2 world = new Vector2((float)cor.GetPositionX(), (float)cor.GetPositionYMercator());
 
             return main_camera.ToScreen2D(world);
         }
@@ -1218,8 +1216,7 @@ namespace IXVIRO.GameWorld
             // The coordinates are narrowed to float, which loses precision compared with the
             // decimal path in GetScreenPosition.
             Coordinates cor = new Coordinates((float)location.Y, (float)location.X);
-            Vector2 world = new Vector2((float)cor.GetPositionX(400.75, 63.78134344407706), (float)cor.GetPositionYMercator(400.08,
-                63.674709632205484));
+            Vector2 world = new Vector2((float)cor.GetPositionX(), (float)cor.GetPositionYMercator());
             return world;
         }
 
@@ -1230,8 +1227,7 @@ namespace IXVIRO.GameWorld
         public static Vector2 GetWorldPosition(DVector location, int offset)
         {
             Coordinates cor = new Coordinates((float)location.Y, (float)location.X + offset);
-            Vector2 world = new Vector2((float)cor.GetPositionX(400.75, 63.78134344407706), (float)cor.GetPositionYMercator(400.08,
-                63.674709632205484));
+            Vector2 world = new Vector2((float)cor.GetPositionX(), (float)cor.GetPositionYMercator());
             return world;
         }
 

@@ -117,9 +117,9 @@ namespace IXVIRO.GameWorld
 
             // Adding 0.5 rounds to the nearest grid unit; the map spans 400.75 units wide and maps
             // onto 65536 points.
-            int x = (int)((position.GetPositionX(400.75d, 63.78134344407706d) / 400.75d) * size + 0.5d);
+            int x = (int)((position.GetPositionX() / Coordinates.World_projection_width) * size + 0.5d);
             // Latitude goes through the Mercator projection, with a map height of 400.08 units.
-            int y = (int)((position.GetPositionYMercator(400.08d, 63.674709632205484d) / 400.08d) * (double)size + 0.5d);
+            int y = (int)((position.GetPositionYMercator() / Coordinates.World_projection_height) * size + 0.5d);
             // Adding size * 100 before the modulo wraps negatives, e.g. x = -1 becomes 65535;
             // inputs below -6553600 would stay negative.
             return new Point((x + size * 100) % size, (y + size * 100) % size);
@@ -130,8 +130,8 @@ namespace IXVIRO.GameWorld
             int size = 65536;
             // Unlike the coordinate overload this truncates instead of rounding, so the same spot
             // can land one unit lower.
-            int x = (int)((position.X / 400.75d) * size);
-            int y = (int)((position.Y / 400.08d) * size);
+            int x = (int)((position.X / Coordinates.World_projection_width) * size);
+            int y = (int)((position.Y / Coordinates.World_projection_height) * size);
             return new Point((x + size * 100) % size, (y + size * 100) % size);
         }
 

@@ -1012,7 +1012,7 @@ namespace IXVIRO.GameWorld
             Vector2 br = GameScene.GetWorldPosition(new DVector(right, ModRegionUI.Instance.Latitude.X));
             // Converts the world positions into the shader's normalised map space using the chunk
             // grid extent. Example: 400.75 equals 4 chunks of 100.1875 width.
-            return new Vector4((float)(tl.X / 400.75), (float)(tl.Y / 400.08), (float)(br.X / 400.75), (float)(br.Y / 400.08));
+            return new Vector4((float)(tl.X / Coordinates.World_projection_width), (float)(tl.Y / Coordinates.World_projection_height), (float)(br.X / Coordinates.World_projection_width), (float)(br.Y / Coordinates.World_projection_height));
         }
 
         private Vector4 GetRegionArea(GameScene scene)
@@ -1022,14 +1022,14 @@ namespace IXVIRO.GameWorld
 
             Vector2 tl = GameScene.GetWorldPosition(new DVector(scene.Settings.Region.Longitude.X, scene.Settings.Region.Latitude.Y));
             Vector2 br = GameScene.GetWorldPosition(new DVector(right, scene.Settings.Region.Latitude.X));
-            return new Vector4((float)(tl.X / 400.75), (float)(tl.Y / 400.08), (float)(br.X / 400.75), (float)(br.Y / 400.08));
+            return new Vector4((float)(tl.X / Coordinates.World_projection_width), (float)(tl.Y / Coordinates.World_projection_height), (float)(br.X / Coordinates.World_projection_width), (float)(br.Y / Coordinates.World_projection_height));
         }
 
         private Vector4 GetDemoArea(GameScene scene)
         {
             Vector2 tl = GameScene.GetWorldPosition(scene.Demo_tl);
             Vector2 br = GameScene.GetWorldPosition(scene.Demo_br);
-            return new Vector4((float)(tl.X / 400.75), (float)(tl.Y / 400.08), (float)(br.X / 400.75), (float)(br.Y / 400.08));
+            return new Vector4((float)(tl.X / Coordinates.World_projection_width), (float)(tl.Y / Coordinates.World_projection_height), (float)(br.X / Coordinates.World_projection_width), (float)(br.Y / Coordinates.World_projection_height));
         }
 
         private int[] GetDemoCountries(GameScene scene)

@@ -70,8 +70,8 @@ namespace IXVIRO.GameWorld
 
 			// Uses the same 400.75 wrap width as the tiles. The vertical Mercator scale is 400.08.
 			Coordinates val = new Coordinates((double)Location.Y, (double)Location.X);
-			Vector2 loc = new Vector2((float)val.GetPositionX(400.75, 400.75 / (2 * Math.PI)),
-				(float)val.GetPositionYMercator(400.08, 400.08 / (2 * Math.PI)));
+			Vector2 loc = new Vector2((float)val.GetPositionX(),
+				(float)val.GetPositionYMercator());
 
 			FreeFontSystem font = MainData.Font_world_text.Get(engine);
 

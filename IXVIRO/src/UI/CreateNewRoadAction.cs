@@ -1169,11 +1169,11 @@ public class CreateNewRoadAction : IOverrideAction
         // The camera centre is used as the reference so that the cursor longitude is unwrapped
         // onto the same side of the date line as the view.
         Vector2 location = scene.main_camera.ToWorld2D(scene.Camera.Position);
-        Coordinates coors_current = Coordinates.GetMercator(location.X, location.Y, 400.75, 400.08, 63.78134344407706, 63.674709632205484);
+        Coordinates coors_current = Coordinates.GetMercator(location.X, location.Y);
         DVector coordinates_current = new((decimal)coors_current.Longitude, (decimal)coors_current.Latitude);
 
         location = scene.main_camera.ToWorld2D(scene.Engine.Mouse.mouse_screen);
-        Coordinates coors_target = Coordinates.GetMercator(location.X, location.Y, 400.75, 400.08, 63.78134344407706, 63.674709632205484);
+        Coordinates coors_target = Coordinates.GetMercator(location.X, location.Y);
         DVector coordinates_target = Looped(coordinates_current, new DVector((decimal)coors_target.Longitude, (decimal)coors_target.Latitude));
         DVector result = coordinates_target;
 
@@ -1181,7 +1181,7 @@ public class CreateNewRoadAction : IOverrideAction
         // and if that lands within 2 pixels of the cursor it is accepted.
         float height_target = WorldMap.GetHeight(GameScene.World_grid.GetHeight(result));
         coors_target = new((double)result.Y, (double)result.X);
-        location = new((float)coors_target.GetPositionX(400.75, 63.78134344407706), (float)coors_target.GetPositionYMercator(400.08, 63.674709632205484));
+        location = new((float)coors_target.GetPositionX(), (float)coors_target.GetPositionYMercator());
         location = scene.main_camera.ToScreen2D(new Vector3(location.X, height_target, location.Y));
 
         if (Vector2.Distance(location, scene.Engine.Mouse.mouse_screen) < 2)
@@ -1190,7 +1190,7 @@ public class CreateNewRoadAction : IOverrideAction
         }
 
         location = scene.main_camera.ToWorld2D(location);
-        coors_target = Coordinates.GetMercator(location.X, location.Y, 400.75, 400.08, 63.78134344407706, 63.674709632205484);
+        coors_target = Coordinates.GetMercator(location.X, location.Y);
 
         DVector target = Looped(coordinates_current, new DVector((decimal)coors_target.Longitude, (decimal)coors_target.Latitude));
         // Otherwise the cursor is searched for along the error vector in 40 equal steps from the
@@ -1203,7 +1203,7 @@ public class CreateNewRoadAction : IOverrideAction
         {
             result = origin + diff * i;
             coors_target = new((double)result.Y, (double)result.X);
-            location = new((float)coors_target.GetPositionX(400.75, 63.78134344407706), (float)coors_target.GetPositionYMercator(400.08, 63.674709632205484));
+            location = new((float)coors_target.GetPositionX(), (float)coors_target.GetPositionYMercator());
             location = scene.main_camera.ToScreen2D(new Vector3(location.X, height_target, location.Y));
 
             if (Vector2.Distance(location, scene.Engine.Mouse.mouse_screen) < 2)

@@ -60,7 +60,7 @@ namespace IXVIRO.GameWorld.Users
                 return;
 
             Coordinates location_temp = new Coordinates((float)Location.Y, (float)Location.X + offset);
-            Vector2 location = new Vector2((float)location_temp.GetPositionX(400.75, 63.78134344407706), (float)location_temp.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 location = new Vector2((float)location_temp.GetPositionX(), (float)location_temp.GetPositionYMercator());
             float _height = WorldMap.GetHeight(height);
             int particles_alive = 0;
             // Draws only every skip-th particle as the camera zooms out. A zoom of 30 gives (30 -

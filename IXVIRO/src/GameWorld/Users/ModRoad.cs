@@ -82,7 +82,7 @@ namespace IXVIRO.GameWorld.Users
             VectorRectangle location = new VectorRectangle(0.05f);
             Coordinates temp = new Coordinates((double)Location.Y, (double)Location.X + offset);
             Coordinates coord = temp;
-            location.Offset((float)temp.GetPositionX(400.75, 63.78134344407706), (float)temp.GetPositionYMercator(400.08, 63.674709632205484));
+            location.Offset((float)temp.GetPositionX(), (float)temp.GetPositionYMercator());
             icon.DrawHeight(layers.Debug(), location, color, WorldMap.GetHeight(Height));
 
             location.x1 += location.Width / 2;
@@ -107,7 +107,7 @@ namespace IXVIRO.GameWorld.Users
                 // Any target that is not a mod node is assumed to be a RoadUser. A rail target of
                 // any other type would throw here.
                 float height = Connections[i] is ModRoadUser road ? road.Height : ((RoadUser)Connections[i]).Height;
-                Vector2 location2 = new Vector2((float)temp.GetPositionX(400.75, 63.78134344407706), (float)temp.GetPositionYMercator(400.08, 63.674709632205484));
+                Vector2 location2 = new Vector2((float)temp.GetPositionX(), (float)temp.GetPositionYMercator());
                 Vector2 diff = new Vector2(location.x1 - location2.X, location.y1 - location2.Y);
                 diff.Normalize();
                 // The perpendicular of the link direction, scaled to make a strip about 0.03 units
@@ -196,7 +196,7 @@ namespace IXVIRO.GameWorld.Users
             VectorRectangle location = new VectorRectangle(0.05f);
             Coordinates temp = new Coordinates((double)Location.Y, (double)Location.X + offset);
             Coordinates coord = temp;
-            location.Offset((float)temp.GetPositionX(400.75, 63.78134344407706), (float)temp.GetPositionYMercator(400.08, 63.674709632205484));
+            location.Offset((float)temp.GetPositionX(), (float)temp.GetPositionYMercator());
             MainData.Icon_add.Upscale.DrawHeight(layers.Debug(), location, Color.Cyan, WorldMap.GetHeight(Height));
             // Grows the 0.05-wide icon rectangle into a circle of width Size * 2 that shows the
             // node's area.
@@ -217,7 +217,7 @@ namespace IXVIRO.GameWorld.Users
                     temp = new Coordinates((double)Connections[i].Location.Y, (double)Connections[i].Location.X + 360);
                 else if(dif > Math.Abs((double)Connections[i].Location.X - 360 - coord.Longitude))
                     temp = new Coordinates((double)Connections[i].Location.Y, (double)Connections[i].Location.X - 360);
-                Vector2 location2 = new Vector2((float)temp.GetPositionX(400.75, 63.78134344407706), (float)temp.GetPositionYMercator(400.08, 63.674709632205484));
+                Vector2 location2 = new Vector2((float)temp.GetPositionX(), (float)temp.GetPositionYMercator());
                 Vector2 diff = new Vector2(location.x1 - location2.X, location.y1 - location2.Y);
                 diff.Normalize();
                 diff = new Vector2(-diff.Y, diff.X);

@@ -41,9 +41,9 @@ namespace IXVIRO.GameWorld.Users
             DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> p = layers.ArrowLines();
 
             Coordinates aPos = new Coordinates((float)From.Y, (float)From.X + offset);
-            Vector2 a = new Vector2((float)aPos.GetPositionX(400.75, 63.78134344407706), (float)aPos.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 a = new Vector2((float)aPos.GetPositionX(), (float)aPos.GetPositionYMercator());
             Coordinates bPos = new Coordinates((double)To.Y, (double)To.X + offset);
-            Vector2 b = new Vector2((float)bPos.GetPositionX(400.75, 63.78134344407706), (float)bPos.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 b = new Vector2((float)bPos.GetPositionX(), (float)bPos.GetPositionYMercator());
             // A strength below 1 keeps the base width but dims the colour by that strength. A
             // strength above 1 widens the line instead: a strength of 3 makes it twice as wide.
             float mult = System.Math.Max(parent.strength, 1);
@@ -91,12 +91,12 @@ namespace IXVIRO.GameWorld.Users
         private Vector2 GetOffsetA(int offset)
         {
             Coordinates aPos = new Coordinates((float)From.Y, (float)From.X + offset);
-            return new Vector2((float)aPos.GetPositionX(400.75, 63.78134344407706), (float)aPos.GetPositionYMercator(400.08, 63.674709632205484));
+            return new Vector2((float)aPos.GetPositionX(), (float)aPos.GetPositionYMercator());
         }
         private Vector2 GetOffsetB(int offset)
         {
             Coordinates bPos = new Coordinates((double)To.Y, (double)To.X + offset);
-            return new Vector2((float)bPos.GetPositionX(400.75, 63.78134344407706), (float)bPos.GetPositionYMercator(400.08, 63.674709632205484));
+            return new Vector2((float)bPos.GetPositionX(), (float)bPos.GetPositionYMercator());
         }
         private Vector2 GetVectorBefore(int offset)
         {

@@ -70,7 +70,7 @@ public class PlaneUser : VehicleBaseUser
 		Coordinates coordinates = new Coordinates((float)Location.Y, (float)Location.X + offset);
 		float height = GetHeight();
 		// Same projection constants as the road objects, so planes and roads line up on the map.
-		Vector2 vector = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+		Vector2 vector = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 		float num = 0.02f;
 		if (Hover(layers.Scene))
 		{

@@ -74,7 +74,7 @@ public class RoadBuildPreviewUser : IUser, IStaticUser
 		{
 			coordinates = new Coordinates((float)From.Y, (float)From.X + offset - 360f);
 		}
-		Vector2 vector = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+		Vector2 vector = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 		float height = WorldMap.GetHeight(GameScene.World_grid.GetHeight(From));
 		coordinates = new Coordinates((float)To.Y, (float)To.X + offset);
 		num = Math.Abs(To.X - Location.X);
@@ -86,7 +86,7 @@ public class RoadBuildPreviewUser : IUser, IStaticUser
 		{
 			coordinates = new Coordinates((float)To.Y, (float)To.X + offset - 360f);
 		}
-		Vector2 vector2 = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+		Vector2 vector2 = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 		float height2 = WorldMap.GetHeight(GameScene.World_grid.GetHeight(To));
 		DrawTexture drawTexture = MainData.Texture_road_bottom_round.GetDrawTexture(layers.Scene.Engine);
 		DrawTexture drawTexture2 = MainData.Texture_rbuild_top_round.GetDrawTexture(layers.Scene.Engine);

@@ -87,7 +87,7 @@ public class RoadBuildUser : IUser, IStaticUser
 	{
 		Coordinates coordinates = new Coordinates((float)Location.Y, (float)Location.X + offset);
 		float height = WorldMap.GetHeight(Height);
-		Vector2 vector = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+		Vector2 vector = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 		float num = 0.075f;
 		Color color = Color.White;
 		// A node with no links is marked negative; the inner marker is drawn only when the colour

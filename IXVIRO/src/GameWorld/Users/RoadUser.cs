@@ -250,7 +250,7 @@ namespace IXVIRO.GameWorld.Users
 			VectorRectangle rect = new VectorRectangle(0.05f);
 			Coordinates coordinates = new Coordinates((double)Location.Y, (double)Location.X + offset);
 			Coordinates own = coordinates;
-			rect.Offset((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+			rect.Offset((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 			upscale.DrawHeight(layers.Debug(), rect, color, WorldMap.GetHeight(Height));
 			Vector2 center = new Vector2(rect.x1 + rect.Width / 2f, rect.y1 + rect.Height / 2f);
 			decimal key = Location.X + Location.Y;
@@ -275,7 +275,7 @@ namespace IXVIRO.GameWorld.Users
 				{
 					coordinates = new Coordinates((double)Connections[i].Location.Y, (double)Connections[i].Location.X - 360.0);
 				}
-				Vector2 neighbour_position = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+				Vector2 neighbour_position = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 				Vector2 side = new Vector2(center.X - neighbour_position.X, center.Y - neighbour_position.Y);
 				side.Normalize();
 				// This is the perpendicular to the segment, scaled to a half-width of 0.015, so
@@ -307,7 +307,7 @@ namespace IXVIRO.GameWorld.Users
 			Color color = (Road ? layers.Color_roads : layers.Color_rails);
 			Coordinates coordinates = new Coordinates((float)Location.Y, (float)Location.X + offset);
 			Coordinates own = coordinates;
-			Vector2 center = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+			Vector2 center = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 			float height = WorldMap.GetHeight(Height);
 			bool rounds = true;
 			// In remove mode, nodes the player cannot remove lose their top layer, so only
@@ -326,7 +326,7 @@ namespace IXVIRO.GameWorld.Users
 						continue;
 					}
 					coordinates = new Coordinates((float)Connections[i].Middle_a.Y, (float)Connections[i].Middle_a.X + offset);
-					Vector2 middle_position = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+					Vector2 middle_position = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 					float middle_height = (WorldMap.GetHeight(Connections[i].User.Height) - height) * 0.33f + height;
 					DrawBottomRound(middle_position, middle_height, color, rounds, layers);
 				}
@@ -353,7 +353,7 @@ namespace IXVIRO.GameWorld.Users
 				{
 					coordinates = new Coordinates((double)Connections[j].Location.Y, (double)Connections[j].Location.X - 360.0);
 				}
-				Vector2 neighbour_position = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+				Vector2 neighbour_position = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 				float neighbour_height = WorldMap.GetHeight(Connections[j].User.Height);
 				float uv_end = uv + GetUVDistance(center, neighbour_position);
 				if (!HighDetail(layers))
@@ -612,9 +612,9 @@ namespace IXVIRO.GameWorld.Users
 		public static float GetUVDistance(RoadUser a, RoadUser b)
 		{
 			Coordinates coordinates = new Coordinates((float)a.Location.Y, (float)a.Location.X);
-			Vector2 offset = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+			Vector2 offset = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 			coordinates = new Coordinates((float)b.Location.Y, (float)b.Location.X);
-			Vector2 offset2 = new Vector2((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+			Vector2 offset2 = new Vector2((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
 			return GetUVDistance(offset, offset2);
 		}
 

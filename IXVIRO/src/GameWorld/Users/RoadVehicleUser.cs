@@ -64,8 +64,8 @@ namespace IXVIRO.GameWorld.Users
             Coordinates co = new Coordinates((double)Location.Y, (double)Location.X + offset);
             float height = GetHeight();
 
-            Vector2 pos = new Vector2((float)co.GetPositionX(400.75, 63.78134344407706),
-                                        (float)co.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 pos = new Vector2((float)co.GetPositionX(),
+                                        (float)co.GetPositionYMercator());
             float size = 0.025f;
             if(Hover(layers.Scene)) size *= 1.25f;
             if (size < 0.025f) size = 0.025f;

@@ -42,8 +42,8 @@ namespace IXVIRO.GameWorld.Users
 
             Coordinates co = new Coordinates((double)Location.Y, (double)Location.X + offset);
 
-            Vector2 pos = new Vector2((float)co.GetPositionX(400.75, 63.78134344407706),
-                                        (float)co.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 pos = new Vector2((float)co.GetPositionX(),
+                                        (float)co.GetPositionYMercator());
             // The marker grows with camera height, so it keeps about the same size on screen, and
             // is capped at 0.3.
             float size = 0.004f * fade * layers.Camera.Position.Y;

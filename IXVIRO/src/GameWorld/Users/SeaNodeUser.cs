@@ -104,8 +104,8 @@ namespace IXVIRO.GameWorld.Users
             Coordinates co = new Coordinates((double)Location.Y, (double)Location.X + offset);
             Coordinates self_co = co;
 
-            bb.Offset((float)co.GetPositionX(400.75, 63.78134344407706),
-                        (float)co.GetPositionYMercator(400.08, 63.674709632205484));
+            bb.Offset((float)co.GetPositionX(),
+                        (float)co.GetPositionYMercator());
 
             MainData.Icon_ship_a.Upscale.DrawHeight(layers.Debug(), bb, c, WorldMap.GetHeight(Height));
 
@@ -138,8 +138,8 @@ namespace IXVIRO.GameWorld.Users
                     co = new Coordinates((double)Connections[i].Location.Y, (double)Connections[i].Location.X - 360);
                 }
 
-                Vector2 neighbour_position = new Vector2((float)co.GetPositionX(400.75, 63.78134344407706),
-                                                (float)co.GetPositionYMercator(400.08, 63.674709632205484));
+                Vector2 neighbour_position = new Vector2((float)co.GetPositionX(),
+                                                (float)co.GetPositionYMercator());
 
 
                 Vector2 diro = new Vector2(bb.x1 - neighbour_position.X, bb.y1 - neighbour_position.Y);

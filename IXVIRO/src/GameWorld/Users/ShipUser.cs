@@ -60,7 +60,7 @@ namespace IXVIRO.GameWorld.Users
             Company company = GetCompany(layers.Scene);
             Coordinates coordinates = new((float)Location.Y, (float)Location.X + offset);
             float height = GetHeight();
-            Vector2 position = new((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 position = new((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
             float size = 0.025f;
             // Hovering enlarges the ship by 25%, for example from 0.025 to 0.03125 before the
             // scale is applied.

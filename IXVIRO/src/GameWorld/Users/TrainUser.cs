@@ -81,7 +81,7 @@ namespace IXVIRO.GameWorld.Users
             }
             Coordinates coordinates = new((float)Location.Y, (float)Location.X + offset);
             float height = GetHeight();
-            Vector2 position = new((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 position = new((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
             float size = 0.025f;
             if (this.Hover(layers.Scene))
             {
@@ -164,7 +164,7 @@ namespace IXVIRO.GameWorld.Users
             DVector location = route_inverted.GetLocation();
             Coordinates coordinates = new((float)location.Y, (float)location.X + offset);
             float height = route_inverted.GetHeight();
-            Vector2 position = new((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 position = new((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
             // The rear point lies (390 x fade + distance) x size behind the front. For example,
             // with size 0.025, fade 1 and distance 300, that is 17.25 route units.
             route_inverted.Move((decimal)(390 * size * fade + distance * size * fade));
@@ -173,7 +173,7 @@ namespace IXVIRO.GameWorld.Users
             // The height is averaged between the front and rear points, just as the position is
             // below.
             height = (route_inverted.GetHeight() - height) / 2 + height;
-            Vector2 target = new((float)coordinates.GetPositionX(400.75, 63.78134344407706), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484));
+            Vector2 target = new((float)coordinates.GetPositionX(), (float)coordinates.GetPositionYMercator());
             target = Looped(position, target);
             // When the front and rear points coincide the heading is undefined, so the wagon is
             // skipped for this frame.

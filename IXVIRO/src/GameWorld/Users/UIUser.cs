@@ -56,7 +56,7 @@ namespace IXVIRO.GameWorld.Users
                 return;
             }
             Coordinates coordinates = new((float)Location.Y, (float)Location.X + offset);
-            Vector2 position = layers.Camera.ToScreen2D(new Vector3((float)coordinates.GetPositionX(400.75, 63.78134344407706), WorldMap.GetHeight(Height), (float)coordinates.GetPositionYMercator(400.08, 63.674709632205484)));
+            Vector2 position = layers.Camera.ToScreen2D(new Vector3((float)coordinates.GetPositionX(), WorldMap.GetHeight(Height), (float)coordinates.GetPositionYMercator()));
             // The screen position is divided by the world interface zoom to give interface-space
             // coordinates.
             position /= ((IControl)layers.Scene.World_ui).Zoom;
