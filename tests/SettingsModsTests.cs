@@ -15,7 +15,7 @@ namespace Tests;
 /// ModsManager with Main's data reload, LocEdit and AchievementManager.
 /// </summary>
 [Collection("Program")]
-public class SettingsModsJobTests
+public class SettingsModsTests
 {
     [Fact]
     public void Settings_SavedAndLoaded_KeepTheirValues()
@@ -50,15 +50,15 @@ public class SettingsModsJobTests
     {
         TestGame.RunMain(main =>
         {
-            string path = Main.GetModsPath() + "job_test_mod_" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
+            string path = Main.GetModsPath() + "test_mod_" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
             try
             {
                 // As ModsUI's "create a mod" and ModDefineEdit write it: the header, then a define
                 // file holding one road vehicle.
-                var header = new ModHeader(path, "Job test mod");
+                var header = new ModHeader(path, "Test mod");
                 ModsManager.AddMod(header);
                 var file = new DefValueArray(path + "vehicles.define", 0, "", null);
-                var bus = new DefValueArray(file.File, 0, "job_test_bus", file);
+                var bus = new DefValueArray(file.File, 0, "test_bus", file);
                 foreach (var (name, value) in new[] { ("type", "road_vehicle"), ("company", "vehicle_company_roadline"), ("graphics", "graphics_bus"),
                     ("passenger", "true"), ("tier", "1"), ("price", "150000"), ("capacity", "33"), ("speed", "90"), ("inventory", "4") })
                     bus.Values.Add(new DefValue { name = name, value = value });
@@ -80,14 +80,14 @@ public class SettingsModsJobTests
                 void ClickOn(Func<IEnumerable<IControl>, IControl> which)
                 {
                     TestGame.Draw(2);
-                    TestGame.Click(which(CompanyJobTests.Tree(main.engine.UI.controls)));
+                    TestGame.Click(which(CompanyTests.Tree(main.engine.UI.controls)));
                 }
                 IControl Dropdown(IEnumerable<IControl> tree) =>
-                    CompanyJobTests.Tree(tree.OfType<Grid>().Last(g => CompanyJobTests.Tree(g).OfType<Label>().Any(l => l.Text == "company"))).OfType<Button>().First();
+                    CompanyTests.Tree(tree.OfType<Grid>().Last(g => CompanyTests.Tree(g).OfType<Label>().Any(l => l.Text == "company"))).OfType<Button>().First();
                 // The list scrolled until the row is in the middle of the screen.
                 TestGame.Draw(10);
                 var content = (IControl)typeof(IXVIRO.UI.MainMenu.ModsUI).GetField("collection_content", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(mods);
-                content.Location_local -= new Microsoft.Xna.Framework.Vector2(0, (Dropdown(CompanyJobTests.Tree(main.engine.UI.controls)).GetRectangleGlobal().global.y - 300) / content.GetRectangleGlobal().global.zoom);
+                content.Location_local -= new Microsoft.Xna.Framework.Vector2(0, (Dropdown(CompanyTests.Tree(main.engine.UI.controls)).GetRectangleGlobal().global.y - 300) / content.GetRectangleGlobal().global.zoom);
                 ClickOn(Dropdown);
                 ClickOn(tree => tree.OfType<Label>().Last(l => l.Text == "vehicle_company_railworks"));
                 TestGame.Draw(2);
@@ -103,7 +103,7 @@ public class SettingsModsJobTests
 
                 Assert.False(ModsManager.safe_mode);
                 Assert.True(ModsManager.Loaded(header.Path));
-                var vehicle = Assert.IsType<RoadVehicleEntity>(main.engine.Data.GetLoadData("job_test_bus"));
+                var vehicle = Assert.IsType<RoadVehicleEntity>(main.engine.Data.GetLoadData("test_bus"));
                 Assert.Equal((33, "vehicle_company_railworks"), (vehicle.Capacity, vehicle.Company.Name));
             }
             finally
@@ -134,12 +134,12 @@ public class SettingsModsJobTests
     {
         TestGame.RunMain(main =>
         {
-            string path = Main.GetModsPath() + "job_test_broken_" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
+            string path = Main.GetModsPath() + "test_broken_" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
             try
             {
                 // A vehicle of a company that no data defines: loading the mod throws.
-                var header = new ModHeader(path, "Job test broken mod");
-                File.WriteAllText(path + "vehicles.define", "job_test_broken_bus {\n\ttype = road_vehicle;\n\tcompany = no_such_company;\n" +
+                var header = new ModHeader(path, "Test broken mod");
+                File.WriteAllText(path + "vehicles.define", "test_broken_bus {\n\ttype = road_vehicle;\n\tcompany = no_such_company;\n" +
                     "\tgraphics = graphics_bus;\n\tpassenger = true;\n\ttier = 1;\n\tprice = 150000;\n\tcapacity = 33;\n\tspeed = 90;\n\tinventory = 4;\n}\n");
                 ModsManager.AddMod(header);
                 ModsManager.EnableMod(header.Path);
@@ -153,7 +153,7 @@ public class SettingsModsJobTests
                 Assert.True(ModsManager.safe_mode);
                 Assert.Empty(ModsManager.Mods);
                 Assert.True(ModsManager.Enabled(header.Path));
-                Assert.Null(main.engine.Data.GetLoadData("job_test_broken_bus"));
+                Assert.Null(main.engine.Data.GetLoadData("test_broken_bus"));
                 Assert.True(Shows(main.engine.UI.controls, Localization.GetMods("safe_mode")));
             }
             finally
@@ -277,10 +277,10 @@ public class SettingsModsJobTests
     {
         TestGame.RunMain(main =>
         {
-            string path = Main.GetModsPath() + "job_test_loc_" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
+            string path = Main.GetModsPath() + "test_loc_" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar;
             try
             {
-                var header = new ModHeader(path, "Job test loc");
+                var header = new ModHeader(path, "Test loc");
                 LocEdit.Export(header.Path + "loc.xlsx", main.engine);
 
                 // The sheets hold the English text as the game has it; one cell is then edited

@@ -18,12 +18,12 @@ using XnaMouseState = Microsoft.Xna.Framework.Input.MouseState;
 namespace Tests;
 
 /// <summary>
-/// Company jobs in a game made as the program makes it: the program's Main loads its Data to the
+/// Companies in a game made as the program makes it: the program's Main loads its Data to the
 /// main menu, and a new game is a GameScene of NewGameSettings, as the new game menu starts it.
 /// The session then runs its own frames.
 /// </summary>
 [Collection("Program")]
-public class CompanyJobTests
+public class CompanyTests
 {
     [Fact]
     public void Loan_PayingBackLowersMoneyAndDebt_AndBorrowingStopsAtTheMaximum()

@@ -14,7 +14,7 @@ namespace Tests;
 /// session's queue (TestGame makes the game as the new game menu does).
 /// </summary>
 [Collection("Program")]
-public class TransportJobTests
+public class TransportTests
 {
     /// <summary>
     /// The nearest two cities that the road search joins with road still to buy.
