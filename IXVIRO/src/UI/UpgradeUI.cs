@@ -379,12 +379,12 @@ public class UpgradeUI
 
 	private DropdownSettings GetVehiclesOptions(Grid grid)
 	{
-		GrowArray<SimpleDropdownItem> growArray = new GrowArray<SimpleDropdownItem>(8);
+		GrowArray<SimpleDropdownItem> items = new GrowArray<SimpleDropdownItem>(8);
 		for (int i = 0; i < options.Count; i++)
 		{
-			growArray.Add(new SimpleDropdownItem(i, options[i].GetNameWithIcons()));
+			items.Add(new SimpleDropdownItem(i, options[i].GetNameWithIcons()));
 		}
-		dropdown = new DropdownSettings(GetCurrent, growArray, OnVehicleSelect);
+		dropdown = new DropdownSettings(GetCurrent, items, OnVehicleSelect);
 		dropdown.content = grid;
 		return dropdown;
 	}

@@ -535,9 +535,9 @@ namespace IXVIRO.UI
         /// </summary>
         private DVector Vogel(decimal sampleIndex, decimal samplesCount, decimal Offset)
         {
-            decimal num = (decimal)Math.Sqrt((double)sampleIndex + 0.5) / (decimal)Math.Sqrt((double)samplesCount);
-            double num2 = (double)sampleIndex * 2.399963140487671 + (double)Offset;
-            return num * new DVector((decimal)Math.Sin(num2), (decimal)Math.Cos(num2));
+            decimal radius = (decimal)Math.Sqrt((double)sampleIndex + 0.5) / (decimal)Math.Sqrt((double)samplesCount);
+            double angle = (double)sampleIndex * 2.399963140487671 + (double)Offset;
+            return radius * new DVector((decimal)Math.Sin(angle), (decimal)Math.Cos(angle));
         }
         /// <summary>
         /// Returns pos itself when it is on land (country &gt; 0). Otherwise it tries 32 spiral

@@ -70,12 +70,12 @@ namespace IXVIRO.GameWorld.Commands
 
 			this.commands[0].Clear();
 			this.Frame++;
-			GrowArray<ICommand> growArray = this.commands[0];
+			GrowArray<ICommand> first = this.commands[0];
 			for (int i = 0; i < this.commands.Length - 1; i++)
 			{
 				this.commands[i] = this.commands[i + 1];
 			}
-			this.commands[this.commands.Length - 1] = growArray;
+			this.commands[this.commands.Length - 1] = first;
 			if (this.Replay != null)
 			{
 				this.Replay.AppendCommands(this.commands[0], this.Frame);

@@ -196,13 +196,14 @@ public class PlaneUser : VehicleBaseUser
 	/// Height is a sine arc over the whole flight (peak 0.4 at mid-route) on top of the ground
 	/// height blended between the cities. A climb term is added: it grows with distance from the
 	/// nearer end and reaches the full 0.4 once that is 100 or more. For example, distance 400 at
-	/// progress 0.1 gives num2 40, so the climb term is sin(0.4*1.57)*0.4, about 0.24.
+	/// progress 0.1 gives a distance of 40 from the nearer end, so the climb term is
+	/// sin(0.4*1.57)*0.4, about 0.24.
 	/// </summary>
 	public static float GetHeight(float progress, City from, City to, int distance)
 	{
-		float num = MathF.Sin(progress * 3.14f) * 0.4f + WorldMap.GetHeight(from.Height * (1f - progress) + to.Height * progress);
-		float num2 = Math.Min(distance * progress, distance - distance * progress);
-		return num + MathF.Sin(Math.Clamp(num2 * 0.01f, 0f, 1f) * 1.57f) * 0.4f;
+		float height = MathF.Sin(progress * 3.14f) * 0.4f + WorldMap.GetHeight(from.Height * (1f - progress) + to.Height * progress);
+		float from_nearer_end = Math.Min(distance * progress, distance - distance * progress);
+		return height + MathF.Sin(Math.Clamp(from_nearer_end * 0.01f, 0f, 1f) * 1.57f) * 0.4f;
 	}
 
 	public override void Select(GameScene scene)

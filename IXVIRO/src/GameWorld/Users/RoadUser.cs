@@ -525,29 +525,29 @@ namespace IXVIRO.GameWorld.Users
 		{
 			// The vertex is placed at the segment midpoint, and the half-length goes in the size's
 			// Y. The value vector carries the angle, slope, and uv range.
-			Vector2 vector = (offset_a - offset_b) / 2f + offset_b;
+			Vector2 middle = (offset_a - offset_b) / 2f + offset_b;
 			float num = (height_a - height_b) / 2f + height_b;
-			Vector3 position = new Vector3(vector.X, num, vector.Y);
-			Vector2 vector2 = offset_a - offset_b;
-			float y = vector2.Length() / 2f;
-			vector2.Normalize();
+			Vector3 position = new Vector3(middle.X, num, middle.Y);
+			Vector2 direction = offset_a - offset_b;
+			float y = direction.Length() / 2f;
+			direction.Normalize();
 			// Maps atan2 over [-π, π] to roughly [-0.5, 1.5] via 1 - (a/π + 0.5). It is wrapped
 			// into [0, 1], and the slope term is mirrored about 0.5 whenever it wraps. Example: a
 			// = -π gives 1.5, which wraps to 0.5.
-			float num2 = 1f - ((float)Math.Atan2(vector2.Y, vector2.X) / (float)Math.PI + 0.5f);
+			float angle = 1f - ((float)Math.Atan2(direction.Y, direction.X) / (float)Math.PI + 0.5f);
 			// Slope term: 0.5 on flat ground, shifted by 1.9 times the height difference.
 			num = 0.5f + (height_b - height_a) * 1.9f;
-			if (num2 > 1f)
+			if (angle > 1f)
 			{
-				num2 %= 1f;
+				angle %= 1f;
 				num = (num - 0.5f) * -1f + 0.5f;
 			}
-			else if (num2 < 0f)
+			else if (angle < 0f)
 			{
-				num2 += 1f;
+				angle += 1f;
 				num = (num - 0.5f) * -1f + 0.5f;
 			}
-			Vector4 value = new Vector4(num2, num, uv_a, uv_b);
+			Vector4 value = new Vector4(angle, num, uv_a, uv_b);
 			if (Road)
 			{
 				if (full)
@@ -684,17 +684,17 @@ namespace IXVIRO.GameWorld.Users
 			links.Add(Link);
 			if (Connections.Length <= 2 && Connections.Length != 0 && City == null)
 			{
-				GrowArray<RoadUser> growArray = new GrowArray<RoadUser>(2);
-				ExpandLink(growArray);
+				GrowArray<RoadUser> ends = new GrowArray<RoadUser>(2);
+				ExpandLink(ends);
 				// Two ends give an open stretch, and one end gives a dead end. No end at all means
 				// the stretch closed into a loop, so this node stands in as both ends.
-				if (growArray.Count == 2)
+				if (ends.Count == 2)
 				{
-					Link.SetEnds(growArray[0], growArray[1]);
+					Link.SetEnds(ends[0], ends[1]);
 				}
-				else if (growArray.Count > 0)
+				else if (ends.Count > 0)
 				{
-					Link.SetEnds(growArray[0]);
+					Link.SetEnds(ends[0]);
 				}
 				else
 				{

@@ -352,10 +352,10 @@ namespace IXVIRO.GameWorld.Users
 
         public static void GetDuplicateError(GameScene scene, string extra = "")
         {
-            string text2 = Localization.GetInfo("vehicle_inventory");
-            text2 += " " + Localization.GetInfo("vehicle_inventory_increase");
+            string message = Localization.GetInfo("vehicle_inventory");
+            message += " " + Localization.GetInfo("vehicle_inventory_increase");
 
-            ConfirmUI.Get(Localization.GetVehicle("out_of_stock") + extra, text2, null, () =>
+            ConfirmUI.Get(Localization.GetVehicle("out_of_stock") + extra, message, null, () =>
             {
 
             }, scene.Engine);
