@@ -75,11 +75,19 @@ namespace IXVIRO.GameWorld
             // The user is removed under its old location and added under the new one, so the chunk
             // lookup must see both positions in this order.
             scene.Chunks.RemoveUser(User);
+            SetLocation(location);
+            scene.Chunks.AddUser(User);
+        }
+
+        /// <summary>
+        /// X and Y are the location times 100, truncated. For example, 12.345 gives 1234.
+        /// </summary>
+        private void SetLocation(DVector location)
+        {
             Location = location;
             X = (int)(Location.X * 100);
             Y = (int)(Location.Y * 100);
             Height = GameScene.World_grid.GetHeight(Location);
-            scene.Chunks.AddUser(User);
         }
 
         public void Edit(string name, bool value)
@@ -109,10 +117,7 @@ namespace IXVIRO.GameWorld
             City_id = city_id_buffer;
             Country_id = country.Id;
             SetData((CityAdd)edit, country.Name.Original);
-            Location = edit.Move;
-            X = (int)(Location.X * 100);
-            Y = (int)(Location.Y * 100);
-            Height = GameScene.World_grid.GetHeight(Location);
+            SetLocation(edit.Move);
 
             // A new CityUser is made but the city is not added to scene.Cities again, because it
             // still holds its old slot.
@@ -227,15 +232,11 @@ namespace IXVIRO.GameWorld
         private void SetData(CityAdd add, string country_name)
         {
             Name = new NameCollection(add.Name, [], country_name + "_");
-            Location = add.Location;
-            // X and Y are the location times 100, truncated. For example, 12.345 gives 1234.
-            X = (int)(Location.X * 100);
-            Y = (int)(Location.Y * 100);
+            SetLocation(add.Location);
             Capital = add.Capital;
             Resort = add.Resort;
             Big = add.Big;
             Draw_inverted = add.Draw_inverted;
-            Height = GameScene.World_grid.GetHeight(Location);
         }
 
         private void SetData(Version version, ReadingStream stream, string country_name)
