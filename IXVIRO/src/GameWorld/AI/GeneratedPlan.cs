@@ -63,7 +63,7 @@ namespace IXVIRO.GameWorld.AI
             // A route needs one to ten cities, and at least two for road or rail; any other count
             // drops the plan.
             if (Settings.Cities.Count == 0 || Settings.Cities.Count > 10 ||
-                (Settings.Cities.Count < 2 && (Settings.GetVehicleEntity() is TrainEntity || Settings.GetVehicleEntity() is RoadVehicleEntity)))
+                (Settings.Cities.Count < 2 && Settings.GetVehicleEntity() is TrainEntity or RoadVehicleEntity))
                 return true;
             Price = 0;
             Hub hub = manager == null ? Settings.Cities[0].GetHub(company.ID) : manager.Hub;
