@@ -52,7 +52,7 @@ namespace IXVIRO.GameWorld
         {
             // ushort.MaxValue means no dominating company; any other value indexes
             // Session.Companies.
-            if (country != null && country.Dominated != ushort.MaxValue)
+            if (country.Dominated != ushort.MaxValue)
             {
                 // Tints are a quarter of full strength, so the label tint stays faint over the
                 // map.
