@@ -16,7 +16,7 @@ namespace IXVIRO.GameWorld.Tasks
 		int level;
 		float progress;
 		int min;
-		bool minSet;
+		bool min_set;
 		bool finished;
 
 		/// <summary>
@@ -92,10 +92,10 @@ namespace IXVIRO.GameWorld.Tasks
 				}
 			}
 			// min keeps the lowest whole count seen; the first update sets it.
-			if (!minSet || (int)progress < min)
+			if (!min_set || (int)progress < min)
 			{
 				min = (int)progress;
-				minSet = true;
+				min_set = true;
 			}
 		}
 		public void NextMonth(Session session)
@@ -161,7 +161,7 @@ namespace IXVIRO.GameWorld.Tasks
 			country = scene.Countries[(byte)stream];
 			finished = (bool)stream;
 			min = (int)stream;
-			minSet = true;
+			min_set = true;
 			level = (int)stream;
 		}
 	}
