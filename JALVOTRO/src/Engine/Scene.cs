@@ -131,9 +131,9 @@ namespace JALVOTRO.Engine
 			UI = new UIHandler(Engine.Device, Engine.Keys);
 			UI.SizeChange(new(Engine.Graphics.PreferredBackBufferWidth, Engine.Graphics.PreferredBackBufferHeight));
 
+            show_ui = true;
 			InternalInitialise();
 			Initialized = true;
-            show_ui = true;
         }
 
         internal void UpdateSizeChange()
