@@ -105,16 +105,25 @@ public abstract class Model3DBase
 			tangents.Add(current.Tangents);
 			textcoords.Add(current.Textcoords);
 
-			// Only Model3DBig parts contribute indices, offset by earlier vertex counts.
-			if (current is not Model3DBig big)
+			// Parts of both index sizes contribute indices, offset by earlier vertex counts.
+			uint[] part_indices;
+			if (current is Model3DBig big)
+			{
+				part_indices = big.Indices;
+			}
+			else if (current is Model3D small)
+			{
+				part_indices = Array.ConvertAll(small.Indices, index => (uint)index);
+			}
+			else
 			{
 				continue;
 			}
 
-			uint[] shifted = new uint[big.Indices.Length];
+			uint[] shifted = new uint[part_indices.Length];
 			for (int j = 0; j < shifted.Length; j++)
 			{
-				shifted[j] = big.Indices[j] + (uint)baseVertex;
+				shifted[j] = part_indices[j] + (uint)baseVertex;
 			}
 
 			indices.Add(shifted);
