@@ -78,6 +78,19 @@ public class UIControlTests
         Assert.Equal(0, PressAndRelease(enabled: false));
     }
 
+    [Fact]
+    public void ClearAnimation_KeepsTheAnimationThatAnEndHandlerStarts()
+    {
+        IControl control = new ControlCollection(new ContentRectangle(0, 0, 10, 10));
+        control.SetAnimation(AnimationPresets.Opacity(0, 1));
+        Animation next = AnimationPresets.Opacity(1, 1);
+        control.OnAnimationEnd += () => control.SetAnimation(next);
+
+        control.ClearAnimation();
+
+        Assert.Same(next, control.Current_animation);
+    }
+
     private static float[] X_and_width(IControl control)
     {
         ContentSize global = control.GetRectangleGlobal().global;

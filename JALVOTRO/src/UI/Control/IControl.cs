@@ -467,8 +467,8 @@ namespace JALVOTRO.UI.Control
         }
 
         /// <summary>
-        /// Unlike SetAnimation(null), this raises OnAnimationEnd. It also applies the final size
-        /// before the animation is dropped.
+        /// Unlike SetAnimation(null), this raises OnAnimationEnd. The animation is dropped before
+        /// the handlers run, as in Update, so an animation that a handler starts is kept.
         /// </summary>
         public virtual void ClearAnimation()
         {
@@ -476,9 +476,9 @@ namespace JALVOTRO.UI.Control
                 return;
 
             animation.Finish(this);
+            animation = null;
             OnAnimationEnd.Invoke();
             TryUpdateSize();
-            animation = null;
         }
 
         public virtual void OverrideRectangle(ContentRectangle rectangle)
