@@ -152,10 +152,10 @@ public class PlatformWindowControl : IDisposable
 
     public void OnSizeChanged(object sender, EventArgs args, Form form)
     {
-        in_progress = true;
-
         if (in_progress)
             return;
+
+        in_progress = true;
 
         if (form.WindowState != FormWindowState.Minimized && last_fullscreen && minimized) { // un-minimize
             SetFullScreen(fullscreen_resolution, last_borderless);
