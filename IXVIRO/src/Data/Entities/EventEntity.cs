@@ -54,8 +54,7 @@ namespace IXVIRO.Data.Entities
         }
 
         /// <summary>
-        /// Field order here must match SetData exactly, since the stream carries no field tags;
-        /// Important is not written, so it resets to false after loading a save.
+        /// Field order here must match SetData exactly, since the stream carries no field tags.
         /// </summary>
         public void GetData(DataSavingHeader header, DataSavingSection section)
         {
@@ -66,6 +65,7 @@ namespace IXVIRO.Data.Entities
             s += Tourism;
             s += Year;
             s += City;
+            s += Important;
             // Country count is written before the ISO codes so SetData can size the array first.
             s += Country.Length;
             for (int i = 0; i < Country.Length; i++)
@@ -83,6 +83,7 @@ namespace IXVIRO.Data.Entities
             Tourism = (int)r;
             Year = (ushort)r;
             City = (string)r;
+            Important = (bool)r;
             Country = new CountryLink[(int)r];
             for (int i = 0; i < Country.Length; i++)
                 Country[i] = new CountryLink((string)r);
