@@ -15,8 +15,8 @@ namespace IXVIRO.GameWorld
 		private byte[] steps;
 		private byte[] steps_alt;
 		
-        // The search is written into steps_alt and swapped into steps on a later frame,
-        // the only lock is *here*
+        // The search is written into steps_alt and swapped into steps on a later frame; the
+        // search and the swap run under the one lock in Generate
         private long steps_switch_frame;
 
 		public CityReachList(GameScene scene)
@@ -55,32 +55,32 @@ namespace IXVIRO.GameWorld
 
                 // Enqueues for the next frame the end of this search
                 steps_switch_frame = scene.Session.Frame + 1;
-            }
 
-			this.Invalidate();
-			list.Clear();
-			list.Add(city.City_id);
-			steps_alt[city.City_id] = 0;
+				this.Invalidate();
+				list.Clear();
+				list.Add(city.City_id);
+				steps_alt[city.City_id] = 0;
 			
-			for(int a = 0; a < city.User.Connections.Count; a++)
-			{
-				steps_alt[city.User.Connections[a].City_id] = 1;
-				list.Add(city.User.Connections[a].City_id);
-			}
-			
-			byte deep = 0;
-			int p = 1;
-			// Each pass handles the cities queued by the previous one, so the list grows breadth
-			// first up to the hop limit.
-			while(deep <= MainData.Defaults.Passenger_max_search_connections)
-			{
-				deep++;
-				
-				for(int n = list.Count; p < n; p++)
+				for(int a = 0; a < city.User.Connections.Count; a++)
 				{
-					Mark(scene.Cities[(int)list[p]], deep, list);
+					steps_alt[city.User.Connections[a].City_id] = 1;
+					list.Add(city.User.Connections[a].City_id);
 				}
-			}
+			
+				byte deep = 0;
+				int p = 1;
+				// Each pass handles the cities queued by the previous one, so the list grows breadth
+				// first up to the hop limit.
+				while(deep <= MainData.Defaults.Passenger_max_search_connections)
+				{
+					deep++;
+				
+					for(int n = list.Count; p < n; p++)
+					{
+						Mark(scene.Cities[(int)list[p]], deep, list);
+					}
+				}
+            }
 		}
 		
 		private void Mark(City city, byte step, GrowArray<ushort> list)
