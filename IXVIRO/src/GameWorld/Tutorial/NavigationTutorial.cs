@@ -15,8 +15,8 @@ namespace IXVIRO.GameWorld.Tutorial
 
         protected override void FillTab()
         {
-            // This does not clear the tooltip, so when a tab change triggers this again the new
-            // text is added after the old content.
+            // The text and the button rows are tagged, so when a tab change triggers this again
+            // they replace the old ones in place.
             string text;
 
             switch (Tab)
