@@ -296,6 +296,7 @@ public class CompanyTests
             Assert.Contains(player.Wealth.GetBalance(scene.currency), Texts(wealth));
             var city_ui = Open<CityUI>(() => city.Select(scene));
             Assert.Contains("<!cicon_star> " + StrConversions.CleanNumber(city.Level), Texts(city_ui));
+            Assert.Equal(600, city_ui.Main_control.Size_local.X);
             var country = Open<CountryUI>(() => TestGame.Call(scene.Info_ui, "OnCountrySelect", new ExplorerCountry(city.City.GetCountry(scene), scene)));
             Assert.Contains(Texts(country), t => t.Contains(city.City.GetCountry(scene).Name.GetTranslation(Localization.Language)));
             var hub_ui = Open<HubUI>(() => TestGame.Call(scene.Info_ui, "OnHubSelect", new ExplorerHubs(city, hub, scene)));

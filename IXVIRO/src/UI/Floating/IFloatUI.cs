@@ -68,9 +68,6 @@ namespace IXVIRO.UI.Floating
         }
         protected void Finalize(int width = 600)
         {
-            // The argument is always overwritten, so every floating panel ends up 550 wide
-            // whatever the caller passes.
-            width = 550;
             EndBack();
             main_panel.Size_local = new Vector2(width, height);
         }
