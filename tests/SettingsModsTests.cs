@@ -4,6 +4,7 @@ using IXVIRO.Data.Entities;
 using IXVIRO.GameWorld;
 using IXVIRO.GameWorld.Commands;
 using JALVOTRO.UI.Control;
+using Microsoft.Xna.Framework.Input;
 using NPOI.XSSF.UserModel;
 using PriraVio.DefReader;
 
@@ -92,6 +93,15 @@ public class SettingsModsTests
                 ClickOn(tree => tree.OfType<Label>().Last(l => l.Text == "vehicle_company_railworks"));
                 TestGame.Draw(2);
                 Assert.Contains("company = vehicle_company_railworks;", File.ReadAllText(path + "vehicles.define"));
+
+                // The add button's company logo entry offers the game's logo collections to copy.
+                object define_edit = typeof(IXVIRO.UI.Modding.ModDefineEdit).GetConstructors(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)[0]
+                    .Invoke(new object[] { "vehicles.define", header, content, main.engine });
+                TestGame.Call(define_edit, "OnItemSelected", new IXVIRO.UI.SimpleDropdownItem(14, ""));
+                ClickOn(tree => tree.OfType<Label>().Last(l => l.Text == Localization.GetMods("existing_item")));
+                TestGame.Draw(2);
+                Assert.Contains(CompanyTests.Tree(main.engine.UI.controls).OfType<Label>(), l => l.Text == MainData.CLogos[0].Name);
+                ClickOn(tree => tree.OfType<Label>().Last(l => l.Text == Localization.GetGeneral("cancel")));
                 IXVIRO.UI.MainMenu.MainMenuBack.Close();
 
                 ModsManager.EnableMod(header.Path);
@@ -126,6 +136,23 @@ public class SettingsModsTests
                 TestGame.Draw(1);
             }
             Assert.Equal(GameMode.None, scene.Settings.Game_mode);
+        });
+    }
+
+    [Fact]
+    public void KeyboardLayoutChange_SwapsEachBoundKeyOnce()
+    {
+        TestGame.RunMain(main =>
+        {
+            var diff = new PriraVio.Utility.GrowArray<Keys>(4);
+            foreach (Keys key in new[] { Keys.Y, Keys.Z, Keys.Z, Keys.Y })
+                diff.Add(key);
+            int id = main.engine.Keys.Key_data.First(k => k.key == Keys.Y).id;
+            Hotkeys.UpdateKeys(diff);
+            bool swapped = main.engine.Keys.Key_data.Any(k => k.id == id && k.key == Keys.Z);
+            // Swapped back for the tests that follow.
+            Hotkeys.UpdateKeys(diff);
+            Assert.True(swapped);
         });
     }
 

@@ -430,7 +430,7 @@ namespace IXVIRO.Data
 		/// </summary>
 		public static void UpdateKeys(GrowArray<Keys> diff)
 		{
-			KeyData[] items = UpdateKeys(engine.Keys.GetKeysCopy(), diff);
+			KeyData[] items = engine.Keys.GetKeysCopy();
 			for (int i = 0; i < items.Length; i++)
 			{
 				items[i] = Update(items[i], diff);

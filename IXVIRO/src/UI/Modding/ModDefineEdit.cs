@@ -173,7 +173,7 @@ namespace IXVIRO.UI.Modding
                     CreateNewModConfirm(Data.Localization.GetMods("model"), "model_name", "model", Data.MainData.Models, new string[] { });
                     break;
                 case 14:
-                    CreateNewModConfirm(Data.Localization.GetCompany("company_logo"), "logo_collection_name", "company_logo", Data.MainData.Models, new string[] { });
+                    CreateNewModConfirm(Data.Localization.GetCompany("company_logo"), "logo_collection_name", "company_logo", Data.MainData.CLogos, new string[] { });
                     break;
                 case 15:
                     CreateNewModConfirm(Data.Localization.GetMods("play_region"), "region_name", "region", Data.MainData.Regions, new string[] { });
