@@ -2,6 +2,8 @@ using PriraVio.DefReader;
 using PriraVio.IO;
 using PriraVio.Utility;
 using PriraVio.XML;
+using System.Net;
+using System.Net.Sockets;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 [assembly: TestCollectionOrderer("Tests.ProgramFirst", "Tests")]
@@ -68,6 +70,7 @@ public class PriraVioTests
     [InlineData("(int)3.7 + 1", 4)]
     [InlineData("10 - 4 - 1", 5)]
     [InlineData("9 % size", 1)]
+    [InlineData("7 % 3 * 2", 2)]
     [InlineData("1 / 0", 0)]
     [InlineData("8 / size / 2", 1)]
     [InlineData("10 - (2 + 2) + 3", 9)]
@@ -76,6 +79,30 @@ public class PriraVioTests
     public void EquationParser_EvaluatesWithPrecedenceAndVariables(string text, double expected)
     {
         Assert.Equal((decimal)expected, EquationParser.GetDecimal(text, new EquationVariable("size", 4L)));
+    }
+
+    [Fact]
+    public void UdpConnection_DeliversAMessage_AndTheAcknowledgementEndsItsResending()
+    {
+        using Socket socket_a = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        using Socket socket_b = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        socket_a.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        socket_b.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        socket_a.Connect(socket_b.LocalEndPoint);
+        socket_b.Connect(socket_a.LocalEndPoint);
+        int received = 0;
+        UdpConnection sender = new UdpConnection(socket_a, _ => { });
+        UdpConnection receiver = new UdpConnection(socket_b, stream => received = (int)stream);
+
+        sender.Send(BitConverter.GetBytes(1234), UdpConnection.Deliver.Force);
+        for (int i = 0; i < 200 && (received == 0 || !sender.Complete); i++)
+        {
+            Thread.Sleep(5);
+            receiver.Update();
+            sender.Update();
+        }
+        Assert.Equal(1234, received);
+        Assert.True(sender.Complete);
     }
 
     [Fact]

@@ -315,9 +315,10 @@ namespace PriraVio.Utility
                 return SmartNumber.Get();
             }
 
-            // A weaker operator than the current level ends this operand; pos steps back so the
-            // caller re-reads that operator.
-            if (state.Finished || state.operation > operation)
+            // A weaker operator than the current level ends this operand, and so does any
+            // operator after a modulus's right operand, so a modulus binds left to right like
+            // '*' and '/'; pos steps back so the caller re-reads that operator.
+            if (state.Finished || state.operation > operation || state.operation == Operation.Modulus)
             {
                 if (!state.Finished)
                 {

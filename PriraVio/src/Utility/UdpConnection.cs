@@ -137,7 +137,9 @@ namespace PriraVio.Utility
 				return;
 
 			Span<byte> _data = stackalloc byte[4];
-			Socket.Receive(_data);
+			// Only peeks: a receive takes a whole datagram and drops what does not fit, so the
+			// length stays for UpdateRead to receive with the rest.
+			Socket.Receive(_data, SocketFlags.Peek);
 			data_length = BitConverter.ToInt32(_data);
 
 			// Negative value means instant destruction.
@@ -149,7 +151,10 @@ namespace PriraVio.Utility
 			
 			// Probably a ping
 			else if (data_length == 0)
+			{
+				Socket.Receive(_data);
 				return;
+			}
 
 			// Prevent DDoS of bad data lengths.
 			else if (data_length > max_data_size)
@@ -171,9 +176,9 @@ namespace PriraVio.Utility
 			int length = data_length < Socket.Available ? data_length : Socket.Available;
 
 			data_length -= length;
-			Span<byte> _data = stackalloc byte[length];
+			Span<byte> _data = stackalloc byte[length + 4];
 			Socket.Receive(_data);
-			data.Add(_data);
+			data.Add(_data.Slice(4));
 
 			if (data_length > 0)
 				return;
