@@ -104,8 +104,8 @@ public class RigidbodyCollision
         return true;
     }
     /// <summary>
-    /// Tests only overlap of a's local box with the bounding box of b's corners. The contact fields
-    /// other than normal are left from earlier calls.
+    /// Tests overlap of a's local box with the bounding box of b's corners. The contact lies on
+    /// a's side facing b, along the axis of least overlap in a's frame.
     /// </summary>
     private bool Solve(Rigidbody2D a, RigidRectangle ca, Rigidbody2D b, RigidRectangle cb)
     {
@@ -121,9 +121,22 @@ public class RigidbodyCollision
         bl              = RigidbodyUtility.GetRotated(bl + normal, -a.angle);
         br              = RigidbodyUtility.GetRotated(br + normal, -a.angle);
             
-        if (!RigidbodyUtility.CollidesRect(RigidbodyUtility.GetBounds(ca), RigidbodyUtility.GetBounds(tl, tr, bl, br)))
+        VectorRectangle bounds_a = RigidbodyUtility.GetBounds(ca);
+        VectorRectangle bounds_b = RigidbodyUtility.GetBounds(tl, tr, bl, br);
+        if (!RigidbodyUtility.CollidesRect(bounds_a, bounds_b))
             return false;
 
+        float overlap_x = Math.Min(bounds_a.x2, bounds_b.x2) - Math.Max(bounds_a.x1, bounds_b.x1);
+        float overlap_y = Math.Min(bounds_a.y2, bounds_b.y2) - Math.Max(bounds_a.y1, bounds_b.y1);
+        Vector2 local_normal = overlap_x < overlap_y ? new Vector2(bounds_b.x1 + bounds_b.x2 < 0 ? -1 : 1, 0) : new Vector2(0, bounds_b.y1 + bounds_b.y2 < 0 ? -1 : 1);
+        Vector2 local_point = overlap_x < overlap_y
+            ? new Vector2(local_normal.X * ca.width_half, (Math.Max(bounds_a.y1, bounds_b.y1) + Math.Min(bounds_a.y2, bounds_b.y2)) / 2)
+            : new Vector2((Math.Max(bounds_a.x1, bounds_b.x1) + Math.Min(bounds_a.x2, bounds_b.x2)) / 2, local_normal.Y * ca.height_half);
+
+        depth           = Math.Min(overlap_x, overlap_y);
+        normal          = RigidbodyUtility.GetRotated(local_normal, a.angle);
+        point_a         = a.position + RigidbodyUtility.GetRotated(local_point, a.angle);
+        point_b         = point_a - normal * depth;
         return true;
     }
 
