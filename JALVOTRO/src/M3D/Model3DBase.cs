@@ -106,24 +106,18 @@ public abstract class Model3DBase
 			textcoords.Add(current.Textcoords);
 
 			// Parts of both index sizes contribute indices, offset by earlier vertex counts.
-			uint[] part_indices;
+			uint[] shifted;
 			if (current is Model3DBig big)
 			{
-				part_indices = big.Indices;
+				shifted = Array.ConvertAll(big.Indices, index => index + (uint)baseVertex);
 			}
 			else if (current is Model3D small)
 			{
-				part_indices = Array.ConvertAll(small.Indices, index => (uint)index);
+				shifted = Array.ConvertAll(small.Indices, index => index + (uint)baseVertex);
 			}
 			else
 			{
 				continue;
-			}
-
-			uint[] shifted = new uint[part_indices.Length];
-			for (int j = 0; j < shifted.Length; j++)
-			{
-				shifted[j] = part_indices[j] + (uint)baseVertex;
 			}
 
 			indices.Add(shifted);
