@@ -126,14 +126,22 @@ public class RigidbodyCollision
         if (!RigidbodyUtility.CollidesRect(bounds_a, bounds_b))
             return false;
 
-        float overlap_x = Math.Min(bounds_a.x2, bounds_b.x2) - Math.Max(bounds_a.x1, bounds_b.x1);
-        float overlap_y = Math.Min(bounds_a.y2, bounds_b.y2) - Math.Max(bounds_a.y1, bounds_b.y1);
-        Vector2 local_normal = overlap_x < overlap_y ? new Vector2(bounds_b.x1 + bounds_b.x2 < 0 ? -1 : 1, 0) : new Vector2(0, bounds_b.y1 + bounds_b.y2 < 0 ? -1 : 1);
-        Vector2 local_point = overlap_x < overlap_y
-            ? new Vector2(local_normal.X * ca.width_half, (Math.Max(bounds_a.y1, bounds_b.y1) + Math.Min(bounds_a.y2, bounds_b.y2)) / 2)
-            : new Vector2((Math.Max(bounds_a.x1, bounds_b.x1) + Math.Min(bounds_a.x2, bounds_b.x2)) / 2, local_normal.Y * ca.height_half);
+        // The overlap of the two boxes in a's frame.
+        VectorRectangle overlap = new VectorRectangle(Math.Max(bounds_a.x1, bounds_b.x1), Math.Max(bounds_a.y1, bounds_b.y1),
+            Math.Min(bounds_a.x2, bounds_b.x2), Math.Min(bounds_a.y2, bounds_b.y2));
+        Vector2 local_normal, local_point;
+        if (overlap.Width < overlap.Height)
+        {
+            local_normal = new Vector2(bounds_b.x1 + bounds_b.x2 < 0 ? -1 : 1, 0);
+            local_point = new Vector2(local_normal.X * ca.width_half, (overlap.y1 + overlap.y2) / 2);
+        }
+        else
+        {
+            local_normal = new Vector2(0, bounds_b.y1 + bounds_b.y2 < 0 ? -1 : 1);
+            local_point = new Vector2((overlap.x1 + overlap.x2) / 2, local_normal.Y * ca.height_half);
+        }
 
-        depth           = Math.Min(overlap_x, overlap_y);
+        depth           = Math.Min(overlap.Width, overlap.Height);
         normal          = RigidbodyUtility.GetRotated(local_normal, a.angle);
         point_a         = a.position + RigidbodyUtility.GetRotated(local_point, a.angle);
         point_b         = point_a - normal * depth;
